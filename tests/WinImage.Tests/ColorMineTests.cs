@@ -1,0 +1,10 @@
+using ColorMine.ColorSpaces.Comparisons;
+using Xunit;
+
+namespace WinImage.Tests;
+
+public class ColorMineTests
+{
+    [Fact]
+    public void Placeholder() => Assert.NotNull(typeof(Cie1976Comparison));
+}
