@@ -6,7 +6,6 @@ using System.Dynamic;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting.Contexts;
 using Library;
-using Library.Ext;
 using ColorMine.ColorSpaces;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,10 +13,6 @@ using System.Windows.Threading;
 
 namespace WinImage
 {
-    using static Library.Ext.ExtMisc;
-    using Library.Dev;
-    using Library.Arg;
-    using Library.Ini;
 
 
     public partial class App : Application

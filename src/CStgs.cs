@@ -317,6 +317,8 @@ namespace WinImage
     internal double MeasLineThickness = 2.0;
     [DataMember]
     internal int MeasLineColor = 0xffc0cb;
+    // 測長線の色 ; Alpha が 0 なら不透明
+    internal Brush ColorMeasLine => new SolidColorBrush(Util.FromArgb((MeasLineColor & 0xFF000000) == 0 ? MeasLineColor | unchecked((int)0xFF000000) : MeasLineColor));
     [DataMember]
     public double MeasLineMarkSize { get; set; } = 8;
     [DataMember]
@@ -818,6 +820,134 @@ namespace WinImage
 
     //  検出エラー
     internal string Error;
+  }
+  #endregion
+
+  //============================================================================
+  #region CTestData
+
+  /// <summary>試し表示</summary>
+  [DataContract(Namespace="http://schemas.datacontract.org/2004/07/WinImage")]
+  class CTestData
+  {
+    internal WinTest WinTest;
+    [DataMember] internal DateTime Date;
+    [DataMember] internal int PaletteIndex, MadeIndex;
+    [DataMember] internal double Left, Top, Width, Height;
+    [DataMember] internal WindowState WinState;
+    [DataMember] internal bool Topmost;
+    [DataMember] internal bool ResizeGrip;
+    [DataMember] internal bool FixColor;
+    [DataMember] internal int Argb;
+    [DataMember] internal DateTime FixColorDate;
+    [DataMember] internal double Radius;
+    [DataMember] internal EEdge Edge;
+    [DataMember] internal int EdgeArgb = 0xFFFFFF;
+    [DataMember] internal double EdgeWidth = 2;
+  }
+
+  #endregion
+
+  //============================================================================
+  #region CTestStgs
+
+  /// <summary>試し表示の共通設定</summary>
+  [DataContract(Namespace="http://schemas.datacontract.org/2004/07/WinImage")]
+  public class CTestStgs
+  {
+    internal CTestData ActiveLast;
+    [DataMember] internal int ActiveLastIndex = -1;
+    [DataMember] internal ETestInfo Info;
+    [DataMember] internal List<DateTime> LsShowDate;
+    [DataMember] internal ESelectMade Select;
+    [DataMember] internal bool HideCapture;
+  }
+
+  #endregion
+
+  //============================================================================
+  #region CMakeColor
+
+  /// <summary>色作成の設定</summary>
+  [DataContract(Namespace="http://schemas.datacontract.org/2004/07/WinImage")]
+  class CMakeColor
+  {
+    [DataMember] internal bool Show;
+    [DataMember] internal double Width, Height; // 0 なら既定
+    [DataMember] internal int GridCols = 10;
+    [DataMember] internal int GridRows = 10;
+    [DataMember] internal int Colors = 50;
+    [DataMember] internal int ShowAdjustMax = 10;
+    [DataMember] internal int ShowAdjustV;
+    [DataMember] internal EAdjust[] Adjust;
+    [DataMember] internal bool ShowDeltaMethod;
+    [DataMember] internal EMakeColorShow ShowItem;
+    [DataMember] internal int SeriesN = 5;
+    [DataMember] internal int SeriesType;
+    [DataMember] internal CPalette[] Palettes;
+    [DataMember] internal int PaletteIndex;
+    [DataMember] internal int MadeIndex;
+    internal List<CMade> LsMade; // Palettes[PaletteIndex].LsMade
+    [DataMember] internal CMade PickColorCancel;
+    [DataMember] internal CPrevColor[] PrevColor;
+    [DataMember] internal List<CTestData> LsTestData;
+    [DataMember] internal CTestStgs TsStgs;
+
+    internal const int MadeMax = 102; // 0-99 色、100, 101 連色の開始、終了
+
+    /// <summary>パレットを切り替える</summary>
+    internal void SetPalette(int index)
+    {
+      PaletteIndex = index;
+      var p = Palettes[index];
+      if (p.LsMade == null) {
+        p.LsMade = new List<CMade>(MadeMax);
+        for (int i = 0; i < MadeMax; i++) p.LsMade.Add(new CMade() { Adjust = new CMade() });
+      }
+      LsMade = p.LsMade;
+      MadeIndex = p.MadeIndex;
+    }
+  }
+
+  #endregion
+
+  //============================================================================
+  #region CGetImageArea
+
+  /// <summary>画像範囲の設定</summary>
+  [DataContract(Namespace="http://schemas.datacontract.org/2004/07/WinImage")]
+  class CGetImageArea
+  {
+    [DataMember] internal double LocX = double.NaN, LocY, Width, Height;
+    [DataMember] internal DateTime LastClose;
+    [DataMember] internal bool ShowButton = true;
+    [DataMember] internal bool InfoBoth;
+    [DataMember] internal bool KeepRatio, UpdateRatio;
+    [DataMember] internal double AspectRatioKeep;
+    internal double? AspectRatioWheel;
+    [DataMember] internal Size Square; // 正方にする前
+    [DataMember] internal CHistory HistLast;
+    [DataMember] internal CGiaMemory[] Memory;
+    [DataMember] internal Point InputPos = new Point(double.NaN, 0);
+
+    // 枠
+    [DataMember] internal int BdrColor = 0xFFC0CB;
+    [DataMember] internal double BdrThickness = 16;
+    [DataMember] internal double BdrAlpha = 0.8;
+
+    // アニメーション
+    [DataMember] internal EGiaAnimate Animate = EGiaAnimate.First | EGiaAnimate.Far | EGiaAnimate.Small | EGiaAnimate.Out | EGiaAnimate.Elapse;
+    [DataMember] internal double HerePause = 0.8;
+    [DataMember] internal double HereSpeed = 700;
+    [DataMember] internal char Easing = 'S';
+    [DataMember] internal System.Windows.Media.Animation.EasingMode Mode = System.Windows.Media.Animation.EasingMode.EaseInOut;
+    [DataMember] internal double Far = 500;
+    [DataMember] internal double Small = 22500;
+    [DataMember] internal double HereElapse = 1; // 時間
+
+    internal bool IsSmall => Width * Height <= Small;
+    /// <summary>前回の範囲がモニターの外に出ているか</summary>
+    internal bool OutArea(ref Rect moni) => !moni.Contains(new Rect(LocX, LocY, Width, Height));
   }
   #endregion
 }

@@ -888,6 +888,8 @@ namespace WinImage
         case Key.I:
           MainWin.MenuButtonIcon = ! MainWin.MenuButtonIcon;
           break;
+        default:
+          return;
         }
       }
       e.Handled = true;
@@ -1079,12 +1081,12 @@ namespace WinImage
           Owner = this,
           Msg = msg,
           TBox = tBox,
-          Btns = MBBtns.OKCancel,
+          Btns = MBBtns.Custom, ResS = new[]{ MBResult.OK, MBResult.Cancel},
           MsgImg = MBImage.None,
           BtnsS = new[]{ "はい (_Y)",
             (++cntSelM1 == sel.Count ? null : "以降") + "キャンセル (_C)"},
           Tag = it,
-          Pos = mb =>
+          Pos = (MBDlg) (mb =>
           {
             // The dialog is first placed off screen so it is not seen before it is moved to the
             // saved location after rendering.
@@ -1098,7 +1100,7 @@ namespace WinImage
               ClStgs.DialogLoc = p;
               Stgs.LocCom = p;
             };
-          },
+          }),
           OnBtClick = onBtClk,
         });
         // Any result other than OK or No ends the loop over the remaining selected items, which is

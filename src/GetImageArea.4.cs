@@ -13,7 +13,7 @@ partial class GetImageArea: Window {
   private bool RestoreArea(string hdr, bool prevClose) {
     // Restoring without prevClose needs a last captured area; a zero-sized area produces the
     // message below.
-    var ar2= prevClose? AreaClose: StgsGia.HistLast.Area!.Value;
+    var ar2= prevClose? AreaClose: StgsGia.HistLast?.Area ?? default;
     if (ar2.Width<= 0 || ar2.Height<= 0) {
       var msgN= hdr+ $"画像取得範囲を復元できません。\r\n\r\nまだ範囲を指定して画像を取得していません。";
       MsgBoxB.MBox(this, msgN);

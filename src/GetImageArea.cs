@@ -36,7 +36,7 @@ partial class GetImageArea: Window {
     if (inf) UpdateInfo("中止");
     if (Here) {
       Here= false;
-      if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture);
+      if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture, false);
     }
     // Info updates resume only after a short delay, so events caused by the stop do not overwrite
     // the message just shown.

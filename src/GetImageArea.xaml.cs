@@ -240,7 +240,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       }
       else {
         // Hiding other windows is done here first because it is slow.
-        if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture);  // 全画面表示は時間が掛かるので優先
+        if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture, false);  // 全画面表示は時間が掛かるので優先
         if (IsLoaded) UpdateInfo(true);  // 初回表示時は Loaded が生じていないのでスルー
       }
     }
@@ -475,7 +475,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
         Here= false;
         Left= RcTo.Left;
         Top= RcTo.Top;
-        if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture);
+        if (HideOthers) HideAll(true, Stgs.MakeColor.TsStgs.HideCapture, false);
         if (InfoCompleted) UpdateInfo(true);
         EventUpdateInfo= true;
       }
@@ -546,7 +546,6 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   private void InputArea(bool endv) {
     // Only one input box is kept open; an earlier one is closed first.
     MBoxInputArea?.Close();
-    var moni= MoniInfo.RectMoni;
     string msg1;
     string cur1;
     Rect rci1;
@@ -562,17 +561,6 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       "位置X、位置Y に -0 を含め負の値を入力すると画面の右端、下端からの位置にします。\r\n" +
       "幅、高さでは文字 A-G,K,R で比率を指定することもできます。A は白銀比(√2:1)、B は黄金比、C は 4:3、D は 3:2、E は 16:9、F は 1:1、G は画面の比率、K は現在の縦横比、R は元の縦横比です。文字 V を付けると縦長(逆数倍)にします。\r\n"+ aspr+ "\r\n空白にした項目は変更しません。コンマを含めてすべて空白にすると元の値「"+ cur1+"」に戻します。";
 
-    string CurMsg(bool end1, out Rect rci) {
-      rci= RectImage();
-      // With endv, position is the offset of the right and bottom edges from the monitor's right
-      // and bottom; 0 is written as -0 so it still means from the end.
-      var x= end1? rci.Left+ rci.Width- moni.Right: rci.Left;
-      var y= end1? rci.Top+ rci.Height- moni.Bottom: rci.Top;
-      return (end1&& x== 0? "-0": Num1(x))+", "+
-             (end1&& y== 0? "-0": Num1(y))
-                +", "+Num1(rci.Width)+", "+Num1(rci.Height);
-    }
-
     MsgBoxB.MBData m= new() { Owner= this, Msg= msg1, Title= "画像範囲入力",
                       TBox= cur1, Btns= MsgBoxB.MBBtns.Custom,
                       BtnsS= ["適用", "更新", "閉じる"], Modal= false, MsgImg= MsgBoxB.MBImage.None,
@@ -583,6 +571,80 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
                     };
 
     MsgBoxB.MBox(m);
+  }
+  // 現範囲の入力文字列。end1 なら右端、下端からの位置
+  private string CurMsg(bool end1, out Rect rci) {
+    var moni= MoniInfo.RectMoni;
+    rci= RectImage();
+    // With endv, position is the offset of the right and bottom edges from the monitor's right
+    // and bottom; 0 is written as -0 so it still means from the end.
+    var x= end1? rci.Left+ rci.Width- moni.Right: rci.Left;
+    var y= end1? rci.Top+ rci.Height- moni.Bottom: rci.Top;
+    return (end1&& x== 0? "-0": Num1(x))+", "+
+           (end1&& y== 0? "-0": Num1(y))
+              +", "+Num1(rci.Width)+", "+Num1(rci.Height);
+  }
+
+  // 範囲入力のボタン。適用、更新(Shift+ 右端下端からの値、Control+ 入力部だけ)、閉じる
+  private void InputBtClick(MsgBoxB mb, object sender, RoutedEventArgs e) {
+    var mod= Keyboard.Modifiers;
+    if (sender== mb.BtB) {
+      if (mod.HasFlag(ModifierKeys.Control)) mb.TbMsg.Text= CurMsg(mod.HasFlag(ModifierKeys.Shift), out _);
+      else InputArea(mod.HasFlag(ModifierKeys.Shift));
+      return;
+    }
+    if (sender!= mb.BtA) { mb.Close(); return; }
+    var org= (Rect)mb.Data.Tag;
+    var txt= Util.NormalizeString(mb.TbMsg.Text);
+    if (txt.Replace(",", "").Trim().Length== 0) { RestoreArea(org, false); return; }  // すべて空白なら元の値に
+    var sa= txt.Split(',');
+    if (sa.Length> 4) { MsgBoxB.MBox(mb, "値が多過ぎます。書式は「位置X、位置Y、幅、高さ」です。"); return; }
+    var moni= MoniInfo.RectMoni;
+    var cur= RectImage();
+    double[] va= [cur.Left, cur.Top, cur.Width, cur.Height];
+    var neg= new bool[2];
+    double? ratio= null;
+    int ri= 0;
+    for (int i= 0; i< sa.Length; i++) {
+      var s= sa[i].Trim().ToUpper();
+      if (s.Length== 0) continue;  // 空白は変更しない
+      var name= i< 2? PosName(i): i== 2? "「幅」": "「高さ」";
+      if (i>= 2 && char.IsLetter(s[0])) {  // 比率。V で縦長
+        var v= s.EndsWith("V");
+        double r= (v? s.Substring(0, s.Length- 1): s) switch {
+          "A"=> Math.Sqrt(2), "B"=> (1+ Math.Sqrt(5))/ 2, "C"=> 4/ 3d, "D"=> 3/ 2d, "E"=> 16/ 9d, "F"=> 1,
+          "G"=> moni.Width/ moni.Height, "K"=> CurrentRatio(), "R"=> org.Width/ org.Height, _=> 0 };
+        if (r== 0 || ratio!= null) { MsgBoxB.MBox(mb, $"{name}の比率「{sa[i].Trim()}」が不正です。比率は幅か高さの一方に指定します。"); return; }
+        ratio= v? 1/ r: r;
+        ri= i;
+        continue;
+      }
+      if (!double.TryParse(s, out va[i]) || i>= 2 && va[i]<= 0) { MsgBoxB.MBox(mb, $"{name}の値「{sa[i].Trim()}」が不正です。"); return; }
+      if (i< 2) neg[i]= s[0]== '-';
+    }
+    if (ratio is double ra) { if (ri== 2) va[2]= va[3]* ra; else va[3]= va[2]/ ra; }
+    // 負の位置は右端、下端から
+    if (neg[0]) va[0]= moni.Right+ va[0]- va[2];
+    if (neg[1]) va[1]= moni.Bottom+ va[1]- va[3];
+    RestoreArea(new Rect(va[0], va[1], va[2], va[3]), false);
+  }
+
+  // マウス位置のウインドウの範囲にする。mod なし：Dwm EXTENDED_FRAME_BOUNDS、Shift：rcWindow、Control：rcClient
+  private void SetMouseLocWindowArea(ModifierKeys mod, out string? msg) {
+    msg= null;
+    var hWnd= MainWin.GetMouseLocWindow(false, false);
+    if (hWnd== IntPtr.Zero) { msg= "マウス位置にウインドウがありません。"; return; }
+    NativeMethods.RECT rc;
+    if (mod== ModifierKeys.None) {
+      var hr= NativeMethods.DwmGetWindowAttribute(hWnd, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out rc, SzRECT);
+      if (hr!= 0) { msg= "DwmGetWindowAttribute(EXTENDED_FRAME_BOUNDS): "+ Util.sWin32Error(hr); return; }
+    }
+    else {
+      var wi= new NativeMethods.WINDOWINFO() { cbSize= NativeMethods.WINDOWINFO.SizeOf };
+      if (!NativeMethods.GetWindowInfo(hWnd, ref wi)) { msg= "GetWindowInfo(): "+ Util.sWin32Error(); return; }
+      rc= mod== ModifierKeys.Shift? wi.rcWindow: wi.rcClient;
+    }
+    RestoreArea(ToRect(ref rc), "ウインドウ範囲");
   }
 
   internal static void SetInputNew(MsgBoxB mb) {

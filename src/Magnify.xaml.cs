@@ -150,8 +150,8 @@ namespace WinImage
 			ModePrev = StgsMag.ModePixel;
 			// These values are captured before LoadStgs runs. WinClosing compares against them to
 			// decide whether the magnify status line must be rewritten.
-			MagPrevX = StgsMag.MagnifyX;
-			MagPrevY = StgsMag.MagnifyY;
+			MagPrevX = mw.SctWinImg.ScaleX;
+			MagPrevY = mw.SctWinImg.ScaleY;
 			XyPrev = StgsMag.XyIndex;
 
 			TbMagnifyBg = TbMagnify.Background;
@@ -307,16 +307,16 @@ namespace WinImage
 						MsgBoxB.MBox(this, $"「☑ {CxKeepRatio.Content}」設定時はフィットできません。");
 						break;
 					}
-					MainWin.MagFit(this);
+					MainWin.MagFit(this, true);
 					break;
 
 				// リセット
 				// [Shift]+[R] : 回転・拡大リセット
 				case Key.R:
 					bool rotMag = mod == ModifierKeys.Shift;
-					EResetImage ea = rotMag ? EResetImage.ResetRotate | EResetImage.ResetMag : EResetImage.ResetMag;
+					EResetImage ea = rotMag ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Magnify;
 					MainWin.ResetImage(ea);
-					MainWin.WriteStatus(rotMag ? "拡大と回転リセット" : "拡大リセット", false);
+					MainWin.WriteStatus(rotMag ? "拡大と回転リセット" : "拡大リセット", false, true);
 					break;
 
 				// 他方向も同じ倍率に
@@ -350,7 +350,7 @@ namespace WinImage
 
 					// 保持する比を 1 に更新
 					KeepRatio = keepRatio;
-					MainWin.WriteStatus("縦横を同じ倍率 " + MagStr(ms) + " 倍に設定");
+					MainWin.WriteStatus("縦横を同じ倍率 " + MagStr(ms) + " 倍に設定", false, true);
 					break;
 
 				// ヘルプ表示
@@ -387,7 +387,7 @@ namespace WinImage
 
 			StgsMag.ModePixel = sender == RbModePixel;
 			MainWin.MenuMagModePixel.IsChecked = StgsMag.ModePixel;
-			MainWin.SetWinImgScalingMode();
+			MainWin.SetWinImgScalingMode(null);
 			SetMagValue(ESetValue.All, MainWin.MagMagnify);
 		}
 
@@ -761,7 +761,7 @@ namespace WinImage
 
 			// ステータスバー
 			string str = index == 0 ? "縦横" : index == 1 ? "縦" : index == 2 ? "横" : "??";
-			MainWin.WriteStatus("画像拡大方向 " + str);
+			MainWin.WriteStatus("画像拡大方向 " + str, false, true);
 		}
 
 		// ヘルプメニューのクリック
@@ -775,7 +775,7 @@ namespace WinImage
 		// フィットボダンを押す
 		private void BtFitClick(object sender, RoutedEventArgs e)
 		{
-			MainWin.MagFit(this);
+			MainWin.MagFit(this, true);
 		}
 
 		// 拡大ウィンドウにフォーカスがあるときにスライダーを操作

@@ -27,18 +27,16 @@ using Imaging = System.Windows.Media.Imaging;
 using WS = System.Windows.SystemParameters;
 using Interop = System.Windows.Interop;
 using static System.Windows.WindowStyle;
-using static WinImage.Stgs;
 using static WinImage.ColorList;
 using static WinImage.MakeColor;
 using static Library.Util;
 using Pen = System.Windows.Media.Pen;
 using Path = System.Windows.Shapes.Path;
 using Brush = System.Windows.Media.Brush;
-using static WinImage.Tip;
 using System.Windows.Threading;
 
 namespace WinImage {
-    public partial class MainWindow : Window, INotifyPropertyChanged, ICommand, IComponentConnector, IStyleConnector {
+    public partial class MainWindow : Window, INotifyPropertyChanged, ICommand, IComponentConnector {
 
         private static void ArgCmdPickColor() {
             ClipboardSetText(ColorMoniText(true), "値のコピー失敗。", null, true);
@@ -54,7 +52,7 @@ namespace WinImage {
         /// </summary>
         internal static string? ColorValue() {
             var val = ArgCmdPickColorVal;
-            if (val == EColorV.Off) { return null; }
+            if (val == EColorV.None) { return null; }
 
             var cnt = 0;
             void Add(string hdr, string val1) {
@@ -358,7 +356,7 @@ namespace WinImage {
             s0 = str.Substring(0, str.Length - (str.EndsWith("色") ? 1 : str.EndsWith("いろ") ? 2 : str.EndsWith("しょく") ? 3 : 0));
             foreach (CColor cc in LsColorDict) {
                 var name = UpcZenToHan(cc.Name.Trim());
-                mh(ref name);
+                TrimColorSuffix(ref name);
                 // The full name is compared case-insensitively. The two parenthesis variants below
                 // are compared case-sensitively.
                 if (string.Compare(s0, name, true) == 0) {
@@ -375,13 +373,13 @@ namespace WinImage {
                     // The check k >= j skips names where ')' comes before '('.
                     if (k >= j) {
                         name1 = name.Substring(0, j) + name.Substring(k + 1);
-                        mh(ref name1);
+                        TrimColorSuffix(ref name1);
                         if (string.Compare(s0, name1) == 0) {
                             rgb = alpha ? cc.Argb | unchecked((int)0xff000000) : cc.Argb & 0xffffff;
                             return true;
                         }
                         name1 = name.Substring(j + 1, k - j - 1);
-                        mh(ref name1);
+                        TrimColorSuffix(ref name1);
                         if (string.Compare(s0, name1) == 0) {
                             rgb = alpha ? cc.Argb | unchecked((int)0xff000000) : cc.Argb & 0xffffff;
                             return true;

@@ -25,7 +25,7 @@ namespace WinImage
 			// or a radius of 0 leaves the image untouched.
 			if (mod == ModifierKeys.Control) {
 				new ShowSp(this, null) { ImgSp = { Source = WinImg.Source } }.ShowDialog();
-				double rad = Stgs.ShowSp.SpRadius;
+				double rad = StgsSp.SpRadius;
 				// BmpLast is disposed and rebuilt from the new source so it stays in step with
 				// WinImg.
 				if (ShowSpResult is null || rad == 0d) return;
@@ -37,7 +37,7 @@ namespace WinImage
 				BmpLast = Util.BitmapFromBitmapSource(ShowSpResult);
 				TgtDate = DateTime.Now;
 				string st = $"{rad:G3}{(rad == 9d ? " (既定値)" : null)}";
-				WriteStatus($"四隅の角を丸み {st} で丸め透明化");
+				WriteStatus($"四隅の角を丸み {st} で丸め透明化", false, true);
 				Pip.UpdateSyncItem();
 				return;
 			}
@@ -50,7 +50,7 @@ namespace WinImage
 			RadCrnrGeo.Rect = new (0d, 0d, WinImg.ActualWidth, WinImg.ActualHeight);
 			WinImg.Clip = RadCrnrGeo;
 			if (dlg.ShowDialog() == true) {
-				double rad = Stgs.StgsCornerRadius.Value;
+				double rad = StgsCrnr.Value;
 				if (rad != 0d) {
 					(int wiw, int wih) = ViewSizeWinImgInt(TgPath.Value);
 					BitmapSource bs = (BitmapSource)WinImg.Source;
@@ -64,12 +64,12 @@ namespace WinImage
 					BmpLast = Util.BitmapFromBitmapSource(rtbmp);
 					TgtDate = DateTime.Now;
 					string st = rad.ToString("0.#");
-					int ind = Stgs.StgsCornerRadius.ScaleIndex;
+					int ind = StgsCrnr.ScaleIndex;
 					// The last two scale indices show the radius together with its percentage.
 					string stx = (ind == RadiusCorner.Rads.Length || ind == RadiusCorner.Rads.Length + 1)
-						? $"{Stgs.StgsCornerRadius.Radius:0.#} ({st} %)" : st;
+						? $"{StgsCrnr.Radius:0.#} ({st} %)" : st;
 					if (RadiusCornerDef) stx += " (既定値)";
-					WriteStatus($"四隅の角を丸み {stx} で丸め透明化");
+					WriteStatus($"四隅の角を丸み {stx} で丸め透明化", false, true);
 					Pip.UpdateSyncItem();
 				}
 			}
@@ -153,7 +153,7 @@ namespace WinImage
 
 		internal bool MagnifyWheel(MouseWheelEventArgs e)
 		{
-			if (Stgs.StgsRotate.Wheel == MouseWheelCs.Dsbl) return false;
+			if (StgsRot.Wheel == EWheel.None) return false;
 			double delta = e.Delta * WheelMulti();
 			return MagIncDec(delta);
 		}
@@ -673,7 +673,7 @@ namespace WinImage
 		{
 			// While a measurement line is being drawn, the drag-copy start position is cleared so
 			// no drag begins.
-			if (PickMeasure != EPickMs.None) {  // 線分作成中は左ドラッグコピー対象側のトレースを外す
+			if (PickMeasure != EPickMeasure.Off) {  // 線分作成中は左ドラッグコピー対象側のトレースを外す
 				MouseLeftDownPos = default;
 				return;
 			}
@@ -799,7 +799,7 @@ namespace WinImage
 			if (!from.First) NoSuch = $"{CMy.Name}{from.Number} より";
 			DateTime now = DateTime.Now;
 			string st = $"{NoSuch}画像引き継ぎ {StatusDateText(now, TgtDate)} {RectBmpText()}";
-			WriteStatus(now, st);
+			WriteStatus(now, st, false, true);
 		}
 
 		/// <summary>取り込み画像の大きさステータス表示用の文字列</summary>

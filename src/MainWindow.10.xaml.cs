@@ -21,7 +21,6 @@ using LibSys = Library.NativeMethods;
 
 namespace WinImage {
 	using static Library.Util;
-	using static Library.Convert;
 	using static Library.MsgBoxB;
 	using static MainWindow;
 	using MBResult = MsgBoxB.MBResult;
@@ -73,7 +72,7 @@ namespace WinImage {
 				Msg = msg,
 				Title = "自動トリミング",
 				Btns = MBBtns.OKCancel,
-				Pos = (mb) => {
+				Pos = (MBDlg)((mb) => {
 					// The dialog starts off screen and is moved once rendered, so it does not
 					// flash at its default position before SetDialogLoc places it.
 					mb.Top = cdOutScreen;
@@ -87,7 +86,7 @@ namespace WinImage {
 						StgsQrBar.TrimLoc = p;
 						Stgs.LocCom = p; //共通
 					};
-				},
+				}),
 			});
 			// The trim overlay is hidden whether the user accepts or cancels.
 			PathTrim.Visibility = Visibility.Collapsed;
@@ -437,7 +436,7 @@ namespace WinImage {
 					Msg = msg,
 					Title = title,
 					Btns = MBBtns.OKCancel,
-					Pos = (mb) => {
+					Pos = (MBDlg)((mb) => {
 						mb.Top = cdOutScreen;
 						mb.ContentRendered += (_, _) => {
 							SetDialogLoc(mb, this, StgsQrBar.TrimLocA);
@@ -447,7 +446,7 @@ namespace WinImage {
 							StgsQrBar.TrimLocA = p;
 							Stgs.LocCom = p; //共通
 						};
-					},
+					}),
 				});
 				PathTrim.Visibility = Visibility.Collapsed;
 			}
@@ -692,7 +691,7 @@ namespace WinImage {
 
 		private void MenuRepeatClick(object sender, RoutedEventArgs e) {
 			if (sender == MenuRepeatPath) {
-                ClipboardSetText((string)MenuRepeatPath.Tag, "パスのコピー失敗", this);
+                ClipboardSetText((string)MenuRepeatPath.Tag, "パスのコピー失敗", this, false);
             } else if (sender == MenuRepeatOpenDir) {
                 string path = (string)MenuRepeatOpenDir.Tag;
                 if (! bOpenFolder(path)) {

@@ -66,15 +66,15 @@ namespace WinImage
 											MsgBoxB.MBox( mb, "入力項目数が不正です。" );
 											return;
 										}
-										double[] outs = new double[] { 0, 0, 0 };
+										double[] outs = new double[] { double.NaN, double.NaN, double.NaN };
 										for ( int i = 0 ; i < 3 ; i ++ )
 										{
 											string inStr = vals[ i ];
 											string normStr = Library.Util.NormalizeString( inStr.Trim() );
 											double outDbl;
 											// An empty item inside a list of three never reaches
-											// outs, so outs keeps 0 for it. Which value SetLfValue
-											// then stores depends on SetLfValue.
+											// outs, so outs keeps NaN for it and SetIfFinite
+											// leaves that weight unchanged.
 											if ( normStr == "" )
 											{
 												outDbl = double.NaN;
@@ -94,9 +94,9 @@ namespace WinImage
 												outs[ i ] = outDbl;
 											}
 										}
-										SetLfValue( outs[ 0 ], ref Stgs.CieDe2000KL );
-										SetLfValue( outs[ 1 ], ref Stgs.CieDe2000KC );
-										SetLfValue( outs[ 2 ], ref Stgs.CieDe2000KH );
+										SetIfFinite( outs[ 0 ], ref Stgs.CieDe2000KL );
+										SetIfFinite( outs[ 1 ], ref Stgs.CieDe2000KC );
+										SetIfFinite( outs[ 2 ], ref Stgs.CieDe2000KH );
 										// The comparison object is rebuilt after all three
 										// settings are written, so it never mixes old and new
 										// weights. Tooltips of every main window are refreshed to
@@ -462,7 +462,7 @@ namespace WinImage
 		private void MenuMeasureClick( object sender, RoutedEventArgs e )
 		{
 			string mcVal = Stgs.MeasCoefTextValue();
-			string unit = Stgs.MeasCoef == EMeasCoef.None ? "（なし）" : Stgs.MeasCoefUnit( false, false );
+			string unit = Stgs.MeasCoef == EMeasCoef.Other ? "（なし）" : Stgs.MeasCoefUnit( false, false );
 			// 長さの単位、ディスプレイの情報
 			string msg = "単位、または、指定の長さに換算するための係数を入力します。\r\n\r\n" +
 
@@ -484,7 +484,7 @@ namespace WinImage
 					$"インチ、対角 { MoniInfo.Diagonal:0.#} インチ\n" +
 					$"インチ数の精度はシステムに依存します。事前に確認して必要な場合は (2) 以降で入力することを勧めます。" +
 				$"\n（参考 2）現在の値は、係数 " + mcVal + "、単位 " + unit + " です。";
-			string tbox = ( Stgs.MeasCoef == EMeasCoef.User || Stgs.MeasCoef == EMeasCoef.None ) ? Stgs.MeasCoefTextValue() : unit;
+			string tbox = ( Stgs.MeasCoef == EMeasCoef.User || Stgs.MeasCoef == EMeasCoef.Other ) ? Stgs.MeasCoefTextValue() : unit;
 			MsgBoxB.MBData msgData = new()
 			{
 				Owner			= this,
@@ -492,7 +492,7 @@ namespace WinImage
 				TBox			= tbox,
 				Btns			= MsgBoxB.MBBtns.OKCancel,
 				MsgImg			= MsgBoxB.MBImage.None,
-				OnBtClick		= MeasCoefDlgBtClick
+				OnBtClick		= MeasCoefDialogButtonClick
 			};
 			MsgBoxB.MBox( msgData );
 		}
@@ -504,8 +504,8 @@ namespace WinImage
 			// Unit coefficients come from the raw DPI captured at start, not from the monitor's
 			// reported inch size. With 96 DPI, stdA = 1/96 inch per pixel, so 96 pixels read as 1
 			// inch, 72 points, 2.54 cm or 25.4 mm.
-			double stdA = 1 / DpiRawStartX;
-			double stdA2 = 1 / DpiRawStartY;
+			double stdA = 1d / DpiRawStartX;
+			double stdA2 = 1d / DpiRawStartY;
 			Stgs.MeasCoefXA =	mc == EMeasCoef.Inchi	? stdA			:
 					mc == EMeasCoef.Point	? stdA * 72		:
 					mc == EMeasCoef.Centi	? stdA * 2.54	:
@@ -574,9 +574,10 @@ namespace WinImage
 			DateTime expired = DateTime.Now.AddSeconds( 10 );
 			// GetCursorPos is retried every 100 ms. After 10 s of failures the user chooses to
 			// retry for another 10 s or to shut down with exit code 1.
+			NativeMethods.POINT point;
 			while ( true )
 			{
-				if ( NativeMethods.GetCursorPos( out NativeMethods.POINT point ) )
+				if ( NativeMethods.GetCursorPos( out point ) )
 					break;
 				int err = Marshal.GetLastWin32Error();
 				if ( DateTime.Now > expired )
@@ -590,7 +591,7 @@ namespace WinImage
 					}
 					expired = DateTime.Now.AddSeconds( 10 );
 				}
-				Library.Util.Delay( 100 );
+				Library.Util.Delay( 100 ).Wait();
 			}
 			MoniInfo = Library.Util.MoniInfo.MoniInfoPoint( ref point )
 							?? throw new Exception( "Monitor not found. (MonitorInfo null)" );

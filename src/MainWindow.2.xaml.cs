@@ -347,6 +347,7 @@ namespace WinImage
         /// </summary>
         public MainWindow(MainWindow by, out bool ok) {
             InitializeComponent();
+            ConnectNamedElements();
             ok = true;
             NewMainBy = by;
             // MainWinCount only ever goes up, so numbers are not reused after a window closes and
@@ -421,7 +422,7 @@ namespace WinImage
             MediumFont = Stgs.MediumFont;
             switch (CArg.Cmd) {
                 case ECmd.None:
-                    SetWinImgScalingMode();
+                    SetWinImgScalingMode(null);
                     break;
                 case ECmd.Show:
                     var w = CArg.Width;
@@ -580,7 +581,7 @@ namespace WinImage
                 SetMeasLine(LnWin, ElWin);
                 if (CArg.Cmd != ECmd.MakeColor) NewBackPlate();
                 InitMenu();
-                if (Stgs.MeasCoef != EMeasCoef.None && Stgs.MeasCoef != EMeasCoef.User)
+                if (Stgs.MeasCoef != EMeasCoef.Other && Stgs.MeasCoef != EMeasCoef.User)
                     SetMeasCoefUnit(Stgs.MeasCoef);
                 TbWinHandle.TextChanged += TbWinHandleTextChanged;
                 // コマンドラインで指定されたコマンド毎の処理
@@ -664,7 +665,7 @@ namespace WinImage
                                 // The finally block still runs.
                                 default: return;
                                 case ECmd.Show: WindowState = WindowState.Normal; return;
-                                case ECmd.Copy: if (!CopyImage()) ShowError("画像コピーに失敗しました。"); break;
+                                case ECmd.Copy: if (!CopyImage()) ShowError("画像コピーに失敗しました。", null); break;
                                 case ECmd.Save:
                                     var encode = CArg.Encode; var xpath = CArg.SavePath; // argument
                                     if (string.IsNullOrEmpty(xpath)) { // store and folder

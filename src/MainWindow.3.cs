@@ -21,13 +21,7 @@ using System.Numerics;
 using static Library.NativeMethods;
 using static Library.Util;
 using static Library.MsgBoxB;
-using static Library.LibTask;
-using static WinImage.Hotkey;
-using static WinImage.CTip;
 using static WinImage.Magnify;
-using static WinImage.Tsv;
-using static WinImage.CControl;
-using static WinImage.Control;
 using static WinImage.CMy;
 using Library;
 using System.Windows.Media.Converters;
@@ -421,7 +415,7 @@ namespace WinImage
             ln.StrokeThickness = Stgs.MeasLineThickness / (sclX > sclY ? sclY : sclX);
 
             // 普通に Margin すると中央が矢じりの中央より少し右下にずれた感じ
-            var wd = el.Width;
+            var wd = el.Width; var hi = el.Height;
             var wd2 = Stgs.MeasLineMarkSize / sclX;
             var hi2 = Stgs.MeasLineMarkSize / sclY;
             (el.Width, el.Height) = (wd2, hi2);
@@ -431,7 +425,7 @@ namespace WinImage
             if (Double.IsNaN(wd)) return; // 初回リセット時
             // The margin is moved by half the size change so the mark keeps its centre when it is
             // resized.
-            ElWinPos.Left += (wd - wd2) / 2; ElWinPos.Top += (wd - hi2) / 2; 
+            ElWinPos.Left += (wd - wd2) / 2; ElWinPos.Top += (hi - hi2) / 2; 
             try { el.Margin = ElWinPos; }
             catch { } // LineX と MarkX がずれることがあったによる保険
         }
@@ -649,16 +643,16 @@ namespace WinImage
             {
                 // Stored coordinates are rescaled to the current DPI. For example, recorded at 1.5
                 // and now 1.0 gives multi 1.5.
-                var multi = Stgs.DpiScale / DpiScaleV;
-                ScaleByDpi(ref Stgs.MeasOrgX, multi); ScaleByDpi(ref Stgs.MeasOrgY, multi);
-                ScaleByDpi(ref Stgs.MeasLastX1, multi); ScaleByDpi(ref Stgs.MeasLastY1, multi);
-                ScaleByDpi(ref Stgs.MeasLastX2, multi); ScaleByDpi(ref Stgs.MeasLastY2, multi);
+                var multi = new eh { multi = Stgs.DpiScale / DpiScaleV };
+                ScaleInt(ref Stgs.MeasOrgX, ref multi); ScaleInt(ref Stgs.MeasOrgY, ref multi);
+                ScaleInt(ref Stgs.MeasLastX1, ref multi); ScaleInt(ref Stgs.MeasLastY1, ref multi);
+                ScaleInt(ref Stgs.MeasLastX2, ref multi); ScaleInt(ref Stgs.MeasLastY2, ref multi);
                 if (mii != null)
                 { 
                     for (int i = 0; i < mii.Length; i++)
                     {
                         var mi = mii[i];
-                        for (int j = 0; j < mi.Length; j++) ScaleByDpi(ref mi[j], multi);
+                        for (int j = 0; j < mi.Length; j++) ScaleMeasInteg(ref mi[j], ref multi);
                     }
                 }
             }

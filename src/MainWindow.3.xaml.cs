@@ -284,7 +284,7 @@ namespace WinImage {
 				Stgs = (CStgs)CDataAndSettings.Load(dir, name, typeof(CStgs), out CMy.DataBinary, out String error);
 				if (error != null) {
 					// OK continues with defaults, and Cancel sets CMy.Error and aborts start-up.
-					if (MessageBox.Show(error + "\n\n" + 
+					if (System.Windows.MessageBox.Show(error + "\n\n" + 
 						CMy.Name + " 2.3.1.6 と互換性がないか、破損した可能性があります。\n\n" +
 						"初期化状態で継続します。", CMy.Name, MessageBoxButton.OKCancel) != MessageBoxResult.OK) {
 						CMy.Error = true;
@@ -376,7 +376,7 @@ namespace WinImage {
 				WinImage.MakeColor.McStgs = mc;
 				if (mc.Adjust == null) mc.Adjust = new EAdjust[ mc.ShowAdjustMax ];
 				Int32 n = Math.Abs(mc.ShowAdjustV);
-				if (n > mc.ShowAdjustMax) mc.ShowAdjustV = (mc.ShowAdjustV > 0) ? n : -n;
+				if (n > mc.ShowAdjustMax) mc.ShowAdjustV = (mc.ShowAdjustV > 0) ? mc.ShowAdjustMax : -mc.ShowAdjustMax;
 				var cs = mc.Palettes;
 				const Int32 CS_LEN = 5;
 				// Palettes must number exactly 5, because SaveStgs() loops over indexes 0 to 4.
@@ -485,8 +485,8 @@ namespace WinImage {
 					for (Int32 i = 0; i < 5; i++) {
 						var ls = mc.Palettes[ i ].LsMade;
 						if (ls != null) {
-							// A palette whose entries are all EMake.Non is saved as null.
-							if (!ls.Exists(m => m.Make != EMake.Non)) mc.Palettes[ i ].LsMade = null;
+							// A palette whose entries are all EMakeColor.None is saved as null.
+							if (!ls.Exists(m => m.Make != EMakeColor.None)) mc.Palettes[ i ].LsMade = null;
 						}
 					}
 				}
@@ -526,7 +526,7 @@ namespace WinImage {
 		private void ShowError(String msg, String devMsg) {
 			if (!ShError) return;
 			if (MsgBoxB.MBTitleDefault == null) {
-				MessageBox.Show(msg + ((CMy.DevEnv && !String.IsNullOrEmpty(devMsg)) ? "\n\nDEV " + devMsg : null), CMy.Name);
+				System.Windows.MessageBox.Show(msg + ((CMy.DevEnv && !String.IsNullOrEmpty(devMsg)) ? "\n\nDEV " + devMsg : null), CMy.Name);
 				return;
 			}
 			var data = new MsgBoxB.MBData() { Title = CMy.Name, Msg = msg, MsgB = (CMy.DevEnv && !String.IsNullOrEmpty(devMsg)) ? "\nDEV " + devMsg : null };
@@ -638,14 +638,14 @@ namespace WinImage {
 			TgtHWnd = IntPtr.Zero;
 			error = null;
 			NumberStyles ns;
-			// "0x", a leading '0' or any letter a to h means hexadecimal, so "1a" is 26 and "123"
+			// "0x", a leading '0' or any letter a to f means hexadecimal, so "1a" is 26 and "123"
 			// is decimal 123.
 			String s = text.Trim().ToLower();
 			if (s.StartsWith("0x")) {
 				s = s.Substring(2);
 				ns = NumberStyles.HexNumber;
 			}
-			else if (s != "" && (s[ 0 ] == '0' || s.IndexOfAny("abcdefgh".ToCharArray()) >= 0))
+			else if (s != "" && (s[ 0 ] == '0' || s.IndexOfAny("abcdef".ToCharArray()) >= 0))
 				ns = NumberStyles.HexNumber;
 			else
 				ns = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowThousands;

@@ -156,7 +156,7 @@ namespace WinImage {
         Stgs.MeasCoefXA = dLen / dEn; Stgs.MeasCoefYA = Stgs.MeasCoefXA; Stgs.MeasUserUnit = sUnit; Stgs.MeasCoefXB = Stgs.MeasCoefYB = 0;
         // An empty unit falls back to plain pixel display even though the coefficient is still
         // stored.
-        Stgs.MeasCoef = sUnit == "" ? EMeasCoef.Pixel : EMeasCoef.UnitISet;
+        Stgs.MeasCoef = sUnit == "" ? EMeasCoef.Pixel : EMeasCoef.User;
         // The resume-capable point count is cleared only when a coefficient actually changed.
         // Re-entering the same scale keeps integration resumable.
         if(Stgs.MeasCoefXA != oAx || Stgs.MeasCoefXB != oBx || Stgs.MeasCoefYA != oAy || Stgs.MeasCoefYB != oBy) Stgs.MeasIntegBackable = 0;
@@ -504,6 +504,7 @@ namespace WinImage {
         CPipItem item = ls[i];
         Pip pip = item.Pip;
         if(s) {
+          if(pip == null) continue;   // エラーで表示されていない
           if(!item.Sync) {
             string path = PipPath(item);
             if(!File.Exists(path)) {

@@ -309,6 +309,7 @@ namespace WinImage
 				History.RemoveAt(index);
 			}
 			History.Add(history);
+			if (history.Area != null) StgsGia.HistLast = history;
 
 			MaintainHistory();
 
@@ -520,7 +521,7 @@ namespace WinImage
 					string fmt = stgsSave.DateIndex >= DateFmts.Length ? // ユーザ指定書式
 						stgsSave.DateCustom : DateFmts[stgsSave.DateIndex];
 					DateTime dtSaveAdd =
-						stgsSave.SaveAdd == ESAveAdd.Date ? TgtDate : DateTime.Now;
+						stgsSave.SaveAdd == ESAveAdd.DateGet ? TgtDate : DateTime.Now;
 					sAdd = dtSaveAdd.ToString(fmt);
 					break;
 				}

@@ -386,7 +386,7 @@ namespace WinImage
             TgtInfo = "paste";
             OnPropertyChanged("ReadyWinImg");
 
-            if (StgsSave.Name != EFileName.Empty && StgsSave.Name != EFileName.Default) SetBtSaveTip();
+            if (StgsSave.Name != EFileName.Empty && StgsSave.Name != EFileName.None) SetBtSaveTip();
 
             WriteStatus("貼り付け " + RectBmpText() + (warn == null ? null : " " + warn), false, true);
 
@@ -572,7 +572,7 @@ namespace WinImage
 
             if (error == null) return true;
 
-            MessageBox.Show(error + (exit ? "\r\n\r\n" + CMy.Name + " を終了します。" : null),
+            System.Windows.MessageBox.Show(error + (exit ? "\r\n\r\n" + CMy.Name + " を終了します。" : null),
                 CMy.Name, MessageBoxButton.OK, MessageBoxImage.Asterisk);
             return false;
         }

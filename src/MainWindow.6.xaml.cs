@@ -308,7 +308,7 @@ namespace WinImage
 
 			if(TgtDesktop && !tScreen
 				&& (capture == 0 || capture == ECapture.CopyFromScreen))
-				HideAll(false,hideBtns:true);	//窓
+				HideAll(false,true,true);	//窓
 
 			//非アクティブウインドウの枠を描く、または取り除く
 			if(!TgtDesktop && !fore && Capture != ECapture.PrintWindow
@@ -369,9 +369,7 @@ namespace WinImage
 				{
 					error = "画像範囲は全てワーキング・エリア外です。「"+Util.SplitMenuText(MenuWorkingArea,out string tx)+"」が設定されています。";
 					tSrc?.Dispose();
-					// tSrc has already been disposed here, so the caller receives a disposed
-					// bitmap together with the error text.
-					return tSrc;
+					return null;
 				}
 				if(tI != rcBmp)	//ワーキング・エリア外を削除
 				{
@@ -751,7 +749,7 @@ namespace WinImage
 
 						TimerActive.Stop();
 						if(DelayIndex == 0 && Stgs.WindowDelay > 0)
-							Util.Delay(Stgs.WindowDelay);
+							Util.Delay(Stgs.WindowDelay).Wait();
 
 						//ウインドウ・ハンドルを更新する
 						TbWinHandle.Text = null;
@@ -822,7 +820,7 @@ namespace WinImage
 				// The new window's position is shifted in proportion to the DPI change; for
 				// example, going from 96 to 120 moves it down by 6.25.
 				Top += 25.0 * (tDpi - tPrev) / tPrev;
-				MessageBox.Show(GetType().Name+" を再起動します。"+(CsLatest==null? "" : "\n\n"+CsLatest),
+				System.Windows.MessageBox.Show(GetType().Name+" を再起動します。"+(CsLatest==null? "" : "\n\n"+CsLatest),
 						GetType().Name,MessageBoxButton.OK,MessageBoxImage.Information);
 				MainWindow mw = NewMainWindow();
 				mw.Show();
@@ -854,7 +852,7 @@ namespace WinImage
 			if(DpiRawStartX != DpiRawStartY)
 			{
 				tEx = "WinImage";
-				if(MsgBoxB.MBox($"モニターの DPI 値が縦と横で異なります。（縦 {DpiRawStartX}, 横 {DpiRawStartY}）\r\n"
+				if(MsgBoxB.MBox($"モニターの DPI 値が縦と横で異なります。（縦 {DpiRawStartY}, 横 {DpiRawStartX}）\r\n"
 						+tEx+" は同じことを前提に作成されており不具合を生ずる恐れがあります。終了しますか？",tEx,MsgBoxB.MBBtns.YesNo) != MsgBoxB.MBResult.No)
 				{
 					Environment.Exit(1);

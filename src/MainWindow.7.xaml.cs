@@ -122,7 +122,7 @@ namespace WinImage {
 			}
 			string fmt = Stgs.FloatFormatN;
 			string V(double v) { return (Stgs.Range1 ? v : v * 100).ToString(fmt); }
-			if ((Stgs.ColorName != EColorName.Off) && (Stgs.ColorDict != EColorDict.Off)) {
+			if ((Stgs.ColorName != EColorName.None) && (Stgs.ColorDict != EColorDict.None)) {
 				string s = ColorName(c, Stgs.ColorName == EColorName.Near);
 				if (s != null) {
 					ls.Add(s);
@@ -461,7 +461,7 @@ namespace WinImage {
 					"半角 20 文字相当（全角は半角の 2 文字分）以下とします。\r\n\r\n" +
 					"空白にすると既定値（" + defName + "）に戻します。";
 				MBData mbdn = new MBData() { Owner = _w, Msg = msg, Btns = MBBtns.OKCancel, MsgImg = MBImage.None,
-					TBox = UserDictName(cA), OnBtClick = OnBtClickDictName
+					TBox = UserDictName(cA), OnBtClick = OnBtClickDictName, Tag = defName
 				};
 				if (MBox(mbdn) != MBResult.OK) {
 					return;
@@ -636,6 +636,7 @@ namespace WinImage {
 			// The array holds the same CColor objects as the list, so the alpha fix-up below also
 			// changes the dictionary data.
 			ccd.Data = lsColor.ToArray();
+			LsColorDictDict = (EColorDict)(-1);  // 色辞書の一覧を作り直させる
 			// Opacity is inferred per file: if no entry has a non-zero alpha byte, every entry is
 			// forced opaque; one entry with alpha makes all 6-digit entries stay fully
 			// transparent.

@@ -27,7 +27,7 @@ public partial class MainWindow
         // A drag starts only on WinImg itself, with pick and measure modes off and only the left
         // button held; any other state forgets the press position, so a later move cannot start a
         // drag without a fresh press.
-        if (MouseLeftDownPos is Point dn && PickMeasure == EPickMeasure.None
+        if (MouseLeftDownPos is Point dn && PickMeasure == EPickMeasure.Off
             && sender == WinImg && e.LeftButton == MouseButtonState.Pressed
             && e.RightButton != MouseButtonState.Pressed && e.MiddleButton != MouseButtonState.Pressed) { }
         else {
@@ -197,9 +197,10 @@ public partial class MainWindow
         var text = pfront + ly(moni.Width) + ", " + ala(moni.Height) + ", " + ala(moni.Distance) + ", " + ala(moni.Border) + ", " + ala(moni.Radius);
         var owner = sender is DependencyObject d ? GetWindow(d) : null;
         var res = MsgBoxB.MBox(new MsgBoxB.MBData { Owner = owner, Msg = msg, Btns = MsgBoxB.MBBtns.OKCancel, MsgImg = MsgBoxB.MBImage.None, TBox = text,
-            OnBtClick = (MsgBoxB.MBDlgCode code, MsgBoxB.MBoxText _tb, string? txt, out bool cancel) => {
-                cancel = true;
-                if (code != MsgBoxB.MBDlgCode.BtOK) { cancel = false; return; }
+            OnBtClick = (mb, sndr, rea) => {
+                if (!(sndr is Button bt && bt.Tag is MsgBoxB.MBResult rs)) return;
+                if (rs != MsgBoxB.MBResult.OK) { mb.Close(); return; }
+                var txt = mb.TbMsg.Text;
                 txt = UpcZenToHan(txt);
                 var a = txt.Split(',');
                 // A blank first field is expanded into a whole default list. Because this happens
@@ -244,9 +245,9 @@ public partial class MainWindow
                 if (Ly(FGet(a, pc ? 3 : 4), out var s3)) moni.Border = s3.ri;
                 if (Ly(FGet(a, pc ? 4 : 5), out var s4)) moni.Radius = s4.ri;
                 width = wi;
-                cancel = false;
+                mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
 
-                // Exits with cancel still true, which keeps the dialog open so the user can
+                // Exits without closing, which keeps the dialog open so the user can
                 // correct the input.
                 ErrX: return;
             }
@@ -254,7 +255,7 @@ public partial class MainWindow
         if (res != MsgBoxB.MBResult.OK) return;
         // Changes are applied at once only while a monitor is visible; otherwise they take effect
         // the next time picking or measuring starts.
-        if (PickMeasure != EPickMeasure.None) {
+        if (PickMeasure != EPickMeasure.Off) {
             SetMoniValue(pc);
             OnPropertyChangedAllMw(nameof(BdPickZIndex));
         }
@@ -284,9 +285,10 @@ public partial class MainWindow
             text = text4 + text5;
             var hex = Stgs.ColorInputHex;
             if (MsgBoxB.MBox(new MsgBoxB.MBData { Owner = owner, Msg = msg, Btns = MsgBoxB.MBBtns.OKCancel, MsgImg = MsgBoxB.MBImage.None, TBox = text,
-                OnBtClick = (MsgBoxB.MBDlgCode code, MsgBoxB.MBoxText _tb, string? txt, out bool cancel) => {
-                    cancel = true;
-                    if (code != MsgBoxB.MBDlgCode.BtOK) { cancel = false; return; }
+                OnBtClick = (mb, sndr, rea) => {
+                    if (!(sndr is Button bt && bt.Tag is MsgBoxB.MBResult rs)) return;
+                    if (rs != MsgBoxB.MBResult.OK) { mb.Close(); return; }
+                    var txt = mb.TbMsg.Text;
                     txt = UpcZenToHan(txt)!;
                     if (String.IsNullOrWhiteSpace(txt)) txt = "D, C, C, 3, 0, 1, P, 1";
                     // Every field is trimmed before use, because the exact matches below such as
@@ -338,7 +340,7 @@ public partial class MainWindow
                     }
                     if (Ftxt(FGet(a, pc ? 6 : 7), out var f6, out _)) moni.BgOpacity = f6;
 
-                    cancel = false;
+                    mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
                     ErrX: return;
                 }
             }) != MsgBoxB.MBResult.OK) return;
@@ -349,7 +351,7 @@ public partial class MainWindow
             SetMoniValue(pc);
             UpdateCursor();
         }
-        if (PickMeasure != EPickMeasure.None) ColorMoniStg = DateTime.Now;
+        if (PickMeasure != EPickMeasure.Off) ColorMoniStg = DateTime.Now;
     }
 
     // 色モニター「すべて」指定
@@ -618,7 +620,7 @@ public partial class MainWindow
             // the list appears first; its shortcut key comes from that slot index.
             var j = cnt - 1 - i;
             var hist = lsh[i];
-            var tb = Library.Util.cSck(j, true);
+            var tb = Library.Util.sSck(j, true);
             var s = string.Format("{0} (_{1})", ColorHistStr(hist, chn), tb);
             var icon = new TextBlock { Text = hist.Keep ? "✓" : null, Foreground = PerceivedBrightness(hist.Argb) > cdBright ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White,
                 Background = new System.Windows.Media.SolidColorBrush(Library.Util.FromArgb(hist.Argb)),
@@ -628,7 +630,7 @@ public partial class MainWindow
             items[j] = mic;
         }
         items[cnt] = new Separator();
-        var mi0 = new MenuItem { Header = "色名称で表示する (_X)", ToolTip = "RGB 16 進値と切替", StaysOpenOnClick = true, IsChecked = chn, Tag = pick };
+        var mi0 = new MenuItem { Header = "色名称で表示する (_X)", ToolTip = "RGB 16 進値と切替", StaysOpenOnClick = true, IsCheckable = true, IsChecked = chn, Tag = pick };
         mi0.Click += (object sender, RoutedEventArgs e) => {
             var mic = (MenuItem)sender;
             if (!(bool)mic.Tag!) Stgs.ColorHistNameM = mic.IsChecked;

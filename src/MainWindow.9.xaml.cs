@@ -19,7 +19,6 @@ using System.Diagnostics;
 using System.Windows.Threading;
 
 using Library;
-using Bvw = Library.CBitmapViewer;
 using static Library.Util;
 using static Library.NativeMethods;
 using System.Windows.Controls;
@@ -168,7 +167,7 @@ namespace WinImage
         mw = NewMainWindow();
         mw.Show();
       }
-      ResetImage(EResetImage.Image | EResetImage.Default);
+      mw.ResetImage(EResetImage.Image | EResetImage.Default);
       WriteableBitmap wbmpOrg = QrBarEncode.Result;
       mw.BmpLast?.Dispose();
       // BmpLast keeps the encoder's original pixel format. Only the displayed image is converted
@@ -186,15 +185,14 @@ namespace WinImage
       };
       string state = $"QR/BAR 作成 {mw.StgsQrBar.EncFormat} {mw.RectBmpText()} {wbmpOrg.Format}";
       mw.WriteStatus(state, false, true);
-      mw.WinImg.Source = wbmp;
-      TgtDate = DateTime.Now;
-      TgtHWnd = IntPtr.Zero;
-      TgtProcName = CMy.Name;
-      TgtProcId = CMy.Proc.Id;
-      TgtInfo = "QR/BAR";
+      mw.TgtDate = DateTime.Now;
+      mw.TgtHWnd = IntPtr.Zero;
+      mw.TgtProcName = CMy.Name;
+      mw.TgtProcId = CMy.Proc.Id;
+      mw.TgtInfo = "QR/BAR";
       Pip.UpdateSyncItem();
       mw.OnPropertyChanged("ReadyWinImg");
-      if(StgsSave.Name != EFileName.Empty && StgsSave.Name != default(EFileName)) SetBtSaveTip();
+      if(mw.StgsSave.Name != EFileName.Empty && mw.StgsSave.Name != default(EFileName)) mw.SetBtSaveTip();
     }
     private void MenuQrEclClick(object sender, RoutedEventArgs e)
     {

@@ -15,17 +15,11 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using PATH = System.IO.Path;
-using static Library.ErrTrap.ErrTrap;
-using static Library.MakeCircle;
 using static Library.MsgBoxB;
 using static Library.NativeMethods;
-using static Library.PInvoke;
 using static Library.Util;
-using static WinImage.HwndInfo;
 using static WinImage.MakeColor;
 using static WinImage.MainWindow;
-using static WinImage.Mouse;
-using static WinImage.SettingsWindow;
 
 namespace WinImage
 {
@@ -56,11 +50,8 @@ namespace WinImage
                     TBox = s,
                     Btns = MBBtns.OKCancel,
                     MsgImg = MBImage.None,
-                    Pos = _ =>
-                    {
-                        MsgPos(this);
-                    },
-                    OnBtClick = _ =>
+                    OnNew = InitShadowInputDialog,
+                    OnBtClick = InputClick(_ =>
                     {
                         // An empty or blank entry with OK, or any other button, goes to the reset
                         // branch, which parses the default text; with def "80", every side becomes
@@ -79,7 +70,7 @@ namespace WinImage
                                         Shadow = rect;
                                     else
                                         ShadowMax = rect;
-                                }, def);
+                                });
                             }
                         }
                         else
@@ -95,7 +86,7 @@ namespace WinImage
                                     ShadowMax = rectDef;
                                 }
                             }));
-                    },
+                    }),
                     Tag = isCurrent,
                 }
             );
@@ -333,6 +324,7 @@ namespace WinImage
                 case EInput.Padding:
                     val = 0;
                     int c = StgsQrBar.MarginRgb;
+                    def = 10;
                     msg = @"画像の上下左右の端に帯状に空白" + (c == 16777215 ? null : @"(色 " + ColorVal(c) + @")")
                         + @"を付加します(元の画像は失われます)。"
                         + @"付加する空白の幅を画素単位で指定します。"
@@ -439,14 +431,11 @@ namespace WinImage
                 Point loc = Stgs.LocInputs[(int)inp] ?? new Point(double.NaN, 0);
                 MBDlg mbPos = mb =>
                 {
-                    MsgPos(
-                        mb.Owner,
-                        loc,
-                        0,
-                        out _
-                    );
+                    mb.Top = cdOutScreen;
+                    mb.ContentRendered += (s1, e1) => SetDialogLoc(mb, mb.Data.Owner, loc);
+                    mb.Closing += (s1, e1) => Stgs.LocInputs[(int)inp] = Stgs.LocCom = new Point(mb.Left, mb.Top);
                 };
-                MBDlgOnBtClick mbDlg = mb =>
+                MBDlgOnBtClick mbDlg = InputClick(mb =>
                 {
                     if (mb.Click == 1 && !string.IsNullOrWhiteSpace(mb.TBox))
                     {
@@ -469,11 +458,11 @@ namespace WinImage
                                         // out-of-range entries are stored as the nearest bound,
                                         // not refused; with max 999 for WindowDelay, 5000 becomes
                                         // 999.
-                                        inp.Set((uint)Math.Min(Math.Max(min, u), max));
+                                        SetInput(inp, (int)Math.Min(Math.Max(min, u), max));
                                         switch (inp)
                                         {
                                             case EInput.WindowDelay:
-                                                LsSet1(MainWinPm, _ => { _.StgBdTabShadow.TextBox(StgMouseEtc.WinDelay); }); break;
+                                                LsSet(_ => _.OnPropertyChanged(nameof(WindowDelayTip))); break;
                                             case EInput.ShowAdjustMax:
                                                 MakeColor.Move(); break;
                                             case EInput.RepeatMax:
@@ -484,7 +473,7 @@ namespace WinImage
                                             default:
                                                 return;
                                         }
-                                    }, def);
+                                    });
                                 break;
                             case EInput.Padding:
                                 if (!IsDigitRectOrS(mb.TBox, out RECT margin))
@@ -494,7 +483,7 @@ namespace WinImage
                                     {
                                         StgsQrBar.MarginS = ShadowText(margin);
                                         ReGetPickImage();
-                                    }, mb.Values);
+                                    });
                                 break;
                             case EInput.BackPanelDelay:
                                 if (!IsDigitZ(mb.TBox, out double a, DigitAll))
@@ -522,7 +511,6 @@ namespace WinImage
                                             case EInput.MeasLine:
                                                 {
                                                     MeasLineO.SetLine(mb.TBox);
-                                                    LsWinMain.ForEach(w => w.TblkMeasLine.Foreground = Stgs.ColorMeasLine);
                                                     break;
                                                 }
                                             case EInput.MeasInteg:
@@ -548,7 +536,7 @@ namespace WinImage
                                                 }
                                         }
                                         return;
-                                    }, mb.Values);
+                                    });
                                 }
                                 break;
                             case EInput.TestWinEdgeC:
@@ -562,7 +550,7 @@ namespace WinImage
                                             case EInput.TestWinEdgeC:
                                                 colorA = argb;
                                                 WinTest.TestData.EdgeArgb = ColorA(colorA, WinTest.TestData.EdgeArgb);
-                                                ForEachOpenWinTest(_ => _.EdgeLine());
+                                                ForEachOpenWinTest(_ => _.SetEdge());
                                                 break;
                                             case EInput.PanelBackColor:
                                                 colorA = argb;
@@ -571,11 +559,10 @@ namespace WinImage
                                                 // top byte.
                                                 if ((colorA & -16777216) != -16777216) colorA |= -16777216;
                                                 ShadowBackColor = colorA;
-                                                LsSet(_ => _.StgBdTabShadow?.ComboBackColor(ShadowBackColor));
                                                 UpdateShadowLine(null);
                                                 break;
                                         }
-                                    }, mb.Values);
+                                    });
                                 else
                                     SetCanCloseStr(ref msg, ref mb);
                                 break;
@@ -584,8 +571,8 @@ namespace WinImage
                                     mb.CanClose = CanCloseX(() =>
                                     {
                                         WinTest.TestData.EdgeWidth = wTest;
-                                        ForEachOpenWinTest(_ => _.EdgeLine());
-                                    }, mb.Values);
+                                        ForEachOpenWinTest(_ => _.SetEdge());
+                                    });
                                 else
                                     SetCanCloseStr(ref msg, ref mb);
                                 break;
@@ -597,7 +584,7 @@ namespace WinImage
                                         Stgs.Foreground = fg;
                                         Stgs.ImageBack = imgBack;
                                         _AfterBgFgs();
-                                    }, mb.Values);
+                                    });
                                 else
                                     SetCanCloseStr(ref msg, ref mb);
                                 break;
@@ -612,7 +599,7 @@ namespace WinImage
                                     StgsQrBar.TrimStr = mb.TBox;
                                     SetQrBarMarginTrim();
                                     return;
-                                }, ciQrBarTrimStrDef);
+                                });
                                 break;
                             case EInput.PaddingArgb:
                                 if (!IsColor1Z(mb.TBox, out _, out int c2, out _))
@@ -623,7 +610,7 @@ namespace WinImage
                                 mb.CanClose = CanCloseX(() =>
                                 {
                                     StgsQrBar.MarginRgb = c2;
-                                }, mb.Values);
+                                });
                                 break;
                             case EInput.GiaAnim:
                                 {
@@ -671,7 +658,9 @@ namespace WinImage
                                         StgsGia.Small = small;
                                         StgsGia.HereElapse = elapse;
                                         ReGetPickImage();
-                                    }, mb.Values);
+                                        GetImageArea.This?.SetAniEasing();
+                                        GetImageArea.This?.SetMenuAnim(true);
+                                    });
                                 }
                                 break;
                             default:
@@ -684,7 +673,7 @@ namespace WinImage
                             // A blank entry resets the setting to its default through
                             // inp.Get(def), then the switch refreshes the screens that depend on
                             // it.
-                            inp.Set(inp.Get(def));
+                            SetInput(inp, def);
                             switch (inp)
                             {
                                 case EInput.MeasLine:
@@ -708,12 +697,12 @@ namespace WinImage
                                         PickMeasMouseMove(null, null);
                                     break;
                                 case EInput.WindowDelay:
-                                    LsSet1(MainWinPm, _ => { _.StgBdTabShadow.TextBox(StgMouseEtc.WinDelay); }); break;
+                                    LsSet(_ => _.OnPropertyChanged(nameof(WindowDelayTip))); break;
                                 case EInput.ShowAdjustMax:
                                     MakeColor.Move(); break;
                                 case EInput.TestWinEdgeC:
                                 case EInput.TestWinEdgeW:
-                                    ForEachOpenWinTest(_ => _.EdgeLine());
+                                    ForEachOpenWinTest(_ => _.SetEdge());
                                     break;
                                 case EInput.ShadowTrimStep:
                                     ShadowTrimStep = def;
@@ -724,7 +713,6 @@ namespace WinImage
                                     break;
                                 case EInput.PanelBackColor:
                                     ShadowBackColor = def;
-                                    LsSet(_ => _.StgBdTabShadow.ComboBackColor(ShadowBackColor));
                                     UpdateShadowLine(null);
                                     break;
                                 case EInput.Padding:
@@ -738,7 +726,7 @@ namespace WinImage
                     // minimum size.
                     if (inp == EInput.GridCols)
                         MinSizeSet();
-                };
+                });
                 // If hex colour display was toggled inside the dialog (a trailing ':'), the dialog
                 // is opened again so the text and message show colours in the new format.
                 var okCancel = Stgs.ColorInputHex;
@@ -866,7 +854,7 @@ namespace WinImage
                 string s = null;
                 if (PickColorOn && MainWinPm == this)
                 {
-                    if (Stgs.ColorName != EColorName.Off)
+                    if (Stgs.ColorName != EColorName.None)
                     {
                         string t = null;
                         // The letters list the colour dictionaries in use, in a fixed order, for
@@ -972,7 +960,7 @@ namespace WinImage
                             ShowPickColorList(MainWinPm, RectArea(MainWinPm, MakeColor));
                         }
                     }
-                    if (Stgs.ColorName != EColorName.Off)
+                    if (Stgs.ColorName != EColorName.None)
                     {
                         UpdateLsColorDictIf();
                         string m = Stgs.ColorDict == 0
@@ -1091,7 +1079,7 @@ namespace WinImage
                 }
             }
             // Message boxes come to the top at once while the direct panel is in use.
-            MBTopmost = pmDirect ? MBTopZ.Immediate : MBTopZ.Normal;
+            MBTopmost = pmDirect ? MBTopZ.TopMost : MBTopZ.Show;
         }
 
         internal static void ShowPickColorList(MainWindow mainWin, RECT parent)

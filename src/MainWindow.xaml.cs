@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Microsoft.Windows.Themes;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,7 +19,6 @@ using System.Windows.Threading;
 using Library;
 using static Library.NativeMethods;
 using static Library.Util;
-using static Library.WinAPI;
 using static System.Environment;
 using static System.Math;
 using static System.Net.WebUtility;
@@ -31,13 +29,9 @@ using static System.Windows.MessageBoxButton;
 using static System.Windows.MessageBoxImage;
 using static System.Windows.SystemCommands;
 using static System.Windows.Visibility;
-using RST = WinImage.Properties.Resources;
 
 namespace WinImage;
 
-using static CrossThread;
-using static MainWin;
-using static MsgBox;
 
 // MW クラス ※プロパティバインドなど
 
@@ -678,13 +672,13 @@ public partial class MainWindow {
         // Stacking can conflict with activating the target, so the user is asked whether to turn
         // activation off. The question is asked only after the window has loaded.
         if( ActivateS && IsLoaded ) {
-          string mnText = MenuActivateS;
+          var mnText = MenuActivateS;
           var msg = "「" + SplitMenuText( mnText, out _ ) + "」を解除しますか？" +
             "\r\n\r\n通常、オーナー関係がない場合はアクティブにすると重なりが変わります。";
 
           // The question is shown 100 ms later on the UI thread, so the menu or checkbox click has
           // finished first. Only a Yes answer changes ActivateS.
-          Delay( 100 ).ContinueWith( _ => Dispatcher.Invoke( () => {
+          Util.Delay( 100 ).ContinueWith( _ => Dispatcher.Invoke( () => {
             if( MsgBoxB.MBox( this, msg, MsgBoxB.MBBtns.YesNo ) == MsgBoxB.MBResult.Yes )
               ActivateS = false; // ここまわりくどい
           } ) );
@@ -757,7 +751,7 @@ public partial class MainWindow {
 
       // The monitor used is the measurement monitor when measuring is on, and the colour monitor
       // otherwise. A front monitor puts the panel at z-index 1.
-      var moni = PickMeasure.HasFlag( EPickMeasure.Measure ) ? Stgs.MeasMoni : Stgs.ColorMoni;
+      CMoni moni = PickMeasure.HasFlag( EPickMeasure.Measure ) ? Stgs.MeasMoni : Stgs.ColorMoni;
       return moni.Front ? 1 : 0;
     }
   }

@@ -191,9 +191,8 @@ namespace WinImage
                 case ModifierKeys.None:
                 case ModifierKeys.Shift:
                     bool ri = m == ModifierKeys.Shift;
-                    // Connections are never reset. A plain click also keeps the picked image, and
-                    // Shift clears it too.
-                    ResetImage(EResetImage.All & ~(EResetImage.Conn | (ri ? 0 : EResetImage.PickImage)));
+                    // A plain click keeps the picked image, and Shift clears it too.
+                    ResetImage(EResetImage.All & ~(ri ? 0 : EResetImage.Image));
                     WriteStatus(ri ? "画像取得リセット 画像消去" : "画像取得リセット", false, true);
                     MsgBoxB.ClearResource();
                     SetPickMeasureOff();
@@ -802,7 +801,7 @@ namespace WinImage
             Shadow.Top = sh;
             Shadow.Right = sh;
             Shadow.Bottom = sh;
-            ShadowTrim = on ? EShadowTrim.None : EShadowTrim.All;
+            ShadowTrim = on ? EShadowTrim.None : EShadowTrim.Common;
             SetMenuShadowTrim();
             OnPropertyChanged("TipShadow");
             OnPropertyChanged("ShadowTip");

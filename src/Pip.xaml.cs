@@ -70,7 +70,7 @@ namespace WinImage
         /// <summary>
         /// 閉じる
         /// </summary>
-        void PipClosing(object sender, System.ComponentModel.CancelEventArgs e)
+        internal void PipClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // The item is removed from the list and deleted whenever the window closes, whether
             // from the menu, a key, or the info box. An error message is shown, but it does not
@@ -428,7 +428,7 @@ namespace WinImage
                         }
                     }
                 },
-                Pos = owner is Pip ? mb =>
+                Pos = owner is Pip ? (MsgBoxB.MBDlg)(mb =>
                     {
                         // The box starts far off screen, at Top = 20000. It is placed by
                         // SetDialogLoc only after its first render, so it is never seen at its
@@ -446,7 +446,7 @@ namespace WinImage
                             StgsPip.InfoPos = p;
                             MainWindow.Stgs!.LocCom = p;
                         };
-                    } : null,
+                    }) : null,
             };
             if (MsgBoxB.MBox(mData) == MsgBoxB.MBResult.OK)
             {
@@ -576,6 +576,76 @@ namespace WinImage
                 return;
             }
             InputAndSetShadowParam(thisShd);
+        }
+
+        /// <summary>
+        /// 影の設定値を入力。thisShd が null ならこの PIP と既定値、true ならこの PIP だけ、false なら既定値だけ
+        /// </summary>
+        void InputAndSetShadowParam(bool? thisShd)
+        {
+            CShadow src = thisShd == false ? StgsPip.Shadow : Data.ShdStgs;
+            var mData = new MsgBoxB.MBData
+            {
+                Owner = this,
+                Title = "影の設定",
+                Msg = $"{(thisShd == null ? "この PIP と既定値" : thisShd == true ? "この PIP" : "既定値")}の影の設定値を入力します。\r\n\r\n"
+                    + "書式は「不透明度、ぼかし半径、深さ、方向、幅、色、角の丸み」です。省略した項目は変更しません。\r\n"
+                    + "すべて空白にすると既定値に戻します。",
+                TBox = $"{src.Opacity:G3}, {src.BlurRadius:G3}, {src.Depth:G3}, {src.Direction:G3}, {src.Width:G3}, {MainWindow.ColorVal(src.Rgb)}, {src.CornerRadius:G3}",
+                Btns = MsgBoxB.MBBtns.OKCancel,
+                MsgImg = MsgBoxB.MBImage.None,
+                Pos = new MsgBoxB.MBDlg(mb =>
+                    {
+                        mb.Top = 20000;
+                        mb.ContentRendered += (s1, e1) => { MainWindow.SetDialogLoc(mb, mb.Data.Owner, StgsPip.InputPos); };
+                        mb.Closing += (s1, e1) =>
+                        {
+                            Point p = new(mb.Left, mb.Top);
+                            StgsPip.InputPos = p;
+                            MainWindow.Stgs!.LocCom = p;
+                        };
+                    }),
+                OnBtClick = (mb, sender, e) =>
+                {
+                    if (!(sender is Button sbtn && sbtn.Tag is MsgBoxB.MBResult res && res == MsgBoxB.MBResult.OK))
+                    {
+                        mb.Close();
+                        return;
+                    }
+                    string txt = Util.NormalizeString(mb.TbMsg.Text).Trim();
+                    CShadow shd = txt.Length == 0 ? new CShadow() : src.Clone();
+                    string[] sa = txt.Length == 0 ? new string[0] : txt.Split(',', '、');
+                    double[] va = { shd.Opacity, shd.BlurRadius, shd.Depth, shd.Direction, shd.Width, 0, shd.CornerRadius };
+                    if (sa.Length > va.Length)
+                    {
+                        MsgBoxB.MBox(mb, "値が多過ぎます。");
+                        return;
+                    }
+                    for (int i = 0; i < sa.Length; i++)
+                    {
+                        string s = sa[i].Trim();
+                        if (s.Length != 0 && !(i == 5 ? MainWindow.ParseColor(s, ref shd.Rgb) : double.TryParse(s, out va[i])))
+                        {
+                            MsgBoxB.MBox(mb, $"{i + 1} 番目の値（{s}）が不正です。");
+                            return;
+                        }
+                    }
+                    (shd.Opacity, shd.BlurRadius, shd.Depth, shd.Direction, shd.Width, shd.CornerRadius) = (va[0], va[1], va[2], va[3], va[4], va[6]);
+                    mb.Data.Tag = shd;
+                    mb.MessageBoxResult = MsgBoxB.MBResult.OK;
+                    mb.Close();
+                },
+            };
+            if (MsgBoxB.MBox(mData) != MsgBoxB.MBResult.OK)
+                return;
+            CShadow ns = (CShadow)mData.Tag;
+            if (thisShd != true)
+                StgsPip.Shadow = ns.Clone();
+            if (thisShd != false)
+            {
+                Data.ShdStgs = ns;
+                ApplyShadowAndCornerRadius(true);
+            }
         }
 
         #endregion

@@ -388,7 +388,7 @@ namespace WinImage {
 		/// <param name="sender"><see cref="object"/> this <see cref="RotateImg"/></param>
 		/// <param name="e"><see cref="MouseWheelEventArgs"/></param>
 		internal void WinMouseWheel(object sender, MouseWheelEventArgs e) {
-			if (StgsRot.Wheel == EImgWheel.Non)
+			if (StgsRot.Wheel == EWheel.None)
 				return;
 
 			double multi = MainWin.WheelMulti();
@@ -423,7 +423,7 @@ namespace WinImage {
 			case Key.R:
 				// Shift のみ押下なら拡大もリセット
 				bool shft = md == ModifierKeys.Shift;
-				EResetImage eri = shft ? EResetImage.Rotate1 | EResetImage.Magnify1 : EResetImage.Rotate1;
+				EResetImage eri = shft ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Rotate;
 				MainWin.ResetImage(eri);
 				MainWin.WriteStatus(shft ? "回転と拡大リセット" : "回転リセット", false, true);
 				break;

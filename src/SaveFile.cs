@@ -175,6 +175,7 @@ namespace WinImage
 					}
 				}
 			} else {
+				TbFolder.Text	= StgsSave.Dir;
 				SetRbName(lst.Name);
 			}
 			LbPathSelected	= false;
@@ -332,7 +333,7 @@ namespace WinImage
 				// The number advances only after a successful save. A negative increment counts
 				// down. For example, number 5 with increment 2 saves as 5, and the next save is 7.
 				if (StgsSave.SaveAdd == ESAveAdd.Number) StgsSave.Number += StgsSave.NumInc;	// 連番にインクリメントして設定
-				UpdateSaveHist(path, nmb);
+				UpdateSaveHist(path, nmb, StgsSave.ChangeName ? StgsSave.Name : EFileName.Free);
 				// The capture area is remembered only when saving to the capture path.
 				if (path == SaveLoadCapturePath) {
 					Stgs.RectBmp	= MainWin.RectBmp;		// 保存位置は記録しておく
@@ -420,6 +421,15 @@ namespace WinImage
 			RunAddH.Text	= txth;
 			RunAddT.Text	= txtt;
 		}
+		internal static void GetRunAddText(MainWindow mw, out string head, out string tail)
+		{
+			CStgsSave	ss	= mw.StgsSave;
+			// The same addition GetSavePath puts before or after the name base.
+			string		add	= !ss.AddName ? null : ss.SaveAdd == ESAveAdd.Number ? ss.Number.ToString(NumFmts[ss.NumIndex]) :
+				(ss.SaveAdd == ESAveAdd.DateGet ? mw.TgtDate : DateTime.Now).ToString(ss.DateIndex >= DateFmts.Length ? ss.DateCustom : DateFmts[ss.DateIndex]);
+			head	= ss.AddHead ? add : null;
+			tail	= ss.AddHead ? null : add;
+		}
 		private void SetRunExtText(EEncode code) => RunExt.Text = $".{code}";
 
 		private void SetContextMenu() // ウインドウや項目、連携で設定する内容があるもの
@@ -475,7 +485,7 @@ namespace WinImage
 										+ "（参考）「MSDN 日時書式」でネット検索すると見つかるでしょう。\r\n\r\n"
 										+ "空白にすると参考用の「y年M月d日(ddd曜)H時m分s秒」に戻します。";
 						if (MBox(new MBData { Owner = this, Msg = msg, TBox = StgsSave.DateCustom ?? "", Btns = MBBtns.OKCancel, MsgImg = MBImage.None,
-							Pos = (mb => {
+							Pos = (MBDlg)(mb => {
 								mb.Top	= 20000;
 								mb.ContentRendered += (s1, e1) => SetDialogLoc(mb, MainWin, StgsSave.LocDateFmt);
 								mb.Closing += (s1, e1) => {
@@ -715,7 +725,7 @@ namespace WinImage
 		{	// メニューの「ヘルプ」に対するメッセージなので「F1」キーヘルプ表示に流用
 			// Only the help item of the window menu is handled. Every other message passes through
 			// untouched.
-			if (msg == 0x112 && ((int)wParam & 0xFFF0) == 0xF100) ShowHelp(EHelp.SaveFile, true);
+			if (msg == 0x112 && ((int)wParam & 0xFFF0) == 0xF180) ShowHelp(EHelp.SaveFile, true);
 			return IntPtr.Zero;
 		}
 		#endregion

@@ -17,8 +17,6 @@ using Library;
 using Microsoft.Win32;
 using ColorMine.ColorSpaces.Comparisons;
 using ColorMine.ColorSpaces;
-using static WinImage.MainWinPlush;
-using static Library.WindowPlus.LayoutDummyCS;
 
 namespace WinImage
 {
@@ -27,8 +25,8 @@ namespace WinImage
     /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged, ICommand
     {
-        internal static readonly CColor[] ColorsJapan;
-        internal static readonly CColor[] ColorsJis;
+        internal static readonly CColor[] ColorsJapan = new CColor[0];
+        internal static readonly CColor[] ColorsJis = new CColor[0];
         private static Rect TgtAreaD = new Rect(-1, -1, 0, 0);
         private static RECT TgtArea;
         private static bool TgtAreaHide;
@@ -68,7 +66,7 @@ namespace WinImage
 
         #region    // History に関して
 
-        internal static readonly List<CHistory> History;
+        internal static readonly List<CHistory> History = new List<CHistory>();
         private static int MenuEnumWinIndex;
         private const uint WS_CHILD    = 0x40000000;
         private const uint WS_MINIMIZE = 0x20000000;
@@ -140,12 +138,12 @@ namespace WinImage
 
         #region    // 色文字カラー関係
 
-        internal static List<CColor> LsColorDict;
-		internal static CColorDict ColorDcJapan;
-        internal static CColorDict ColorDcJis;
+        internal static List<CColor> LsColorDict = new List<CColor>();
+		internal static CColorDict ColorDcJapan = new CColorDict { Id = 'J', Name = "日本の伝統色", Data = ColorsJapan };
+        internal static CColorDict ColorDcJis = new CColorDict { Id = 'S', Name = "JIS の色名", Data = ColorsJis };
         internal static Brush BrButtonBack;
-        internal static Brush BrButtonOn;
-        internal static Brush BrButtonOnSp;
+        internal static Brush BrButtonOn = Brushes.LightSkyBlue;
+        internal static Brush BrButtonOnSp = Brushes.Orange;
 
         #endregion // 色文字カラー関係
 
@@ -182,7 +180,7 @@ namespace WinImage
         internal static MainWindow MainWin0;
 
         internal static readonly bool OsVer10;
-        internal static readonly bool OsVerGe11;
+        internal static readonly bool OsVerGe11 = Environment.OSVersion.Version >= new Version(10, 0, 22000);
 
         private static Size SizeDefault;
         private static string ImageFileDir;
@@ -278,8 +276,8 @@ namespace WinImage
         internal static int DpiRawStartX;
         internal static int DpiRawStartY;
         internal static int DpiEffective;
-        private static readonly string[] CosGiaAnim;
-        private static readonly char[] Seps2;
+        private static readonly string[] CosGiaAnim = { "停止秒", "速度", "動き", "緩急", "遠距離", "小面積", "経過秒" };
+        private static readonly char[] Seps2 = { ',' };
 
         #endregion // DPI 関係
 
@@ -379,7 +377,7 @@ namespace WinImage
 
                     if (show)
                     {
-                        WriteStatus(sOut);
+                        WriteStatus(sOut, false, true);
                         WriteStatusImageSize(BmpLast);
 
                         TriFixSrctRadiusCornersOn();
@@ -400,20 +398,11 @@ namespace WinImage
                                 + ":#{0:X2}{1:X2}{2:X2},{3:X2}", color.R, color.G, color.B, color.A);
                         }
 
-                        // Pixel format is reported only when the PixBit flag is set. WithPix
-                        // chooses between the detailed pixel report and a plain bits-per-pixel
-                        // line.
-                        if (((uint)Stgs.StatusDetail & (uint)EStatusDetail.PixBit) != 0)
+                        // Bits per pixel are reported only with the detailed status.
+                        if (Stgs.StatusDetail)
                         {
-                            if (((uint)Stgs.StatusDetail & (uint)EStatusDetail.WithPix) != 0)
-                            {
-                                WriteStatusPixBit();
-                            }
-                            else
-                            {
-                                var bpp = BmpLast.GetBitsPerPixel();
-                                WriteStatus(", " + bpp + " Bits", false, true);
-                            }
+                            var bpp = BmpLast.GetBitsPerPixel();
+                            WriteStatus(", " + bpp + " Bits", false, true);
                         }
                     }
                 }
@@ -527,7 +516,7 @@ namespace WinImage
             {
                 var err = Marshal.GetLastWin32Error();
                 var s0 = "GetCursorPos() " + Util.sWin32Error(err);
-                if (DebugWin.This != null)  // DevEnvTest()
+                if (WinDbg != null)  // DevEnvTest()
                 {
                     MsgBoxB.MBox("ShowHelpMBox2(): " + s0);
                 }
@@ -552,7 +541,7 @@ namespace WinImage
                 bool isMain = (eHelp == EHelp.Main);
                 mbData = new MsgBoxB.MBData()
                 {
-                    Msg = isMain ? strMainHelp() : "概要： 色を作成し表示する。\r\n\r\n" +
+                    Msg = isMain ? HelpMainText() : "概要： 色を作成し表示する。\r\n\r\n" +
 "・ テキストボックスに値を入力し Enter を押すか［作成］を押すと色を作成・表示する。\r\n" +
 "・［貼付］または Shift+［作成］で、クリップボードの値から色を作成・表示する。\r\n" +
 "・［コピー］または Control+［作成］で、値をクリップボードにコピーする。\r\n" +
@@ -575,7 +564,7 @@ namespace WinImage
                     BtnsS = new string[] { isMain ? "起動時の引数 (_A)" : "キー操作 (_K)", "もっと詳細に (_D)", "閉じる (_C)" },
                     ResS = new MsgBoxB.MBResult[]
                         { MsgBoxB.MBResult.OK, MsgBoxB.MBResult.Yes, MsgBoxB.MBResult.No },
-                    OnBtClick = OnBtClick2,
+                    OnBtClick = (mb, sndr, ea) => OnBtClick2(((CHelp)mb.Data.Tag).Page0, mb, sndr),
                     OnNew = OnNewMBox,
                     Tag = new CHelp {Help=eHelp, Page0=page0},
                     Modal = false,
@@ -591,7 +580,7 @@ namespace WinImage
                 var mb = mbData.MsgBoxB;
                 if (mb != null)
                 {
-                    OnBtClick2(page0, mb);
+                    OnBtClick2(page0, mb, null);
                     if (mb.IsVisible)
                     {
                         mb.Activate();
@@ -608,9 +597,9 @@ namespace WinImage
             // Button 0 switches between the startup-arguments page and the key-operations page and
             // relabels itself. Button 1 only opens the PDF. Button 2 closes. -1 means no button
             // was clicked.
-            void OnBtClick2(bool page0, MsgBoxB mb)
+            void OnBtClick2(bool page0, MsgBoxB mb, object sndr)
             {
-                var index = mb.BtClickedIndex;
+                var index = sndr is Button { Tag: MsgBoxB.MBResult res } ? Array.IndexOf(mb.ResS, res) : -1;
                 if (index == -1)
                 {
                     return;
@@ -789,7 +778,7 @@ namespace WinImage
         #region    // INotifyPropertyChanged メンバー
 
         public event PropertyChangedEventHandler PropertyChanged;
-        internal void OnPropertyChanged(string name)
+        internal void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
@@ -802,16 +791,12 @@ namespace WinImage
 
         #region    // Stgs 関連 バインディング 非同期
 
-        public int DelayIndex { get; set; }
-        public bool Process { get; set; }
-        public bool DevEnv { get; set; }
-        internal static EPickMeasure PickMeasure { get; set; }
         public static CStgs Stgs { get; set; }
         /// <summary>
         /// Raises the change notification on every open MainWindow, so settings shared through
         /// static Stgs refresh everywhere.
         /// </summary>
-        private static void OnPropertyChangedAllMw(string prop)
+        private static void OnPropertyChangedAllMw([System.Runtime.CompilerServices.CallerMemberName] string prop = null)
         {
             foreach (var mw in LsMain)
             {
@@ -833,16 +818,17 @@ namespace WinImage
 
         #region    // PickColor 関連
 
-        private static readonly string ParseMeasDesc;
+        private static readonly string ParseMeasDesc = "測長値は内部に表示する値で、D(既定)、A(すべて)、E(なし)、空白(前回設定) の何れか、"
+            + "または、次の文字の組み合わせを指定します。L(位置)、S(距離)、F(差分)、U(単位、係数)、P(画素)、B(積算情報)。";
         private const int ciHistMax = 16;
-        internal static List<CColorHist> LsColorHistP;
-        internal static List<CColorHist> LsColorHistM;
+        internal static List<CColorHist> LsColorHistP = new List<CColorHist>();
+        internal static List<CColorHist> LsColorHistM = new List<CColorHist>();
         internal static DateTime LsColorHistPD;
         internal static DateTime LsColorHistMD;
         private const string csKeepColorHist = "✓";
         internal static EColorV ArgCmdPickColorVal;
 
-        private static readonly (string, string)[] MoniItems;
+        private static readonly (string, string)[] MoniItems = new (string, string)[11];
         private static bool PickMesureInitial;
         private string PickColorLast;
         internal int PickColorLastArgb;
@@ -852,8 +838,8 @@ namespace WinImage
         private static DateTime SetPickMeasureLast;
         internal static MainWindow MainWinPm;
         internal static ColorList ColorList;
-        internal static CColorDict ColorDcWin;
-        internal static CColorDict ColorDcSys;
+        internal static CColorDict ColorDcWin = new CColorDict { Id = 'W', Name = "Windows 色", Data = ColorsOf(typeof(Colors)) };
+        internal static CColorDict ColorDcSys = new CColorDict { Id = 'G', Name = "Windows システム色", Data = ColorsOf(typeof(SystemColors)) };
         internal static ColorMine.ColorSpaces.Comparisons.CieDe2000Comparison CompCieDe2000;
 
         #endregion // PickColor 関連
@@ -897,9 +883,9 @@ namespace WinImage
 
         #region    // 回転領域計算など
 
-        internal readonly static int SzRECT;
+        internal readonly static int SzRECT = Marshal.SizeOf(typeof(RECT));
         internal RotateImg Rot;
-        private static readonly char[] Seps0;
+        private static readonly char[] Seps0 = { ' ', '\u3000' };
         #endregion // 回転領域計算など
 
         #region    // 色の表示関係
@@ -918,7 +904,7 @@ namespace WinImage
 
         private const string csImageFileExts = ".png/.jpg/.jpeg/.gif/.giff/.tif/.tiff/.bmp";
 
-        private static readonly char[] Seps1;
+        private static readonly char[] Seps1 = { ',' };
         private Point CcStatusMouseDownPos;
         #endregion // DragDrop
 
@@ -937,7 +923,7 @@ namespace WinImage
         #endregion // QueryContinueDrag
 
         #region    // 周辺拡大用
-        private static double ExtFrmX;
+        private static double ExtFrmX = double.NaN;
         private static double ExtFrmY;
         /// <summary>
         /// Equals 2^-15, that is 1/32768.
@@ -954,7 +940,7 @@ namespace WinImage
         #endregion // 白枠
 
         #region    // Hide 用
-        private static readonly List<(Window, bool Opacity0)> LsHide;
+        private static readonly List<(Window HideWin, bool TaskBar)> LsHide = new List<(Window HideWin, bool TaskBar)>();
         private static Window HideAllActive;
         private static int HideAllCount;
         private Thickness ThPickMargin;
@@ -973,11 +959,11 @@ namespace WinImage
         private static DateTime ColorMoniStg;
 
         internal static int IntegLineIndex;
-        internal static List<List<CMeasInteg>> LsMeasInteg;
+        internal static List<List<CMeasInteg>> LsMeasInteg = new List<List<CMeasInteg>>();
 
         private ZXing.Presentation.BarcodeReader QrBarReader;
         private ZXing.Common.DecodingOptions QrBarOpts;
-        internal static readonly string[] CharSets;
+        internal static readonly string[] CharSets = { "既定", "UTF-8", "Shift_JIS", "EUC-JP", "ISO-2022-JP", "ISO-8859-1", "UTF-16" };
 
         #endregion // drop
 
@@ -1016,166 +1002,11 @@ namespace WinImage
 
         #region    // ColorList 関連
 
-        internal static System.Collections.Generic.List<MainWindow> LsMain;
+        internal static System.Collections.Generic.List<MainWindow> LsMain = new System.Collections.Generic.List<MainWindow>();
 
         internal static EColorDict LsColorDictDict;
         /// <summary>標準色</summary>
         private static CColor[] ColorsJisMunsell;
         #endregion // ColorList 関連
-
-        #region    // 画面の要素
-
-        internal ContextMenu Menu;
-        internal MenuItem MenuRePick1;
-        internal MenuItem MenuDict;
-        internal MenuItem MenuIntegInfo1;
-        internal MenuItem MenuCaptureWindow;
-        internal MenuItem MenuCaptureArea;
-        internal MenuItem MenuEnum;
-        internal MenuItem MenuEnumTop;
-        internal MenuItem MenuEnumChild;
-        internal MenuItem MenuEnumNoTitle;
-        internal MenuItem MenuEnumHeader;
-        internal MenuItem MenuHistory;
-        internal MenuItem MenuActivateS;
-        internal MenuItem MenuQrBarMarginInput;
-        internal MenuItem MenuQrBarMarginStg;
-        internal MenuItem MenuQrBarTrim;
-        internal MenuItem MenuQrBarTrimStg;
-        internal MenuItem MenuAdmin;
-        internal MenuItem MenuUser;
-        internal MenuItem MenuOpe;
-        internal MenuItem MenuFixPos;
-        internal MenuItem MenuStgs;
-        internal MenuItem MenuWorkingArea;
-        internal MenuItem MenuSaveCapture;
-        internal MenuItem MenuShowDpiScaled;
-        internal MenuItem MenuLayNone;
-        internal MenuItem MenuLayTouch;
-        internal MenuItem MenuLayBorder;
-        internal MenuItem MenuDelta;
-        internal MenuItem MenuWindowDelay;
-        internal MenuItem MenuWheel;
-        internal MenuItem MenuWheelN;
-        internal MenuItem MenuWheelH;
-        internal MenuItem MenuWheelM;
-        internal MenuItem MenuWheelL;
-        internal MenuItem MenuWheelPolar;
-        internal MenuItem MenuDlgLocPrevE;
-        internal MenuItem MenuDlgLocPrevC;
-        internal MenuItem MenuDlgLocCircuit;
-        internal MenuItem MenuDlgLocTop;
-        internal MenuItem MenuDlgLocBottom;
-        internal MenuItem MenuDlgLocLeft;
-        internal MenuItem MenuDlgLocRight;
-        internal MenuItem MenuDlgLocCenter;
-        internal MenuItem MenuDlgLocCenterW;
-        internal MenuItem MenuSplash;
-        internal MenuItem MenuStgsBinary;
-        internal MenuItem MenuSavePrev;
-        internal MenuItem MenuLatestInfo;
-        internal MenuItem MenuExit;
-        internal MenuItem MenuDev;
-        internal MenuItem MenuDevEnv;
-        internal MenuItem MenuResetSize;
-        internal Grid MainGrid;
-        internal WrapPanel WrPanel;
-        internal StackPanel SpHWnd;
-        internal ContentControl CcHwnd;
-        internal TextBox TbWinHandle;
-        internal StackPanel SpDelay;
-        internal ContentControl CcDelay;
-        internal ComboBox CmDelay;
-        internal CheckBox CxCursor;
-        internal CheckBox CxShadow;
-        internal MenuItem MenuShadowTrimNone;
-        internal MenuItem MenuShadowTrimComm;
-        internal MenuItem MenuShadowTrimEach;
-        internal MenuItem MenuShadowStgs;
-        internal MenuItem MenuShadowMaxStgs;
-        internal CheckBox CxStack;
-        internal CheckBox CxProcess;
-        internal CheckBox CxClientArea;
-        internal ComboBox CmCapture;
-        internal StackPanel SpRepeat;
-        internal MenuItem MenuRepeatPath;
-        internal MenuItem MenuRepeatOpenDir;
-        internal MenuItem MenuHelpRepeat;
-        internal ContentControl CcUpdate;
-        internal ComboBox CmRepeat;
-        internal StackPanel SpInActiveBdr;
-        internal Button BtMagnify;
-        internal MenuItem MenuMagApply;
-        internal MenuItem MenuMagCancel;
-        internal MenuItem MenuMagFit;
-        internal MenuItem MenuMagModePixel;
-        internal MenuItem MenuMagValueScl;
-        internal Button BtRotate;
-        internal MenuItem MenuRotClrPendA;
-        internal MenuItem MenuRotClrPendC;
-        internal MenuItem MenuScale360;
-        internal ComboBox CmStretch;
-        internal Button BtCopy;
-        internal StackPanel SpSave;
-        internal MenuItem MenuSaveShell;
-        internal MenuItem MenuSavePath;
-        internal MenuItem MenuSaveOpen;
-        internal MenuItem MenuHelpSave;
-        internal Button BtSave;
-        internal ComboBox CmEncode;
-        internal Button BtPip;
-        internal MenuItem MenuPipShowAll;
-        internal MenuItem MenuPipHideAll;
-        internal MenuItem MenuPipCloseAll;
-        internal MenuItem MenuPipAdjustAll;
-        internal MenuItem MenuPipEach;
-        internal MenuItem MenuHelpPip;
-        internal Button BtPickColor;
-        internal MenuItem MenuColorName;
-        internal MenuItem MenuRePick2;
-        internal MenuItem MenuSetMoniPc;
-        internal Button BtMakeColor;
-        internal ContentControl CcMakeColor;
-        internal Button BtMeasure;
-        internal ContentControl CcMeasure;
-        internal MenuItem MenuIntegInfo;
-        internal MenuItem MenuSetMoniMs;
-        internal Button BtQrBar;
-        internal MenuItem MenuEncStg;
-        internal MenuItem MenuQrEcl;
-        internal MenuItem MenuQrEclH;
-        internal MenuItem MenuQrEclQ;
-        internal MenuItem MenuQrEclM;
-        internal MenuItem MenuQrEclL;
-        internal MenuItem MenuCharSet;
-        internal StackPanel SpControl;
-        internal Grid GrSpace;
-        internal Button BtReset;
-        internal Button BtHelp;
-        internal Button BtExpand;
-        internal ContentControl CcStatus;
-        internal StackPanel SpStatus;
-        internal StackPanel SpStatusTt;
-        internal MenuItem MenuSaveStatus;
-        internal TextBlock TblkError;
-        internal TextBlock TblkStatus;
-        internal ScrollViewer SViewer;
-        internal Grid GridWinImg;
-        internal Image WinImg;
-        internal TransformGroup TgWinImg;
-        internal ScaleTransform SctWinImg;
-        internal RotateTransform RtWinImg;
-        internal Border BdPick;
-        internal TextBlock TbPick;
-        internal TransformGroup TgPath;
-        internal ScaleTransform SctPath;
-        internal RotateTransform RtPath;
-        internal TranslateTransform TrPath;
-        internal Line LnWin;
-        internal Ellipse ElWin;
-        internal System.Windows.Shapes.Path PathTrim;
-        internal CombinedGeometry CgeoImg;
-
-        #endregion // 画面の要素
     }
 }

@@ -42,7 +42,7 @@ namespace WinImage {
 		}
 		public MainWindow MainWin { get; set; }
 
-		public CTestStgs Stgs { get; set; }
+		internal CTestStgs Stgs { get; set; }
 
 		public bool ShowResizeGrip {
 			get => Data.ResizeGrip;
@@ -440,6 +440,7 @@ namespace WinImage {
 					return true;
 				}
 				Data.FixColorDate = MakeColor.GetMade(Data.PaletteIndex, Data.MadeIndex).Date;
+				Data.Argb = MakeColor.GetMade(Data.PaletteIndex, Data.MadeIndex).Argb;
 				SetFixColor(true);
 				return true;
 			}
@@ -591,6 +592,8 @@ namespace WinImage {
 				if (ti.HasFlag(ETestInfo.ShowDate)) {
 					DateTime dt = Data.Date;
 					int index = Stgs.LsShowDate.FindIndex(d => d == dt);
+					// A date not yet listed gets the next label.
+					if (index < 0) { index = Stgs.LsShowDate.Count; Stgs.LsShowDate.Add(dt); }
 					temp.Add($"{ShowDateOrderText(index)} {MakeColor.MemoDateText(Data.Date, false)}");
 				}
 				if (temp.Count > 0) {
@@ -776,7 +779,7 @@ namespace WinImage {
 			}
 		}
 
-		void SetEdge() {
+		internal void SetEdge() {
 			bool edge = Data.Edge != EEdge.None;
 			Bdr.BorderThickness = new Thickness(edge ? Data.EdgeWidth : 0);
 			Brush? b = null;

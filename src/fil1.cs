@@ -8,7 +8,7 @@ namespace WinImage
 {
     // general rotate options
     [DataContract(Namespace = "http://schemas.datacontract.org/2004/07/WinImage")]
-    internal class CRotate
+    internal class CStgsRotate
     {
         [DataMember]
         internal Double Angle;
@@ -31,10 +31,16 @@ namespace WinImage
         internal EWheel Wheel = WheelDef;
         [DataMember]
         internal bool WheelPolar;
+        [DataMember]
+        internal Point Loc = new Point(double.NaN, 0);
+        [DataMember]
+        internal double Width;
+
+        internal CStgsRotate Clone() { return (CStgsRotate)MemberwiseClone(); }
     }
 
-    // Barcode dialog types
-    internal enum EQrBarDialog {
+    // dialog locations
+    internal enum EDlgLoc {
         PrevE,
         PrevC,
           Circuit,

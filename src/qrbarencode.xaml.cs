@@ -13,6 +13,7 @@ using Library;
 using ZXing;
 using ZXing.Common;
 using ZXing.Presentation;
+using BarcodeWriter = ZXing.Presentation.BarcodeWriter;
 
 public partial class QrBarEncode : Window, INotifyPropertyChanged {
 
@@ -101,7 +102,6 @@ public QrBarEncode(MainWindow mw) {
 	this.TbSize.Text = width == height ? $"{width}" : $"{width}, {height}";
 	this.TbMargin.Text = $"{this.StgsQrBar.EncMargin}";
 	this.TbContent.Text = this.StgsQrBar.EncContent;
-	this.TblkStatus.Text = null;
 	}
 
 private void WinLoaded(object sender, RoutedEventArgs e) {

@@ -87,6 +87,7 @@ public RadiusCorner(MainWindow mw) {
 	this.RadPer = ind == RadiusCorner.Rads.Length ? false : ind == RadiusCorner.Rads.Length + 1 ? true : null;
 	this.CmbRadius.SelectedIndex = this.StgsCrnr.ScaleIndex;
 	this.ExtendView = this.StgsCrnr.ExtendView;
+	this.SetScale();
 	this.SetRadValue(this.StgsCrnr.Value, EUpdate.All);
 	this.SetTblkRadiusPerTip();
 	this.MenuRadDef.ToolTip = RadiusCorner.MenuRadDefTip;

@@ -411,7 +411,7 @@ namespace Library {
 
 			// フォーカスを移す。
 			(Data.TBox == null ?
-					len2 <= 1 || ( int )Data.BtnD >= len2 ? BtC : new[] { BtA, BtB, BtC }[( int )Data.BtnD]
+					len2 <= 1 || ( int )Data.BtnD >= len2 ? BtA : new[] { BtA, BtB, BtC }[( int )Data.BtnD]
 				:	( UIElement )TbMsg
 			).Focus();
 

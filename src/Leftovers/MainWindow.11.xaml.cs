@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using WinTest;
+using static WinImage.WinTest;
 
 namespace WinImage {
     public partial class MainWindow {
@@ -203,12 +203,12 @@ namespace WinImage {
                         }
                     } else if (inp == EInput.GiaAnim) {
                         // Item positions are 0 pause, 1 speed, 2 easing letter, 3 easing mode, 4
-                        // far, 5 small, 6 elapse. They must match the CosGiaAnim labels and the ks
+                        // far, 5 small, 6 elapse. They must match the CosGiaAnim labels and the AdoptValue
                         // indices below.
                         values.dva = new double[count.len];
                         int u = 0;
                         while (u < count.len) {
-                            // Blank numeric items stay NaN. ks is expected to skip NaN so the
+                            // Blank numeric items stay NaN. AdoptValue is expected to skip NaN so the
                             // existing value is kept.
                             double v = double.NaN;
                             if (u == 2) {
@@ -274,11 +274,11 @@ namespace WinImage {
                             MsgBoxB.MBox(mb, CosGiaAnim[u] + "（" + raw + "）が不正です。");
                             return;
                         }
-                        ks(0, ref StgsGia.HerePause, ref count, ref values);
-                        ks(1, ref StgsGia.HereSpeed, ref count, ref values);
-                        ks(4, ref StgsGia.Far, ref count, ref values);
-                        ks(5, ref StgsGia.Small, ref count, ref values);
-                        ks(6, ref StgsGia.HereElapse, ref count, ref values);
+                        AdoptValue(0, ref StgsGia.HerePause, ref count, ref values);
+                        AdoptValue(1, ref StgsGia.HereSpeed, ref count, ref values);
+                        AdoptValue(4, ref StgsGia.Far, ref count, ref values);
+                        AdoptValue(5, ref StgsGia.Small, ref count, ref values);
+                        AdoptValue(6, ref StgsGia.HereElapse, ref count, ref values);
                     } else if (inp == EInput.BackPanelDelay) {
                         if (!double.TryParse(norm, out double delay)) {
                             MsgBoxB.MBox(mb, "背景パネル表示後の待ち時間を読み取れません。");

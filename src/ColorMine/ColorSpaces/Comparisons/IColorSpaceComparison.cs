@@ -1,0 +1,7 @@
+namespace ColorMine.ColorSpaces.Comparisons
+{
+    public interface IColorSpaceComparison
+    {
+        double Compare(IColorSpace a, IColorSpace b);
+    }
+}

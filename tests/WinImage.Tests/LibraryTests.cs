@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Library;
+using Xunit;
+
+namespace WinImage.Tests;
+
+public class LibraryTests
+{
+    // The overloads taking WPF types (MenuItem, Color) can be neither compiled against nor loaded here,
+    // so the plain overload is picked by reflection.
+    static MethodInfo Plain(string name, Type first) =>
+        typeof(Util).GetMethods().Single(m => m.Name == name && FirstIs(m, first));
+    static bool FirstIs(MethodInfo m, Type t)
+    {
+        try { return m.GetParameters()[0].ParameterType == t; } catch (FileNotFoundException) { return false; }
+    }
+
+    // Numbers typed with the Japanese IME (full-width digits, comma, minus, space) must parse.
+    [Theory]
+    [InlineData("１２３，４５", "123,45")]
+    [InlineData("－１．５", "-1.5")]
+    [InlineData("ＡＢｃ　ｘ", "ABc x")]
+    [InlineData("100", "100")]
+    public void NormalizeStringMakesHalfWidth(string s, string expected)
+    {
+        Assert.Equal(expected, Util.NormalizeString(s));
+        Assert.Equal(expected, s.NormalizeString());
+    }
+
+    [Theory]
+    [InlineData(0.25, 2, false, "0.25 s")]
+    [InlineData(59, 2, false, "59 s")]
+    [InlineData(3725, 2, false, "1 h 2 min")]
+    [InlineData(3725, 3, false, "1 h 2 min 5 s")]
+    [InlineData(90061, 2, true, "1 日 1 時間")]
+    [InlineData(3605, 2, true, "1 時間 0 分")]
+    public void SpanStrTakesLargestUnits(double seconds, int parts, bool jp, string expected)
+    {
+        Assert.Equal(expected, Util.SpanStr(TimeSpan.FromSeconds(seconds), null, parts, jp));
+    }
+
+    [Fact]
+    public void AgoAndDateAgoStr()
+    {
+        var now = new DateTime(2024, 5, 6, 12, 0, 0);
+        Assert.Equal("5 分前", Util.Ago(now.AddMinutes(-5.5), now));
+        Assert.Equal("1 時間 30 分前", Util.Ago(now.AddMinutes(-90), now, true));
+        Assert.Equal("2 日前", Util.Ago(now.AddDays(-2), now));
+        Assert.Equal("11:55:00（5 分前）", Util.DateAgoStr(now.AddMinutes(-5), now, false));
+        Assert.Equal("2023/12/31 12:00:00（127 日前）", Util.DateAgoStr(new DateTime(2023, 12, 31, 12, 0, 0), now, false));
+    }
+
+    [Theory]
+    [InlineData(512L, "512 B")]
+    [InlineData(1536L, "1.5 KB")]
+    [InlineData(5L * 1024 * 1024 * 1024, "5 GB")]
+    public void BytesStrPicksUnit(long bytes, string expected)
+    {
+        Assert.Equal(expected, Util.BytesStr(bytes, "G3"));
+    }
+
+    // Access keys of generated menu items: 1..9, 0, then letters; none past the end.
+    [Theory]
+    [InlineData(0, true, "1")]
+    [InlineData(9, true, "0")]
+    [InlineData(10, true, "A")]
+    [InlineData(10, false, "")]
+    [InlineData(40, true, "")]
+    public void SSckGivesAccessKey(int index, bool alpha, string expected)
+    {
+        Assert.Equal(expected, Util.sSck(index, alpha));
+    }
+
+    [Theory]
+    [InlineData("縦横比を保持 (_K)", "縦横比を保持", "K")]
+    [InlineData("入力：yyyy__MM (_5)", "入力：yyyy__MM", "5")]
+    [InlineData("_Save", "Save", "S")]
+    [InlineData("保存", "保存", null)]
+    public void SplitMenuTextSeparatesKey(string header, string text, string key)
+    {
+        var args = new object[] { header, null };
+        Assert.Equal(text, Plain("SplitMenuText", typeof(string)).Invoke(null, args));
+        Assert.Equal(key, args[1]);
+    }
+
+    // Full-width characters count 2, half-width (also half-width katakana) 1.
+    [Theory]
+    [InlineData("abcdef", 6, "..", "abcdef")]
+    [InlineData("abcdefgh", 6, "..", "abcd..")]
+    [InlineData("あいうえお", 6, "", "あいう")]
+    [InlineData("あいうえお", 5, "", "あい")]
+    [InlineData("ｱｲｳｴｵ", 5, "", "ｱｲｳｴｵ")]
+    public void LimitWidthCountsFullWidthAsTwo(string s, int width, string ellipsis, string expected)
+    {
+        Assert.Equal(expected, Util.LimitWidth(s, width, ellipsis));
+    }
+
+    [Fact]
+    public void StringWidthMaxCountTakesWidestLine()
+    {
+        Assert.Equal(6, Util.StringWidth.MaxCount("ab\r\nあいう\nc"));
+        Assert.Equal(0, Util.StringWidth.MaxCount(null));
+    }
+
+    [Theory]
+    [InlineData(0xFFFFFF, true)]
+    [InlineData(0xFFFF00, true)]
+    [InlineData(0x0000FF, false)]
+    [InlineData(0x000000, false)]
+    public void PerceivedBrightnessAgainstThreshold(int rgb, bool bright)
+    {
+        Assert.Equal(bright, (double)Plain("PerceivedBrightness", typeof(int)).Invoke(null, new object[] { rgb }) > 0.7);
+    }
+
+    // A window rectangle is moved, not resized, into the work area; true only when it moved.
+    [Theory]
+    [InlineData(100, 100, false, 100, 100)]
+    [InlineData(-50, 900, true, 0, 780)]
+    [InlineData(1900, -10, true, 1720, 0)]
+    public void BAdjustLocationMovesIntoWorkArea(int left, int top, bool moved, int x, int y)
+    {
+        var work = new NativeMethods.RECT { Left = 0, Top = 0, Right = 1920, Bottom = 1040 };
+        var rc = new NativeMethods.RECT { Left = left, Top = top, Right = left + 200, Bottom = top + 260 };
+        Assert.Equal(moved, Util.bAdjustLocation(ref rc, work));
+        Assert.Equal((x, y, 200, 260), (rc.Left, rc.Top, rc.Width, rc.Height));
+    }
+}
