@@ -13,8 +13,6 @@ using System.Windows.Threading;
 
 namespace WinImage
 {
-
-
     public partial class App : Application
     {
         #region "Field"

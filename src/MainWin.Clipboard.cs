@@ -129,7 +129,7 @@ namespace WinImage {
         /// </summary>
         private static Control? CloseContextMenu() {
             bool CloseIfOpen(Control? cont) {
-                if (cont == null || !cont.ContextMenu.IsOpen) { return false; }
+                if (cont?.ContextMenu?.IsOpen != true) { return false; }
                 cont.ContextMenu.IsOpen = false;
                 return true;
             }

@@ -47,14 +47,15 @@ namespace WinImage
             }
         }
 
-        /// <summary>入力ダイアログのボタン押下。Click は OK で 1、TBox は入力値、CanClose は閉じてよいかを返す。</summary>
+        /// <summary>入力ダイアログのボタン押下。Click は OK で 1、TBox は入力値。CanClose に入れた判定はその場で行い、結果を Close に持つ。</summary>
         private sealed class CInputClick
         {
             internal MsgBoxB Mb;
             internal int Click;
             internal string TBox;
             internal object Tag => Mb.Data.Tag;
-            internal Func<CInputClick, bool> CanClose;
+            internal bool Close = true;
+            internal Func<CInputClick, bool> CanClose { set => Close = value(this); }
         }
 
         /// <summary>入力ダイアログの OnBtClick。CanClose が false なら閉じない。</summary>
@@ -64,7 +65,7 @@ namespace WinImage
                 return;
             var ic = new CInputClick { Mb = mb, Click = res == MsgBoxB.MBResult.OK ? 1 : 0, TBox = mb.TbMsg.Text.Trim() };
             onClick(ic);
-            if (ic.CanClose?.Invoke(ic) == false)
+            if (!ic.Close)
                 return;
             mb.MessageBoxResult = res;
             mb.Close();
@@ -95,12 +96,8 @@ namespace WinImage
         /// <summary>入力書式の説明を添えて不正を知らせ、閉じない。</summary>
         private static void SetCanCloseStr(ref string msg, ref CInputClick ic)
         {
-            var m = msg;
-            ic.CanClose = _ =>
-            {
-                MsgBoxB.MBox(_.Mb, "値が正しくありません。\r\n\r\n" + m);
-                return false;
-            };
+            MsgBoxB.MBox(ic.Mb, "値が正しくありません。\r\n\r\n" + msg);
+            ic.Close = false;
         }
 
         #endregion // 入力ダイアログ

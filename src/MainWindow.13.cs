@@ -446,10 +446,8 @@ namespace WinImage {
 			foreach (WinTest win in WinTest.LsWinTest.ToArray()) action(win);
 		}
 
-		// 全ての本体、指定の本体に
-		internal static List<MainWindow> LsWinMain => LsMain;
+		// 全ての本体に
 		internal static void LsSet(Action<MainWindow> action) => LsMain.ForEach(action);
-		internal static void LsSet1(MainWindow mw, Action<MainWindow> action) { if (mw != null) action(mw); }
 
 		// 背景パネル表示後の待ち時間の表示を更新し、色採取中でモニター表示中か
 		private bool HideBeforeGetG() {
@@ -542,17 +540,17 @@ namespace WinImage {
 			StgsQrBar.LocColor = c;
 			StgsQrBar.LocWidth = th;
 			StgsQrBar.Loc = (CQrBar.ELoc)i;
+			LsSet(mw => mw.SetQrBarLocControl(null));
 		}
 		// 位置表示を既定値に
 		private void SetQrBarLine() {
 			StgsQrBar.LocColor = ciMeasLineColorDefault;
 			StgsQrBar.LocWidth = 5d;
 			StgsQrBar.Loc = CQrBar.ELoc.Normal;
-			SetQrBarMarginTrim();
+			LsSet(mw => mw.SetQrBarLocControl(null));
 		}
-		// 位置表示、マージン、トリミングの表示を更新し、トリミングの指定（TrimStr）があれば画像をトリミングする
+		// マージン、トリミングの表示を更新し、トリミングの指定（TrimStr）で画像をトリミングする
 		private void SetQrBarMarginTrim() {
-			foreach (MainWindow mw in LsMain) mw.SetQrBarLocControl(null);
 			SetQrBarMargin(true);
 			SetQrBarTrim(true);
 			if (!ReadyWinImg || string.IsNullOrWhiteSpace(StgsQrBar.TrimStr)) return;

@@ -727,7 +727,6 @@ namespace WinImage
             BackPlate = null;
             Mag?.Close();
             Rot?.Close();
-            WinTest.CloseAll(-1, null);
             // A window that is not the last one only detaches from picture-in-picture. The shared
             // windows and the settings are left to the last close.
             if (!last) {

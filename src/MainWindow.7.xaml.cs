@@ -227,7 +227,8 @@ namespace WinImage {
 
 			int width = bmp.PixelWidth;
 			// PixelsDesktop is indexed row-major with the bitmap width as stride, so x and y must
-			// lie inside the bitmap.
+			// lie inside the bitmap (rounding can reach the width or height).
+			if (x < 0 || y < 0 || x >= width || y >= bmp.PixelHeight) return false;
 			Pixel = PcDirect.PixelsDesktop[x + y * width];
 			return true;
 		}

@@ -184,7 +184,7 @@ public partial class MainWindow
         static CCommand.EValid valid(string? val)
         {
             if (String.IsNullOrWhiteSpace(val)) return CCommand.EValid.Default;
-            if ((val = UpcZenToHan(val)) == "H" || val == "A" || val == "S")
+            if ((val = UpcZenToHan(val).TrimStart('-')) == "H" || val == "A" || val == "S")
                 return CCommand.EValid.Ripple;
             if (Ly(val, out var v)) return v.valid;
             return CCommand.EValid.Invalid;
@@ -202,17 +202,17 @@ public partial class MainWindow
                 if (rs != MsgBoxB.MBResult.OK) { mb.Close(); return; }
                 var txt = mb.TbMsg.Text;
                 txt = UpcZenToHan(txt);
+                // A blank entry restores the default list shown in the message.
+                if (String.IsNullOrWhiteSpace(txt)) txt = pc ? "60, A, H, 1, 5" : "B, 60, A, H, 1, 5";
                 var a = txt.Split(',');
-                // A blank first field is expanded into a whole default list. Because this happens
-                // after Split, the other fields are still read from a, at their original indexes.
-                if (a[0] == "") a[0] = "0, A, A, 1, 0";
                 // The measure dialog has an extra leading front/back field, so its numeric fields
                 // sit one index later than in the colour dialog. The front/back value itself is
                 // not checked: anything other than F means back.
                 if (!pc && (valid(FGet(a, 1)) == CCommand.EValid.Invalid
                         || valid(FGet(a, 2)) == CCommand.EValid.Invalid
                         || valid(FGet(a, 3)) == CCommand.EValid.Invalid
-                        || valid(FGet(a, 4)) == CCommand.EValid.Invalid))
+                        || valid(FGet(a, 4)) == CCommand.EValid.Invalid
+                        || valid(FGet(a, 5)) == CCommand.EValid.Invalid))
                     goto ErrX;
                 if (pc && (valid(FGet(a, 0)) == CCommand.EValid.Invalid
                         || valid(FGet(a, 1)) == CCommand.EValid.Invalid
@@ -238,12 +238,14 @@ public partial class MainWindow
                     else if (wistr == "S") moni.Width = wiS;
                     else if (Ly(wistr, out var v)) moni.Width = v.ri;
                 }
-                // A field that Ly cannot parse, including a missing one, leaves the current value
+                // H, A and S give the sizes taken from the previous width, as for the width. A
+                // field that Ly cannot parse, including a missing one, leaves the current value
                 // unchanged rather than failing.
-                if (Ly(FGet(a, pc ? 1 : 2), out var s1)) moni.Height = s1.ri;
-                if (Ly(FGet(a, pc ? 2 : 3), out var s2)) moni.Distance = s2.ri;
-                if (Ly(FGet(a, pc ? 3 : 4), out var s3)) moni.Border = s3.ri;
-                if (Ly(FGet(a, pc ? 4 : 5), out var s4)) moni.Radius = s4.ri;
+                double? R(string? s) => s != null && s.StartsWith("-") ? -R(s.Substring(1)) : s == "H" ? wiH : s == "A" ? wiA : s == "S" ? wiS : Ly(s, out var v) ? v.ri : null;
+                if (R(FGet(a, pc ? 1 : 2)) is double s1) moni.Height = s1;
+                if (R(FGet(a, pc ? 2 : 3)) is double s2) moni.Distance = s2;
+                if (R(FGet(a, pc ? 3 : 4)) is double s3) moni.Border = s3;
+                if (R(FGet(a, pc ? 4 : 5)) is double s4) moni.Radius = s4;
                 width = wi;
                 mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
 
@@ -316,29 +318,31 @@ public partial class MainWindow
                     if (!Ftxt(FGet(a, 7), out var _, out _)) goto ErrX;
 
                     // 設定
-                    if (!pc)
-                        moni.Front = FGet(a, 0) == "F";
-                    if (!MoniXY(FGet(a, pc ? 1 : 2), out var v1)) goto ErrX;
+                    if (pc && ParseColorValue(FGet(a, 0), out var cv) && cv != EColorV.Last)
+                        moniPc.Value = cv.HasFlag(EColorV.All) ? SetColorMoniAll(cv) : cv.HasFlag(EColorV.Default) ? EColorV.DefValue | (cv & EColorV.HeaderMask) : cv;
+                    if (!pc && ParseMeasValue(FGet(a, 0), out var mv)) moniMs.Value = mv;
+                    if (!MoniXY(FGet(a, 1), out var v1)) goto ErrX;
                     if (v1 == EMoniXY.X_L) moni.HoriAlgn = HorizontalAlignment.Left;
                     else if (v1 == EMoniXY.X_C) moni.HoriAlgn = HorizontalAlignment.Center;
                     else if (v1 == EMoniXY.X_R) moni.HoriAlgn = HorizontalAlignment.Right;
 
-                    if (!MoniXY(FGet(a, pc ? 2 : 3), out var v2)) goto ErrX;
+                    if (!MoniXY(FGet(a, 2), out var v2)) goto ErrX;
                     if (v2 == EMoniXY.Y_T) moni.VertAlgn = VerticalAlignment.Top;
                     else if (v2 == EMoniXY.Y_C) moni.VertAlgn = VerticalAlignment.Center;
                     else if (v2 == EMoniXY.Y_B) moni.VertAlgn = VerticalAlignment.Bottom;
 
-                    if (Ltxt(FGet(a, pc ? 3 : 4), out var o3)) moni.Margin.Left = o3;
-                    if (Ltxt(FGet(a, pc ? 4 : 5), out var o4)) moni.Margin.Top = o4;
-                    if (Ftxt(FGet(a, pc ? 5 : 6), out var f5, out _)) moni.FontSize = f5;
+                    if (Ltxt(FGet(a, 3), out var o3)) moni.Margin.Left = o3;
+                    if (Ltxt(FGet(a, 4), out var o4)) moni.Margin.Top = o4;
+                    if (Ftxt(FGet(a, 5), out var f5, out _)) moni.FontSize = f5;
                     if (moni.BgColor != bgX)
                         moni.BgColor = bgX;
                     if (bgX == EMoniBgColor.None) {
                         var mc = MakeColor.ColorText(bg!, EMakeColorRgb.None, out var _, false).MO;
                         // The alpha byte is dropped; transparency comes only from BgOpacity.
                         if (mc != null) moni.BgColorRgb = mc.Value.Color.ToArgb() & 0xffffff;
+                        moni.BgColor = EMoniBgColor.Specify;
                     }
-                    if (Ftxt(FGet(a, pc ? 6 : 7), out var f6, out _)) moni.BgOpacity = f6;
+                    if (Ftxt(FGet(a, 7), out var f6, out _)) moni.BgOpacity = f6;
 
                     mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
                     ErrX: return;

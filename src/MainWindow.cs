@@ -467,7 +467,7 @@ namespace WinImage
                                                 MakeColor.Move(); break;
                                             case EInput.RepeatMax:
                                             case EInput.RepeatFree:
-                                                Repeat.DisableEnable(); break;
+                                                Repeat?.DisableEnable(); break;
                                             // The other numeric settings only need the stored
                                             // value and have nothing to refresh.
                                             default:
@@ -493,7 +493,7 @@ namespace WinImage
                                     {
                                         BackPanelDelay = Math.Min(Math.Max(defD, a), maxD);
                                         if (PickMeasure.HasFlag(EPickMeasure.Color) && HideBeforeGetG())
-                                            PickMeasMouseMove(null, null);
+                                            PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     });
                                 break;
                             case EInput.MeasLine:
@@ -521,7 +521,6 @@ namespace WinImage
                                             case EInput.QrBarLoc:
                                                 {
                                                     _QrBarLocSetLine(mb.TBox);
-                                                    SetQrBarMarginTrim();
                                                     break;
                                                 }
                                             case EInput.QrBartTrimS:
@@ -610,6 +609,7 @@ namespace WinImage
                                 mb.CanClose = CanCloseX(() =>
                                 {
                                     StgsQrBar.MarginRgb = c2;
+                                    SetQrBarMargin(true);
                                 });
                                 break;
                             case EInput.GiaAnim:
@@ -657,7 +657,6 @@ namespace WinImage
                                         StgsGia.Far = far;
                                         StgsGia.Small = small;
                                         StgsGia.HereElapse = elapse;
-                                        ReGetPickImage();
                                         GetImageArea.This?.SetAniEasing();
                                         GetImageArea.This?.SetMenuAnim(true);
                                     });
@@ -670,9 +669,9 @@ namespace WinImage
                     else
                         mb.CanClose = CanClose((Action)(() =>
                         {
-                            // A blank entry resets the setting to its default through
-                            // inp.Get(def), then the switch refreshes the screens that depend on
-                            // it.
+                            // A blank entry with OK resets the setting to its default through
+                            // SetInput(inp, def), then the switch refreshes the screens that
+                            // depend on it.
                             SetInput(inp, def);
                             switch (inp)
                             {
@@ -694,7 +693,7 @@ namespace WinImage
                                 case EInput.BackPanelDelay:
                                     BackPanelDelay = defD;
                                     if (PickMeasure.HasFlag(EPickMeasure.Color))
-                                        PickMeasMouseMove(null, null);
+                                        PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     break;
                                 case EInput.WindowDelay:
                                     LsSet(_ => _.OnPropertyChanged(nameof(WindowDelayTip))); break;
@@ -709,22 +708,39 @@ namespace WinImage
                                     break;
                                 case EInput.RepeatMax:
                                 case EInput.RepeatFree:
-                                    Repeat.DisableEnable();
+                                    Repeat?.DisableEnable();
                                     break;
                                 case EInput.PanelBackColor:
                                     ShadowBackColor = def;
                                     UpdateShadowLine(null);
                                     break;
-                                case EInput.Padding:
                                 case EInput.PaddingArgb:
+                                    SetQrBarMargin(true);
+                                    break;
+                                case EInput.QrBarTrim:
+                                    StgsQrBar.TrimStr = "A";
+                                    SetQrBarMarginTrim();
+                                    break;
+                                case EInput.GiaBorder:
+                                    SetGiaBdr($"{ColorVal(ciMeasLineColorDefault)}, {16d:G3}, {0.8:G3}");
+                                    break;
                                 case EInput.GiaAnim:
-                                    ReGetPickImage();
+                                    var gia = new CGetImageArea();
+                                    StgsGia.HerePause = gia.HerePause;
+                                    StgsGia.HereSpeed = gia.HereSpeed;
+                                    StgsGia.Easing = gia.Easing;
+                                    StgsGia.Mode = gia.Mode;
+                                    StgsGia.Far = gia.Far;
+                                    StgsGia.Small = gia.Small;
+                                    StgsGia.HereElapse = gia.HereElapse;
+                                    GetImageArea.This?.SetAniEasing();
+                                    GetImageArea.This?.SetMenuAnim(true);
                                     break;
                             }
                         }));
                     // Changing the grid column count, whether by OK or reset, changes the window's
                     // minimum size.
-                    if (inp == EInput.GridCols)
+                    if (inp == EInput.GridCols && mb.Click == 1 && mb.Close)
                         MinSizeSet();
                 });
                 // If hex colour display was toggled inside the dialog (a trailing ':'), the dialog

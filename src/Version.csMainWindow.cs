@@ -363,59 +363,20 @@ namespace WinImage
             // it back, so it must not rely on state that only exists during this call.
             void Next()
             {
-                var sOut = "";
-                // The encode callback writes into BmpLast by ref, so BmpLast holds the new bitmap
-                // only after this call succeeds.
-                if (ReadWindowGdi(ref sOut, control => control.SetEncode(ref BmpLast)))
+                // The windows are hidden when the picker was not shown and there is no delay, or
+                // whenever there is a delay, and get WindowDelay to disappear before the capture.
+                if (TgtAreaHide && (!show && DelayIndex == 0 || DelayIndex != 0))
                 {
-                    // GIF writer resources are released only when no animation is playing, so a
-                    // running playback is not cut off.
-                    if (!Library.GifWriter.IsPlaying())
-                    {
-                        Library.GifWriter.Uninitialize();
-                    }
-
-                    if (show)
-                    {
-                        WriteStatus(sOut, false, true);
-                        WriteStatusImageSize(BmpLast);
-
-                        TriFixSrctRadiusCornersOn();
-
-                        // 定期実行していないので、個別に色を取得しておく
-                        using (var bPickBmp = new PickBitmap(BmpLast))
-                        {
-                            Color color;
-                            if (bPickBmp.IsValid)
-                            {
-                                color = bPickBmp.GetPoint(new Point(0, 0), false);
-                            }
-                            else
-                            {
-                                color = Color.FromArgb(0, 0, 0, 0);
-                            }
-                            PickColorLast = string.Format("（透過色）"
-                                + ":#{0:X2}{1:X2}{2:X2},{3:X2}", color.R, color.G, color.B, color.A);
-                        }
-
-                        // Bits per pixel are reported only with the detailed status.
-                        if (Stgs.StatusDetail)
-                        {
-                            var bpp = BmpLast.GetBitsPerPixel();
-                            WriteStatus(", " + bpp + " Bits", false, true);
-                        }
-                    }
+                    HideAll(true, Stgs.MakeColor.TsStgs.HideCapture, false);
+                    Util.Delay((double)Stgs.WindowDelay).Wait();
                 }
-                else
+                ResetImage(EResetImage.Default);
+                TgtHWnd = Util.HDesktop.hWnd;
+                // The desktop capture of the area writes the status, BmpLast and the history entry.
+                GetWinImageAndShowBody(out _, area);
+                if (TgtAreaHide)
                 {
-                    WriteStatus(sOut, true, true);
-
-                    // On failure the old bitmap is disposed through using and the field is set to
-                    // null, so no later code reads a released image.
-                    using (BmpLast)
-                    {
-                        BmpLast = null;
-                    }
+                    HideAll(false, true, false);
                 }
             }
 
