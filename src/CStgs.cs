@@ -665,6 +665,25 @@ namespace WinImage
 
     [DataMember]
     internal CColor[] Data;
+
+    [DataContract]
+    private class CNameHex
+    {
+      [DataMember(Name = "name")] internal string Name;
+      [DataMember(Name = "romanized")] internal string Romanized;
+      [DataMember(Name = "hex")] internal string Hex;
+    }
+
+    /// <summary>
+    /// Reads a colour-name list shipped beside the program (JSON: name, romanized, "#rrggbb").
+    /// </summary>
+    internal static CColor[] ReadNames(string file)
+    {
+      using var st = System.IO.File.OpenRead(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
+      var ls = (CNameHex[])new DataContractJsonSerializer(typeof(CNameHex[])).ReadObject(st);
+      return Array.ConvertAll(ls, o => new CColor { Name = o.Name, Info = o.Romanized,
+        Argb = unchecked((int)0xFF000000) | Convert.ToInt32(o.Hex.Substring(1), 16) });
+    }
   }
   #endregion
 

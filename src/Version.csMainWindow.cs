@@ -25,7 +25,7 @@ namespace WinImage
     /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged, ICommand
     {
-        internal static readonly CColor[] ColorsJapan = new CColor[0];
+        internal static readonly CColor[] ColorsJapan = CColorDict.ReadNames("japanese-traditional.json");
         internal static readonly CColor[] ColorsJis = new CColor[0];
         private static Rect TgtAreaD = new Rect(-1, -1, 0, 0);
         private static RECT TgtArea;

@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
-using System.Reflection;
 using Library;
 using Xunit;
 
@@ -9,15 +6,6 @@ namespace WinImage.Tests;
 
 public class LibraryTests
 {
-    // The overloads taking WPF types (MenuItem, Color) can be neither compiled against nor loaded here,
-    // so the plain overload is picked by reflection.
-    static MethodInfo Plain(string name, Type first) =>
-        typeof(Util).GetMethods().Single(m => m.Name == name && FirstIs(m, first));
-    static bool FirstIs(MethodInfo m, Type t)
-    {
-        try { return m.GetParameters()[0].ParameterType == t; } catch (FileNotFoundException) { return false; }
-    }
-
     // Numbers typed with the Japanese IME (full-width digits, comma, minus, space) must parse.
     [Theory]
     [InlineData("１２３，４５", "123,45")]
@@ -81,9 +69,8 @@ public class LibraryTests
     [InlineData("保存", "保存", null)]
     public void SplitMenuTextSeparatesKey(string header, string text, string key)
     {
-        var args = new object[] { header, null };
-        Assert.Equal(text, Plain("SplitMenuText", typeof(string)).Invoke(null, args));
-        Assert.Equal(key, args[1]);
+        Assert.Equal(text, Util.SplitMenuText(header, out string k));
+        Assert.Equal(key, k);
     }
 
     // Full-width characters count 2, half-width (also half-width katakana) 1.
@@ -112,7 +99,7 @@ public class LibraryTests
     [InlineData(0x000000, false)]
     public void PerceivedBrightnessAgainstThreshold(int rgb, bool bright)
     {
-        Assert.Equal(bright, (double)Plain("PerceivedBrightness", typeof(int)).Invoke(null, new object[] { rgb }) > 0.7);
+        Assert.Equal(bright, Util.PerceivedBrightness(rgb) > 0.7);
     }
 
     // A window rectangle is moved, not resized, into the work area; true only when it moved.
