@@ -131,7 +131,7 @@ namespace WinImage
 
 	public enum EQrEcl { L, M, Q, H }
 
-	public enum EMoniBgColor { None, Default, Pixel, Specify }
+	public enum EMoniBgColor { Pixel, Default, Specify, None }
 
 	// 拡大の方向 ; XyIndex
 	public enum EXy { XY, Y, X }

@@ -275,9 +275,9 @@ namespace WinImage
 		}
 		private void CbCaptureSelectionChanged( object sender, SelectionChangedEventArgs e )
 		{
-			// The warning applies only to capture index 2 under DPI scaling, and only after the
+			// The warning applies only to PrintWindow capture under DPI scaling, and only after the
 			// window is shown, so loading settings does not trigger it.
-			if ( CmCapture.SelectedIndex != 2 || !DpiScaling || !Shown )
+			if ( CmCapture.SelectedIndex != (int)ECapture.PrintWindow || !DpiScaling || !Shown )
 				return;
 			if ( Library.MsgBoxB.MBox( this, "（注意）DPI スケーリングが設定されています。\nこの場合、PrintWindow では画像は拡大されます。\n継続して良いですか。", Library.MsgBoxB.MBBtns.OKCancel ) != MsgBoxB.MBResult.OK )
 				CaptureIndex = (int)CapturePrev;

@@ -385,7 +385,6 @@ namespace WinImage
             if (First) {
                 SizeDefault.Width = Width;
                 SizeDefault.Height = Height;
-                ok = ReadArg();
 
                 // The direct-pick window is shown and hidden once, off screen at zero size, so
                 // that it exists before it becomes the Owner of this and every later MainWindow.
@@ -398,6 +397,8 @@ namespace WinImage
             Owner = PcDirect;
             if (ok)
                 ok = LoadAndReproduceStgs();
+            // ReadArg comes after the settings are restored, so a handle or Stretch given on the command line is not overwritten by them.
+            if (ok && First) ok = ReadArg();
             if (!ok) {
                 // Closing here while still in the constructor ends this window, and Shutdown(1)
                 // ends the process with exit code 1 when argument parsing or settings loading has
@@ -642,6 +643,7 @@ namespace WinImage
                         break;
                     case ECmd.MakeColor:
                         ShowHideMakeColor(true);
+                        App.CloseSplashIf();
                         Hide();
                         break;
                     case ECmd.PickColor:

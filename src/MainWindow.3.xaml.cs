@@ -366,6 +366,7 @@ namespace WinImage {
 
 			if (First) {
 				PickColorDirect.Stgs = Stgs;
+				CompCieDe2000 = new ColorMine.ColorSpaces.Comparisons.CieDe2000Comparison(Stgs.CieDe2000KL, Stgs.CieDe2000KC, Stgs.CieDe2000KH);
 				CMy.SetDataPathWithExt();
 				if (Stgs.ColorList == null) Stgs.ColorList = new CColorList();
 				WinImage.ColorList.ClStgs = Stgs.ColorList;

@@ -1,4 +1,4 @@
-using Library;
+﻿using Library;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -81,6 +81,7 @@ namespace WinImage {
 			// When started by the pick-colour command, picking keeps going and the colour list is
 			// not shown.
 			if (log && CArg.Cmd == ECmd.PickColor) { // 色抽出AppColorPick WindowAppColorPick メインウィンドウは前面に表示しない
+				ArgCmdPickColor();
 				return;
 			}
 			if (log && Stgs.PickContinue == false) {
@@ -193,7 +194,7 @@ namespace WinImage {
 			// Ties on the smallest delta are all kept, so several names can be returned; a
 			// strictly smaller delta discards earlier matches.
 			foreach (CColor co in LsColorDict) {
-				if ((deltaTest =WinImage.MakeColor.ColorDelta(alpha, co.Argb, cRgb)) < delta) {
+				if ((deltaTest =WinImage.MakeColor.ColorDelta(pix, co.Argb, cRgb)) < delta) {
 					delta = deltaTest;
 					ls.Clear();
 					ls.Add(ColorName(co));

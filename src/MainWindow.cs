@@ -689,6 +689,7 @@ namespace WinImage
                                     SetQrBarMarginTrimDef();
                                     break;
                                 case EInput.BgFgImg:
+                                    Stgs.Background = CStgs.ciBackDef; Stgs.Foreground = CStgs.ciForeDef; Stgs.ImageBack = CStgs.ciImgBgDef;
                                     _AfterBgFgs(); break;
                                 case EInput.BackPanelDelay:
                                     BackPanelDelay = defD;

@@ -252,7 +252,7 @@ namespace WinImage
 
         private bool InheritImg;
         internal MainWindow NewMainBy;
-        private static bool SaveStgsExit;
+        private static bool SaveStgsExit = true;
         private List<CWin> LsWin;
         private DateTime LsWinDate;
         private IntPtr LsWinHandle;

@@ -755,7 +755,7 @@ namespace Library
 			tCpuShowOh.IsCheckable = true;
 
 			//------------
-			MenuItem tStgs = NewMenuItem(cMenu, "", null, null);
+			MenuItem tStgs = NewMenuItem(cMenu, "設定ファイル (_S)", null, null);
 			MenuItem tStgsShell = NewMenuItem(tStgs, "シェル・メニュー表示 (_S)", null, (s, e) => {
 				if (Stgs!.Files == null || Stgs!.Files.Length != 1) return;
 				ShellPopupMenu(Path.Combine(Stgs.Directory!, Stgs.Files[0].Name!));
