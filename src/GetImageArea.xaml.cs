@@ -596,8 +596,8 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     if (sender!= mb.BtA) { mb.Close(); return; }
     var org= (Rect)mb.Data.Tag;
     var txt= Util.NormalizeString(mb.TbMsg.Text);
-    if (txt.Replace(",", "").Trim().Length== 0) { RestoreArea(org, false); return; }  // すべて空白なら元の値に
-    var sa= txt.Split(',');
+    if (txt.Replace(",", "").Replace("、", "").Trim().Length== 0) { RestoreArea(org, false); return; }  // すべて空白なら元の値に
+    var sa= txt.Split(',', '、');
     if (sa.Length> 4) { MsgBoxB.MBox(mb, "値が多過ぎます。書式は「位置X、位置Y、幅、高さ」です。"); return; }
     var moni= MoniInfo.RectMoni;
     var cur= RectImage();

@@ -32,8 +32,13 @@ namespace WinImage
         {
             switch (inp)
             {
-                case EInput.ShadowTrimStep: ShadowTrimStep = v; break;
-                case EInput.StatusMax: Stgs.StatusLog = v; break;
+                case EInput.ShadowTrimStep: ShadowTrimStep = v; OnPropertyChanged(nameof(ShadowTrimStepTip)); break;
+                case EInput.StatusMax:
+                    Stgs.StatusLog = v;
+                    // 記録を新しい最大数に合わせ、ツールチップの行は次に開く時に作り直す
+                    LsSet(mw => { while (mw.LsStatus.Count > v) mw.LsStatus.RemoveAt(0);
+                        foreach (TextBlock tb in mw.SpStatusTt.Children) tb.Visibility = System.Windows.Visibility.Collapsed; });
+                    break;
                 case EInput.DbgMax: Stgs.DbgLog = v; break;
                 case EInput.WindowDelay: Stgs.WindowDelay = v; break;
                 case EInput.ShowAdjustMax: Stgs.MakeColor.ShowAdjustMax = v; break;

@@ -509,7 +509,7 @@ namespace WinImage {
 				if (Integ) {
 					Stgs.MeasIntegColor = c;
 					SetIfFinite(th, ref Stgs.MeasIntegThickness);
-					var br = new SolidColorBrush(Util.FromArgb(c | ~0xFFFFFF));
+					var br = new SolidColorBrush(Util.FromArgb((c & ~0xFFFFFF) == 0 ? c | ~0xFFFFFF : c));  // NewIntegLine と同じ
 					if (PcDirect != null) foreach (var ln in PcDirect.LsIntegLine) { ln.Stroke = br; ln.StrokeThickness = Stgs.MeasIntegThickness; }
 					foreach (MainWindow mw in LsMain) {
 						double scl = mw.SctWinImg.ScaleX == 0 ? 1 : mw.SctWinImg.ScaleX;

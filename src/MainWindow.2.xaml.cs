@@ -435,11 +435,10 @@ namespace WinImage
                             Height = CArg.Height;
                         }
                         Win.POINT pt;
-                        // This adds Left to Width and Top to Height before halving, which gives a
-                        // point on the monitor that holds the window. For example, Left 100 and
-                        // Width 400 give X = 250.
-                        pt.X = (int)((Left + Width) / 2);
-                        pt.Y = (int)((Top + Height) / 2);
+                        // The window centre picks the monitor that holds the window. For example,
+                        // Left 100 and Width 400 give X = 300.
+                        pt.X = (int)(Left + Width / 2);
+                        pt.Y = (int)(Top + Height / 2);
                         MoniInfo = Library.Util.MoniInfo.MoniInfoPoint(ref pt);
                     }
                     break;

@@ -102,7 +102,8 @@ namespace WinImage {
 		private Boolean ReadArg() {
 			String arg = null;
 			String[] ss = App.Args;
-			if (ss == null || ss.Length == 0) return true;
+			// A lone SplashScreenON/OFF that App.Main did not carry out (not an administrator) starts normally.
+			if (ss == null || ss.Length == 0 || CArg.SplashOnOff != null) return true;
 
 			// Starts one past ArgIndex, because ss[ArgIndex] is the command word for the color
 			// commands.

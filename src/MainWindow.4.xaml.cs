@@ -405,7 +405,7 @@ namespace WinImage
 				break;
 			case ModifierKeys.Shift:
 				GetSavePath(out string path, out string dir, out string namb);
-				if (SaveImage(this, Stgs.StgsSave.Encode, path) == MBResult.OK)
+				if (SaveImage(this, StgsSave.Encode, path) == MBResult.OK)
 				{
 					if (StgsSave.SaveAdd == ESAveAdd.Number)
 					{
@@ -476,7 +476,7 @@ namespace WinImage
 		internal void GetSavePath(out string path, out string dir, out string namb)
 		{
 			EEncode encode = (EEncode)CmEncode.SelectedIndex;
-			CStgsSave stgsSave = Stgs.StgsSave;
+			CStgsSave stgsSave = StgsSave;
 			// A null Dir or NameBase falls back to the default; an empty string is used as it
 			// stands.
 			dir = stgsSave.Dir ?? CStgsSave.DirDef(); // 空なら CStgsSave.DirDefault
@@ -551,7 +551,7 @@ namespace WinImage
 					// The overwrite prompt is skipped when OverWrite is set. Cancel returns
 					// Cancel, while a declined folder creation returns Abort, so callers can tell
 					// these two cases apart.
-					if (!Stgs.StgsSave.OverWrite && File.Exists(path))
+					if (!StgsSave.OverWrite && File.Exists(path))
 					{
 						string msg = "保存先が既に存在します。上書きします。\r\n\r\n" +
 							path;

@@ -90,6 +90,7 @@ namespace WinImage
                     Tag = isCurrent,
                 }
             );
+            OnPropertyChanged(nameof(ShadowTip)); OnPropertyChanged(nameof(ShadowMaxTip)); OnPropertyChanged(nameof(TipShadow));
         }
 
         internal static string ArgbDsc()
@@ -492,7 +493,7 @@ namespace WinImage
                                     mb.CanClose = CanCloseX(() =>
                                     {
                                         BackPanelDelay = Math.Min(Math.Max(defD, a), maxD);
-                                        if (PickMeasure.HasFlag(EPickMeasure.Color) && HideBeforeGetG())
+                                        if (HideBeforeGetG() && PickMeasure.HasFlag(EPickMeasure.Color))
                                             PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     });
                                 break;
@@ -693,6 +694,7 @@ namespace WinImage
                                     _AfterBgFgs(); break;
                                 case EInput.BackPanelDelay:
                                     BackPanelDelay = defD;
+                                    OnPropertyChanged(nameof(BackPanelDelayTip));
                                     if (PickMeasure.HasFlag(EPickMeasure.Color))
                                         PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     break;

@@ -593,9 +593,9 @@ public partial class MainWindow {
 
   // 画像の保存形式
   public int EncodeIndex {
-    get => (int)Stgs.StgsSave.Encode;
+    get => (int)StgsSave.Encode;
     set {
-      Stgs.StgsSave.Encode = (EEncode)value;
+      StgsSave.Encode = (EEncode)value;
       OnPropertyChanged();
 
       // 保存ウィンドウおよびメインウィンドウのボタンのアイコンが変わるけど省略

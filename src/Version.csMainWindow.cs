@@ -140,7 +140,7 @@ namespace WinImage
 
         internal static List<CColor> LsColorDict = new List<CColor>();
 		internal static CColorDict ColorDcJapan = new CColorDict { Id = 'J', Name = "日本の伝統色", Data = ColorsJapan };
-        internal static CColorDict ColorDcJis = new CColorDict { Id = 'S', Name = "JIS の色名", Data = ColorsJis };
+        internal static CColorDict ColorDcJis;  // UpdateLsColorDictIf() が作る（ColorJisMunsell）
         internal static Brush BrButtonBack;
         internal static Brush BrButtonOn = Brushes.LightSkyBlue;
         internal static Brush BrButtonOnSp = Brushes.Orange;

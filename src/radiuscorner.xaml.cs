@@ -130,7 +130,7 @@ private void WinKeyUp(object sender, KeyEventArgs e) {
 
 //MouseWhell ユーザ事故を防ぐためウィンドウ上のみで動かす；Alt/Shift/Ctrl は無視する
 private void WinMouseWheel(object sender, MouseWheelEventArgs e) {
-	if(MainWindow.Stgs.StgsRotate.Wheel == EWheel.None) return;
+	if(this.MainWin.StgsRot.Wheel == EWheel.None) return;
 	double val = this.SlRadius.Value;
 	double delta = e.Delta * this.MainWin.WheelMulti();
 	// In pixel mode one wheel step is scaled by the current scale. For example, at scale 500 a
