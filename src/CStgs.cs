@@ -317,8 +317,6 @@ namespace WinImage
     internal double MeasLineThickness = 2.0;
     [DataMember]
     internal int MeasLineColor = 0xffc0cb;
-    // 測長線の色 ; Alpha が 0 なら不透明
-    internal Brush ColorMeasLine => new SolidColorBrush(Util.FromArgb((MeasLineColor & 0xFF000000) == 0 ? MeasLineColor | unchecked((int)0xFF000000) : MeasLineColor));
     [DataMember]
     public double MeasLineMarkSize { get; set; } = 8;
     [DataMember]

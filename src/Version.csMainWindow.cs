@@ -363,8 +363,6 @@ namespace WinImage
             // it back, so it must not rely on state that only exists during this call.
             void Next()
             {
-                // The windows are hidden when the picker was not shown and there is no delay, or
-                // whenever there is a delay, and get WindowDelay to disappear before the capture.
                 if (TgtAreaHide && (!show && DelayIndex == 0 || DelayIndex != 0))
                 {
                     HideAll(true, Stgs.MakeColor.TsStgs.HideCapture, false);

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 
 namespace Library
 {
@@ -10,6 +9,5 @@ namespace Library
 		public static int ToArgb(this System.Windows.Media.Color c) => Util.ToArgb(c);
 		public static string NormalizeString(this string s) => Util.NormalizeString(s);
 		public static bool In<T>(this T value, params T[] values) => Array.IndexOf(values, value) >= 0;
-		public static int GetBitsPerPixel(this Bitmap bmp) => Image.GetPixelFormatSize(bmp.PixelFormat);
 	}
 }

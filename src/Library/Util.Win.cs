@@ -116,14 +116,13 @@ namespace Library
 		//━━━━━━━━━━━━━━━━━━━━━
 		// マウス、リソース
 
-		public enum EMouse { Left, Right, Middle }
-		/// <summary> x, y をクリックする </summary>
+		public enum EMouse { Left }
+		/// <summary> x, y を左クリックする </summary>
 		public static void MouseClick(EMouse button, int x, int y)
 		{
 			NativeMethods.SetCursorPos(x, y);
-			uint down = button == EMouse.Left ? 0x2u : button == EMouse.Right ? 0x8u : 0x20u;
-			mouse_event(down, 0, 0, 0, UIntPtr.Zero);
-			mouse_event(down << 1, 0, 0, 0, UIntPtr.Zero);
+			mouse_event(0x2, 0, 0, 0, UIntPtr.Zero);
+			mouse_event(0x4, 0, 0, 0, UIntPtr.Zero);
 		}
 
 		/// <summary> このプロセスの GDI [0] と USER [1] のオブジェクト数 </summary>

@@ -80,9 +80,6 @@ namespace Library
 		public static Color FromArgb(int argb) => Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
 		public static int ToArgb(Color c) => c.A << 24 | c.R << 16 | c.G << 8 | c.B;
 
-		/// <summary> 16 進の色値。rgb なら RGB の 6 桁、でなければ ARGB の 8 桁 </summary>
-		public static string ColorHex(int argb, bool rgb) => rgb ? (argb & 0xFFFFFF).ToString("X6") : argb.ToString("X8");
-
 		//━━━━━━━━━━━━━━━━━━━━━
 		// 文字列
 

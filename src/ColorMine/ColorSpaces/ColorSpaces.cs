@@ -5,7 +5,6 @@ namespace ColorMine.ColorSpaces
     public interface IColorSpace
     {
         void Initialize(Rgb color);
-        Rgb ToRgb();
         T To<T>() where T : IColorSpace, new();
     }
 
