@@ -77,7 +77,7 @@ namespace WinImage {
 					if (mi.Icon is TextBlock tb) tb.Text = hist.Keep ? "✓" : null;
 					break;
 				case ModifierKeys.Shift | ModifierKeys.Control:
-					ClipboardSetText(Stgs.ColorPrefixStr + MakeColor.TextRgb(hist.Argb, EMakeColorRgb.Hex), "値のコピー失敗。", Window.GetWindow(mi), false);
+					ClipboardSetText(MakeColor.TextRgb(hist.Argb, EMakeColorRgb.Hex), "値のコピー失敗。", Window.GetWindow(mi), false);
 					return;
 				case ModifierKeys.None:
 					ColorList?.SetTopItem(null, hist.Argb, ColorName(Util.FromArgb(hist.Argb), Stgs.ColorName == EColorName.Near) ?? "", false);
@@ -389,7 +389,7 @@ namespace WinImage {
 		#region 入力ダイアログの値（MenuInputClick）
 
 		// 入力の項目（, または 、区切り、前後の空白を除く）
-		static string[] InputItems(string s) => UpcZenToHan(s ?? "").Split(',', '、').Select(x => x.Trim()).ToArray();
+		static string[] InputItems(string s) => UpcZenToHan(s).Split(',').Select(x => x.Trim()).ToArray();
 
 		// 0 以上の整数
 		internal static bool IsDigitS(string s, out uint u) => uint.TryParse(Util.NormalizeString(s ?? "").Trim(), out u);
@@ -474,7 +474,6 @@ namespace WinImage {
 			int cols = Math.Max(1, mc.GridCols);
 			mc.GridRows = 100 / cols;
 			mc.Colors = Math.Max(1, Math.Min(mc.GridRows, mc.Colors / cols)) * cols;
-			if (mc.MadeIndex >= mc.GridCols * mc.GridRows && mc.MadeIndex < 100) mc.MadeIndex = 0;
 			Restart(out string err);
 			if (err != null) WriteStatus(err, true, true);
 		}
@@ -709,13 +708,7 @@ namespace WinImage {
 				finally { NativeMethods.ReleaseDC(hWnd, hdc); }
 			}
 			// 画面の範囲（重ねたウインドウを含む）
-			internal static Bitmap Rect(NativeMethods.RECT rc, out string error) {
-				error = null;
-				IntPtr hdc = NativeMethods.GetWindowDC(IntPtr.Zero);
-				if (hdc == IntPtr.Zero) { error = "GetWindowDC() " + Util.sWin32Error(); return null; }
-				try { return Blt(hdc, rc.Left, rc.Top, rc.Width, rc.Height, out error); }
-				finally { NativeMethods.ReleaseDC(IntPtr.Zero, hdc); }
-			}
+			internal static Bitmap Rect(NativeMethods.RECT rc, out string error) => CaptureArea(IntPtr.Zero, rc.Left, rc.Top, rc.Width, rc.Height, out error);
 			static Bitmap Blt(IntPtr hdcSrc, int x, int y, int w, int h, out string error) {
 				error = null;
 				var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppRgb);

@@ -505,32 +505,13 @@ namespace WinImage
 				namb = stgsSave.NameBase ?? CStgsSave.NameBaseDef(); // 空なら CStgsSave.NameBaseDefault
 			}
 
-			string sAdd = null;
-			if (stgsSave.AddName)
-			{
-				switch (stgsSave.SaveAdd)
-				{
-				case ESAveAdd.Number:
-					// Number mode formats the counter with NumFmts[NumIndex]. Other modes use a
-					// date: a DateIndex past the end of DateFmts selects the user's DateCustom
-					// format. Date mode stamps the capture time (TgtDate); any other mode stamps
-					// the save time.
-					sAdd = StgsSave.Number.ToString(NumFmts[StgsSave.NumIndex]);
-					break;
-				default:
-					string fmt = stgsSave.DateIndex >= DateFmts.Length ? // ユーザ指定書式
-						stgsSave.DateCustom : DateFmts[stgsSave.DateIndex];
-					DateTime dtSaveAdd =
-						stgsSave.SaveAdd == ESAveAdd.DateGet ? TgtDate : DateTime.Now;
-					sAdd = dtSaveAdd.ToString(fmt);
-					break;
-				}
-			}
+			// The addition (number, or capture/save date) is the one the save tooltip shows
+			// (SaveFile.GetRunAddText).
+			SaveFile.GetRunAddText(this, out string addH, out string addT);
 
 			// AddHead puts the suffix before the base name. For example namb "WinImage", suffix
 			// "001", encode png gives "001WinImage.png", or "WinImage001.png" without AddHead.
-			string file =
-				stgsSave.AddHead ? $"{sAdd}{namb}.{stgsSave.Encode}" : $"{namb}{sAdd}.{stgsSave.Encode}";
+			string file = $"{addH}{namb}{addT}.{stgsSave.Encode}";
 			path = Path.Combine(dir, file);
 		}
 

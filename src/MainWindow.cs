@@ -463,7 +463,7 @@ namespace WinImage
                                         switch (inp)
                                         {
                                             case EInput.WindowDelay:
-                                                LsSet(_ => _.OnPropertyChanged(nameof(WindowDelayTip))); break;
+                                                OnPropertyChangedAllMw(nameof(WindowDelayTip)); break;
                                             case EInput.ShowAdjustMax:
                                                 MakeColor.Move(); break;
                                             case EInput.RepeatMax:
@@ -699,7 +699,7 @@ namespace WinImage
                                         PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     break;
                                 case EInput.WindowDelay:
-                                    LsSet(_ => _.OnPropertyChanged(nameof(WindowDelayTip))); break;
+                                    OnPropertyChangedAllMw(nameof(WindowDelayTip)); break;
                                 case EInput.ShowAdjustMax:
                                     MakeColor.Move(); break;
                                 case EInput.TestWinEdgeC:

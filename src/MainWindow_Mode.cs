@@ -674,43 +674,48 @@ namespace WinImage
             Library.AboutD.Show(owner);
         }
 
-        /// <summary>取得した値の表示枠をマウスの横に移動する。</summary>
-        /// <param name="e">マウスのイベント。</param>
-        /// <param name="text">表示する文字列。</param>
-        internal void PixelPickShowMove(MouseEventArgs e, string text)
+        /// <summary>値の表示枠 bdPick の色と文字を設定し、(x, y) の横で幅 vw、高さ vh の表示域に収まる左上を返す（PickColorDirect も使う）。</summary>
+        internal static Point PixelPickBoxPos(Border bdPick, TextBlock tbPick, CMoni moni, double x, double y, double vw, double vh, string text)
         {
-            Point pos = e.GetPosition(SViewer);
-            double x = pos.X, y = pos.Y;
-            bool meas = PickMeasure.HasFlag(EPickMeasure.Measure);
-            CMoni moni = meas ? Stgs.MeasMoni : Stgs.ColorMoni;
             if (moni.BgColor == 0)
             {
                 // With no fixed background colour, the box uses the picked pixel's RGB with the
                 // setting's alpha. The border and text colour are black or white depending on that
                 // colour's perceived brightness.
                 int argb = Pixel & 0xFFFFFF | moni.BgAlpha;
-                BdPick.Background = new SolidColorBrush(FromArgb(argb));
-                BdPick.BorderBrush = PerceivedBrightness(argb) > cdBright ? Brushes.Black : Brushes.White;
-                TbPick.Foreground = BdPick.BorderBrush;
+                bdPick.Background = new SolidColorBrush(FromArgb(argb));
+                bdPick.BorderBrush = PerceivedBrightness(argb) > cdBright ? Brushes.Black : Brushes.White;
+                tbPick.Foreground = bdPick.BorderBrush;
             }
-            TbPick.Text = text;
+            tbPick.Text = text;
 
-            double vh = SViewer.ViewportHeight,
-                bw = BdPick.ActualWidth,
+            double bw = bdPick.ActualWidth,
                 dist = moni.Distance,
-                bh = BdPick.ActualHeight,
+                bh = bdPick.ActualHeight,
                 half = bh / 2;
             // A positive distance puts the box to the right of the cursor and a negative one to
             // the left. If the box would cross the viewport edge it flips to the other side, and
             // it is clamped vertically to stay inside the viewport.
             double left = dist >= 0 ?
-                (x + dist + bw > SViewer.ViewportWidth ? x - bw - dist : x + dist) :
+                (x + dist + bw > vw ? x - bw - dist : x + dist) :
                 (x + dist - bw < 0 ? x - dist : x + dist - bw);
             double top = y < half ? 0 : y > vh - half ? vh - bh : y - half;
+            return new Point(left, top);
+        }
+
+        /// <summary>取得した値の表示枠をマウスの横に移動する。</summary>
+        /// <param name="e">マウスのイベント。</param>
+        /// <param name="text">表示する文字列。</param>
+        internal void PixelPickShowMove(MouseEventArgs e, string text)
+        {
+            Point pos = e.GetPosition(SViewer);
+            bool meas = PickMeasure.HasFlag(EPickMeasure.Measure);
+            CMoni moni = meas ? Stgs.MeasMoni : Stgs.ColorMoni;
+            Point lt = PixelPickBoxPos(BdPick, TbPick, moni, pos.X, pos.Y, SViewer.ViewportWidth, SViewer.ViewportHeight, text);
             // The margin is in content coordinates, so the scroll offsets are added to the
             // viewport position.
-            ThPickMargin.Left = left + SViewer.HorizontalOffset;
-            ThPickMargin.Top = top + SViewer.VerticalOffset;
+            ThPickMargin.Left = lt.X + SViewer.HorizontalOffset;
+            ThPickMargin.Top = lt.Y + SViewer.VerticalOffset;
             BdPick.Margin = ThPickMargin;
             BdPick.Visibility = VisibilityMoni(meas);
             // Only one pick box is shown at a time, so the boxes in the direct window and other

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -84,27 +83,12 @@ namespace WinImage {
 			return true;
 		}
 
-		/// <summary>取得した値の表示枠を画素 x, y（ウインドウ左上から）の横に移動する。MainWindow.PixelPickShowMove() と同じ配置</summary>
+		/// <summary>取得した値の表示枠を画素 x, y（ウインドウ左上から）の横に移動する。配置は MainWindow.PixelPickBoxPos()</summary>
 		internal void PixelPickShowMove(int x, int y, string text) {
-			double px = MainWindow.DpiUnS(x), py = MainWindow.DpiUnS(y);
 			bool meas = MainWindow.PickMeasure.HasFlag(EPickMeasure.Measure);
 			CMoni moni = meas ? Stgs.MeasMoni : Stgs.ColorMoni;
-			if (moni.BgColor == 0) {
-				int argb = MainWindow.Pixel & 0xFFFFFF | moni.BgAlpha;
-				BdPick.Background = new SolidColorBrush(Util.FromArgb(argb));
-				BdPick.BorderBrush = Util.PerceivedBrightness(argb) > MainWindow.cdBright ? Brushes.Black : Brushes.White;
-				TbPick.Foreground = BdPick.BorderBrush;
-			}
-			TbPick.Text = text;
-
-			double vw = ActualWidth, vh = ActualHeight,
-				bw = BdPick.ActualWidth, bh = BdPick.ActualHeight,
-				dist = moni.Distance, half = bh / 2;
-			double left = dist >= 0 ?
-				(px + dist + bw > vw ? px - bw - dist : px + dist) :
-				(px + dist - bw < 0 ? px - dist : px + dist - bw);
-			double top = py < half ? 0 : py > vh - half ? vh - bh : py - half;
-			BdPick.Margin = new Thickness(left, top, 0, 0);
+			Point lt = MainWindow.PixelPickBoxPos(BdPick, TbPick, moni, MainWindow.DpiUnS(x), MainWindow.DpiUnS(y), ActualWidth, ActualHeight, text);
+			BdPick.Margin = new Thickness(lt.X, lt.Y, 0, 0);
 			Panel.SetZIndex(BdPick, moni.Front ? 1 : 0);	// F: 線、マークより前面
 			BdPick.Visibility = MainWindow.VisibilityMoni(meas);
 			foreach (MainWindow mw in MainWindow.LsMain)

@@ -27,7 +27,7 @@ namespace Library
 			hWndR = NativeMethods.GetAncestor(hWnd, NativeMethods.GA.ROOT);
 			NativeMethods.RECT rc;
 			if (hWndR == hWnd) {
-				int hr = NativeMethods.DwmGetWindowAttribute(hWnd, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out rc, Marshal.SizeOf<NativeMethods.RECT>());
+				int hr = NativeMethods.DwmGetWindowAttribute(hWnd, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out rc, NativeMethods.RECT.SizeOf);
 				if (hr != 0) error = "DwmGetWindowAttribute(EXTENDED_FRAME_BOUNDS): " + sWin32Error(hr);
 			} else if (!NativeMethods.GetWindowRect(hWnd, out rc)) error = "GetWindowRect(): " + sWin32Error();
 			return rc;
@@ -37,9 +37,10 @@ namespace Library
 		public static bool ForegroundWin(IntPtr hWnd, out string err)
 		{
 			err = null;
-			if (NativeMethods.GetForegroundWindow() == hWnd) return true;
+			IntPtr hFore = NativeMethods.GetForegroundWindow();
+			if (hFore == hWnd) return true;
 			// 前面のスレッドに入力をつなぐと SetForegroundWindow が通る
-			uint fore = GetWindowThreadProcessId(NativeMethods.GetForegroundWindow(), IntPtr.Zero), me = GetCurrentThreadId();
+			uint fore = GetWindowThreadProcessId(hFore, out _), me = GetCurrentThreadId();
 			bool att = fore != 0 && fore != me && AttachThreadInput(me, fore, true);
 			bool ok = SetForegroundWindow(hWnd);
 			if (att) AttachThreadInput(me, fore, false);
@@ -210,7 +211,7 @@ namespace Library
 				ScaleX = scaleX; ScaleY = scaleY;
 				IntPtr h = new WindowInteropHelper(win).Handle;
 				if (!NativeMethods.GetWindowRect(h, out NativeMethods.RECT rw)) return Marshal.GetHRForLastWin32Error();
-				int hr = NativeMethods.DwmGetWindowAttribute(h, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out NativeMethods.RECT re, Marshal.SizeOf<NativeMethods.RECT>());
+				int hr = NativeMethods.DwmGetWindowAttribute(h, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out NativeMethods.RECT re, NativeMethods.RECT.SizeOf);
 				if (hr != 0) return hr;
 				Frame = new NativeMethods.RECT { Left = re.Left - rw.Left, Top = re.Top - rw.Top, Right = rw.Right - re.Right, Bottom = rw.Bottom - re.Bottom };
 				return 0;

@@ -95,7 +95,6 @@ namespace Library
 				w += StringWidth.CharWidth(s[i]);
 				if (w > max) break;
 			}
-			if (i > 0 && char.IsHighSurrogate(s[i - 1])) i--;
 			return s.Substring(0, i) + ellipsis;
 		}
 

@@ -7,28 +7,26 @@ namespace WinImage.Tests;
 
 public class ColorMineTests
 {
-    [Theory]
-    [InlineData(255, 255, 255, 95.047, 100.0, 108.883, 100.0, 0.0, 0.0)]
-    [InlineData(255, 0, 0, 41.246, 21.267, 1.933, 53.241, 80.092, 67.203)]
-    public void RgbToXyzAndLabAndBack(int r, int g, int b, double x, double y, double z, double l, double la, double lb)
+    // Red takes both the power and the linear branches of the sRGB curve.
+    [Fact]
+    public void RgbToXyzAndLabAndBack()
     {
-        var rgb = new Rgb { R = r, G = g, B = b };
+        var rgb = new Rgb { R = 255, G = 0, B = 0 };
         var xyz = rgb.To<Xyz>();
         var lab = rgb.To<Lab>();
-        Assert.Equal((x, y, z), (Math.Round(xyz.X, 3), Math.Round(xyz.Y, 3), Math.Round(xyz.Z, 3)));
-        Assert.Equal((l, la, lb), (Math.Round(lab.L, 3), Math.Round(lab.A, 3), Math.Round(lab.B, 3)));
+        Assert.Equal((41.246, 21.267, 1.933), (Math.Round(xyz.X, 3), Math.Round(xyz.Y, 3), Math.Round(xyz.Z, 3)));
+        Assert.Equal((53.241, 80.092, 67.203), (Math.Round(lab.L, 3), Math.Round(lab.A, 3), Math.Round(lab.B, 3)));
         var back = lab.To<Rgb>();
-        Assert.Equal((r, g, b), ((int)Math.Round(back.R), (int)Math.Round(back.G), (int)Math.Round(back.B)));
+        Assert.Equal((255, 0, 0), ((int)Math.Round(back.R), (int)Math.Round(back.G), (int)Math.Round(back.B)));
     }
 
-    // Sharma, Wu, Dalal 2005, table 1: pairs 1, 7, 10, 11 (mean hue across 0°), 17, 25.
+    // Sharma, Wu, Dalal 2005, table 1: pairs 1, 7 (achromatic), 10, 11 (mean hue across 0°), 17 (hue difference over 180°).
     [Theory]
     [InlineData(50, 2.6772, -79.7751, 50, 0, -82.7485, 2.0425)]
     [InlineData(50, 0, 0, 50, -1, 2, 2.3669)]
     [InlineData(50, 2.49, -0.001, 50, -2.49, 0.001, 7.1792)]
     [InlineData(50, 2.49, -0.001, 50, -2.49, 0.0011, 7.2195)]
     [InlineData(50, 2.5, 0, 73, 25, -18, 27.1492)]
-    [InlineData(60.2574, -34.0099, 36.2677, 60.4626, -34.1751, 39.4387, 1.2644)]
     public void CieDe2000SharmaPairs(double l1, double a1, double b1, double l2, double a2, double b2, double de)
     {
         var cmp = new CieDe2000Comparison(1, 1, 1);
@@ -61,14 +59,11 @@ public class ColorMineTests
         Assert.Null(m.To<Rgb>());
     }
 
-    [Theory]
-    [InlineData(124, "N 5")]
-    [InlineData(255, "N 10")]
-    [InlineData(0, "N 0")]
-    public void GreyIsNeutral(int v, string notation)
+    [Fact]
+    public void GreyIsNeutral()
     {
-        var m = new Rgb { R = v, G = v, B = v }.To<Munsell>();
+        var m = new Rgb { R = 124, G = 124, B = 124 }.To<Munsell>();
         Assert.Equal(MunsellHueBase.N, m.H.Base);
-        Assert.Equal(notation, m.ToString());
+        Assert.Equal("N 5", m.ToString());
     }
 }

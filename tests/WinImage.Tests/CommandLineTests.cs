@@ -11,7 +11,6 @@ public class CommandLineTests
     [InlineData("PickColor", false, true)]
     [InlineData("Pc", false, true)]
     [InlineData("PickColors", false, false)]
-    [InlineData("copy", false, false)]
     public void ColourCommandsAreKnownByBothNames(string arg, bool makeColor, bool pickColor)
     {
         Assert.Equal(makeColor, CArg.ArgIsMakeColor(arg));

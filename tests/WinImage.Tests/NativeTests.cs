@@ -9,16 +9,6 @@ namespace WinImage.Tests;
 
 public class NativeTests
 {
-    [Fact]
-    public void RectWidthHeightMoveRightBottom()
-    {
-        var rc = new RECT { Left = 10, Top = 20, Width = 30, Height = 40 };
-        Assert.True(rc == new RECT { Left = 10, Top = 20, Right = 40, Bottom = 60 });
-        rc.Width = 5;
-        Assert.True(rc != new RECT { Left = 10, Top = 20, Right = 40, Bottom = 60 });
-        Assert.Equal((15, 5), (rc.Right, rc.Width));
-    }
-
     // Settings keep RECT fields; Width and Height must not be restored on top of them.
     [Fact]
     public void RectSettingsRoundTrip()

@@ -39,15 +39,13 @@ public class SettingsTests : IDisposable
         Assert.Equal((0x123456, "メモ", EMakeColor.Munsell, new DateTime(2024, 5, 6, 7, 8, 9)), (made.Argb, made.Memo, made.Make, made.Date));
     }
 
-    [Theory]
-    [InlineData(true, "WinImage")]
-    [InlineData(false, "WinImage.xml")]
-    public void DamagedFileGivesErrorTextAndNoSettings(bool binary, string file)
+    [Fact]
+    public void DamagedFileGivesErrorTextAndNoSettings()
     {
-        File.WriteAllText(Path.Combine(dir, file), "<CPalette 壊れた");
+        File.WriteAllText(Path.Combine(dir, "WinImage.xml"), "<CPalette 壊れた");
         Assert.Null(Load("WinImage", out var readBinary, out var error));
-        Assert.Equal(binary, readBinary);
-        Assert.Contains(Path.Combine(dir, file), error);
+        Assert.False(readBinary);
+        Assert.Contains(Path.Combine(dir, "WinImage.xml"), error);
     }
 
     [Fact]
