@@ -468,7 +468,7 @@ namespace WinImage
                                                 MakeColor.Move(); break;
                                             case EInput.RepeatMax:
                                             case EInput.RepeatFree:
-                                                Repeat?.DisableEnable(); break;
+                                                OnPropertyChangedAllMw(nameof(CcUpdateTip)); Repeat?.DisableEnable(); break;
                                             // The other numeric settings only need the stored
                                             // value and have nothing to refresh.
                                             default:
@@ -711,7 +711,7 @@ namespace WinImage
                                     break;
                                 case EInput.RepeatMax:
                                 case EInput.RepeatFree:
-                                    Repeat?.DisableEnable();
+                                    OnPropertyChangedAllMw(nameof(CcUpdateTip)); Repeat?.DisableEnable();
                                     break;
                                 case EInput.PanelBackColor:
                                     ShadowBackColor = def;

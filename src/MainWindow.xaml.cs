@@ -600,7 +600,7 @@ public partial class MainWindow {
 
       // 保存ウィンドウおよびメインウィンドウのボタンのアイコンが変わるけど省略
       // 終了時 OnClosePrev 中、*.StgsSaveでプレビュー画面のtES破棄後の場合を考慮　省略
-      if( CArg.Cmd == ECmd.Save && IsLoaded ) SetBtSaveTip();
+      if( CArg.Cmd != ECmd.Save && IsLoaded ) SetBtSaveTip();
     }
   }
 

@@ -160,6 +160,7 @@ namespace WinImage {
 		void SetResize(bool resize) {
 			Data.ResizeGrip = resize;
 			ResizeMode = resize ? ResizeMode.CanResizeWithGrip : ResizeMode.CanResize;
+			OnPropertyChanged("ShowResizeGrip");	// キー G、Shift/Control+ メニューでもチェックを合わせる
 		}
 
 		private void MenuCloseClick(object sender, RoutedEventArgs e) {
@@ -425,7 +426,7 @@ namespace WinImage {
 				// palette slot currently has no colour (Make == None). Unfixing those would leave
 				// them transparent.
 				if (sdt && data.Date != dt || !data.FixColor) return false;
-				return MakeColor.McStgs.Palettes[data.PaletteIndex].LsMade[data.MadeIndex].Make == EMakeColor.None;
+				return MakeColor.GetMade(data.PaletteIndex, data.MadeIndex).Make == EMakeColor.None;
 			}
 
 			if (fc) {
