@@ -935,7 +935,7 @@ namespace WinImage
   [DataContract(Namespace="http://schemas.datacontract.org/2004/07/WinImage")]
   class CGetImageArea
   {
-    [DataMember] internal double LocX = double.NaN, LocY, Width, Height;
+    [DataMember] internal double LocX = double.NaN, LocY, Width = 400, Height = 300; // 初回の大きさ
     [DataMember] internal DateTime LastClose;
     [DataMember] internal bool ShowButton = true;
     [DataMember] internal bool InfoBoth;

@@ -450,7 +450,8 @@ namespace WinImage {
 			// The color-only commands show no capture window, so its bounds and target data are
 			// not written over.
 			if (CArg.Cmd != ECmd.MakeColor && CArg.Cmd != ECmd.PickColor) {
-				if (WindowState == WindowState.Normal) {
+				if (CArg.Cmd == ECmd.Copy || CArg.Cmd == ECmd.Save) { }	// 画面外 (cdOutScreen) の位置は記録しない
+				else if (WindowState == WindowState.Normal) {
 					Stgs.Left = Left - wr.Left;
 					Stgs.Top = Top - wr.Top;
 					Stgs.Width = ActualWidth;
