@@ -55,6 +55,7 @@ namespace WinImage
             // any earlier.
             Handle = new WindowInteropHelper(this).Handle;
 
+            Library.NativeMethods.SetLastError(0);  // .NET Framework は成功時に前のエラーを残す
             var flag = Library.Util.GetWindowExStyle(Handle);
             string er = Library.Util.sWin32Error();
             // On failure the status is reported and the extended style is left unchanged.

@@ -140,6 +140,7 @@ namespace WinImage
     //---------------------------------------------------------------------------
     public ColorList()
     {
+      LVItems = new ObservableCollection< CLVItem>();  // ItemsSource の static バインドは通知がないので、バインドの前に作る
       InitializeComponent();
 
       SizeDefault.Width = Width;
@@ -160,7 +161,6 @@ namespace WinImage
         Width = ClStgs.Width;
         Height = ClStgs.Height;
       }
-      LVItems = new ObservableCollection< CLVItem>();
 
       // カラムの順序
       var cols = GVColor.Columns;
