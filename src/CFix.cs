@@ -24,7 +24,7 @@ namespace WinImage
 							internal List<CSaveHist>	LsHistory;
 		[DataMember]	internal bool			ChangeName;
 		[DataMember]																							// ファイル名
-							internal EFileName		Name;
+							internal EFileName		Name = EFileName.Fixed;
 		[DataMember]	internal bool			AddName;																	// 追加情報 : ファイル名
 		[DataMember]	internal bool			AddHead;																	// 追加情報 : [Save]
 		[DataMember]	internal ESAveAdd		SaveAdd;

@@ -45,7 +45,7 @@ namespace WinImage
                 case EInput.GridCols: Stgs.MakeColor.GridCols = v; break;
                 case EInput.RepeatMax: Stgs.RepeatMax = v; break;
                 case EInput.RepeatFree: Stgs.RepeatFree = v; break;
-                case EInput.TestWinEdgeC: WinTest.TestData.EdgeArgb = v; break;
+                case EInput.TestWinEdgeC: WinTest.TestData.EdgeArgb = v | -16777216; break;
                 case EInput.TestWinEdgeW: WinTest.TestData.EdgeWidth = v; break;
                 case EInput.Padding: StgsQrBar.MarginS = $"{v}"; break;
                 case EInput.PaddingArgb: StgsQrBar.MarginRgb = v; break;

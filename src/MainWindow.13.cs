@@ -220,10 +220,11 @@ namespace WinImage {
 				CharacterSet = q.CharSet == 0 ? null : CharSets[q.CharSet]
 			};
 			QrBarReader = new ZXing.Presentation.BarcodeReader { AutoRotate = q.AutoRotate, Options = QrBarOpts };
-			var bmp = new RenderTargetBitmap(src.PixelWidth, src.PixelHeight, src.DpiX, src.DpiY, PixelFormats.Pbgra32);
-			var dv = new DrawingVisual();
-			using (DrawingContext dc = dv.RenderOpen()) dc.DrawImage(src, new Rect(0, 0, src.Width, src.Height));
-			bmp.Render(dv);
+			// 表示のまま（拡大、回転、伸縮）読み取り、位置表示を GridWinImg の座標に合わせる
+			Rect shown = Rect.Transform(new Rect(0, 0, WinImg.ActualWidth, WinImg.ActualHeight), TgWinImg.Value);
+			var bmp = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(shown.Width * src.DpiX / 96)),
+				Math.Max(1, (int)Math.Round(shown.Height * src.DpiY / 96)), src.DpiX, src.DpiY, PixelFormats.Pbgra32);
+			bmp.Render(WinImg);
 			QrBarBmp = bmp;
 			Result[] results = QrBarReader.DecodeMultiple(bmp) ?? new Result[0];
 			QrBarResults.Clear();
@@ -548,12 +549,12 @@ namespace WinImage {
 			StgsQrBar.Loc = CQrBar.ELoc.Normal;
 			LsSet(mw => mw.SetQrBarLocControl(null));
 		}
-		// マージン、トリミングの表示を更新し、トリミングの指定（TrimStr）で画像をトリミングする
-		private void SetQrBarMarginTrim() {
+		// マージン、トリミングの表示を更新し、トリミングの指定（TrimStr）で画像をトリミングする（owner は入力ボックス）
+		private void SetQrBarMarginTrim(Window owner) {
 			SetQrBarMargin(true);
 			SetQrBarTrim(true);
 			if (!ReadyWinImg || string.IsNullOrWhiteSpace(StgsQrBar.TrimStr)) return;
-			if (QrBarTrimInput(this, InputItems(StgsQrBar.TrimStr), out bool auto) && !auto) WriteStatus("トリミング " + StgsQrBar.TrimStr, false, true);
+			if (QrBarTrimInput(owner, InputItems(StgsQrBar.TrimStr), out bool auto) && !auto) WriteStatus("トリミング " + StgsQrBar.TrimStr, false, true);
 		}
 		// トリミングか所の「色、不透明度」
 		private void _SetQrBarMarginTrim0(string text) {
@@ -598,6 +599,7 @@ namespace WinImage {
 
 		// 色採取、測長、色一覧、試し表示、画像範囲の簡易説明。［もっと詳細に］で説明書を開く
 		static void ShowHelpMBox(EHelp eHelp) {
+			if (eHelp == EHelp.Color) eHelp = EHelp.PickColor;	// 色採取中の Shift+?
 			ref MsgBoxB.MBData mbData = ref eHelp == EHelp.PickColor ? ref HelpDataPickColor
 				: ref eHelp == EHelp.PickColorArg ? ref HelpDataPickColorArg
 				: ref eHelp == EHelp.Measure ? ref HelpDataMeasure

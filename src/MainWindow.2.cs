@@ -416,8 +416,8 @@ namespace WinImage
 						// with Position.
 						string what = ( (Stgs.ColorMoni.Value & (EColorV)~0x0C000000 ) == EColorV.Position ) ? "位置" : "色値";
 						status = $"{what}" + ( multiLine ? null : $" {txt} " ) + "をコピーしました。";
+						mainWin.WriteStatus( status, error, true );
 					}
-					mainWin.WriteStatus( status, error, true );
 				}
 				break;
 

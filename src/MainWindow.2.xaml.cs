@@ -399,21 +399,21 @@ namespace WinImage
                 ok = LoadAndReproduceStgs();
             // ReadArg comes after the settings are restored, so a handle or Stretch given on the command line is not overwritten by them.
             if (ok && First) ok = ReadArg();
-            if (!ok) {
-                // Closing here while still in the constructor ends this window, and Shutdown(1)
-                // ends the process with exit code 1 when argument parsing or settings loading has
-                // failed.
-                Close();
-                Application.Current.Shutdown(1);
-                return;
-            }
             // If a colour pick asks for Munsell while it is disabled, the user is asked whether to
-            // enable it. Answering No leaves ok false, but the constructor goes on.
-            if (!Stgs.MunsellEnabled && CArg.PickColorV.HasFlag(EColorV.Munsell)) {
+            // enable it. Answering No leaves ok false, which ends the run below.
+            if (ok && !Stgs.MunsellEnabled && CArg.PickColorV.HasFlag(EColorV.Munsell)) {
                 var msg = "マンセルは無効に設定されています。有効に変更しますか？";
                 ok = MsgBoxB.MBox(msg, CMy.Name, MsgBoxB.MBBtns.YesNo,
                     MsgBoxB.MBImage.Question) == MsgBoxB.MBResult.Yes;
                 if (ok) Stgs.MunsellEnabled = true;
+            }
+            if (!ok) {
+                // Closing here while still in the constructor ends this window, and Shutdown(1)
+                // ends the process with exit code 1 when argument parsing or settings loading has
+                // failed, or Munsell was not enabled.
+                Close();
+                Application.Current.Shutdown(1);
+                return;
             }
 
             SetForeBack();
@@ -747,7 +747,6 @@ namespace WinImage
                 Stgs.MakeColor.Show = MakeColor.IsVisible;
                 MakeColor.CloseRequest = 1;
                 MakeColor.Close();
-                MakeColor = null;
             }
             WinTest.CloseAll(-1, null);
             PcDirect?.Close();
@@ -774,6 +773,7 @@ namespace WinImage
                     CMy.Error = true;
                 }
             }
+            MakeColor = null;   // SaveStgs の後（パレットと LsShowDate の整理）
             // The last non-first window closes the hidden first window, which then ends the
             // application.
             if (!First) MainWin0.Close();

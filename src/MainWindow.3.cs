@@ -707,8 +707,8 @@ namespace WinImage
                     // 保存値は Direct なら画面全体、他は独立ウィンドウのサイズで換算して Polyline に加える
                     var cmi = lmi[j];
                     (x, y) = (cmi.X, cmi.Y);
-                    if (!isPcd) { mw.PosWinImg(ref x, ref y, ref x1, ref y1); 
-                        if (DpiScaling) { x = DpiUnS(x); y = DpiUnS(y); } }
+                    if (!isPcd) mw.PosWinImg(ref x, ref y, ref x1, ref y1);
+                    if (DpiScaling) { x = DpiUnS(x); y = DpiUnS(y); }
                     var point = new Point { X = x, Y = y };
                     pl.Points.Add(point);
                 }

@@ -446,7 +446,7 @@ namespace WinImage {
 			// can test it.
 			if (!SaveStgsExit) { error = null; return; }
 			Stgs.LoadSave(this, load: false);
-			ref Rect wr = ref MoniInfo.RectMoni;
+			ref Rect wr = ref MoniInfo.RectWork;
 			// The color-only commands show no capture window, so its bounds and target data are
 			// not written over.
 			if (CArg.Cmd != ECmd.MakeColor && CArg.Cmd != ECmd.PickColor) {

@@ -311,8 +311,9 @@ public partial class MainWindow
                     // RGB value.
                     var bgX = !string.IsNullOrEmpty(bg) ? bg switch
                         { "D" or "C" => EMoniBgColor.Default, "P" => EMoniBgColor.Pixel, "S" => EMoniBgColor.Specify, _ => EMoniBgColor.None } : EMoniBgColor.Default;
+                    int bgRgb = moni.BgColorRgb;
                     if (!string.IsNullOrEmpty(bg) && bgX == EMoniBgColor.None) {
-                        if (MakeColor.ColorText(bg, EMakeColorRgb.None, out var _, false).MO == null)
+                        if (!ParseColor(bg, ref bgRgb))
                             goto ErrX;
                     }
                     if (!Ftxt(FGet(a, 7), out var _, out _)) goto ErrX;
@@ -337,9 +338,8 @@ public partial class MainWindow
                     if (moni.BgColor != bgX)
                         moni.BgColor = bgX;
                     if (bgX == EMoniBgColor.None) {
-                        var mc = MakeColor.ColorText(bg!, EMakeColorRgb.None, out var _, false).MO;
                         // The alpha byte is dropped; transparency comes only from BgOpacity.
-                        if (mc != null) moni.BgColorRgb = mc.Value.Color.ToArgb() & 0xffffff;
+                        moni.BgColorRgb = bgRgb;
                         moni.BgColor = EMoniBgColor.Specify;
                     }
                     if (Ftxt(FGet(a, 7), out var f6, out _)) moni.BgOpacity = f6;
@@ -535,9 +535,7 @@ public partial class MainWindow
             tbPick.HorizontalAlignment = moni.HoriAlgn;
             tbPick.VerticalAlignment = moni.VertAlgn;
             tbPick.Margin = moni.Margin;
-            // The font scale is always read from the colour monitor, even when the measure monitor
-            // is being set.
-            tbPick.FontSize = SystemFonts.MenuFontSize * Stgs.ColorMoni.FontSize;
+            tbPick.FontSize = SystemFonts.MenuFontSize * moni.FontSize;
 
             // With no background mode, the layout is still applied but the brushes are left
             // unchanged.

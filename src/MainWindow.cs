@@ -597,7 +597,7 @@ namespace WinImage
                                 mb.CanClose = CanClose(() =>
                                 {
                                     StgsQrBar.TrimStr = mb.TBox;
-                                    SetQrBarMarginTrim();
+                                    SetQrBarMarginTrim(mb.Mb);
                                     return;
                                 });
                                 break;
@@ -722,7 +722,7 @@ namespace WinImage
                                     break;
                                 case EInput.QrBarTrim:
                                     StgsQrBar.TrimStr = "A";
-                                    SetQrBarMarginTrim();
+                                    SetQrBarMarginTrim(mb.Mb);
                                     break;
                                 case EInput.GiaBorder:
                                     SetGiaBdr($"{ColorVal(ciMeasLineColorDefault)}, {16d:G3}, {0.8:G3}");

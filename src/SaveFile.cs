@@ -192,7 +192,7 @@ namespace WinImage
 			FolderDialog.SelectedPath = pt;
 			if (FolderDialog.ShowDialog() != WForms.DialogResult.OK) return;
 
-			StgsSave.Dir = FolderDialog.SelectedPath;
+			TbFolder.Text = StgsSave.Dir = FolderDialog.SelectedPath;
 			SetRunDirText();
 		}
 		internal static void DisposeFolderDialogIf()

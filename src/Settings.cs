@@ -118,7 +118,7 @@ namespace WinImage
 		// 作成
 		[DataMember]	internal string	EncContent;
 		[DataMember]	internal ZXing.BarcodeFormat EncFormat = ZXing.BarcodeFormat.QR_CODE;
-		[DataMember]	internal int		EncWidth, EncHeight, EncMargin;
+		[DataMember]	internal int		EncWidth = 200, EncHeight = 200, EncMargin;
 		[DataMember]	internal EQrEcl	EncQrEcl;
 		[DataMember]	internal bool		EncEscape, EncGS1Format, EncNoPadding, EncPureBarcode;
 		[DataMember]	internal Point	EncLoc = new Point(double.NaN, 0);

@@ -441,6 +441,7 @@ namespace WinImage
                     case EHelp.MakeColor:
                         ShowHelpMBox2(eHelp);
                         break;
+                    case EHelp.Color:
                     case EHelp.PickColor:
                     case EHelp.PickColorArg:
                     case EHelp.Measure:

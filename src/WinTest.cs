@@ -410,6 +410,8 @@ namespace WinImage {
 
 		void OnInfoUpdate(object? sender, DataTransferEventArgs e) {
 			SetTextAndTitle();
+			if (Bdr.Background is SolidColorBrush br) Data.Argb = Util.ToArgb(br.Color);	// 白黒自動の縁はこの色による
+			SetEdge();
 		}
 
 		private void MenuFixColorClick(object sender, RoutedEventArgs e) {

@@ -54,10 +54,10 @@ namespace Library
 			} catch (Exception) { return false; }
 		}
 
-		/// <summary> ファイルを選択した状態でフォルダを開く </summary>
+		/// <summary> ファイルを選択した状態でフォルダを開く（ファイルが無ければフォルダだけ） </summary>
 		public static bool bOpenFolderSelect(string path)
 		{
-			if (!File.Exists(path) && !Directory.Exists(path)) return false;
+			if (!File.Exists(path) && !Directory.Exists(path)) return bOpenFolder(Path.GetDirectoryName(path));
 			try {
 				Process.Start("explorer.exe", "/select,\"" + path + "\"");
 				return true;

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Threading;
 using Library;
 using Xunit;
 
@@ -99,5 +101,28 @@ public class LibraryTests
         var rc = new NativeMethods.RECT { Left = left, Top = top, Right = left + 200, Bottom = top + 260 };
         Assert.Equal(moved, Util.bAdjustLocation(ref rc, work));
         Assert.Equal((x, y, 200, 260), (rc.Left, rc.Top, rc.Width, rc.Height));
+    }
+
+    // フォルダを開く: the folder of a file that is gone still opens; a missing folder does not.
+    // explorer.exe is a script on PATH here that writes down what it was asked to open.
+    [Fact]
+    public void OpenFolderSelectOpensTheFolderOfAMissingFile()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "WinImageOpen" + Guid.NewGuid().ToString("N"));
+        var log = Path.Combine(dir, "opened");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "explorer.exe"), $"#!/bin/sh\necho \"$@\" > {log}.tmp && mv {log}.tmp {log}\n");
+        File.SetUnixFileMode(Path.Combine(dir, "explorer.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        try {
+            Assert.False(Util.bOpenFolderSelect(Path.Combine(dir, "none", "a.png")));
+            Assert.True(Util.bOpenFolderSelect(Path.Combine(dir, "a.png")));
+            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(50);
+            Assert.Equal(dir, File.ReadAllText(log).Trim());
+        } finally {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(dir, true);
+        }
     }
 }
