@@ -237,7 +237,7 @@ namespace Library
 			thisProcess = thisProcessRelease ? Process.GetCurrentProcess() : thisProc;
 			ulong ubit;
 			NativeMethods.QueryUnbiasedInterruptTime(out ubit);
-			ubitStart = ubit - (uint)((DateTime.Now - thisProcess!.StartTime).TotalSeconds * 1e7);
+			ubitStart = ubit - (ulong)((DateTime.Now - thisProcess!.StartTime).TotalSeconds * 1e7);
 			int msec;
 			{
 				int c = 1;
@@ -297,7 +297,7 @@ namespace Library
 			Version nt = Environment.OSVersion.Version;
 			int verOS = nt.Major == 10 && nt.Build >= 22000 ? 11 : nt.Major;
 			Assembly? asm;
-			if (title == null || desc == null || conf == null || VersionDate == null) asm = Assembly.GetExecutingAssembly(); else asm = null;
+			asm = Assembly.GetExecutingAssembly();
 			if (title == null) title = ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(asm!, typeof(AssemblyTitleAttribute))).Title;
 			if (desc == null) desc = ((AssemblyDescriptionAttribute)Attribute.GetCustomAttribute(asm!, typeof(AssemblyDescriptionAttribute))).Description;
 			if (conf == null) conf = ((AssemblyConfigurationAttribute)Attribute.GetCustomAttribute(asm!, typeof(AssemblyConfigurationAttribute))).Configuration;
@@ -371,7 +371,7 @@ namespace Library
 			}
 			About.Icon = Icon_;
 			UpdateValue();	// 初回も更新させる
-			if (Interval_ > TimeSpan.Zero) tmUpdate!.Start();
+			if (Interval_ > TimeSpan.Zero) { tmUpdate!.Interval = Interval_; tmUpdate.Start(); }
 		}
 
 		/// <summary> ダイアログ作成時の初期化 </summary>
@@ -466,7 +466,7 @@ namespace Library
 			string? mainWnd = hMain == IntPtr.Zero ? null : ", Main window: 0x" + hMain.ToString("X");
 			uint[] gui = new uint[2];
 			bool guiOk = Util.GetGuiResourcesCount(ref gui);
-			bool ioOk = NativeMethods.GetProcessIoCounters(Process.GetCurrentProcess().Handle, out NativeMethods.IO_COUNTERS io);
+			bool ioOk = NativeMethods.GetProcessIoCounters(prc.Handle, out NativeMethods.IO_COUNTERS io);
 			string info =	"Started: " + prc.StartTime.ToString(csDate) + " (" + Util.SpanStr(elapsed, null, 2, false) + " ago)" + susp + "\r\n" +
 							$"CPU time: {Util.SpanStr(cpu, null, 2, false)} (user {user.TotalSeconds / cpu.TotalSeconds * 100:G3} %), " + "usage " + CpuPer(cpu, run) + since +
 							"\r\nPrivate: " + Byte(prc.PrivateMemorySize64) + ", Virtual: " + Byte(prc.VirtualMemorySize64) + ", WS: " + Byte(prc.WorkingSet64) + "\r\n" +
@@ -841,7 +841,7 @@ namespace Library
 		{
 			if (Stgs == null || Stgs.Directory == null || !Directory.Exists(Stgs.Directory)) return false;
 			string args = Stgs.Directory;
-			if (Stgs.Files != null) {
+			if (Stgs.Files != null && Stgs.Files.Length != 0) {
 				var path = Path.Combine(Stgs.Directory, Stgs.Files[0].Name!);
 				if (File.Exists(path)) args = "/select,\"" + path + "\"";
 			}

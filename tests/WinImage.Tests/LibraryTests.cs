@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Library;
 using Xunit;
@@ -123,6 +124,21 @@ public class LibraryTests
         } finally {
             Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(dir, true);
+        }
+    }
+
+    // About: texts given by the caller still leave the product and version to the assembly.
+    // Past them MakeFixed asks Windows for the processors, which is not here.
+    [Fact]
+    public void AboutMakeFixedWithAllTextsGivenReadsTheAssembly()
+    {
+        var vd = typeof(AboutD).GetField("VersionDate", BindingFlags.NonPublic | BindingFlags.Static);
+        vd.SetValue(null, new DateTime(2024, 1, 2));
+        try {
+            var ex = Record.Exception(() => AboutD.MakeFixed("title", "desc", "conf"));
+            Assert.False(ex is ArgumentNullException or NullReferenceException, ex?.ToString());
+        } finally {
+            vd.SetValue(null, null);
         }
     }
 }
