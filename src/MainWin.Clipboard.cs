@@ -259,9 +259,10 @@ namespace WinImage {
                     WinImg.Source = bmpI;
 
                     // The same stream is read a second time for the System.Drawing copy, so it
-                    // must be rewound after the WPF decoder has read it.
+                    // must be rewound after the WPF decoder has read it. That image needs its
+                    // stream open, so a copy that does not is kept.
                     st.Seek(0, SeekOrigin.Begin);
-                    BmpLast = (SrcDc.Bitmap)SrcDc.Image.FromStream(st);
+                    using (var img = SrcDc.Image.FromStream(st)) { BmpLast = new SrcDc.Bitmap(img); }
                     RectBmp = Stgs.RectBmp;
                     RectBmpPos = Stgs.RectBmpPos;
                     st.Close();

@@ -379,9 +379,10 @@ namespace WinImage
 			double magn = SctWinImg.ScaleX;
 			double ang = RtWinImg.Angle;
 			double scl1 = !mag && rot ? magn : 1d;
+			double scl1Y = !mag && rot ? SctWinImg.ScaleY : 1d;
 			double ang1 = mag && !rot ? ang : 0d;
 			BitmapSource? bs = (BitmapSource)WinImg.Source;
-			if (scl1 != 1d) { // 回転のみ適用は、拡大を仮に解除してレンダリング
+			if (scl1 != 1d || scl1Y != 1d) { // 回転のみ適用は、拡大を仮に解除してレンダリング
 				SctWinImg.ScaleX = 1d;
 				SctWinImg.ScaleY = 1d;
 			}
@@ -410,9 +411,9 @@ namespace WinImage
 				rtbmp.Render(dv);
 			}
 			rtbmp.Render(WinImg);
-			if (scl1 != 1d) {   // 回転のみ適用時、拡大を仮に解除してレンダリングによるその戻し
+			if (scl1 != 1d || scl1Y != 1d) {   // 回転のみ適用時、拡大を仮に解除してレンダリングによるその戻し
 				SctWinImg.ScaleX = scl1;
-				SctWinImg.ScaleY = scl1;
+				SctWinImg.ScaleY = scl1Y;
 			}
 			if (ang1 != 0d)  // 拡大のみ適用時、回転を仮に解除してレンダリングによるその戻し
 				RtWinImg.Angle = ang1;
@@ -712,7 +713,7 @@ namespace WinImage
 		private void RestoreFixPos()
 		{
 			bool fbp = FixBtPos.Fixed;
-			MinWidth = FixBtPos.WinWidth;
+			MinWidth = fbp ? FixBtPos.WinWidth : MinWidthDef;
 			WrPanel.Width = fbp ? FixBtPos.WrapPanelWidth : double.NaN;
 			WrPanel.HorizontalAlignment = fbp ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
 			MenuFixPos.IsChecked = fbp;

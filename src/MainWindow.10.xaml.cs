@@ -258,16 +258,15 @@ namespace WinImage {
 						break;
 					}
 					int x = va[0], y = va[1], rw = va[2], rh = va[3];
-					// Zero width or height passes these checks, so an empty rectangle can reach
-					// TrimImg.
+					// Zero width or height is rejected, so an empty rectangle never reaches TrimImg.
 					if (x < 0 || x > w) {
 						err = "X 位置が不正です。";
 					} else if (y < 0 || y > h) {
 						err = "Y 位置が不正です。";
-					} else if (rw < 0 || rw > w - x) {
-						err = (rw < 0 ? "幅" : "幅、または、X 位置") + "が不正です。";
-					} else if (rh < 0 || rh > h - y) {
-						err = (rh < 0 ? "高さ" : "高さ、または、Y 位置") + "が不正です。";
+					} else if (rw <= 0 || rw > w - x) {
+						err = (rw <= 0 ? "幅" : "幅、または、X 位置") + "が不正です。";
+					} else if (rh <= 0 || rh > h - y) {
+						err = (rh <= 0 ? "高さ" : "高さ、または、Y 位置") + "が不正です。";
 					} else {
 						rc = new Int32Rect(x, y, rw, rh);
 					}

@@ -435,10 +435,10 @@ namespace WinImage
                             Height = CArg.Height;
                         }
                         Win.POINT pt;
-                        // The window centre picks the monitor that holds the window. For example,
-                        // Left 100 and Width 400 give X = 300.
-                        pt.X = (int)(Left + Width / 2);
-                        pt.Y = (int)(Top + Height / 2);
+                        // The window centre, in pixels, picks the monitor that holds the window. For
+                        // example, Left 100 and Width 400 give X = 300, or 450 at a DPI scale of 1.5.
+                        pt.X = (int)((Left + Width / 2) * MoniInfo.DpiScale);
+                        pt.Y = (int)((Top + Height / 2) * MoniInfo.DpiScale);
                         MoniInfo = Library.Util.MoniInfo.MoniInfoPoint(ref pt);
                     }
                     break;

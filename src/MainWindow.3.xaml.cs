@@ -211,7 +211,7 @@ namespace WinImage {
 									if (!Int32.TryParse(cs[ i ].NormalizeString(), out Int32 n)) { ShowEr(ERR); return false; }
 									switch (i) {
 										case 0: isOk = n >= rc.Left; break;
-										case 1: isOk = n > rc.Top; break;
+										case 1: isOk = n >= rc.Top; break;
 										// Width must be positive, smaller than the work area and
 										// end left of its right edge, e.g. a left of 100 with a
 										// work area ending at 1920 allows widths up to 1819.

@@ -479,7 +479,7 @@ namespace WinImage
             c.lsWin = lsWindow;
 
             LsWinHandle = c.child ? TgtHWnd : IntPtr.Zero;
-            c.pcDirect = new WindowInteropHelper(PcDirect).Handle;
+            c.pcDirect = PcDirect != null ? new WindowInteropHelper(PcDirect).Handle : IntPtr.Zero;
 
             // 列挙
             if (!c.child) NativeMethods.EnumWindows(c.ajs, 0);

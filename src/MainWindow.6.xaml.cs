@@ -179,6 +179,11 @@ namespace WinImage
 							if(err != null) WriteStatus("重なり調査: "+err,false,true);
 						}
 					}
+					if(tLs.Count == 0)
+					{
+						error = "対象のウインドウを見つけられません。";
+						return null;
+					}
 					// The window that is furthest back in the list becomes the one the back plate
 					// is laid under.
 					hWnd = tLs[tLs.Count-1].hWnd;
@@ -235,17 +240,16 @@ namespace WinImage
 
 					int tTrim;
 
-					// The panel rectangle is clipped to the monitor. Because RECT Width and Height
-					// are set after Left and Top are moved, a left cut shifts Left and keeps the
-					// full width, and the right-side cut then shortens it again.
+					// The panel rectangle is clipped to the monitor. A left or top cut shortens
+					// the width or height by the same amount, so the far edge stays in place.
 					tTrim = tRM.Left - tRB.Left;
-					if(tTrim > 0) { tRP.Left += tTrim;		tRP.Width = tRB.Width; }
+					if(tTrim > 0) { tRP.Left += tTrim;		tRP.Width = tRB.Width - tTrim; }
 
 					tTrim = tRB.Right - tRM.Right;
 					if(tTrim > 0) { tRP.Width -= tTrim; }
 
 					tTrim = tRM.Top - tRB.Top;
-					if(tTrim > 0) { tRP.Top += tTrim;		tRP.Height = tRB.Height; }
+					if(tTrim > 0) { tRP.Top += tTrim;		tRP.Height = tRB.Height - tTrim; }
 
 					tTrim = tRB.Bottom - tRM.Bottom;
 					if(tTrim > 0) { tRP.Height -= tTrim; }
@@ -304,11 +308,11 @@ namespace WinImage
 
 			// ビットマップを出力ウインドウから作る
 			Bitmap tSrc = GetWindowBitmapBody(hWnd,capture,ref rcBmp,out error);
-			if(error != null) return null;
 
 			if(TgtDesktop && !tScreen
 				&& (capture == 0 || capture == ECapture.CopyFromScreen))
 				HideAll(false,true,true);	//窓
+			if(error != null) { if(tPrintedBack) BackPlate.Hide(); return null; }
 
 			//非アクティブウインドウの枠を描く、または取り除く
 			if(!TgtDesktop && !fore && Capture != ECapture.PrintWindow
@@ -637,9 +641,9 @@ namespace WinImage
 				//右マージン
 				for(ii=0;ii<rRight;ii++)
 				{
-					// For ii = 0 this is tW - rRight - 1, one column inside the right margin, so
-					// the right side is probed one pixel further in than the left side.
-					int tX = tW-rRight+ii-1;
+					// For ii = 0 this is tW - rRight, the innermost column of the right margin,
+					// as on the left side.
+					int tX = tW-rRight+ii;
 					continued = false;
 					for(jj=0;jj<tH;jj+=step)
 					{
@@ -665,7 +669,7 @@ namespace WinImage
 				//下マージン
 				for(jj=0;jj<rBot;jj++)
 				{
-					int tY = tH-rBot+jj-1;
+					int tY = tH-rBot+jj;
 					continued = false;
 					for(ii=0;ii<tW;ii+=step)
 					{

@@ -57,8 +57,8 @@ namespace WinImage
             // MouseMove on this control, and without the flag each move would start a nested drag.
             DragDropping = true;
             // The string is passed through the wrapper DoDragDrop, which turns off drops on the
-            // app's own text boxes for the length of the drag.
-            DoDragDrop(SpStatus, str, DragDropEffects.Copy);
+            // app's own text boxes for the length of the drag. A failed drag is ignored here.
+            try { DoDragDrop(SpStatus, str, DragDropEffects.Copy); } catch { }
             DragDropping = false;
         }
 
@@ -551,8 +551,8 @@ namespace WinImage
             if (hide)
             {
                 // A failed pass rebuilds LsHide from empty and is retried at most 3 more times.
-                // Windows already shifted are skipped on the retry because their new position
-                // fails the visibility check.
+                // Windows already shifted are put back first, so the retry records them afresh
+                // with their own taskbar state.
                 LsHide.Clear();
                 try
                 {
@@ -583,6 +583,7 @@ namespace WinImage
                     if (HideAllCount >= 3)
                         return;
                     ++HideAllCount;
+                    HideAllBody(false, winTest, false);
                     HideAllBody(hide, winTest, active);
                     return;
                 }
@@ -845,15 +846,15 @@ namespace WinImage
             }
 
             // Drops on the app's own input fields are turned off during the drag so dragged data
-            // does not land on the fields it came from. Errors from the drag are swallowed, and
-            // drop is always turned back on.
+            // does not land on the fields it came from. Drop is always turned back on, and errors
+            // from the drag are passed on to the caller.
             SetAllow(false);
             DragDropEffects effects = DragDropEffects.None;
             try
             {
                 effects = DragDrop.DoDragDrop(src, data, dde);
             }
-            catch {}
+            catch { SetAllow(true); throw; }
             SetAllow(true);
             return effects;
         }
