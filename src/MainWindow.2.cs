@@ -323,7 +323,7 @@ namespace WinImage
 										modkeys == ModifierKeys.Control	? ciMoveCtrl :
 										modkeys == ModifierKeys.None	? 1 : 0 );
 					if ( offsetXY == 0 )
-						break;
+						return;
 					
 					NativeMethods.POINT curPos;
 					if ( !NativeMethods.GetCursorPos( out curPos ) )

@@ -351,8 +351,8 @@ namespace WinImage
                     (sclWd, sclHi) = (wdWin / wdPx, hiWin / hiPx);
                     // With Uniform, the side that reaches its limit first sets one common factor.
                     // For example, a 200x100 bitmap shown in 300x300 gives factors 1.5 and 3, and
-                    // 1.5 is used.
-                    var rsl = (wdPx / hiPx) < (wdWin / hiWin) ? sclWd : sclHi;
+                    // 1.5 is used; UniformToFill fills both sides and uses 3.
+                    var rsl = WinImg.Stretch == Stretch.Uniform ? Math.Min(sclWd, sclHi) : Math.Max(sclWd, sclHi);
                     x1 *= rsl; y1 *= rsl; x2 *= rsl; y2 *= rsl;
                     return;
             // Any other Stretch value is not expected and throws.

@@ -118,7 +118,7 @@ namespace WinImage {
         "測長結果は次の通りでした。\n" +
         "位置 " + V(Stgs.MeasLastX2 * Stgs.MeasCoefXA + Stgs.MeasCoefXB) + "," + V(Stgs.MeasLastY2 * Stgs.MeasCoefYA + Stgs.MeasCoefYB) +
         "、長さ " + V(userDist) + "、ΔX " + V(userDx) + "、ΔY " + V(userDy) + "\n" +
-        $"画素単位: 位置 {Stgs.MeasLastX1},{Stgs.MeasLastY1}、長さ {pixDist:0.#}、ΔX {dxp}、ΔY {dyp}" + "\n\n" +
+        $"画素単位: 位置 {Stgs.MeasLastX2},{Stgs.MeasLastY2}、長さ {pixDist:0.#}、ΔX {dxp}、ΔY {dyp}" + "\n\n" +
         "入力書式は「長さ、単位、XY」です。XY は縮尺が横向きの場合は X、縦向きは Y、他の場合は XY または空白にします。" + 
         "例えば「10, km, X」は、横向きの縮尺 10 km の指定です。単位を除いて半全角、大小文字の区別はありません。";
       MBDlgOnBtClick onBtClick = (mb, sndr, ea) => {

@@ -263,8 +263,8 @@ namespace WinImage {
 				case Stretch.Uniform:
 				case Stretch.UniformToFill:
 					// Uses whichever axis limits the fit: e.g. a 200×100 rect in a 400×400 element
-					// gives 2 < 1 false, so ratio 100/400 = 0.25.
-					double ratio = wRect / hRect < wImg / hImg ? wRect / wImg : hRect / hImg;
+					// gives ratio 200/400 = 0.5 with Uniform, and 100/400 = 0.25 with UniformToFill.
+					double ratio = WinImg.Stretch == Stretch.Uniform ? Math.Max(wRect / wImg, hRect / hImg) : Math.Min(wRect / wImg, hRect / hImg);
 					px *= ratio;
 					py *= ratio;
 					break;

@@ -376,7 +376,7 @@ public partial class MainWindow
         var cm = Stgs!.ColorMoni;
         var cv = ColorMoniValue();
         var rgb = cv & EColorV.RgbMask;
-        if (rgb == 0 || cv.HasFlag(EColorV.AllMask)) { // 明確に指定されていない
+        if (rgb == 0 || !cv.HasFlag(EColorV.AllMask)) { // 明確に指定されていない
             cm.ValueNotAll = cv; if (rgb == 0) rgb = EColorV.RgbHex; cm.ValueRgbAll = rgb;
         }
         // Only the header bits of hdr are kept; the display items come from the stored RGB form
