@@ -470,8 +470,7 @@ namespace WinImage
       if( mainWin != null)
         MainWin = mainWin;
       // During a mouse drag, the update is delayed until the button is released. Only the latest
-      // (pix, name) in Timer.Tag is applied. The handler keeps the mainWin from the first call
-      // that created the timer.
+      // (pix, name) in Timer.Tag is applied, to the MainWin of the latest call.
       if( delayMouse) // マウスドラッグ中だったらすぐまたドラッグになる
       {
         if( Timer == null)
@@ -484,7 +483,7 @@ namespace WinImage
               return;
             Timer.Stop();
             (int pix1, string name1) = ((int, string)) Timer.Tag;
-            SetTopItem( mainWin, pix1, name1, false); // 次の ＠ へ
+            SetTopItem( null, pix1, name1, false); // 次の ＠ へ
           };
         }
         Timer.Stop();
@@ -932,8 +931,7 @@ namespace WinImage
         item.Munsell = mh != null ? mh.ToString() : null;
         item.MH = mh != null ? new CCellMunH( mh.H) : null;
         item.MV = mh != null ? new CCellFloat( "0.#"){ V=mh.V} : null;
-        // Unlike NewLVItem, this does not clamp a negative chroma to 0.
-        item.MC = mh != null ? new CCellFloat( "0.#"){ V=mh.C} : null;
+        item.MC = mh != null ? new CCellFloat( "0.#"){ V=mh.C < 0 ? 0 : mh.C} : null;
       }
       CollectionViewSource.GetDefaultView( LVItems).Refresh();
     }
@@ -952,9 +950,9 @@ namespace WinImage
           return;
         }
         // Input is "ID, name[, info]", split on ASCII, ideographic or full-width commas. The info
-        // field is everything after the second separator only up to the next one. The name was
+        // field is everything after the second separator, commas included. The name was
         // pre-filled with commas replaced by "；" so it splits cleanly.
-        var ss = mb.TbMsg.Text.Trim().Split( new[]{ ',', '、', '，'});
+        var ss = mb.TbMsg.Text.Trim().Split( new[]{ ',', '、', '，'}, 3);
         int cnt = ss.Length;
         if( cnt < 2)
         {
@@ -1047,8 +1045,12 @@ namespace WinImage
               return;
             }
           }
-          lsUserD.Add( new CColor
-            { Argb=argb, Name=name, Info=cnt > 2 ? ss[ 2] : null, Dict=ceD});
+          // The item's own entry in the same dictionary is changed in place; otherwise one is
+          // added.
+          int idx = item.Dict == sD ? lsUserD.FindIndex( c => c.Argb == argb && c.Name == item.Name) : -1;
+          var cNew = new CColor
+            { Argb=argb, Name=name, Info=cnt > 2 ? ss[ 2] : null, Dict=ceD};
+          if( idx == -1) lsUserD.Add( cNew); else lsUserD[ idx] = cNew;
         }
         // Setting Date together with the data lets MainWindow notice the change. Tooltips in every
         // main window are updated.

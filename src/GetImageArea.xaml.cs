@@ -404,8 +404,9 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     // hook.
     if (kr) SetKeepRatio(false, false, false);
     if (wi== he) {  // 現在正方形であり、
-      // A square that was never saved by this method has nothing to go back to.
-      if (zq.Width== 0) return;
+      // A square that was never saved by this method has nothing to go back to; the ratio released
+      // above is kept again.
+      if (zq.Width== 0) { if (kr) SetKeepRatio(true, false, false); return; }
       // Only one side is restored: the one that differs from the saved size is set back.
       if (wi== zq.Width || he== zq.Height) { // 保存した値と同じなら、元に戻す
         if (wi== zq.Width) Height= zq.Height+ th+ (StgsGia.ShowButton? cdGdButtonHeight: 0);
@@ -415,6 +416,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
           SetKeepRatio(true, false, false);
         }
       }
+      else if (kr) SetKeepRatio(true, false, false);
     }
     else {  // 正方でなければ、現値を保存して正方とし、
       zq.Width= wi;

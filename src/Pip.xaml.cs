@@ -786,7 +786,10 @@ namespace WinImage
                     pip.StImg.ScaleY = 1;
                     pip.RtImg.Angle = 0;
 
-                    UpdateItem (item);
+                    // Without a new capture UpdateItem leaves the title, which still shows the
+                    // synced mark.
+                    if (!UpdateItem (item))
+                        pip.Title = TitleStr(item);
                 }
             }
         }
