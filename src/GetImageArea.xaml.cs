@@ -536,7 +536,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   internal static void SetInputPos(MsgBoxB mb) {
     // The box is placed far off screen until its position is chosen when rendered, so it does not
     // flash at a default place.
-    mb.Top= 20_000;  // 表示位置を決めるまで画面外に置く
+    mb.Top= cdOutScreen;  // 表示位置を決めるまで画面外に置く
     void onshow(object? s1, EventArgs e1) { SetDialogLoc(mb, mb.Data.Owner, StgsGia.InputPos); }
     // The position at closing becomes the next position for this input box and for other common
     // dialogs.

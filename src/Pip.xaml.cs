@@ -430,10 +430,10 @@ namespace WinImage
                 },
                 Pos = owner is Pip ? (MsgBoxB.MBDlg)(mb =>
                     {
-                        // The box starts far off screen, at Top = 20000. It is placed by
+                        // The box starts far off screen, at Top = cdOutScreen. It is placed by
                         // SetDialogLoc only after its first render, so it is never seen at its
                         // default position.
-                        mb.Top = 20000;
+                        mb.Top = MainWindow.cdOutScreen;
                         mb.ContentRendered +=  (s1, e1) => { MainWindow.SetDialogLoc (mb, mb.Data.Owner, StgsPip.InfoPos); };
                         mb.Closing += (s1, e1) =>
                         {
@@ -596,7 +596,7 @@ namespace WinImage
                 MsgImg = MsgBoxB.MBImage.None,
                 Pos = new MsgBoxB.MBDlg(mb =>
                     {
-                        mb.Top = 20000;
+                        mb.Top = MainWindow.cdOutScreen;
                         mb.ContentRendered += (s1, e1) => { MainWindow.SetDialogLoc(mb, mb.Data.Owner, StgsPip.InputPos); };
                         mb.Closing += (s1, e1) =>
                         {
