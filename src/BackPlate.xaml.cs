@@ -66,9 +66,9 @@ namespace WinImage
             }
 
             // OR keeps the existing style bits and adds only the tool-window flag.
-            flag |= unchecked((uint)(
+            flag |= (
                     Library.NativeMethods.WS_EX_TOOLWINDOW     // ALT+TABから追い出せる
-                 )); // タスクスイッチから消える
+                 ); // タスクスイッチから消える
             _ = Library.NativeMethods.SetWindowLongPtr(Handle, Library.NativeMethods.GWL_EXSTYLE, flag);
 
             er = Library.Util.sWin32Error();
@@ -90,7 +90,7 @@ namespace WinImage
 
         internal void Lay(IntPtr hWnd, out string error)
         {
-            var rc = Library.Util.WindowRECT(hWnd, out var hWndR, out error);
+            var rc = Library.Util.WindowRECT(hWnd, out _, out error);
             if (error != null) return;
 
             Lay(hWnd, rc, out error);

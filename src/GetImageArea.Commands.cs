@@ -162,8 +162,7 @@ partial class GetImageArea: Window {
         else SetKeepRatio(!StgsGia.KeepRatio, true);
         break;
       case Key.I:
-        var msg= mod== ModifierKeys.Shift? "縦横比\r\n"+ AspectRatioStr(): (object)true;
-        UpdateInfo(msg);
+        UpdateInfo(mod== ModifierKeys.Shift? "縦横比\r\n"+ AspectRatioStr(): true);
         break;
       case Key.M:
         string? msgM= null;

@@ -65,7 +65,7 @@ partial class GetImageArea: Window {
       // サイズ変更中は縦横の比を維持する
       var thatw= StgsGia.BdrThickness* 2;
       var hebt= StgsGia.ShowButton? cdGdButtonHeight: 0;
-      var pos= (NativeMethods.WINDOWPOS)Marshal.PtrToStructure(lParam, typeof(NativeMethods.WINDOWPOS))!;
+      var pos= Marshal.PtrToStructure<NativeMethods.WINDOWPOS>(lParam);
       // Position-only changes keep the same size and are left unchanged.
       if (pos.cx== ActualWidth && pos.cy== ActualHeight) return;
       switch (Sizing) {

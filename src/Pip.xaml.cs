@@ -353,14 +353,13 @@ namespace WinImage
                         : $"{$"画像サイズ：{img.PixelWidth} x {img.PixelHeight}、"
                         }PIP 位置：{pip!.LocStr()}\r\n"));
 
-                string msg =
+                return
                     (errStr
                     + getStr
                     + mag
                     + $"本体画像に同期：{syncStr}"
                     + $"PIP 初回表示：{Util.DateAgoStr(item.Date, now, false)}{syncWk}"
                     );
-                return msg;
             }
 
             /// <summary>
@@ -477,8 +476,7 @@ namespace WinImage
             {
                 if (item.Sync && item.Pip != null)
                 {
-                    bool upd = UpdateItem(item);
-                    if (upd)
+                    if (UpdateItem(item))
                         cnt++;
                 }
             }

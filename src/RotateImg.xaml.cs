@@ -76,7 +76,6 @@ namespace WinImage {
 		internal RotateImg(MainWindow mw) {
 			InitializeComponent();
 			StgsRot = mw.StgsRot;
-			_ = GrTicks.Children.Count;
 			MainWin = mw;
 			Owner = mw;
 			Title = "画像回転" + (mw.Number == 0 ? null : $"{mw.Number}");
@@ -114,7 +113,7 @@ namespace WinImage {
 			SetScale();
 			double ang = MainWin.RtWinImg.Angle;
 			SlAngle.Value = ang;
-			TbAngle.Text = $"{ang.ToString(csFmtAngle)}";
+			TbAngle.Text = ang.ToString(csFmtAngle);
 			SetBtApplyCancelIsEnabled(ang);
 			IgnoreEvent = ignEvnt;
 		}
@@ -375,7 +374,7 @@ namespace WinImage {
 			SlAngle.Minimum = scl360 ? 0 : -180;
 			SlAngle.Maximum = scl360 ? 360 : 180;
 			SlAngle.Value = slval;
-			TbAngle.Text = $"{slval.ToString(csFmtAngle)}";
+			TbAngle.Text = slval.ToString(csFmtAngle);
 
 			SetTbAngleBgAndInfo(false, null);		// SlAngle.Value 変更による TbAngle 更新に対応
 
@@ -394,8 +393,7 @@ namespace WinImage {
 			double multi = MainWin.WheelMulti();
 			// Clamped to the slider range so a large wheel delta stops at the end of the scale
 			// instead of wrapping.
-			double sliderAngle = Min(Max(SlAngle.Value + e.Delta * multi, SlAngle.Minimum), SlAngle.Maximum);
-			SlAngle.Value = sliderAngle;
+			SlAngle.Value = Min(Max(SlAngle.Value + e.Delta * multi, SlAngle.Minimum), SlAngle.Maximum);
 
 			e.Handled = true;
 		}
@@ -458,7 +456,7 @@ namespace WinImage {
 				IgnoreEvent = true;
 
 				if (tb) {
-					TbAngle.Text = $"{ang.ToString(csFmtAngle)}";
+					TbAngle.Text = ang.ToString(csFmtAngle);
 					SetTbAngleBgAndInfo(false, null);		// 入力中の値の補正に対応
 				}
 				if (sl)
@@ -473,7 +471,7 @@ namespace WinImage {
 		protected override void OnSourceInitialized(EventArgs e) {
 			base.OnSourceInitialized(e);
 			Magnify.SetControlBox(this);
-			((HwndSource)PresentationSource.FromVisual(this)).AddHook(new HwndSourceHook(WndHook));
+			((HwndSource)PresentationSource.FromVisual(this)).AddHook(WndHook);
 		}
 
 		/// <summary>
