@@ -18,10 +18,10 @@ partial class GetImageArea: Window {
     if (sender is MenuItem mit && mit.Tag is EGiaAnimate val) {
       // None and Every replace all flags; Shift with either selects every condition flag except
       // Restore. Other items toggle their own flag and drop Every.
-      var bln= val is EGiaAnimate.None or EGiaAnimate.Every;
-      ref var ugfAni= ref StgsGia.Animate;
-      ugfAni= bln? mod== ModifierKeys.Shift? EGiaAnimate.First| EGiaAnimate.Far| EGiaAnimate.Small| EGiaAnimate.Out| EGiaAnimate.Elapse: 
-             val: ugfAni& ~EGiaAnimate.Every^ val;
+      var noneOrEvery= val is EGiaAnimate.None or EGiaAnimate.Every;
+      ref var animate= ref StgsGia.Animate;
+      animate= noneOrEvery? mod== ModifierKeys.Shift? EGiaAnimate.First| EGiaAnimate.Far| EGiaAnimate.Small| EGiaAnimate.Out| EGiaAnimate.Elapse: 
+             val: animate& ~EGiaAnimate.Every^ val;
       SetMenuAnim(false);
     }
     else if (sender== MenuClose) { MenuAnim.IsSubmenuOpen= false; ContextMenu!.IsOpen= false; }
@@ -69,17 +69,17 @@ partial class GetImageArea: Window {
   /// <param name="tip">真ならチップを設定する</param>
   internal void SetMenuAnim(bool tip) {
     var ani= StgsGia.Animate;
-    bool bln= ani== EGiaAnimate.None;
-    bool alo= !bln&& ani.HasFlag(EGiaAnimate.Every);
+    bool none= ani== EGiaAnimate.None;
+    bool every= !none&& ani.HasFlag(EGiaAnimate.Every);
     // When None or Every is set, the individual condition items are shown unchecked.
-    bool rad= bln|| alo;
+    bool noneOrEvery= none|| every;
     ItemCollection? itms= MenuAnim.Items;
     for (int i= 0; i< itms.Count; i++) { if (itms[i] is MenuItem itm) {
       if (itm.Tag is EGiaAnimate val) {
         itm.IsChecked= val switch {
-          EGiaAnimate.Every=> alo,
-          EGiaAnimate.None=> bln,
-          _=> rad? false: ani.HasFlag(val) };
+          EGiaAnimate.Every=> every,
+          EGiaAnimate.None=> none,
+          _=> noneOrEvery? false: ani.HasFlag(val) };
         if (tip) {
           string? s=null;
           switch (val) {

@@ -20,21 +20,21 @@ public partial class GetImageArea: Window {
     // Minimums are cleared first so the size change below is not blocked by the minimum for the
     // old thickness.
     SetMinSize(true);
-    var dsab= StgsGia.BdrThickness- Border0.BorderThickness.Left;
-    var dsabw= dsab+ dsab;
+    var delta= StgsGia.BdrThickness- Border0.BorderThickness.Left;
+    var delta2= delta+ delta;
     Border0.BorderThickness= new Thickness(StgsGia.BdrThickness);
 
-    var zt= StgsGia.BdrThickness;
+    var th= StgsGia.BdrThickness;
     // With the button strip, the bottom resize edge is 8 pixels instead of the border thickness.
-    WinChrome.ResizeBorderThickness= StgsGia.ShowButton? new Thickness(zt, zt, zt, 8): new Thickness(zt); // ボタン部があれば変更
+    WinChrome.ResizeBorderThickness= StgsGia.ShowButton? new Thickness(th, th, th, 8): new Thickness(th); // ボタン部があれば変更
     
     // The window grows by the change in thickness on every side, so the image area stays at the
     // same screen position and size; for example 2 to 5 moves left and up by 3 and adds 6 to width
     // and height.
-    Left-= dsab;
-    Top-= dsab;
-    Width= ActualWidth+ dsabw;
-    Height= ActualHeight+ dsabw;
+    Left-= delta;
+    Top-= delta;
+    Width= ActualWidth+ delta2;
+    Height= ActualHeight+ delta2;
     SetMinSize();
   }
   #endregion

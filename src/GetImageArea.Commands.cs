@@ -46,19 +46,19 @@ partial class GetImageArea: Window {
   private void GiaPreviewKeyDown(object sender, KeyEventArgs e) {
     var key= e.Key;
     var mod= Keyboard.Modifiers;
-    var ed= (key>= Key.D0 && key<= Key.D9);
-    var sq= (key>= Key.NumPad0 && key<= Key.NumPad9);
-    if (ed || sq) {
+    var digit= (key>= Key.D0 && key<= Key.D9);
+    var numPad= (key>= Key.NumPad0 && key<= Key.NumPad9);
+    if (digit || numPad) {
       // Number keys on the main row and the keypad both select memory slot 0 to 9.
-      var idx= key- (ed? Key.D0: Key.NumPad0);
+      var idx= key- (digit? Key.D0: Key.NumPad0);
       Memory(mod, idx);
       e.Handled= true;
       return;
     }
     // One key step is one device pixel in units; 1 is used when no scale is known.
-    var vd= MainWindow.DpiScaleV; if (vd== 0) vd= 1;
+    var step= MainWindow.DpiScaleV; if (step== 0) step= 1;
     var th= StgsGia.BdrThickness;
-    ref var rargc= ref MoniInfo.RectMoni;
+    ref var moni= ref MoniInfo.RectMoni;
     switch (key) {
       case Key.O: case Key.Return:
         GiaResult= true; Close(); break;
@@ -69,20 +69,20 @@ partial class GetImageArea: Window {
         switch (mod) {
           case ModifierKeys.None:
             // A move is skipped when it would push the image area past the monitor edge.
-            if (Left- vd+ th>= rargc.Left) Left-= vd; break;
+            if (Left- step+ th>= moni.Left) Left-= step; break;
           case ModifierKeys.Shift:
-            Width= ActualWidth+ vd;
+            Width= ActualWidth+ step;
             // Growing to the left needs a width increase plus a move; info updates are held off
             // during the move so only the resize reports.
-            if (Left- vd+ th>= rargc.Left) { EventUpdateInfo= false; Left-= vd; EventUpdateInfo= true; }
+            if (Left- step+ th>= moni.Left) { EventUpdateInfo= false; Left-= step; EventUpdateInfo= true; }
             break;
           case ModifierKeys.Control:
-            var wctr= ActualWidth- vd;
+            var wctr= ActualWidth- step;
             if (wctr< MinWidth) break;
             Width= wctr;
             // Shrinking from the left moves the left edge right by the step, keeping the right
             // edge fixed.
-            if (Left+ vd+ ActualWidth- th<= rargc.Right) { EventUpdateInfo= false; Left+= vd; EventUpdateInfo= true; } break;
+            if (Left+ step+ ActualWidth- th<= moni.Right) { EventUpdateInfo= false; Left+= step; EventUpdateInfo= true; } break;
           default:
             return;
         }
@@ -90,16 +90,16 @@ partial class GetImageArea: Window {
       case Key.Up:
         switch (mod) {
           case ModifierKeys.None:
-            if (Top- vd+ th>= rargc.Top) Top-= vd; break;
+            if (Top- step+ th>= moni.Top) Top-= step; break;
           case ModifierKeys.Shift:
-            Height= ActualHeight+ vd;
-            if (Top- vd+ th>= rargc.Top) { EventUpdateInfo= false; Top-= vd; EventUpdateInfo= true; }
+            Height= ActualHeight+ step;
+            if (Top- step+ th>= moni.Top) { EventUpdateInfo= false; Top-= step; EventUpdateInfo= true; }
             break;
           case ModifierKeys.Control:
-            var hect= ActualHeight- vd;
+            var hect= ActualHeight- step;
             if (hect< MinHeight) break;
             Height= hect;
-            if (Top+ vd+ Border0.ActualHeight- th<= rargc.Bottom) { EventUpdateInfo= false; Top+= vd; EventUpdateInfo= true; }
+            if (Top+ step+ Border0.ActualHeight- th<= moni.Bottom) { EventUpdateInfo= false; Top+= step; EventUpdateInfo= true; }
             break;
           default:
             return;
@@ -108,12 +108,12 @@ partial class GetImageArea: Window {
       case Key.Right:
         switch (mod) {
           case ModifierKeys.None:
-            if (Left+ vd+ ActualWidth- th<= rargc.Right) Left+= vd; break;
+            if (Left+ step+ ActualWidth- th<= moni.Right) Left+= step; break;
           case ModifierKeys.Shift:
-            Width= ActualWidth+ vd;
+            Width= ActualWidth+ step;
             break;
           case ModifierKeys.Control:
-            var wrei= ActualWidth- vd;
+            var wrei= ActualWidth- step;
             if (wrei< MinWidth) break;
             Width= wrei;
             break;
@@ -124,12 +124,12 @@ partial class GetImageArea: Window {
       case Key.Down:
         switch (mod) {
           case ModifierKeys.None:
-            if (Top+ vd+ Border0.ActualHeight- th<= rargc.Bottom) Top+= vd; break;
+            if (Top+ step+ Border0.ActualHeight- th<= moni.Bottom) Top+= step; break;
           case ModifierKeys.Shift:
-            Height= ActualHeight+ vd;
+            Height= ActualHeight+ step;
             break;
           case ModifierKeys.Control:
-            var hec= ActualHeight- vd;
+            var hec= ActualHeight- step;
             if (hec< MinHeight) break;
             Height= hec;
             break;

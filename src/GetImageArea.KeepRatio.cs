@@ -56,28 +56,28 @@ partial class GetImageArea: Window {
       // Sizing remembers which edge is dragged; a move clears it so later position changes are
       // left alone.
       case 0x0214/* WM_SIZING */: Sizing= (int)wParam; break;
-      case 0x0046/* WM_WINDOWPOSCHANGING */: if (Sizing!= 0) { SetSizeVs0(lParam); } break;
+      case 0x0046/* WM_WINDOWPOSCHANGING */: if (Sizing!= 0) { KeepRatioSize(lParam); } break;
       case 0x0216/* WM_MOVING */: Sizing= 0; break;
     }
     return 0;
 
-    void SetSizeVs0(nint lParam) {
+    void KeepRatioSize(nint lParam) {
       // サイズ変更中は縦横の比を維持する
-      var thatw= StgsGia.BdrThickness* 2;
-      var hebt= StgsGia.ShowButton? cdGdButtonHeight: 0;
+      var thtw= StgsGia.BdrThickness* 2;
+      var btnHeight= StgsGia.ShowButton? cdGdButtonHeight: 0;
       var pos= Marshal.PtrToStructure<NativeMethods.WINDOWPOS>(lParam);
       // Position-only changes keep the same size and are left unchanged.
       if (pos.cx== ActualWidth && pos.cy== ActualHeight) return;
       switch (Sizing) {
         case 3/* WMSZ_TOP */: case 5/* WMSZ_TOPRIGHT */: case 6/* WMSZ_BOTTOM */:
           // Dragging the top or bottom edge sets the width from the height.
-          pos.cx= (int)(((pos.cy- thatw- hebt)* StgsGia.AspectRatioKeep)+ thatw); break;
+          pos.cx= (int)(((pos.cy- thtw- btnHeight)* StgsGia.AspectRatioKeep)+ thtw); break;
         case 1/* WMSZ_LEFT */: case 2/* WMSZ_RIGHT */: case 7/* WMSZ_BOTTOMLEFT */: case 8/* WMSZ_BOTTOMRIGHT */:
-          pos.cy= (int)(((pos.cx- thatw)/ StgsGia.AspectRatioKeep)+ thatw+ hebt); break;
+          pos.cy= (int)(((pos.cx- thtw)/ StgsGia.AspectRatioKeep)+ thtw+ btnHeight); break;
         case 4/* WMSZ_TOPLEFT */:
           // For the top-left corner the width is derived and x is moved so the right edge stays
           // put.
-          pos.cx= (int)(((pos.cy- thatw- hebt)* StgsGia.AspectRatioKeep)+ thatw); pos.x= (int)(Left- pos.cx+ ActualWidth); break;
+          pos.cx= (int)(((pos.cy- thtw- btnHeight)* StgsGia.AspectRatioKeep)+ thtw); pos.x= (int)(Left- pos.cx+ ActualWidth); break;
       }
       Marshal.StructureToPtr(pos, lParam, true);
     }

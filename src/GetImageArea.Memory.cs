@@ -21,28 +21,28 @@ partial class GetImageArea: Window {
     MenuMemory.Items.Add(new Separator());
     MenuMemClearAll= new() { Header= "すべて消去 (_E) …" };
     MenuMemClearAll.Click+= (s, e) => {
-      MemoryCount(out int mwi, out int mna);
-      var mwa= mwi!= 0; var asn= mna!= 0;
-      var bol= mwa && asn;
-      var msgA= mwa&& asn? $"すべてのメモリの値を消去します。（範囲 {mwi} 件、名前 {mna} 件）\r\n"+"名前を含めて消去しますか？":
-                mwa? $"すべての登録済みメモリの範囲（{mwi} 件）を消去します。":
-                     $"すべての登録済みメモリの名前（{mna} 件）を消去します。";
-      var btns= bol? MsgBoxB.MBBtns.YesNoCancel: MsgBoxB.MBBtns.OKCancel;
+      MemoryCount(out int areaCount, out int nameCount);
+      var hasArea= areaCount!= 0; var hasName= nameCount!= 0;
+      var both= hasArea && hasName;
+      var msgA= hasArea&& hasName? $"すべてのメモリの値を消去します。（範囲 {areaCount} 件、名前 {nameCount} 件）\r\n"+"名前を含めて消去しますか？":
+                hasArea? $"すべての登録済みメモリの範囲（{areaCount} 件）を消去します。":
+                     $"すべての登録済みメモリの名前（{nameCount} 件）を消去します。";
+      var btns= both? MsgBoxB.MBBtns.YesNoCancel: MsgBoxB.MBBtns.OKCancel;
       var res= MsgBoxB.MBox(this, msgA, btns, MsgBoxB.MBImage.Question, MsgBoxB.MBDBtn.Bt2);
-      bool flnm;
+      bool clearName;
       switch (res) {
-        case MsgBoxB.MBResult.OK: case MsgBoxB.MBResult.Yes: flnm= true; break;
-        case MsgBoxB.MBResult.No: flnm= false; break;
+        case MsgBoxB.MBResult.OK: case MsgBoxB.MBResult.Yes: clearName= true; break;
+        case MsgBoxB.MBResult.No: clearName= false; break;
         default: return;  // Cancel または閉じた
       }
       // Clearing sets only the width to 0, which marks a slot as unregistered; names are cleared
       // only when the user confirms.
-      for (int i= 0; i< StgsGia.Memory.Length; i++) { ref var it2= ref StgsGia.Memory[i]; it2.Rect.Width= 0; if (flnm) it2.Name= null; }
+      for (int i= 0; i< StgsGia.Memory.Length; i++) { ref var it2= ref StgsGia.Memory[i]; it2.Rect.Width= 0; if (clearName) it2.Name= null; }
     };
     MenuMemory.Items.Add(MenuMemClearAll);
-    var mis= new MenuItem() { Header= "並べ替え (_S)", ToolTip= "（注意）キーも変わる" };
-    MenuMemory.Items.Add(mis);
-    void add(string hdr, char cs, string tp) { var itm= new MenuItem() { Header= $"・{hdr} (_{cs})", Tag= cs, StaysOpenOnClick= true, ToolTip= tp }; itm.Click+= on; mis.Items.Add(itm); }
+    var sortMenu= new MenuItem() { Header= "並べ替え (_S)", ToolTip= "（注意）キーも変わる" };
+    MenuMemory.Items.Add(sortMenu);
+    void add(string hdr, char cs, string tp) { var itm= new MenuItem() { Header= $"・{hdr} (_{cs})", Tag= cs, StaysOpenOnClick= true, ToolTip= tp }; itm.Click+= SortClick; sortMenu.Items.Add(itm); }
     var tpcr= "Shift+ 逆順";
     add("位置 X", 'X', tpcr);
     add("位置 Y", 'Y', tpcr);
@@ -52,46 +52,46 @@ partial class GetImageArea: Window {
     add("面積", 'S', tpcr);
     add("登録日時", 'D', tpcr);
     add("名前", 'N', tpcr);
-    mis.Items.Add(new Separator());
+    sortMenu.Items.Add(new Separator());
     add("元に戻す", 'R', tpcr+ "、Control+ 最初の並び");
-    var itmm= new MenuItem() { Header= "メニューを閉じる (_C)" };
-    itmm.Click+= (s, e) => { mis.IsSubmenuOpen= false; ContextMenu.IsOpen= false; };
-    mis.Items.Add(itmm);
+    var closeItem= new MenuItem() { Header= "メニューを閉じる (_C)" };
+    closeItem.Click+= (s, e) => { sortMenu.IsSubmenuOpen= false; ContextMenu.IsOpen= false; };
+    sortMenu.Items.Add(closeItem);
 
-    void on(object sndr, RoutedEventArgs rea) {  // 並べ替え。Control+ R で初回の並びに
+    void SortClick(object sndr, RoutedEventArgs rea) {  // 並べ替え。Control+ R で初回の並びに
       var mdf= Keyboard.Modifiers;
       MemSortInvert= mdf.HasFlag(ModifierKeys.Shift);
       MemSortKind = (char)((MenuItem)sndr).Tag;
-      var gmdt= StgsGia.Memory;
+      var mems= StgsGia.Memory;
       // Control+R restores the original order instead of the previous one.
       if (MemSortKind== 'R' && mdf.HasFlag(ModifierKeys.Control)) MemSortKind = 'I';
       // The current positions are saved to OrderPrevW before sorting and copied to OrderPrev
       // afterwards, so R returns to the order just before this sort.
-      for (int i= 0; i< gmdt.Length; i++) { ref var it= ref gmdt[i]; it.OrderPrevW= i; }
+      for (int i= 0; i< mems.Length; i++) { ref var it= ref mems[i]; it.OrderPrevW= i; }
       Array.Sort(StgsGia.Memory, MemComp);
       RectImage();
-      for (int i= 0; i< gmdt.Length; i++) { ref var it= ref gmdt[i]; it.OrderPrev= it.OrderPrevW; SetMenuMemoryItem(i); } // 並べなおす前の位置を次の並びにも反映
+      for (int i= 0; i< mems.Length; i++) { ref var it= ref mems[i]; it.OrderPrev= it.OrderPrevW; SetMenuMemoryItem(i); } // 並べなおす前の位置を次の並びにも反映
     }
   }
   // メニュー項目、表示状態
   private bool SetMenuMemoryItem(int idx) {
     var itms= MenuMemory.Items;
-    var gmdt= StgsGia.Memory[idx];
-    var gmdtn= !string.IsNullOrEmpty(gmdt.Name);
-    var nam= gmdtn? gmdt.Name: null;
-    var sik= gmdt.Rect.Width== 0;
+    var mem= StgsGia.Memory[idx];
+    var named= !string.IsNullOrEmpty(mem.Name);
+    var name= named? mem.Name: null;
+    var empty= mem.Rect.Width== 0;
     var itm= (MenuItem)itms[idx];
     // A named slot shows its name instead of the rectangle.
-    itm.Header= (gmdtn? nam+ " ": null)+ (sik? "未登録": gmdtn? null: gmdt.ToString())+ $" (_{idx})";
+    itm.Header= (named? name+ " ": null)+ (empty? "未登録": named? null: mem.ToString())+ $" (_{idx})";
     itm.Tag = idx;
     var tp= "Shift+ 登録";
-    if (!sik) {  
-      DateTime now= DateTime.Now, gmdtd= gmdt.Date;
-      var ap= gmdtd.Date== now.Date? "HH:mm": gmdtd.Year== now.Year? "M/dd HH:mm": "yyyy/MM/dd HH:mm";
-      tp= (gmdtn ? $"{gmdt}\r\n" : null) + "復元します。\r\nShift+ 更新、Control+ 消去\r\n登録 " + Util.Ago(gmdt.Date, now) + " " + gmdtd.ToString(ap);
+    if (!empty) {  
+      DateTime now= DateTime.Now, date= mem.Date;
+      var ap= date.Date== now.Date? "HH:mm": date.Year== now.Year? "M/dd HH:mm": "yyyy/MM/dd HH:mm";
+      tp= (named ? $"{mem}\r\n" : null) + "復元します。\r\nShift+ 更新、Control+ 消去\r\n登録 " + Util.Ago(mem.Date, now) + " " + date.ToString(ap);
     }
     itm.ToolTip = tp;
-    itm.IsChecked = !sik&& SameArea(gmdt.Rect, MenuOpeningRect);
+    itm.IsChecked = !empty&& SameArea(mem.Rect, MenuOpeningRect);
     return itm.IsChecked;
   }
   private int MemComp(CGiaMemory mA, CGiaMemory mB) {
@@ -108,8 +108,8 @@ partial class GetImageArea: Window {
     // flag.
     int b= 0; // サイズの無い登録は最後に固める
     if (MemSortKind!= 'R'&& MemSortKind!= 'I') {
-      var semA= mA.Rect.Width== 0; var semB= mB.Rect.Width== 0;
-      if (semA) { if (!semB) return 1; else return CompName(); } else { if (semB) return -1; }
+      var emptyA= mA.Rect.Width== 0; var emptyB= mB.Rect.Width== 0;
+      if (emptyA) { if (!emptyB) return 1; else return CompName(); } else { if (emptyB) return -1; }
     }
     switch (MemSortKind) {
       case 'X': b= mA.Rect.Left.CompareTo(mB.Rect.Left); break;
@@ -129,14 +129,14 @@ partial class GetImageArea: Window {
   }
   // 各メモリの登録処理
   private bool Memory(ModifierKeys mod, int idx) {
-    ref var ugmdt= ref StgsGia.Memory[idx];
-    var sik= ugmdt.Rect.Width== 0;
+    ref var mem= ref StgsGia.Memory[idx];
+    var empty= mem.Rect.Width== 0;
     // A copy is taken because a ref local cannot be captured by the local function.
-    CGiaMemory gmdt= ugmdt;  // 参照変数は、ローカル関数内で適用できない
-    string MemH() => string.IsNullOrEmpty(gmdt.Name)? $"メモリ {idx}": gmdt.Name;
+    CGiaMemory memCopy= mem;  // 参照変数は、ローカル関数内で適用できない
+    string MemH() => string.IsNullOrEmpty(memCopy.Name)? $"メモリ {idx}": memCopy.Name;
     switch (mod) {
       case ModifierKeys.None:
-        if (sik) {
+        if (empty) {
           System.Media.SystemSounds.Beep.Play();
           string h= MemH();
           UpdateInfo(h+ "\r\n未登録");
@@ -144,47 +144,47 @@ partial class GetImageArea: Window {
           // Selecting an empty slot offers to register the current area.
           return MsgBoxB.MBox(this, msgN, MsgBoxB.MBBtns.YesNo, MsgBoxB.MBImage.Question)!= MsgBoxB.MBResult.Yes? false: Memory(ModifierKeys.Shift, idx);
         }
-        RestoreArea(ugmdt.Rect, MemH());
+        RestoreArea(mem.Rect, MemH());
         break;
       case ModifierKeys.Shift:
         var th= StgsGia.BdrThickness;
         var thth= th+ th;
         var rc2= new Rect(Left+ th, Top+ th, Border0.ActualWidth- thth, Border0.ActualHeight- thth);
-        if (!sik) { 
-          var rc1= ugmdt.Rect;
+        if (!empty) { 
+          var rc1= mem.Rect;
           var now= DateTime.Now;
-          var gmdtd= ugmdt.Date;
-          var ap= gmdtd.Date== now.Date? "HH:mm": gmdtd.Year== now.Year? "M/dd HH:mm": "yyyy/MM/dd HH:mm";
-          string msgN= $"「"+ MemH()+ $"」は登録済みです。更新します。\r\n\r\n"+ (rc1== rc2? "範囲は登録済みと同じです。\r\n": null) + "登録済みの範囲 " + V(rc1.Left) + ", " + V(rc1.Top) + "  " + V(rc1.Width) + " x " + V(rc1.Height) + "\r\n登録 " + Util.Ago(ugmdt.Date, now) + " " + gmdtd.ToString(ap);
+          var date= mem.Date;
+          var ap= date.Date== now.Date? "HH:mm": date.Year== now.Year? "M/dd HH:mm": "yyyy/MM/dd HH:mm";
+          string msgN= $"「"+ MemH()+ $"」は登録済みです。更新します。\r\n\r\n"+ (rc1== rc2? "範囲は登録済みと同じです。\r\n": null) + "登録済みの範囲 " + V(rc1.Left) + ", " + V(rc1.Top) + "  " + V(rc1.Width) + " x " + V(rc1.Height) + "\r\n登録 " + Util.Ago(mem.Date, now) + " " + date.ToString(ap);
           if (MsgBoxB.MBox(this, msgN, MsgBoxB.MBBtns.OKCancel)!= MsgBoxB.MBResult.OK) return false;
         }
-        UpdateInfo(MemH()+ "\r\n"+ (sik? "登録": ugmdt.Rect== rc2? "同値": "更新"));
-        ugmdt.Rect= rc2;
-        ugmdt.Date= DateTime.Now;
+        UpdateInfo(MemH()+ "\r\n"+ (empty? "登録": mem.Rect== rc2? "同値": "更新"));
+        mem.Rect= rc2;
+        mem.Date= DateTime.Now;
         break;
       case ModifierKeys.Control:
         // Setting the width to 0 unregisters the slot and keeps its name.
-        ugmdt.Rect.Width= 0;
-        UpdateInfo(MemH()+ "\r\n"+ (sik? "既未登録": "消去"));
+        mem.Rect.Width= 0;
+        UpdateInfo(MemH()+ "\r\n"+ (empty? "既未登録": "消去"));
         break;
       case ModifierKeys.Control| ModifierKeys.Shift:
         string msg= $"メモリ {idx} に付ける名前を入力します。\r\n"+ "（参考）名前は単に使用者が識別しやすくするためのものです。";
         MsgBoxB.MBData mbd= new() { Owner= this, Msg= msg,
-                                    TBox= ugmdt.Name?? "",
+                                    TBox= mem.Name?? "",
                                     Btns= MsgBoxB.MBBtns.OKCancel, MsgImg= MsgBoxB.MBImage.None,
                                     OnBtClick= BtClick,
                                     TopZ= MsgBoxB.MBTopZ.None,
                                   };
-        if (MsgBoxB.MBox(mbd)== MsgBoxB.MBResult.OK) ugmdt.Name= (string)mbd.Tag;
+        if (MsgBoxB.MBox(mbd)== MsgBoxB.MBResult.OK) mem.Name= (string)mbd.Tag;
         static void BtClick(MsgBoxB mb, object? sndr, RoutedEventArgs rea) {
           const int cNamMax= 10;
-          var okb= sndr== mb.BtA;
+          var ok= sndr== mb.BtA;
           // A name that is too long leaves the box open so the user can correct it.
-          if (okb) { // 文字数の不正は、入力を促して終了させず
+          if (ok) { // 文字数の不正は、入力を促して終了させず
             string txt= mb.TbMsg.Text; if (txt.Length> cNamMax) { MsgBoxB.MBox(mb, $"長過ぎます。最大文字数は {cNamMax} です。"); return; }
             mb.Data!.Tag= txt;
           }
-          mb.MessageBoxResult= okb? MsgBoxB.MBResult.OK: MsgBoxB.MBResult.Cancel;
+          mb.MessageBoxResult= ok? MsgBoxB.MBResult.OK: MsgBoxB.MBResult.Cancel;
           mb.Close();
         }
 
@@ -241,15 +241,15 @@ partial class GetImageArea: Window {
         var bh= StgsGia.ShowButton;
 
         var wi= ActualWidth- thtw;
-        var hebt= bh? ActualHeight- cdGdButtonHeight: Height;
-        var he= hebt- thtw;
+        var heBody= bh? ActualHeight- cdGdButtonHeight: Height;
+        var he= heBody- thtw;
 
         var le= Left+ th;
         var tp= Top+ th;
-        ref var tAsr= ref StgsGia.AspectRatioWheel;
+        ref var wheelRatio= ref StgsGia.AspectRatioWheel;
         // The ratio is fixed at the first Control+wheel step and reused, so rounding does not
         // drift the shape; SizeChanged clears it again.
-        var ar= tAsr?? wi/ he;
+        var ar= wheelRatio?? wi/ he;
 
         double ww, wh, wl, wt;
         // The longer side changes by 2×del and the other side follows the ratio; the area stays
@@ -285,7 +285,7 @@ partial class GetImageArea: Window {
           EventUpdateInfo= true;
           UpdateInfo(true);
         }
-        tAsr= ar;
+        wheelRatio= ar;
         break;
       case ModifierKeys.Control| ModifierKeys.Shift:
         Width= ActualWidth+ del;

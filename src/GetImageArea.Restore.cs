@@ -13,13 +13,13 @@ partial class GetImageArea: Window {
   private bool RestoreArea(string hdr, bool prevClose) {
     // Restoring without prevClose needs a last captured area; a zero-sized area produces the
     // message below.
-    var ar2= prevClose? AreaClose: StgsGia.HistLast?.Area ?? default;
-    if (ar2.Width<= 0 || ar2.Height<= 0) {
+    var area= prevClose? AreaClose: StgsGia.HistLast?.Area ?? default;
+    if (area.Width<= 0 || area.Height<= 0) {
       var msgN= hdr+ $"画像取得範囲を復元できません。\r\n\r\nまだ範囲を指定して画像を取得していません。";
       MsgBoxB.MBox(this, msgN);
       return false;
     }
-    return RestoreArea(ar2, prevClose? "前回範囲": "画像範囲");
+    return RestoreArea(area, prevClose? "前回範囲": "画像範囲");
   }
   // 各管理対象 rc へ。
   private bool RestoreArea(Rect rc, string name) {

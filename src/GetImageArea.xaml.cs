@@ -80,7 +80,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   internal static bool? ShowGia(Window win, bool hide) {
     // Matches a message box that shows the help for this window, so it can be closed once the
     // dialog returns.
-    bool prd(MsgBoxB mb) {
+    bool isHelpBox(MsgBoxB mb) {
       if (mb.Data!= null) {
         var h= mb.Data.Tag as CHelp;
         if (h!= null) return h.Help== EHelp.ImageArea;
@@ -97,7 +97,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     This.Topmost= true;
     This.ShowDialog(win);
     // A help box opened from this window would otherwise stay open after the area dialog ends.
-    var mB= MsgBoxB.MBloMsgBox.Find(prd);
+    var mB= MsgBoxB.MBloMsgBox.Find(isHelpBox);
     if (mB!= null) mB.Close();   // 取り残しを閉じる
     return This.GiaResult;
   }
@@ -134,11 +134,11 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       x = win.Left + (win.ActualWidth - Width) / 2;
       y = win.Top + (win.ActualHeight - Height) / 2;
     }
-    ref var rargc = ref MoniInfo.RectMoni;
+    ref var moni = ref MoniInfo.RectMoni;
     var th = StgsGia.BdrThickness;
     // The monitor rectangle is widened by the border thickness on every side, so only the border,
     // never the image area, may lie off screen.
-    var r = new Rect(rargc.Left - th, rargc.Top - th, rargc.Width + th + th, rargc.Height + th + th);
+    var r = new Rect(moni.Left - th, moni.Top - th, moni.Width + th + th, moni.Height + th + th);
     Util.AdjustLocation(new Point(x, y), new Size(Width, Height), r, out var pnt);
     Left = pnt.X;
     Top = pnt.Y;
@@ -178,9 +178,9 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     // AreaClose is the image area at the saved location, without border and button strip, used
     // later by the restore menu.
     var th= StgsGia.BdrThickness;
-    var heigi= Height- th- th;
-    if (StgsGia.ShowButton) heigi-= cdGdButtonHeight;
-    AreaClose= new(StgsGia.LocX+ th, StgsGia.LocY+ th, Width- th- th, heigi);
+    var imgHeight= Height- th- th;
+    if (StgsGia.ShowButton) imgHeight-= cdGdButtonHeight;
+    AreaClose= new(StgsGia.LocX+ th, StgsGia.LocY+ th, Width- th- th, imgHeight);
     // Info updates stay off until the window is visible, so no updates fire while the location and
     // size are being set up.
     EventUpdateInfo= false;
@@ -190,17 +190,17 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   // 現画像の範囲
   internal Rect RectImage() {
     var th= StgsGia.BdrThickness;
-    var we= th+ th;
-    return new(Left+ th, Top+ th, Border0.ActualWidth- we, Border0.ActualHeight- we);
+    var thtw= th+ th;
+    return new(Left+ th, Top+ th, Border0.ActualWidth- thtw, Border0.ActualHeight- thtw);
   }
   // 現画像の範囲を、各値で
   internal void RectImage(out double le, out double tp, out double wi, out double he) {
     var th= StgsGia.BdrThickness;
-    var we= th+ th;
+    var thtw= th+ th;
     le= Left+ th;
     tp= Top+ th;
-    wi= Border0.ActualWidth- we;
-    he= Border0.ActualHeight- we;
+    wi= Border0.ActualWidth- thtw;
+    he= Border0.ActualHeight- thtw;
   }
   #endregion
   #region イベントハンドラ
@@ -266,35 +266,35 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   private void UpdateInfo(object? obj) {
     string? msg= null;
     string? ttp= null;
-    bool tap= true;
+    bool both= true;
     if (obj!= null) {  // null ならクリアのみ
       if (obj is string smg) { msg= smg; ttp= smg; }
       else {
         if (!IsLoaded) return;
-        bool dsc;  // SizeChanged による
+        bool bySize;  // SizeChanged による
         SizeChangedEventArgs? sarg= null;
         if (obj is bool tapI) {
-          tap= tapI;
-          dsc= false;
+          both= tapI;
+          bySize= false;
         }
         else {
-          tap= StgsGia.InfoBoth;
-          sarg= obj as SizeChangedEventArgs; dsc= sarg!= null;
+          both= StgsGia.InfoBoth;
+          sarg= obj as SizeChangedEventArgs; bySize= sarg!= null;
         }
         var th= StgsGia.BdrThickness;
         // During SizeChanged the Border0 size is not yet updated, so the new window size from the
         // event is used and the button strip height removed.
-        var wib= (dsc && sarg!.WidthChanged? sarg.NewSize.Width: Border0.ActualWidth)- th- th;
-        var heb= (dsc && sarg!.HeightChanged? sarg.NewSize.Height- GdButton.ActualHeight: Border0.ActualHeight)- th- th;
+        var wib= (bySize && sarg!.WidthChanged? sarg.NewSize.Width: Border0.ActualWidth)- th- th;
+        var heb= (bySize && sarg!.HeightChanged? sarg.NewSize.Height- GdButton.ActualHeight: Border0.ActualHeight)- th- th;
         var pos= Border0.PointToScreen(Point0);
         var lex= pos.X+ th;
         var tpy= pos.Y+ th;
         // With the ratio kept, size is shown as height：width instead of width x height.
         var size= StgsGia.KeepRatio? $"{heb:0}：{wib:0}": $"{wib:0} x {heb:0}";
         var move= $"{lex:0}, {tpy:0}";
-        var mands= move+ "\r\n"+ size;
-        msg= tap? mands: dsc? size: move;
-        ttp= mands;
+        var moveSize= move+ "\r\n"+ size;
+        msg= both? moveSize: bySize? size: move;
+        ttp= moveSize;
       }
     }
     if (ShowButton) {
@@ -312,8 +312,8 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
         TblkInfo.Visibility= Visibility.Visible;
         ToolTip= null;
         var wiOk= WiBt(BtOk);
-        var wiCen= WiBt(BtCancel);
-        var wi2= wiOk+ wiCen;
+        var wiCancel= WiBt(BtCancel);
+        var wi2= wiOk+ wiCancel;
         // Cancel is dropped before OK, so narrow windows keep only OK; when even OK does not fit,
         // the text is aligned left.
         var has2= wi1+ wi2+ SpButton.Margin.Left+ SpButton.Margin.Right< ActualWidth;
@@ -335,20 +335,20 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
 
     var itms= MenuRestoreArea.Items;
     var history= MainWindow.History;
-    int cou= history.Count;
+    int count= history.Count;
     var now= DateTime.Now;
     itms.Clear();
-    bool smee= false;
+    bool anySame= false;
 
     // History is listed newest first, and only desktop entries that have an area are included.
-    for (int i= 0; i< cou; i++) {
-      var hist= history[cou- 1- i];
+    for (int i= 0; i< count; i++) {
+      var hist= history[count- 1- i];
       if (hist.Desktop && hist.Area is Rect vr) SetItem(vr, hist.Date);
     }
     // Only when there is no history does the last captured area stand in for it.
     if (itms.Count== 0 && StgsGia.HistLast is { } hl1) SetItem(hl1.Area!.Value, hl1.Date, "画像範囲");
     SetItem(AreaClose, StgsGia.LastClose, "前回範囲");
-    MenuRestoreArea.IsChecked= smee;
+    MenuRestoreArea.IsChecked= anySame;
 
     MenuOpeningRect= cur;
     bool setmoni= false;
@@ -358,8 +358,8 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       if (SetMenuMemoryItem(i)) setmoni= true;
     }
     MenuMemory.IsChecked= setmoni;
-    MemoryCount(out int mwi, out int mna);
-    MenuMemClearAll!.IsEnabled= mwi!= 0 || mna!= 0;
+    MemoryCount(out int areaCount, out int nameCount);
+    MenuMemClearAll!.IsEnabled= areaCount!= 0 || nameCount!= 0;
 
     MenuKeepRatio.ToolTip= StgsGia.KeepRatio? AspectRatioStr(): (StgsGia.AspectRatioKeep!= 0? $"Shift+ 以前の縦横比({AspectRatioStr()})で保持": null);
 
@@ -370,18 +370,18 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       // The access key follows the item count, so each entry gets the next key in order.
       var sck= Util.sSck(itms.Count, true);
       var same= SameArea(ar, cur);
-      smee|= same;
+      anySame|= same;
       var smi= new MenuItem { Header= (inf?? mrc)+ $" (_{sck})", IsChecked= same, ToolTip= inf== null? mdate: mrc+ "\r\n"+ mdate, };
       smi.Click+= (_, _) => RestoreArea(ar, inf?? ("履歴 "+ sck));
       itms.Add(smi);
     }
   }
   // 登録の数、内名前付きの数
-  private void MemoryCount(out int cwi, out int cna) {
-    cwi= 0; cna = 0;
+  private void MemoryCount(out int areaCount, out int nameCount) {
+    areaCount= 0; nameCount = 0;
     // A slot counts as registered when its width is not zero; clearing a slot only sets the width
     // to 0.
-    foreach(var cg in StgsGia.Memory) { if (cg.Rect.Width!= 0) ++cwi; if (!string.IsNullOrEmpty(cg.Name)) ++cna; }
+    foreach(var cg in StgsGia.Memory) { if (cg.Rect.Width!= 0) ++areaCount; if (!string.IsNullOrEmpty(cg.Name)) ++nameCount; }
   }
   // ヘルプ
   private void MenuShowHelpClick(object sender, RoutedEventArgs e) => ShowHelp(Keyboard.Modifiers== ModifierKeys.Shift);
@@ -398,7 +398,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     var actHe= ActualHeight;
     var wi= actWi- th;
     var he= (StgsGia.ShowButton? actHe- cdGdButtonHeight: actHe)- th;
-    ref var zq= ref StgsGia.Square;
+    ref var square= ref StgsGia.Square;
     var kr= StgsGia.KeepRatio;
     // The ratio is released first so the resize is not forced back to the old ratio by the sizing
     // hook.
@@ -406,25 +406,25 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     if (wi== he) {  // 現在正方形であり、
       // A square that was never saved by this method has nothing to go back to; the ratio released
       // above is kept again.
-      if (zq.Width== 0) { if (kr) SetKeepRatio(true, false, false); return; }
+      if (square.Width== 0) { if (kr) SetKeepRatio(true, false, false); return; }
       // Only one side is restored: the one that differs from the saved size is set back.
-      if (wi== zq.Width || he== zq.Height) { // 保存した値と同じなら、元に戻す
-        if (wi== zq.Width) Height= zq.Height+ th+ (StgsGia.ShowButton? cdGdButtonHeight: 0);
-        else Width= zq.Width+ th;
+      if (wi== square.Width || he== square.Height) { // 保存した値と同じなら、元に戻す
+        if (wi== square.Width) Height= square.Height+ th+ (StgsGia.ShowButton? cdGdButtonHeight: 0);
+        else Width= square.Width+ th;
         if (kr&& StgsGia.UpdateRatio) {
-          StgsGia.AspectRatioKeep= zq.Width/ zq.Height;
+          StgsGia.AspectRatioKeep= square.Width/ square.Height;
           SetKeepRatio(true, false, false);
         }
       }
       else if (kr) SetKeepRatio(true, false, false);
     }
     else {  // 正方でなければ、現値を保存して正方とし、
-      zq.Width= wi;
-      zq.Height= he;
-      var flrg= wi> he;
+      square.Width= wi;
+      square.Height= he;
+      var wider= wi> he;
       // For example, a 300 x 200 image with longSide true grows the height by 100 to make 300 x
       // 300; with longSide false the width shrinks by 100 to 200 x 200.
-      if (longSide&& flrg || !longSide&& !flrg) Height= actHe+ wi- he;
+      if (longSide&& wider || !longSide&& !wider) Height= actHe+ wi- he;
       else Width= actWi+ he- wi;
       if (kr && StgsGia.UpdateRatio) {  // 保持していた縦横比を、正方の比率にする
         StgsGia.AspectRatioKeep= 1;
@@ -473,7 +473,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
       SetAniEasing();
       // FillBehavior.Stop resets the animated values at completion, so the final location is set
       // explicitly from RcTo.
-      void on1(object? s1, EventArgs e1) {
+      void onCompleted(object? s1, EventArgs e1) {
         Here= false;
         Left= RcTo.Left;
         Top= RcTo.Top;
@@ -481,7 +481,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
         if (InfoCompleted) UpdateInfo(true);
         EventUpdateInfo= true;
       }
-      StryHere.Completed+= on1;
+      StryHere.Completed+= onCompleted;
       // 名前空間に登録は、Storyboard.SetTargetName と同じにすべし。
       RegisterName("GiaHere", this);
     }
@@ -491,8 +491,8 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     var wi2= en.Left- fm.Left; var he2= en.Top- fm.Top;
     var dist= Math.Sqrt(wi2* wi2+ he2* he2);
     var dur= new Duration(TimeSpan.FromSeconds(dist/ StgsGia.HereSpeed));
-    var ld0= (DoubleAnimation)StryHere.Children[0]; ld0.From= fm.Left; ld0.To= en.Left; ld0.Duration= dur;
-    var ld1= (DoubleAnimation)StryHere.Children[1]; ld1.From= fm.Top; ld1.To= en.Top; ld1.Duration= dur;
+    var aniLeft= (DoubleAnimation)StryHere.Children[0]; aniLeft.From= fm.Left; aniLeft.To= en.Left; aniLeft.Duration= dur;
+    var aniTop= (DoubleAnimation)StryHere.Children[1]; aniTop.From= fm.Top; aniTop.To= en.Top; aniTop.Duration= dur;
     // The final size is set at once; only the location is animated.
     Left= fm.Left; Top= fm.Top; Width= en.Width; Height= en.Height;
   }
@@ -516,11 +516,11 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     if (MouseDownPos!= null && e.LeftButton== MouseButtonState.Pressed) {
       var pos= MouseDownPos.Value;
       var nw= e.GetPosition(this);
-      ref var rargc= ref MoniInfo.RectMoni;
+      ref var moni= ref MoniInfo.RectMoni;
       var th= StgsGia.BdrThickness;
       // The drag keeps the image area on the monitor; only the border may go past the edge.
-      var x= Math.Min(Math.Max(Left+ nw.X- pos.X, rargc.Left- th), rargc.Right- ActualWidth+ th);
-      var y= Math.Min(Math.Max(Top+ nw.Y- pos.Y, rargc.Top- th), rargc.Bottom- Border0.ActualHeight+ th);
+      var x= Math.Min(Math.Max(Left+ nw.X- pos.X, moni.Left- th), moni.Right- ActualWidth+ th);
+      var y= Math.Min(Math.Max(Top+ nw.Y- pos.Y, moni.Top- th), moni.Bottom- Border0.ActualHeight+ th);
       Left= x; Top= y;
     }
     else Mouse.Capture(null);
