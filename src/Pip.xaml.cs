@@ -332,15 +332,15 @@ namespace WinImage
                 var dateGot = item.TgtDate;
                 var sync = item.Sync;
                 var mainWin = item.MainWin;
-                var pos = isNew ? item.ScaleX : pip.StImg.ScaleX;
-                var posY = isNew ? item.ScaleY : pip.StImg.ScaleY;
+                var scaleX = isNew ? item.ScaleX : pip.StImg.ScaleX;
+                var scaleY = isNew ? item.ScaleY : pip.StImg.ScaleY;
                 var angle = isNew ? item.Angle : pip.RtImg.Angle;
                 var hWnd = item.TgtHWnd;
 
                 string syncStr = sync ? $"する{ (mainWin.Number == 0 ? null : $" {mainWin.Title}") }\r\n" : "しない\r\n";
                 string? syncWk = sync && mainWin.Number != 0 ? $"\r\n\r\n（参考）{mainWin.Title} を閉じると同期は解除されます。" : null;
-                string? mag = MainWindow.IsMag(pos, posY) || MainWindow.IsRot(angle)
-                    ? $"拡大：{(posY != pos ? "縦 " + Magnify.MagStr(posY) + " 横 " + Magnify.MagStr(pos) : Magnify.MagStr(pos) ?? "")} 倍"
+                string? mag = MainWindow.IsMag(scaleX, scaleY) || MainWindow.IsRot(angle)
+                    ? $"拡大：{(scaleY != scaleX ? "縦 " + Magnify.MagStr(scaleY) + " 横 " + Magnify.MagStr(scaleX) : Magnify.MagStr(scaleX) ?? "")} 倍"
                       + $"{((!sync || isNew ? item.ModePixel : mainWin.StgsMag.ModePixel) ? "、画素モード" : MainWindow.Stgs!.StgsMagnify.Extend ? "、画像モード" : null)}"
                       + $"、回転：{angle.ToString ("0.#")} 度\r\n"
                     : null;
