@@ -8,8 +8,8 @@ namespace WinImage {
 		}
 		// 横位置 L, C, R と縦位置 T, C, B。C は縦横共通なので X_C == Y_C
 		internal enum EMoniXY { X_L = 1, X_C = 2, X_R = 3, Y_T = 4, Y_C = 2, Y_B = 6 }
-		internal struct CLy {
-			internal double ri;
+		internal struct CPixels {
+			internal double Value;
 			internal CCommand.EValid valid;
 		}
 
@@ -17,21 +17,21 @@ namespace WinImage {
 		internal static string FGet(string[] a, int i) => a != null && i >= 0 && i < a.Length ? a[i].Trim() : null;
 
 		// 大きさ（画素数）。数値なら true、範囲 ±1000 内なら valid は Valid
-		internal static bool Ly(string s, out CLy v) {
-			v = new CLy { valid = CCommand.EValid.Invalid };
+		internal static bool ParsePixels(string s, out CPixels v) {
+			v = new CPixels { valid = CCommand.EValid.Invalid };
 			if (!double.TryParse(s, out double d) || double.IsNaN(d)) return false;
-			v.ri = ly(d);
+			v.Value = Round2(d);
 			if (Math.Abs(d) <= 1000) v.valid = CCommand.EValid.Valid;
 			return true;
 		}
-		internal static double ly(double d) => Math.Round(d, 2);
-		internal static string ala(double d) => MainWindow.FormatValue(d);
+		internal static double Round2(double d) => Math.Round(d, 2);
+		internal static string FormatPixels(double d) => MainWindow.FormatValue(d);
 
 		// 隙間（画素数、0 以上）
-		internal static bool Ltxt(string s, out double v)
+		internal static bool ParseGap(string s, out double v)
 			=> double.TryParse(s, out v) && v >= 0 && v <= 1000;
 		// 倍率、不透明度（0 以上の有限値）。text は読み取った文字列
-		internal static bool Ftxt(string s, out double v, out string text) {
+		internal static bool ParseFactor(string s, out double v, out string text) {
 			text = s?.Trim();
 			return double.TryParse(text, out v) && v >= 0 && !double.IsInfinity(v);
 		}

@@ -180,21 +180,21 @@ public partial class MainWindow
                 + "丸みは円の半径を指定します。\r\n\r\n"
                 + "空白にすると既定値「" + (pc ? "60, A, H, 1, 5" : "B, 60, A, H, 1, 5") + "」に戻します。";
         // Returns Default for blank, Ripple for the width-relative codes H, A and S, otherwise the
-        // validity given by Ly.
+        // validity given by ParsePixels.
         static CCommand.EValid valid(string? val)
         {
             if (String.IsNullOrWhiteSpace(val)) return CCommand.EValid.Default;
             if ((val = UpcZenToHan(val).TrimStart('-')) == "H" || val == "A" || val == "S")
                 return CCommand.EValid.Ripple;
-            if (Ly(val, out var v)) return v.valid;
+            if (ParsePixels(val, out var v)) return v.valid;
             return CCommand.EValid.Invalid;
         }
         // The H, A and S widths are taken from the width held before this dialog, so a relative
         // code is never based on a width typed in the same input. With width 60: H = 30, A = 60/√2
-        // ≈ 42.4, S = 60, each after Ly.
-        var wiH = ly(moni.Width / 2.0); var wiA = ly(moni.Width / Math.Sqrt(2)); var wiS = ly(moni.Width);
+        // ≈ 42.4, S = 60, each after Round2.
+        var wiH = Round2(moni.Width / 2.0); var wiA = Round2(moni.Width / Math.Sqrt(2)); var wiS = Round2(moni.Width);
         var pfront = pc ? "" : (moni.Front ? "F" : "B") + ", ";
-        var text = pfront + ly(moni.Width) + ", " + ala(moni.Height) + ", " + ala(moni.Distance) + ", " + ala(moni.Border) + ", " + ala(moni.Radius);
+        var text = pfront + Round2(moni.Width) + ", " + FormatPixels(moni.Height) + ", " + FormatPixels(moni.Distance) + ", " + FormatPixels(moni.Border) + ", " + FormatPixels(moni.Radius);
         var owner = sender is DependencyObject d ? GetWindow(d) : null;
         var res = MsgBoxB.MBox(new MsgBoxB.MBData { Owner = owner, Msg = msg, Btns = MsgBoxB.MBBtns.OKCancel, MsgImg = MsgBoxB.MBImage.None, TBox = text,
             OnBtClick = (mb, sndr, rea) => {
@@ -230,18 +230,18 @@ public partial class MainWindow
                     if (wistr == "H") moni.Width = wiH;
                     else if (wistr == "A") moni.Width = wiA;
                     else if (wistr == "S") moni.Width = wiS;
-                    else if (Ly(wistr, out var v)) moni.Width = v.ri;
+                    else if (ParsePixels(wistr, out var v)) moni.Width = v.Value;
                 } else {
                     var wistr = FGet(a, 0);
                     if (wistr == "H") moni.Width = wiH;
                     else if (wistr == "A") moni.Width = wiA;
                     else if (wistr == "S") moni.Width = wiS;
-                    else if (Ly(wistr, out var v)) moni.Width = v.ri;
+                    else if (ParsePixels(wistr, out var v)) moni.Width = v.Value;
                 }
                 // H, A and S give the sizes taken from the previous width, as for the width. A
-                // field that Ly cannot parse, including a missing one, leaves the current value
+                // field that ParsePixels cannot parse, including a missing one, leaves the current value
                 // unchanged rather than failing.
-                double? R(string? s) => s != null && s.StartsWith("-") ? -R(s.Substring(1)) : s == "H" ? wiH : s == "A" ? wiA : s == "S" ? wiS : Ly(s, out var v) ? v.ri : null;
+                double? R(string? s) => s != null && s.StartsWith("-") ? -R(s.Substring(1)) : s == "H" ? wiH : s == "A" ? wiA : s == "S" ? wiS : ParsePixels(s, out var v) ? v.Value : null;
                 if (R(FGet(a, pc ? 1 : 2)) is double s1) moni.Height = s1;
                 if (R(FGet(a, pc ? 2 : 3)) is double s2) moni.Distance = s2;
                 if (R(FGet(a, pc ? 3 : 4)) is double s3) moni.Border = s3;
@@ -302,9 +302,9 @@ public partial class MainWindow
                     if (!pc && !ParseMeasValue(FGet(a, 0), out var _)) goto ErrX;
                     if (!MoniXY(FGet(a, 1), out var _)) goto ErrX;
                     if (!MoniXY(FGet(a, 2), out var _)) goto ErrX;
-                    if (!Ltxt(FGet(a, 3), out var _)) goto ErrX;
-                    if (!Ltxt(FGet(a, 4), out var _)) goto ErrX;
-                    if (!Ftxt(FGet(a, 5), out var _, out _)) goto ErrX;
+                    if (!ParseGap(FGet(a, 3), out var _)) goto ErrX;
+                    if (!ParseGap(FGet(a, 4), out var _)) goto ErrX;
+                    if (!ParseFactor(FGet(a, 5), out var _, out _)) goto ErrX;
                     var bg = FGet(a, 6);
                     // A blank field or C selects the default background. Any other text that is
                     // not a code letter must parse as a colour; it is then stored as a specified
@@ -316,7 +316,7 @@ public partial class MainWindow
                         if (!ParseColor(bg, ref bgRgb))
                             goto ErrX;
                     }
-                    if (!Ftxt(FGet(a, 7), out var _, out _)) goto ErrX;
+                    if (!ParseFactor(FGet(a, 7), out var _, out _)) goto ErrX;
 
                     // 設定
                     if (pc && ParseColorValue(FGet(a, 0), out var cv) && cv != EColorV.Last)
@@ -332,9 +332,9 @@ public partial class MainWindow
                     else if (v2 == EMoniXY.Y_C) moni.VertAlgn = VerticalAlignment.Center;
                     else if (v2 == EMoniXY.Y_B) moni.VertAlgn = VerticalAlignment.Bottom;
 
-                    if (Ltxt(FGet(a, 3), out var o3)) moni.Margin.Left = o3;
-                    if (Ltxt(FGet(a, 4), out var o4)) moni.Margin.Top = o4;
-                    if (Ftxt(FGet(a, 5), out var f5, out _)) moni.FontSize = f5;
+                    if (ParseGap(FGet(a, 3), out var o3)) moni.Margin.Left = o3;
+                    if (ParseGap(FGet(a, 4), out var o4)) moni.Margin.Top = o4;
+                    if (ParseFactor(FGet(a, 5), out var f5, out _)) moni.FontSize = f5;
                     if (moni.BgColor != bgX)
                         moni.BgColor = bgX;
                     if (bgX == EMoniBgColor.None) {
@@ -342,7 +342,7 @@ public partial class MainWindow
                         moni.BgColorRgb = bgRgb;
                         moni.BgColor = EMoniBgColor.Specify;
                     }
-                    if (Ftxt(FGet(a, 7), out var f6, out _)) moni.BgOpacity = f6;
+                    if (ParseFactor(FGet(a, 7), out var f6, out _)) moni.BgOpacity = f6;
 
                     mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
                     ErrX: return;
