@@ -120,11 +120,10 @@ namespace WinImage
             base.OnStartup(e);
 
             // 既定のスクリーンチップの表示時間 (既定値 5000ms)
-            var tsType = typeof(DependencyObject);
             // Overriding the metadata on DependencyObject makes 20000 ms the default tooltip
             // duration for every element.
             ToolTipService.ShowDurationProperty.OverrideMetadata
-                (tsType, new FrameworkPropertyMetadata(20000));
+                (typeof(DependencyObject), new FrameworkPropertyMetadata(20000));
 
             // スタートアップ・ウィンドウ
             var win = new MainWindow(null, out bool stat);
@@ -153,16 +152,16 @@ namespace WinImage
             if (CArg.SplashOnOff is not null)
             {
                 // The value is passed as toOff, so true writes "OFF".
-                bool onOff = CArg.SplashOnOff.GetValueOrDefault();
+                bool toOff = CArg.SplashOnOff.GetValueOrDefault();
 
                 // Only an administrator run switches the setting, and that run then exits whether
                 // or not the switch succeeded. A non-administrator run falls through to normal
                 // startup.
                 if (Principal.IsAdministrator())
                 {
-                    SwitchSplashScreen(onOff, out string er);
+                    SwitchSplashScreen(toOff, out string er);
                     if (er != null)
-                        Library.MessageBox.Show("スプラッシュ・スクリーンの" + (onOff ? "非表記" : "表示") + "切り替えに失敗しまた。\r\n\r\n" + er);
+                        Library.MessageBox.Show("スプラッシュ・スクリーンの" + (toOff ? "非表記" : "表示") + "切り替えに失敗しまた。\r\n\r\n" + er);
                     Environment.Exit(1);
                     return;
                 }
