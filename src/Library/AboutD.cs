@@ -331,19 +331,19 @@ namespace Library
 		/// ダイアログをモードレスで表示する。表示中なら前面に出す。
 		/// </summary>
 		internal static void Show(Window owner) {
-			PrepareAbou(owner);
+			PrepareAbout(owner);
 			if (About!.IsVisible) RaiseFocusStartUpdateTimerIf();
 			else About.Show();
 		}
 
 		/// <summary> ダイアログをモーダルで表示する。 </summary>
 		internal static void ShowDialog(Window owner) {
-			PrepareAbou(owner);
+			PrepareAbout(owner);
 			if (About!.IsVisible) return;
 			About.ShowDialog();
 		}
 
-		static void PrepareAbou(Window owner)
+		static void PrepareAbout(Window owner)
 		{
 			if (About == null) {
 				if (partFixed == null) MakeFixed(null, null, null);
@@ -628,7 +628,7 @@ namespace Library
 			NewMenuItem(cMenu, "モジュール一覧をコピー (_M)", tlmMsg, (sender, e) => {
 				var mods = Keyboard.Modifiers;
 				bool shift = mods.HasFlag(ModifierKeys.Shift);
-				bool isCtrl = !mods.HasFlag(ModifierKeys.Control);
+				bool alignColumns = !mods.HasFlag(ModifierKeys.Control);
 				MenuItem? mnTlM = null;
 				if (shift) {
 					mnTlM = (MenuItem)sender!;
@@ -659,7 +659,7 @@ namespace Library
                     		mdl.FileVersionInfo.FileDescription, mdl.FileVersionInfo.FileVersion, mdl.FileVersionInfo.CompanyName,
                     		mdl.FileName });
 				}
-				if (isCtrl) {
+				if (alignColumns) {
 					int rn = rows.Count;
 					int[] ws = new int[rn];
 					for (int c = 0 ; c < colHdr.Length - 1 ; c++) {
@@ -679,7 +679,7 @@ namespace Library
 				}
 				
 				List<string?> sb = new ();
-				var dv = isCtrl ? " " : "\t";
+				var dv = alignColumns ? " " : "\t";
 				sb.Add($"{mdls.Count:#,0}" + dv + "modules" + dv + thisProcess.ProcessName + $"({thisProcess.Id:#,0})" + dv + DateTime.Now.ToString(csDate));
 				sb.Add(null);
 				foreach (string[] row in rows) sb.Add(String.Join(dv, row));
