@@ -564,7 +564,7 @@ namespace Library {
 		// メッセージボックスのテキストをコピーする。
 		internal void CopyText( bool sound ) {
 			Clipboard.SetText( MsgBoxText() );
-			if( sound ) Sounds[4].Play();
+			if( sound ) Sounds[( int )MBImage.Information].Play();
 		}
 		// メッセージボックスのテキストを返す。
 		private string MsgBoxText() {
@@ -626,8 +626,7 @@ namespace Library {
 
 			string hr = new string( '-', wiMaxB );
 
-			string s2 = string.Join( "\r\n", ls ) .Replace( "\0", hr ) + "\r\n";
-			return s2;
+			return string.Join( "\r\n", ls ) .Replace( "\0", hr ) + "\r\n";
 		}
 
 		// メッセージボックスをコピーする。
@@ -648,7 +647,7 @@ namespace Library {
 					Clipboard.SetImage( Util.ImageSourceFromBitmap( bitmap ) );
 				}
 			}
-			if( sound ) Sounds[4].Play();
+			if( sound ) Sounds[( int )MBImage.Information].Play();
 		}
 
 		//━━━━━━━━━━━━━━━━━━━━━
