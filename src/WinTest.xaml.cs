@@ -379,7 +379,7 @@ namespace WinImage {
 			// one. The index must lie inside the shown colours, or be a series slot (100 and up)
 			// while series are shown.
 			return cmc.PaletteIndex == Data.PaletteIndex &&
-				(mdIdx < cmc.Colors || (100 <= mdIdx && cmc.ShowItem.HasFlag(EMakeColorShow.Series)));
+				(mdIdx < cmc.Colors || (MakeColor.ciStart <= mdIdx && cmc.ShowItem.HasFlag(EMakeColorShow.Series)));
 		}
 
 		internal void ClearBdrBgBinding() {
@@ -631,8 +631,8 @@ namespace WinImage {
 			// gives "2-5". Indices 100 and 101 are the series start and end.
 			string rf = bank == 0 ? null! : $"{bank + 1}-";
 			return rf + (
-				idx == 100 ? "開始" :
-				idx == 101 ? "終了" :
+				idx == MakeColor.ciStart ? "開始" :
+				idx == MakeColor.ciEnd ? "終了" :
 				$"{idx + 1}");
 		}
 
