@@ -96,10 +96,9 @@ namespace WinImage
 		}
 		private void WinKeyDown(object sender, KeyEventArgs e)
 		{
-			var	ky	= e.Key;
 			if (e.Source is TextBox) return;	// Enter キー入力した時に既定のボタンが動作しないように
 
-			switch (ky) {
+			switch (e.Key) {
 			  case Key.Return	: BtClick(BtSave, null);	break;
 			  case Key.Escape	: BtClick(BtClose, null);	break;
 			  case Key.F1		:
@@ -369,7 +368,7 @@ namespace WinImage
 				Desc	= desc;
 				Path	= path;
 				NameBase= namb;
-				Name	= name ?? (EFileName)(MainWindow.Stgs.StgsSave.ChangeName ? (int)MainWindow.Stgs.StgsSave.Name : 4);
+				Name	= name ?? (MainWindow.Stgs.StgsSave.ChangeName ? MainWindow.Stgs.StgsSave.Name : EFileName.Free);
 			}
 			public override string ToString()
 			{
@@ -390,7 +389,6 @@ namespace WinImage
 			CxFileExt	.IsChecked	= StgsSave.FileExt;
 			
 			SetLbxPath();
-			CxName		.IsChecked	= StgsSave.ChangeName;
 			bool	b	= StgsSave.ChangeName;
 			CxName		.IsChecked	= b;
 			SpName		.IsEnabled	= b;
@@ -525,7 +523,7 @@ namespace WinImage
 					CxNameAdd.IsChecked	= true;
 					StgsSave.DateIndex	= idx;
 					foreach (var j in itsf)
-						if (j as MenuItem is MenuItem mj) mj.IsChecked = (int)mj.Tag == idx;
+						if (j is MenuItem mj) mj.IsChecked = (int)mj.Tag == idx;
 					SetRunAddText();
 				};
 				itsf.Add(mi);
@@ -581,9 +579,9 @@ namespace WinImage
 				} } );
 			};
 			// All three items share one handler body, and the sender picks the mode.
-			miGet	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = (ESAveAdd)(s == miGet ? 0 : s == miSave ? 1 : 2); SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
-			miSave	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = (ESAveAdd)(s == miGet ? 0 : s == miSave ? 1 : 2); SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
-			miNum	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = (ESAveAdd)(s == miGet ? 0 : s == miSave ? 1 : 2); SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
+			miGet	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = s == miGet ? ESAveAdd.DateGet : s == miSave ? ESAveAdd.DateSave : ESAveAdd.Number; SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
+			miSave	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = s == miGet ? ESAveAdd.DateGet : s == miSave ? ESAveAdd.DateSave : ESAveAdd.Number; SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
+			miNum	.Click	+= (s,e) => { CxNameAdd.IsChecked = true; StgsSave.SaveAdd = s == miGet ? ESAveAdd.DateGet : s == miSave ? ESAveAdd.DateSave : ESAveAdd.Number; SetMenuText(); SetRunAddText(); SetCxNameAddContent(); };
 			SetMenuText();
 
 			void SetMenuNumChecked()
@@ -680,8 +678,7 @@ namespace WinImage
 		}
 		private void SetLbxPath()
 		{
-			ref ListBox	lb	= ref LbxPath;
-			ItemCollection its	= lb.Items;
+			ItemCollection its	= LbxPath.Items;
 			void		AddLbxItem(CLbxPath clb, string tip) => its.Add(new ListBoxItem { Content = clb, ToolTip = tip });
 
 			its.Clear();
