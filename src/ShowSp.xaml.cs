@@ -12,7 +12,7 @@ namespace WinImage;
 public partial class ShowSp : Window, INotifyPropertyChanged {
 
   private MainWindow MainWin;
-  private string? SaveFile;
+  private string? SavePath;
 
   internal void OnPropertyChanged(string name)
     => PropertyChanged?.Invoke(this, new(name));
@@ -41,7 +41,7 @@ public partial class ShowSp : Window, INotifyPropertyChanged {
     Owner = mw;
     Title = "ShowSp" + (mw.Number == 0 ? null : string.Format("{0}", mw.Number));
     mw.ShowSpResult = null;
-    this.SaveFile = string.IsNullOrEmpty(path) ? null : path;
+    this.SavePath = string.IsNullOrEmpty(path) ? null : path;
     This = this;
     this.DataContext = this;
 
@@ -115,8 +115,8 @@ public partial class ShowSp : Window, INotifyPropertyChanged {
     RectRectGeo.RadiusY = rad;
     ToolTip =
       string.Format("丸み {0:G3}{1}\r\nEnter ", rad, rad == 9 ? "（既定値）" : null) +
-        (this.SaveFile == null ? "適用" : "画像保存") + "、Escape キャンセル\r\nドラッグで移動、ホイールで丸み増減" +
-            (this.SaveFile == null ? null : string.Format("\r\n{0}", this.SaveFile));
+        (this.SavePath == null ? "適用" : "画像保存") + "、Escape キャンセル\r\nドラッグで移動、ホイールで丸み増減" +
+            (this.SavePath == null ? null : string.Format("\r\n{0}", this.SavePath));
   }
 
   /// <returns>保存して終了なら true</returns>
@@ -132,7 +132,7 @@ public partial class ShowSp : Window, INotifyPropertyChanged {
     // Rendering this window picks up the grid clip, so the rounded corners appear in the bitmap.
     result.Render(this);
 
-    var path = SaveFile;
+    var path = SavePath;
     if( path == null ) return true;
 
     string? msg = null;
