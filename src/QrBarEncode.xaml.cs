@@ -210,7 +210,6 @@ private void BtOkClick(object? sender, RoutedEventArgs? e) {
 		Format = fmt,
 		Options = opt,
 		};
-	string cont = this.QrBarContent;
 	// The error-correction hint is added only for QR_CODE.
 	if(fmt == BarcodeFormat.QR_CODE) {
 		opt.Hints.Add(EncodeHintType.ERROR_CORRECTION, this.StgsQrBar.EncQrEcl.ToString());
@@ -220,7 +219,7 @@ private void BtOkClick(object? sender, RoutedEventArgs? e) {
 	try {
 		// ZXing throws when the content does not fit the format, for example letters in EAN_13 or
 		// a wrong digit count. The message goes to the status line and to a message box.
-		Result = wr.Write(cont);
+		Result = wr.Write(this.QrBarContent);
 		}
 	catch(Exception ex) {
 		exc = ex;
@@ -229,8 +228,8 @@ private void BtOkClick(object? sender, RoutedEventArgs? e) {
 
 	if(exc != null) {
 		string? excMsg = null, msg = null;
-		if(exc != null) excMsg = exc.Message;
-		if(excMsg != null) msg = msg = excMsg.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
+		excMsg = exc.Message;
+		if(excMsg != null) msg = excMsg.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
 		this.SetTblkStatus(msg);
 		string mbmsg = $"{fmt} を作成できません。設定の修正が必要です。";
 		if(excMsg != null) mbmsg += "\r\n\r\n" + excMsg;
@@ -275,9 +274,8 @@ internal void UpdateQrBarContent() {
 	this.SetTblkStatus(err);
 	this.BtOk.IsEnabled = err == null;
 	// The count is taken after unescaping, so "\n" counts as 1.
-	string header = "内容" + (this.StgsQrBar.EncEscape ? "(エスケープ)" : null)
+	this.TblkContent.Text = "内容" + (this.StgsQrBar.EncEscape ? "(エスケープ)" : null)
 				+ $"：{this.QrBarContent.Length} 文字";	//エスケープ後
-	this.TblkContent.Text = header;
 	}
 
 private void SetTblkStatus(string? err) {
