@@ -286,10 +286,8 @@ private void SetTbRadiusBg(TextBox? tb, bool ok) {
 	}
 
 private void SetTblkRadiusPerTip() {
-	var x = this.RadPer == false ? "幅・高さの大きい方の円の半径" : "円の半径";
-	this.TblkRadius.ToolTip = x;
-	var y = this.RadPer == true ? "幅・高さ 1/2 に対する" : "幅・高さの大きい方の 1/2 に対する";
-	this.TblkPer.ToolTip = y;
+	this.TblkRadius.ToolTip = this.RadPer == false ? "幅・高さの大きい方の円の半径" : "円の半径";
+	this.TblkPer.ToolTip = this.RadPer == true ? "幅・高さ 1/2 に対する" : "幅・高さの大きい方の 1/2 に対する";
 	}
 
 } //end of class RadiusCorner
