@@ -368,12 +368,12 @@ namespace WinImage
         if( cnt != 0 && LVItems[ 0].Dict == null)
           --cnt;
 
-        var s_n_
+        var countText
           = cnt == DictItemsCountTotal ? string.Format( "{0}", cnt)
           : string.Format( "{0} / {1}", cnt, DictItemsCountTotal);
 
         text = string.Join( "、", dicts) + "  " + (dicts.Count > 1 ? "計 " : null)
-        + s_n_ + " 色";
+        + countText + " 色";
       }
       TblkDict.Text = text;
     }
@@ -763,25 +763,24 @@ namespace WinImage
               $"{ it.LL}", $"{ it.La}", $"{ it.Lb}",
               $"{ it.PBright}", $"{ it.Dict}", it.Info};
         }
-        var w = values.Length;
-        // values is indexed [row][column], so w is the row count and h is the column count,
-        // despite the names.
-        var h = w == 0 ? 0 : values[ 0].Length;
-        if( space && h != 0)
+        var nRows = values.Length;
+        // values is indexed [row][column].
+        var nCols = nRows == 0 ? 0 : values[ 0].Length;
+        if( space && nCols != 0)
         {
-          int[] wd = new int[ w];
-          int hHead = h - 1;
+          int[] wd = new int[ nRows];
+          int hHead = nCols - 1;
           // For space-aligned output, each column is padded to its widest cell using display width
           // from StringWidth. The header's first cell is centred. RGB, name and info columns are
           // padded on the right; the rest are padded on the left.
-          for( int y=0; y < h; ++y)
+          for( int y=0; y < nCols; ++y)
           {
             int wdMax = 0;
-            for( int x=0; x < w; ++x)
+            for( int x=0; x < nRows; ++x)
               wdMax = Math.Max( wdMax, wd[ x] = StringWidth.Count( values[ x][ y]));
             if( y != hHead || withHead)
             {
-              for( int x=0; x < w; ++x)
+              for( int x=0; x < nRows; ++x)
               {
                 ref string v = ref values[ x][ y];
                 string sp = new string( ' ', wdMax - wd[ x]);
@@ -804,7 +803,7 @@ namespace WinImage
           }
         }
         char cDlm = space ? ' ' : '\t';
-        for( int i=0; i < w; ++i)
+        for( int i=0; i < nRows; ++i)
           clipZ.Add( string.Join( cDlm.ToString(), values[ i]));
         break;
       // 見出し行
@@ -917,7 +916,7 @@ namespace WinImage
         }
     }
 
-    private void LVSelecionChanged( object sender, SelectionChangedEventArgs e)
+    private void LVSelectionChanged( object sender, SelectionChangedEventArgs e)
     {
       OnPropertyChanged( nameof( LVSelected));
     }
