@@ -339,15 +339,15 @@ namespace WinImage {
 				}} break;
 			case Key.T: {
 				if (sdt && all) return;
-				bool resize = !Topmost;
+				bool topmost = !Topmost;
 				if (all || sdt) {
 					foreach (WinTest win in LsWinTest) {
 						if (all || sdt && win.Data.Date == dt) {
-							win.SetTopmost(win, resize);
+							win.SetTopmost(win, topmost);
 						}
 					}
 				} else {
-					SetTopmost(this, resize);
+					SetTopmost(this, topmost);
 				}} break;
 			case Key.X: {
 				if (all && sdt) return;
@@ -646,17 +646,17 @@ namespace WinImage {
 		}
 
 		private void MenuTopmostClick(object sender, RoutedEventArgs e) {
-			bool ctrl = !this.Topmost;
+			bool topmost = !this.Topmost;
 			if (!AllSdt(Keyboard.Modifiers, out bool all, out bool sdt)) return;
 			if (all || sdt) {
 				foreach (WinTest win in LsWinTest) {
 					if (all || win.Data.Date == this.Data.Date) {
-						SetTopmost(win, ctrl);
+						SetTopmost(win, topmost);
 					}
 				}
 				return;
 			}
-			SetTopmost(this, ctrl);
+			SetTopmost(this, topmost);
 		}
 
 		void MenuCopyClick(object sender, RoutedEventArgs e) {
