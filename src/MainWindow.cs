@@ -465,7 +465,7 @@ namespace WinImage
                                             case EInput.WindowDelay:
                                                 OnPropertyChangedAllMw(nameof(WindowDelayTip)); break;
                                             case EInput.ShowAdjustMax:
-                                                MakeColor.Move(); break;
+                                                MakeColor.AdjustMaxChanged(); break;
                                             case EInput.RepeatMax:
                                             case EInput.RepeatFree:
                                                 OnPropertyChangedAllMw(nameof(CcUpdateTip)); Repeat?.DisableEnable(); break;
@@ -701,7 +701,7 @@ namespace WinImage
                                 case EInput.WindowDelay:
                                     OnPropertyChangedAllMw(nameof(WindowDelayTip)); break;
                                 case EInput.ShowAdjustMax:
-                                    MakeColor.Move(); break;
+                                    MakeColor.AdjustMaxChanged(); break;
                                 case EInput.TestWinEdgeC:
                                 case EInput.TestWinEdgeW:
                                     ForEachOpenWinTest(_ => _.SetEdge());
