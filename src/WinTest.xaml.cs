@@ -135,16 +135,16 @@ namespace WinImage {
 
 		internal static void CloseAll(int bank, CTestData? data) {
 			// A null data closes every window in the bank. Bank -1 matches every bank.
-			bool date = data != null;
+			bool byDate = data != null;
 			//閉じ始めるとき、MWの削除や、現在色の変更で、Data.Dateが変わることがあるから、判定しないように！
-			DateTime dt = date ? data!.Date : DateTime.MaxValue;
+			DateTime dt = byDate ? data!.Date : DateTime.MaxValue;
 			// Activated is unhooked on every target before any window closes. Otherwise closing
 			// one window activates another, which runs SetActiveLast and SelectIf on a window
 			// about to close.
 			for (int i = LsWinTest.Count - 1; i >= 0; --i) {
 				WinTest win = LsWinTest[i];
 				if (bank != -1 && win.Data.PaletteIndex != bank) continue;
-				if (date && win.Data.Date != dt) continue;
+				if (byDate && win.Data.Date != dt) continue;
 				win.Activated -= win.WinTestActivated;
 			}
 			// Runs in reverse because Close raises Closing, which removes the window from
@@ -152,7 +152,7 @@ namespace WinImage {
 			for (int i = LsWinTest.Count - 1; i >= 0; --i) {
 				WinTest win = LsWinTest[i];
 				if (bank != -1 && win.Data.PaletteIndex != bank) continue;
-				if (date && win.Data.Date != dt) continue;
+				if (byDate && win.Data.Date != dt) continue;
 				win.Close();
 			}
 		}
