@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using WinImage;
 
-// The assembly's attributes come from CMy (WinImage.cs); AboutD reads them.
+// The assembly's attributes come from CMy (CMy.cs); AboutD reads them.
 [assembly: AssemblyTitle(CMy.Title)]
 [assembly: AssemblyDescription(CMy.Description)]
 [assembly: AssemblyConfiguration(CMy.Configuration)]

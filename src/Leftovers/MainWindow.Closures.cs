@@ -26,7 +26,7 @@ using MessageBox = Library.MessageBox;
 // ReSharper disable BadParensSpaces
 // ReSharper disable PossiblyImpureMethodCallOnReadonlyVariable
 
-// WinImage.cs の逆コンパイル由来のクロージャ・クラス。どこからも使われないためビルドから外す。
+// CMy.cs の MainWindow のクロージャ・クラス。どこからも使われないためビルドから外す。
 namespace WinImage {
 	public partial class MainWindow {
 		private sealed partial class dd {
