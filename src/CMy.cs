@@ -32,28 +32,28 @@ namespace WinImage {
 
 		#pragma warning disable 0169
 		[StructLayout(LayoutKind.Auto)]
-		private struct cr {
+		private struct ItemCount {
 			public int len;
 		}
 		#pragma warning restore 0169
 
 		#pragma warning disable 0169
 		[StructLayout(LayoutKind.Auto)]
-		private struct ct {
+		private struct ItemValues {
 			public double[] dva;
 		}
 		#pragma warning restore 0169
 
 		#pragma warning disable 0169
 		[StructLayout(LayoutKind.Auto)]
-		private struct cz {
+		private struct CopyColorMode {
 			public ECopyColor cpy;
 		}
 		#pragma warning restore 0169
 
 		#pragma warning disable 0169
 		[StructLayout(LayoutKind.Auto)]
-		private struct eh {
+		private struct ScaleFactor {
 			public double multi;
 		}
 		#pragma warning restore 0169

@@ -643,7 +643,7 @@ namespace WinImage
             {
                 // Stored coordinates are rescaled to the current DPI. For example, recorded at 1.5
                 // and now 1.0 gives multi 1.5.
-                var multi = new eh { multi = Stgs.DpiScale / DpiScaleV };
+                var multi = new ScaleFactor { multi = Stgs.DpiScale / DpiScaleV };
                 ScaleInt(ref Stgs.MeasOrgX, ref multi); ScaleInt(ref Stgs.MeasOrgY, ref multi);
                 ScaleInt(ref Stgs.MeasLastX1, ref multi); ScaleInt(ref Stgs.MeasLastY1, ref multi);
                 ScaleInt(ref Stgs.MeasLastX2, ref multi); ScaleInt(ref Stgs.MeasLastY2, ref multi);

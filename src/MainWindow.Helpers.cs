@@ -96,9 +96,9 @@ namespace WinImage {
 			};
 		}
 		// 値を採用
-		private static void AdoptValue(int p, ref double s, ref cr a, ref ct b) {
-			if (a.len > p) {
-				double d = b.dva[p];
+		private static void AdoptValue(int p, ref double s, ref ItemCount count, ref ItemValues values) {
+			if (count.len > p) {
+				double d = values.dva[p];
 				if (!double.IsNaN(d)) {
 					s = d;
 				}
@@ -108,7 +108,7 @@ namespace WinImage {
 		/// Only the low byte counts. For c = 128, the output is "128" in 255 mode, "0.502" when
 		/// Range1 is set, and "50.2" (percent) otherwise.
 		/// </summary>
-		private static string FormatColorValue(int c, ref cz a) { c &= 255; if (a.cpy == ECopyColor.Color255) { return $"{c}"; } double v = c / 255d; return Stgs.Range1 ? string.Format("{0:0.###}", v) : string.Format("{0:0.#}", v * 100D); }
+		private static string FormatColorValue(int c, ref CopyColorMode mode) { c &= 255; if (mode.cpy == ECopyColor.Color255) { return $"{c}"; } double v = c / 255d; return Stgs.Range1 ? string.Format("{0:0.###}", v) : string.Format("{0:0.#}", v * 100D); }
 		// input が「テキストボックスから変換した値」で「NaN, Infinity」でない
 		internal static void SetIfFinite(double d, ref double tgt) { if (double.IsNaN(d) || double.IsInfinity(d)) { return; } tgt = d; }
 		internal static void InitCieDe2000InputDialog(Library.MsgBoxB mb) {
@@ -231,8 +231,8 @@ namespace WinImage {
 		/// <summary>
 		/// Rounds with Math.Round's default banker's rounding, so 2.5 becomes 2.
 		/// </summary>
-		static void ScaleInt(ref int v, ref eh a) { v = (int)Math.Round(v * a.multi); }
-		static void ScaleMeasInteg(ref CMeasInteg p, ref eh a) { p.X *= a.multi; p.Y *= a.multi; }
+		static void ScaleInt(ref int v, ref ScaleFactor scale) { v = (int)Math.Round(v * scale.multi); }
+		static void ScaleMeasInteg(ref CMeasInteg p, ref ScaleFactor scale) { p.X *= scale.multi; p.Y *= scale.multi; }
 		/// <summary>
 		/// The Tag has to contain "(_"; the access-key part is kept after the number, e.g. Tag
 		/// "Save (_S)" with num 3 gives "3 Save (_S)".

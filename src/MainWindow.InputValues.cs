@@ -34,7 +34,7 @@ namespace WinImage {
 			PickColorLastArgb = Pixel;
 			PickColorResult = s;
 			Color c = Util.FromArgb(Pixel);
-			cz a = new cz { cpy = Stgs.PickColorCopy };
+			CopyColorMode a = new CopyColorMode { cpy = Stgs.PickColorCopy };
 			string copy = a.cpy switch {
 				ECopyColor.Monitor => ColorMoniText(true),
 				ECopyColor.ColorHex => prfRgb,
@@ -667,7 +667,7 @@ namespace WinImage {
 		private static string CsLatest => CMy.LatestInfoUrl == null ? null : "最新情報 " + CMy.LatestInfoUrl;
 
 		// ウインドウ列挙のコールバック
-		private sealed class ci {
+		private sealed class CEnumWindows {
 			internal bool child;
 			internal int order;
 			internal IntPtr hDesktop;
@@ -675,7 +675,7 @@ namespace WinImage {
 			internal List<CWin> lsWin;
 			internal IntPtr pcDirect;
 
-			internal bool ajs(IntPtr hWnd, int lParam) {
+			internal bool EnumProc(IntPtr hWnd, int lParam) {
 				order++;
 				if (hWnd == pcDirect) return true;
 				// デスクトップより後ろ（Z 順）

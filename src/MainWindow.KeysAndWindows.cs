@@ -179,8 +179,8 @@ namespace WinImage
 
             // The local function lets each branch return early, while the outer method still reads
             // as one call.
-            df(); return;
-            void df()
+            HandleKeyDown(); return;
+            void HandleKeyDown()
             {
                 if (key == Key.F1)
                 {
@@ -467,7 +467,7 @@ namespace WinImage
 
         void EnumWindow(bool child, ref List<CWin> lsWindow)
         {
-            ci c = new ci()
+            CEnumWindows c = new CEnumWindows()
             {
                 child = child, order = -1,
                 hDesktop = child ? IntPtr.Zero : Util.HDesktop.hWnd,
@@ -482,8 +482,8 @@ namespace WinImage
             c.pcDirect = PcDirect != null ? new WindowInteropHelper(PcDirect).Handle : IntPtr.Zero;
 
             // 列挙
-            if (!c.child) NativeMethods.EnumWindows(c.ajs, 0);
-            else NativeMethods.EnumChildWindows(TgtHWnd, c.ajs, 0);
+            if (!c.child) NativeMethods.EnumWindows(c.EnumProc, 0);
+            else NativeMethods.EnumChildWindows(TgtHWnd, c.EnumProc, 0);
 
             LsWinDate = DateTime.Now;
             {

@@ -27,8 +27,8 @@ namespace WinImage {
                 }
 
                 string text = mb.TbMsg.Text.Trim();
-                cr count = new cr();
-                ct values = new ct();
+                ItemCount count = new ItemCount();
+                ItemValues values = new ItemValues();
                 string[] items;
                 // Only these multi-value inputs are split with Seps2; every other input is read as
                 // a single value, so separators inside it are not treated specially.
