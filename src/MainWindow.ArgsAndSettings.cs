@@ -407,7 +407,7 @@ namespace WinImage {
 			// A new window opens offset by 20 from its creator and takes its size. Otherwise the
 			// stored position is used only when a usable width was saved.
 			if (NewMainBy != null) {
-				np = new Point(NewMainBy.Left + 20, NewMainBy.Top + 20);
+				np = new Point(NewMainBy.Left + ciWinOffset, NewMainBy.Top + ciWinOffset);
 				os = new Size(NewMainBy.ActualWidth, NewMainBy.ActualHeight);
 			} else if (!Double.IsNaN(Stgs.Width) && !Double.IsInfinity(Stgs.Width) && Stgs.Width != 0) {
 				np = new Point(wr.Left + Stgs.Left, wr.Top + Stgs.Top);
@@ -465,7 +465,7 @@ namespace WinImage {
 				}
 
 				Stgs.WinHandle = TbWinHandle.Text;
-				Stgs.TgtHWnd = ((IntPtr)TgtHWnd).ToInt64();
+				Stgs.TgtHWnd = TgtHWnd.ToInt64();
 				Stgs.TgtProcName = TgtProcName;
 				Stgs.TgtDate = TgtDate;
 				Stgs.TgtProcId = TgtProcId;
@@ -661,7 +661,7 @@ namespace WinImage {
 		private void GetWinImageAndShow() {
 			// Brings the target to the front only when it is neither the desktop nor already in
 			// front.
-			Boolean active = ActivateS_ && (IntPtr)TgtHWnd != Util.HDesktop.hWnd && (IntPtr)NativeMethods.GetForegroundWindow() != TgtHWnd;
+			Boolean active = ActivateS_ && TgtHWnd != Util.HDesktop.hWnd && NativeMethods.GetForegroundWindow() != TgtHWnd;
 			if (active) {
 				IntPtr hWndAnc = NativeMethods.GetAncestor(TgtHWnd, 2);    // GA_ROOTOWNER
 				// Only a root-owner window is brought to the front.

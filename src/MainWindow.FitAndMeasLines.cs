@@ -41,7 +41,7 @@ namespace WinImage
             if (!ReadyWinImg) { System.Media.SystemSounds.Beep.Play(); return; }  // Assert
 
             // Null when there is no target window, so nothing is inserted into the status text.
-            var tgtD = TgtHWnd == IntPtr.Zero ? null : $" 0x{((IntPtr)TgtHWnd).ToInt64():X}";
+            var tgtD = TgtHWnd == IntPtr.Zero ? null : $" 0x{TgtHWnd.ToInt64():X}";
             double sclX = SctWinImg.ScaleX, sclY = SctWinImg.ScaleY;
             var scl = sclX != sclY ? V(sclX) + "," + V(sclY) : V(sclX) ?? "";
 

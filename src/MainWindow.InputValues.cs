@@ -222,8 +222,8 @@ namespace WinImage {
 			QrBarReader = new ZXing.Presentation.BarcodeReader { AutoRotate = q.AutoRotate, Options = QrBarOpts };
 			// 表示のまま（拡大、回転、伸縮）読み取り、位置表示を GridWinImg の座標に合わせる
 			Rect shown = Rect.Transform(new Rect(0, 0, WinImg.ActualWidth, WinImg.ActualHeight), TgWinImg.Value);
-			var bmp = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(shown.Width * src.DpiX / 96)),
-				Math.Max(1, (int)Math.Round(shown.Height * src.DpiY / 96)), src.DpiX, src.DpiY, PixelFormats.Pbgra32);
+			var bmp = new RenderTargetBitmap(Math.Max(1, (int)Math.Round(shown.Width * src.DpiX / cfStdDpi)),
+				Math.Max(1, (int)Math.Round(shown.Height * src.DpiY / cfStdDpi)), src.DpiX, src.DpiY, PixelFormats.Pbgra32);
 			bmp.Render(WinImg);
 			QrBarBmp = bmp;
 			Result[] results = QrBarReader.DecodeMultiple(bmp) ?? new Result[0];
@@ -504,7 +504,7 @@ namespace WinImage {
 				}
 				Set(c, a.Length > 1 ? th : double.NaN, a.Length > 2 ? mk : double.NaN);
 			}
-			internal void SetLineDef() => Set(Integ ? ciMeasIntegColorDefault : ciMeasLineColorDefault, 2d, Integ ? double.NaN : 8d);
+			internal void SetLineDef() => Set(Integ ? ciMeasIntegColorDefault : ciMeasLineColorDefault, cdMeasLineThicknessDefault, Integ ? double.NaN : cdMeasLineMarkSizeDefault);
 			void Set(int c, double th, double mk) {
 				if (Integ) {
 					Stgs.MeasIntegColor = c;

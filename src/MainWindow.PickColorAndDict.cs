@@ -328,7 +328,7 @@ namespace WinImage {
 		#region コマンド処理 ////////////////////////////////////////////////////////////////////////
 
 		internal void MenuCopyPickClick(object sender, RoutedEventArgs e) {
-			if ((sender as MenuItem) is MenuItem mi && mi.Tag is ECopyColor eCopy) {
+			if (sender is MenuItem mi && mi.Tag is ECopyColor eCopy) {
 				PickColorCopy = eCopy;
 			}
 		}
@@ -511,7 +511,7 @@ namespace WinImage {
 		/// <param name="e"></param>
 		private void OnBtClick(Library.MsgBoxB mb, object sender, RoutedEventArgs e) {
 			MBResult mbr;
-			if ((sender as Button) is Button bt && bt.Tag is MBResult _mbr) {
+			if (sender is Button bt && bt.Tag is MBResult _mbr) {
 				mbr = _mbr;
 			}
 			else { return; }

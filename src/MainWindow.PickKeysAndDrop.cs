@@ -319,7 +319,7 @@ namespace WinImage
 				{
 					// Shift moves the cursor 5 pixels, Ctrl ciMoveCtrl pixels and no modifier 1
 					// pixel. Other combinations give 0 and leave the key unhandled.
-					int offsetXY = (	modkeys == ModifierKeys.Shift	? 5 :
+					int offsetXY = (	modkeys == ModifierKeys.Shift	? ciMoveShift :
 										modkeys == ModifierKeys.Control	? ciMoveCtrl :
 										modkeys == ModifierKeys.None	? 1 : 0 );
 					if ( offsetXY == 0 )

@@ -213,7 +213,7 @@ namespace WinImage
                         + $"入力書式は「色、太さ、マーク幅」または「色」です。\r\n"
                         + $"色は{ColorDsc()}\r\n"
                         + "空白にすると既定値「" + ColorVal(ciMeasLineColorDefault) + ", "
-                        + $"{2d:G3}, {8d:G3}" + "」に戻します。"
+                        + $"{cdMeasLineThicknessDefault:G3}, {cdMeasLineMarkSizeDefault:G3}" + "」に戻します。"
                         ;
                     text = $"{ColorVal(Stgs.MeasLineColor)}, {Stgs.MeasLineThickness:G3}, {Stgs.MeasLineMarkSize:G3}";
                     break;
@@ -223,7 +223,7 @@ namespace WinImage
                         + "入力書式は「色、太さ」または「色」です。\r\n"
                         + $"色は{ColorDsc()}\r\n"
                         + $"空白にすると既定値"
-                        + $"「{ColorVal(ciMeasIntegColorDefault)}, {2d:G3}」"
+                        + $"「{ColorVal(ciMeasIntegColorDefault)}, {cdMeasLineThicknessDefault:G3}」"
                         + "に戻します。";
                     text = $"{ColorVal(Stgs.MeasIntegColor)}, {Stgs.MeasIntegThickness:G3}";
                     break;
@@ -678,7 +678,7 @@ namespace WinImage
                             {
                                 case EInput.MeasLine:
                                     MeasLineO.SetLineDef();
-                                    Stgs.MeasLineMarkSize = 8d;
+                                    Stgs.MeasLineMarkSize = cdMeasLineMarkSizeDefault;
                                     break;
                                 case EInput.MeasInteg:
                                     MeasIntegLO.SetLineDef();
