@@ -392,14 +392,14 @@ namespace WinImage
 					//影つけのための余白だけ削除する
 					if(shadow)
 					{
-						// gN keeps the part of each shadow margin that is still left after the
+						// Remaining keeps the part of each shadow margin that is still left after the
 						// work-area cut; for example, a shadow of 10 with 4 pixels cut leaves 6,
 						// and a cut of 12 leaves 0.
-						int gN(int i0,int i1) { if(i0 >= i1) return i0-i1;	return 0; }
-						shadowMax.Left = gN(shadowMax.Left,tTrim.Left);
-						shadowMax.Top = gN(shadowMax.Top,tTrim.Top);
-						shadowMax.Right = gN(shadowMax.Right,rcBmp.Right - tI.Right);
-						shadowMax.Bottom = gN(shadowMax.Bottom,rcBmp.Bottom - tI.Bottom);
+						int Remaining(int i0,int i1) { if(i0 >= i1) return i0-i1;	return 0; }
+						shadowMax.Left = Remaining(shadowMax.Left,tTrim.Left);
+						shadowMax.Top = Remaining(shadowMax.Top,tTrim.Top);
+						shadowMax.Right = Remaining(shadowMax.Right,rcBmp.Right - tI.Right);
+						shadowMax.Bottom = Remaining(shadowMax.Bottom,rcBmp.Bottom - tI.Bottom);
 					}
 
 					rcBmp = tI;

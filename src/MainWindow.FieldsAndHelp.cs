@@ -439,7 +439,7 @@ namespace WinImage
                     case EHelp.None:
                     case EHelp.Main:
                     case EHelp.MakeColor:
-                        ShowHelpMBox2(eHelp);
+                        ShowHelpMBoxMainMake(eHelp);
                         break;
                     case EHelp.Color:
                     case EHelp.PickColor:
@@ -463,7 +463,7 @@ namespace WinImage
         /// Shows the short help box for Main or MakeColor; None is treated as Main. Each kind keeps
         /// one MBData that is built once and reused.
         /// </summary>
-        static void ShowHelpMBox2(EHelp eHelp)
+        static void ShowHelpMBoxMainMake(EHelp eHelp)
         {
             if (eHelp == EHelp.None)
             {
@@ -478,7 +478,7 @@ namespace WinImage
                 var s0 = "GetCursorPos() " + Util.sWin32Error(err);
                 if (WinDbg != null)  // DevEnvTest()
                 {
-                    MsgBoxB.MBox("ShowHelpMBox2(): " + s0);
+                    MsgBoxB.MBox("ShowHelpMBoxMainMake(): " + s0);
                 }
                 else
                 {

@@ -192,7 +192,7 @@ namespace WinImage {
 		}
 
 		// 辞書名の表示を更新する
-		private void WriuteDictFilenameRegiLm(char id) {
+		private void UpdateDictNameHeader(char id) {
 			OnPropertyChanged(id == 'A' ? "HdrUserDictA" : id == 'B' ? "HdrUserDictB" : "HdrUserDictC");
 			ColorList?.SetTblkDictText();
 		}
@@ -451,7 +451,7 @@ namespace WinImage {
 		internal static void LsSet(Action<MainWindow> action) => LsMain.ForEach(action);
 
 		// 背景パネル表示後の待ち時間の表示を更新し、色採取中でモニター表示中か
-		private bool HideBeforeGetG() {
+		private bool OnBackPanelDelayChanged() {
 			OnPropertyChanged(nameof(BackPanelDelayTip));
 			OnPropertyChanged(nameof(TipShadow));
 			return BdPick.IsVisible;
@@ -461,7 +461,7 @@ namespace WinImage {
 		private void UpdateShadowLine(object _) => LsSet(mw => mw.SetBrBackPlate());
 
 		// 表示の色の更新
-		private static void _AfterBgFgs() {
+		private static void AfterForeBackChanged() {
 			foreach (MainWindow mw in LsMain) mw.SetForeBack();
 			if (Stgs.PickMeasure != EPickMeasure.Off) {
 				bool pc = !Stgs.PickMeasure.HasFlag(EPickMeasure.Measure);
@@ -480,7 +480,7 @@ namespace WinImage {
 		}
 
 		// マージン（StgsQrBar.MarginS）を画像に付加する
-		private void ReGetPickImage() {
+		private void ApplyStgsMargin() {
 			if (!IsDigitRectOrS(StgsQrBar.MarginS, out RECT m)) return;
 			StgsQrBar.MarginM = new MARGINS(m.Left, m.Top, m.Right, m.Bottom);
 			if (!ReadyWinImg) return;
@@ -527,7 +527,7 @@ namespace WinImage {
 		internal static readonly CLineInput MeasLineO = new CLineInput(false), MeasIntegLO = new CLineInput(true);
 
 		// QR/BAR 位置表示「色、太さ、形式」
-		private void _QrBarLocSetLine(string text) {
+		private void SetQrBarLoc(string text) {
 			string[] a = InputItems(text);
 			int c = StgsQrBar.LocColor;
 			double th = StgsQrBar.LocWidth;
@@ -557,7 +557,7 @@ namespace WinImage {
 			if (QrBarTrimInput(owner, InputItems(StgsQrBar.TrimStr), out bool auto) && !auto) WriteStatus("トリミング " + StgsQrBar.TrimStr, false, true);
 		}
 		// トリミングか所の「色、不透明度」
-		private void _SetQrBarMarginTrim0(string text) {
+		private void SetQrBarTrimColor(string text) {
 			string[] a = InputItems(text);
 			int c = StgsQrBar.TrimRgb;
 			double op = StgsQrBar.TrimOpacity;

@@ -453,7 +453,7 @@ namespace WinImage {
 				ccd.Data = null;
 				ccd.Name = defName;
 				UserDictFile(cA, false);
-				WriuteDictFilenameRegiLm(cA);
+				UpdateDictNameHeader(cA);
 				prop = cA == 'A' ? "TipUserDictA" : cA == 'B' ? "TipUserDictB" : "TipUserDictC";
 				OnPropertyChanged(prop);
 				return;
@@ -493,11 +493,11 @@ namespace WinImage {
 			MBData mbd = new MBData() { Owner = _w, Msg = msg, MsgImg = MBImage.None, TBox = "",
 					Btns = MBBtns.Custom, BtnsS = new string[] { "ファイル (_F)", "読み込み (_R)", "キャンセル (_C)" },
 					ResS = new MBResult[] { MBResult.Yes, MBResult.OK, MBResult.Cancel },
-					OnBtClick = OnBtClick, Tag = cA
+					OnBtClick = OnBtClickDictFile, Tag = cA
 				};
 				MBox(mbd);
 			}
-			// Reached after the dialog closes; data is present only if OnBtClick loaded a file.
+			// Reached after the dialog closes; data is present only if OnBtClickDictFile loaded a file.
 			if (bOn && ccd.Data != null && ccd.Data.Length != 0) {
 				UserDictFile(cA, true);
 			}
@@ -509,7 +509,7 @@ namespace WinImage {
 		/// <param name="mb"></param>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void OnBtClick(Library.MsgBoxB mb, object sender, RoutedEventArgs e) {
+		private void OnBtClickDictFile(Library.MsgBoxB mb, object sender, RoutedEventArgs e) {
 			MBResult mbr;
 			if (sender is Button bt && bt.Tag is MBResult _mbr) {
 				mbr = _mbr;

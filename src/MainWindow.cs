@@ -483,7 +483,7 @@ namespace WinImage
                                     mb.CanClose = CanCloseX(() =>
                                     {
                                         StgsQrBar.MarginS = ShadowText(margin);
-                                        ReGetPickImage();
+                                        ApplyStgsMargin();
                                     });
                                 break;
                             case EInput.BackPanelDelay:
@@ -493,7 +493,7 @@ namespace WinImage
                                     mb.CanClose = CanCloseX(() =>
                                     {
                                         BackPanelDelay = Math.Min(Math.Max(defD, a), maxD);
-                                        if (HideBeforeGetG() && PickMeasure.HasFlag(EPickMeasure.Color))
+                                        if (OnBackPanelDelayChanged() && PickMeasure.HasFlag(EPickMeasure.Color))
                                             PickMeasMouseMove(MainWinPm.WinImg, new MouseEventArgs(Mouse.PrimaryDevice, Environment.TickCount));
                                     });
                                 break;
@@ -521,12 +521,12 @@ namespace WinImage
                                                 }
                                             case EInput.QrBarLoc:
                                                 {
-                                                    _QrBarLocSetLine(mb.TBox);
+                                                    SetQrBarLoc(mb.TBox);
                                                     break;
                                                 }
                                             case EInput.QrBartTrimS:
                                                 {
-                                                    _SetQrBarMarginTrim0(mb.TBox);
+                                                    SetQrBarTrimColor(mb.TBox);
                                                     break;
                                                 }
                                             case EInput.GiaBorder:
@@ -583,7 +583,7 @@ namespace WinImage
                                         Stgs.Background = bg;
                                         Stgs.Foreground = fg;
                                         Stgs.ImageBack = imgBack;
-                                        _AfterBgFgs();
+                                        AfterForeBackChanged();
                                     });
                                 else
                                     SetCanCloseStr(ref msg, ref mb);
@@ -691,7 +691,7 @@ namespace WinImage
                                     break;
                                 case EInput.BgFgImg:
                                     Stgs.Background = CStgs.ciBackDef; Stgs.Foreground = CStgs.ciForeDef; Stgs.ImageBack = CStgs.ciImgBgDef;
-                                    _AfterBgFgs(); break;
+                                    AfterForeBackChanged(); break;
                                 case EInput.BackPanelDelay:
                                     BackPanelDelay = defD;
                                     OnPropertyChanged(nameof(BackPanelDelayTip));
