@@ -510,11 +510,7 @@ namespace WinImage {
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
 		private void OnBtClickDictFile(Library.MsgBoxB mb, object sender, RoutedEventArgs e) {
-			MBResult mbr;
-			if (sender is Button bt && bt.Tag is MBResult _mbr) {
-				mbr = _mbr;
-			}
-			else { return; }
+			if (!(sender is Button bt && bt.Tag is MBResult mbr)) { return; }
 			char cA = (char)mb.Data.Tag;
 			Window win = mb.Owner;
 			string file;
