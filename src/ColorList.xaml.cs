@@ -667,53 +667,53 @@ namespace WinImage
         return;
 
       var md = Keyboard.Modifiers;
-      var clipZ = new List< string>();
+      var clipLines = new List< string>();
       switch( tag)
       {
       // RGB
       case "RGB":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( Stgs.ColorPrefixStr + it.Rgb);
+          clipLines.Add( Stgs.ColorPrefixStr + it.Rgb);
         break;
       // 色名
       case "Name":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( it.Name);
+          clipLines.Add( it.Name);
         break;
       // info
       case "Info":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( it.Info);
+          clipLines.Add( it.Info);
         break;
       // HSL
       case "HSL":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( FloatText( it.H) +", "+ FloatText( it.S) +", "+ FloatText( it.L));
+          clipLines.Add( FloatText( it.H) +", "+ FloatText( it.S) +", "+ FloatText( it.L));
         break;
       // HSV
       case "HSV":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( FloatText( it.H) +", "+ FloatText( it.s) +", "+ FloatText( it.v));
+          clipLines.Add( FloatText( it.H) +", "+ FloatText( it.s) +", "+ FloatText( it.v));
         break;
       // CMYK
       case "CMYK":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( FloatText( it.C) +", "+ FloatText( it.M) +", "+ FloatText( it.Y) +", "+ FloatText( it.K));
+          clipLines.Add( FloatText( it.C) +", "+ FloatText( it.M) +", "+ FloatText( it.Y) +", "+ FloatText( it.K));
         break;
       // XYZ
       case "XYZ":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( FloatText( it.x) +", "+ FloatText( it.y) +", "+ FloatText( it.z));
+          clipLines.Add( FloatText( it.x) +", "+ FloatText( it.y) +", "+ FloatText( it.z));
         break;
       // CIE L*a*b*
       case "LAB":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( FloatText( it.LL) +", "+ FloatText( it.La) +", "+ FloatText( it.Lb));
+          clipLines.Add( FloatText( it.LL) +", "+ FloatText( it.La) +", "+ FloatText( it.Lb));
         break;
       // マンセル表色系
       case "Munsell":
         foreach( CLVItem it in LVColor.SelectedItems)
-          clipZ.Add( it.Munsell);
+          clipLines.Add( it.Munsell);
         break;
       // 表
       case "Line":
@@ -804,7 +804,7 @@ namespace WinImage
         }
         char cDlm = space ? ' ' : '\t';
         for( int i=0; i < nRows; ++i)
-          clipZ.Add( string.Join( cDlm.ToString(), values[ i]));
+          clipLines.Add( string.Join( cDlm.ToString(), values[ i]));
         break;
       // 見出し行
       case "Head":
@@ -813,12 +813,12 @@ namespace WinImage
         mi.IsChecked = cwh;
         break;
       }
-      if( clipZ.Count == 0)
+      if( clipLines.Count == 0)
         return;
       // A trailing null adds a final line break when more than one line is copied.
-      if( clipZ.Count > 1)
-        clipZ.Add( null);
-      MainWindow.ClipboardSetText( string.Join( "\r\n", clipZ), "コピー失敗。", MainWin, false);
+      if( clipLines.Count > 1)
+        clipLines.Add( null);
+      MainWindow.ClipboardSetText( string.Join( "\r\n", clipLines), "コピー失敗。", MainWin, false);
     }
 
     //---------------------------------------------------------------------------
@@ -871,17 +871,17 @@ namespace WinImage
           var ls = LVColor.SelectedItems;
           if( ls == null || ls.Count == 0)
             return;
-          var clipZ = new List< string>();
+          var clipLines = new List< string>();
           if( md.HasFlag( ModifierKeys.Shift))
             foreach( CLVItem it in LVColor.SelectedItems)
-              clipZ.Add( it.Rgb);
+              clipLines.Add( it.Rgb);
           else
             foreach( CLVItem it in LVColor.SelectedItems)
-              clipZ.Add( CLVItemToStr( it));
+              clipLines.Add( CLVItemToStr( it));
           // Ctrl+C adds the final line break whenever the count is not one.
-          if( clipZ.Count != 1)
-            clipZ.Add( null);
-          MainWindow.ClipboardSetText( string.Join( "\r\n", clipZ), "コピー失敗。", MainWin, false);
+          if( clipLines.Count != 1)
+            clipLines.Add( null);
+          MainWindow.ClipboardSetText( string.Join( "\r\n", clipLines), "コピー失敗。", MainWin, false);
           break;
         case Key.I:
           MainWin.MenuButtonIcon = ! MainWin.MenuButtonIcon;
