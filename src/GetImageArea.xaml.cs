@@ -97,7 +97,7 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     This.Topmost= true;
     This.ShowDialog(win);
     // A help box opened from this window would otherwise stay open after the area dialog ends.
-    var mB= MsgBoxB.MBloMsgBox.Find(isHelpBox);
+    var mB= MsgBoxB.OpenMsgBoxes.Find(isHelpBox);
     if (mB!= null) mB.Close();   // 取り残しを閉じる
     return This.GiaResult;
   }

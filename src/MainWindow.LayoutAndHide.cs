@@ -556,7 +556,7 @@ namespace WinImage
                 LsHide.Clear();
                 try
                 {
-                    foreach (MsgBoxB mb in MsgBoxB.MBloMsgBox)
+                    foreach (MsgBoxB mb in MsgBoxB.OpenMsgBoxes)
                         HideIf(mb);
                     HideIf(MakeColor);
                     HideIf(ColorList);
@@ -841,7 +841,7 @@ namespace WinImage
                 }
                 if (WinImage.ColorList.This != null)
                     WinImage.ColorList.This.TbSearch.AllowDrop = allow;
-                foreach (MsgBoxB mb in MsgBoxB.MBloMsgBox)
+                foreach (MsgBoxB mb in MsgBoxB.OpenMsgBoxes)
                     mb.TbMsg.AllowDrop = allow;
             }
 

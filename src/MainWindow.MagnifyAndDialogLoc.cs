@@ -523,7 +523,7 @@ namespace WinImage
 				AddIf(main.Rot);
 				AddIf(main.SvF);
 			}
-			foreach (MsgBoxB msb in MsgBoxB.MBloMsgBox) {
+			foreach (MsgBoxB msb in MsgBoxB.OpenMsgBoxes) {
 				if (msb.Data == null || msb.Data.Owner == owner) AddIf(msb);
 			}
 

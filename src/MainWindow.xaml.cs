@@ -306,8 +306,8 @@ public partial class MainWindow {
       // Message boxes take their weight from this window, both for boxes created later and for
       // boxes already open.
       MsgBoxB.MBFontWeight = FontWeight;
-      if( MsgBoxB.MBloMsgBox != null )
-        foreach( var md in MsgBoxB.MBloMsgBox ) md.FontWeight = FontWeight;
+      if( MsgBoxB.OpenMsgBoxes != null )
+        foreach( var md in MsgBoxB.OpenMsgBoxes ) md.FontWeight = FontWeight;
     }
   }
 

@@ -624,16 +624,16 @@ namespace Library
 				if (mods == ModifierKeys.None) About.CopyText(false);
 				else if (mods == ModifierKeys.Shift) About.CopyImage(false);
 			});
-			const string tlmMsg = "Shift+ 署名など追加（少し時間かかる）\nControl+ Tab 区切り";
-			NewMenuItem(cMenu, "モジュール一覧をコピー (_M)", tlmMsg, (sender, e) => {
+			const string modulesTip = "Shift+ 署名など追加（少し時間かかる）\nControl+ Tab 区切り";
+			NewMenuItem(cMenu, "モジュール一覧をコピー (_M)", modulesTip, (sender, e) => {
 				var mods = Keyboard.Modifiers;
 				bool shift = mods.HasFlag(ModifierKeys.Shift);
 				bool alignColumns = !mods.HasFlag(ModifierKeys.Control);
-				MenuItem? mnTlM = null;
+				MenuItem? modulesItem = null;
 				if (shift) {
-					mnTlM = (MenuItem)sender!;
-					mnTlM.Header = "値の取得と署名検証中 …";
-					mnTlM.Foreground = SystemColors.HighlightBrush;
+					modulesItem = (MenuItem)sender!;
+					modulesItem.Header = "値の取得と署名検証中 …";
+					modulesItem.Foreground = SystemColors.HighlightBrush;
 					Util.DoEvents();
 				}
 				List<string[]> rows = new ();
@@ -690,8 +690,8 @@ namespace Library
 				}
 				cMenu!.IsOpen = false;
 				if (shift) {
-					mnTlM!.Header = "モジュール一覧をコピー (_M)";
-					mnTlM.Foreground = tCopy.Foreground;
+					modulesItem!.Header = "モジュール一覧をコピー (_M)";
+					modulesItem.Foreground = tCopy.Foreground;
 				}
 			}).StaysOpenOnClick = true;
 			cMenu.Items.Add(new Separator());

@@ -80,7 +80,7 @@ namespace Library {
 		internal delegate void MBDlg( MsgBoxB mbox );
 		internal delegate void MBDlgOnBtClick( MsgBoxB mbox, object sender, System.Windows.RoutedEventArgs e );
 
-		internal static readonly List<MsgBoxB> MBloMsgBox = new List<MsgBoxB>();
+		internal static readonly List<MsgBoxB> OpenMsgBoxes = new List<MsgBoxB>();
 		private static readonly BitmapSource[] MsgBmps = new BitmapSource[(int)MBImage.Count];
 		private static readonly int[] Siids = new[] { -1, 80, 23, 78, 79 };
 		private static readonly SystemSound[] Sounds = new[] { null, SystemSounds.Hand, SystemSounds.Question, SystemSounds.Exclamation, SystemSounds.Asterisk };
@@ -94,7 +94,7 @@ namespace Library {
 				MBIconTitle_ = value;
 				// While MBIconTitleAll is true, a new icon is applied to every open box at once.
 				if( MBIconTitleAll ) {
-					foreach( MsgBoxB msg in MBloMsgBox ) {
+					foreach( MsgBoxB msg in OpenMsgBoxes ) {
 						msg.Icon = value;
 					}
 				}
@@ -159,14 +159,14 @@ namespace Library {
 		internal MsgBoxB( MBData da ) {
 			this.InitializeComponent();
 			this.Data = da;
-			MBloMsgBox.Add( this );
+			OpenMsgBoxes.Add( this );
 
 			if( MBFontFamilly != null ) FontFamily = MBFontFamilly;
 			FontWeight = MBFontWeight;
 
-			// The constructor adds the box to MBloMsgBox and this handler removes it, so the list
+			// The constructor adds the box to OpenMsgBoxes and this handler removes it, so the list
 			// holds only open boxes.
-			this.Closed += ( s, e ) => MBloMsgBox.Remove( this );
+			this.Closed += ( s, e ) => OpenMsgBoxes.Remove( this );
 			// The global MBOnNew runs before the per-call OnNew; both run before Prepare, so they
 			// see the window before its buttons, text and position are set.
 			MBOnNew?.Invoke(this);
@@ -521,12 +521,12 @@ namespace Library {
 
 		//─────────────────────
 		internal static void ClearResource() {
-			while( MBloMsgBox.Count != 0 ) {
-				MsgBoxB mbox = MBloMsgBox[0];
+			while( OpenMsgBoxes.Count != 0 ) {
+				MsgBoxB mbox = OpenMsgBoxes[0];
 				mbox.Close();
 				// Close already removes the box through the Closed handler; this second Remove
 				// finds nothing then.
-				MBloMsgBox.Remove( mbox );
+				OpenMsgBoxes.Remove( mbox );
 			}
 		}
 
