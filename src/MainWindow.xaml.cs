@@ -580,7 +580,7 @@ public partial class MainWindow {
 
 #endregion
 
-  #region オは ; Bind.Path=***
+  #region 画像の伸縮と保存形式 ; Bind.Path=***
 
   // 「画像を拡大縮小する」場合の方式
   public int StretchIndex {
