@@ -77,9 +77,9 @@ partial class GetImageArea: Window {
             if (Left- step+ th>= moni.Left) { EventUpdateInfo= false; Left-= step; EventUpdateInfo= true; }
             break;
           case ModifierKeys.Control:
-            var wctr= ActualWidth- step;
-            if (wctr< MinWidth) break;
-            Width= wctr;
+            var newWidth= ActualWidth- step;
+            if (newWidth< MinWidth) break;
+            Width= newWidth;
             // Shrinking from the left moves the left edge right by the step, keeping the right
             // edge fixed.
             if (Left+ step+ ActualWidth- th<= moni.Right) { EventUpdateInfo= false; Left+= step; EventUpdateInfo= true; } break;
@@ -96,9 +96,9 @@ partial class GetImageArea: Window {
             if (Top- step+ th>= moni.Top) { EventUpdateInfo= false; Top-= step; EventUpdateInfo= true; }
             break;
           case ModifierKeys.Control:
-            var hect= ActualHeight- step;
-            if (hect< MinHeight) break;
-            Height= hect;
+            var newHeight= ActualHeight- step;
+            if (newHeight< MinHeight) break;
+            Height= newHeight;
             if (Top+ step+ Border0.ActualHeight- th<= moni.Bottom) { EventUpdateInfo= false; Top+= step; EventUpdateInfo= true; }
             break;
           default:
@@ -113,9 +113,9 @@ partial class GetImageArea: Window {
             Width= ActualWidth+ step;
             break;
           case ModifierKeys.Control:
-            var wrei= ActualWidth- step;
-            if (wrei< MinWidth) break;
-            Width= wrei;
+            var newWidth= ActualWidth- step;
+            if (newWidth< MinWidth) break;
+            Width= newWidth;
             break;
           default:
             return;
@@ -129,9 +129,9 @@ partial class GetImageArea: Window {
             Height= ActualHeight+ step;
             break;
           case ModifierKeys.Control:
-            var hec= ActualHeight- step;
-            if (hec< MinHeight) break;
-            Height= hec;
+            var newHeight= ActualHeight- step;
+            if (newHeight< MinHeight) break;
+            Height= newHeight;
             break;
           default:
             return;

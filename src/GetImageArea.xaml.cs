@@ -268,13 +268,13 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     string? ttp= null;
     bool both= true;
     if (obj!= null) {  // null ならクリアのみ
-      if (obj is string smg) { msg= smg; ttp= smg; }
+      if (obj is string text) { msg= text; ttp= text; }
       else {
         if (!IsLoaded) return;
         bool bySize;  // SizeChanged による
         SizeChangedEventArgs? sarg= null;
-        if (obj is bool tapI) {
-          both= tapI;
+        if (obj is bool infoBoth) {
+          both= infoBoth;
           bySize= false;
         }
         else {
@@ -351,13 +351,13 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
     MenuRestoreArea.IsChecked= anySame;
 
     MenuOpeningRect= cur;
-    bool setmoni= false;
+    bool anyMemSame= false;
     // The ten memory slots occupy the first ten items of MenuMemory, followed by the clear, sort
     // and close items.
     for (int i= 0; i< 10; i++) {
-      if (SetMenuMemoryItem(i)) setmoni= true;
+      if (SetMenuMemoryItem(i)) anyMemSame= true;
     }
-    MenuMemory.IsChecked= setmoni;
+    MenuMemory.IsChecked= anyMemSame;
     MemoryCount(out int areaCount, out int nameCount);
     MenuMemClearAll!.IsEnabled= areaCount!= 0 || nameCount!= 0;
 
