@@ -11,7 +11,7 @@ public partial class GetImageArea: Window {
   /// <summary>
   /// Uses the single instance rather than this, so it always describes the shown window.
   /// </summary>
-  public Rect RectRectGeo=> new(0, 0, This.ActualWidth, This.ActualHeight);
+  public Rect RectGia=> new(0, 0, This.ActualWidth, This.ActualHeight);
   #endregion
   #region メインウインドウとの受け渡し
   public MainWindow MainWin{ get; set; }

@@ -255,8 +255,8 @@ public partial class GetImageArea: Window, INotifyPropertyChanged {
   }
   // サイズ変更後
   private void GiaSizeChanged(object sender, SizeChangedEventArgs e) {
-    // Bound consumers of RectRectGeo are told of every size change.
-    OnPropertyChanged(nameof(RectRectGeo));
+    // Bound consumers of RectGia are told of every size change.
+    OnPropertyChanged(nameof(RectGia));
     // Any size change ends a Control+wheel zoom sequence, so its fixed ratio is forgotten and
     // recalculated on the next wheel step.
     StgsGia.AspectRatioWheel= null;
