@@ -182,8 +182,7 @@ partial class GetImageArea: Window {
         ShowHelp(false); break;
       // A toggles the Restore flag as if its menu item had been clicked.
       case Key.A: MenuAnimClick(MenuAniRestore, null);
-        var msgA= $"アニメーション\r\n復元時"+ (StgsGia.Animate.HasFlag(EGiaAnimate.Restore)? "設定": "解除");
-        UpdateInfo(msgA);
+        UpdateInfo($"アニメーション\r\n復元時"+ (StgsGia.Animate.HasFlag(EGiaAnimate.Restore)? "設定": "解除"));
         break;
       default: return;
     }

@@ -69,7 +69,6 @@ partial class GetImageArea: Window {
       // afterwards, so R returns to the order just before this sort.
       for (int i= 0; i< mems.Length; i++) { ref var it= ref mems[i]; it.OrderPrevW= i; }
       Array.Sort(StgsGia.Memory, MemComp);
-      RectImage();
       for (int i= 0; i< mems.Length; i++) { ref var it= ref mems[i]; it.OrderPrev= it.OrderPrevW; SetMenuMemoryItem(i); } // 並べなおす前の位置を次の並びにも反映
     }
   }
