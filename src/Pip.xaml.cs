@@ -286,7 +286,7 @@ namespace WinImage
             // The angle check uses the remainder after 90; any remainder at or above this small
             // tolerance counts as a real rotation. In that case the border offset is not added and
             // only the window origin is shown.
-            if ((RtImg.Angle % 90) >= 0.00174852842861) // 角度あり
+            if ((RtImg.Angle % 90) >= MainWindow.cdAng) // 角度あり
             {
                 return (Data.Shadow ? "影含む " : null)
                     + $" {dv (Left)}, {dv (Top)}";
@@ -516,12 +516,12 @@ namespace WinImage
         /// </summary>
         internal static string TitleStr(CPipItem item)
         {
-            string syncWk = item.Sync ? "PIP*" : "PIP";
+            string head = item.Sync ? "PIP*" : "PIP";
             // The "no current image" title applies only to synced items. It requires item.Pip to
             // be set.
             if (item.Sync && item.Pip!.Img.Source == null)
-                return $"{syncWk} 現在画像なし";
-            return $"{syncWk} 0x{(item.TgtHWnd).ToInt64():X} {item.TgtProcName}";
+                return $"{head} 現在画像なし";
+            return $"{head} 0x{(item.TgtHWnd).ToInt64():X} {item.TgtProcName}";
         }
 
         #region メニュー
@@ -660,7 +660,6 @@ namespace WinImage
 
             double borderBef = BorderThickness.Left;
             double borderAft = shadow ? stgs.Width : 0;
-            bool adj = adjLoc && borderBef != borderAft;
 
             if (borderAft != borderBef)
             {
