@@ -405,15 +405,15 @@ namespace WinImage {
 		/// <param name="e"><see cref="KeyEventArgs"/></param>
 		private void RotateImgPreviewKeyUp(object sender, KeyEventArgs e) {
 			ModifierKeys md = Keyboard.Modifiers;
-			Key keyTr = e.Key;
+			Key key = e.Key;
 			var src = e.Source;
 			// Letter and "/" shortcuts are ignored while typing in a TextBox or on the menu; F1
 			// works regardless of focus.
-			if (keyTr != Key.F1)		// Menu,TextBox にフォーカスがあるとき以外に処理対象
+			if (key != Key.F1)		// Menu,TextBox にフォーカスがあるとき以外に処理対象
 				if (src is TextBox || src is MenuItem)
 					return;
 
-			switch (keyTr) {
+			switch (key) {
 			case Key.F1:
 			case Key.OemQuestion:		// 日本語キーボードの / キー
 				MainWindow.ShowHelp(EHelp.Rotate);
@@ -421,8 +421,7 @@ namespace WinImage {
 			case Key.R:
 				// Shift のみ押下なら拡大もリセット
 				bool shft = md == ModifierKeys.Shift;
-				EResetImage eri = shft ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Rotate;
-				MainWin.ResetImage(eri);
+				MainWin.ResetImage(shft ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Rotate);
 				MainWin.WriteStatus(shft ? "回転と拡大リセット" : "回転リセット", false, true);
 				break;
 			default:
@@ -566,8 +565,8 @@ namespace WinImage {
 
 			string[] lines = data.Split('\n');
 			string colValue;
-			var dropStatus = lines[0];
-			if (dropStatus == CcColorGuid) {
+			var firstLine = lines[0];
+			if (firstLine == CcColorGuid) {
 				var id = lines[1];
 				bool srcIsHSB = id == "2";
 				if (id != "0" && id != "1" && !srcIsHSB)
@@ -592,7 +591,7 @@ namespace WinImage {
 			} else {
 				if (lines.Length != 1)
 					return;
-				colValue = dropStatus;					// 色文字列そのまま
+				colValue = firstLine;					// 色文字列そのまま
 			}
 			// Setting the text goes through TbBgTextChanged, so a dropped color is validated and
 			// stored like a typed one.
