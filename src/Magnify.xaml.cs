@@ -314,8 +314,7 @@ namespace WinImage
 				// [Shift]+[R] : 回転・拡大リセット
 				case Key.R:
 					bool rotMag = mod == ModifierKeys.Shift;
-					EResetImage ea = rotMag ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Magnify;
-					MainWin.ResetImage(ea);
+					MainWin.ResetImage(rotMag ? EResetImage.Rotate | EResetImage.Magnify : EResetImage.Magnify);
 					MainWin.WriteStatus(rotMag ? "拡大と回転リセット" : "拡大リセット", false, true);
 					break;
 
