@@ -558,7 +558,7 @@ namespace WinImage
                     MsgBoxB.MBTitleDefault = CMy.Name;
                     MsgBoxB.MBImageDefault = MsgBoxB.MBImage.Information;
                     MsgBoxB.MBShowInTaskbar = false;
-                    MsgBoxB.MBFontFamilly = FontFamily;
+                    MsgBoxB.MBFontFamily = FontFamily;
                     MsgBoxB.MBFontWeight = FontWeight;
                     MsgBoxB.MBOnNew = mb => {
                         var binding = new Binding() {

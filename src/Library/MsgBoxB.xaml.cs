@@ -108,7 +108,7 @@ namespace Library {
 		internal static bool? MBShowInTaskbar = true;
 		internal static MBDlg MBOnNew = null;
 		internal static bool MBMnemonic = true;
-		internal static System.Windows.Media.FontFamily MBFontFamilly = null;
+		internal static System.Windows.Media.FontFamily MBFontFamily = null;
 		internal static System.Windows.FontWeight MBFontWeight = System.Windows.FontWeights.Normal;
 
 		//─────────────────────
@@ -125,8 +125,8 @@ namespace Library {
 			internal MBDBtn BtnD;
 			internal object Pos;
 			internal double WiMax;
-			internal double SViwerWi;
-			internal double SViwerHe;
+			internal double SViewerWi;
+			internal double SViewerHe;
 			internal MBDlg OnNew;
 			internal string[] BtnsS;
 			internal MBResult[] ResS;
@@ -161,7 +161,7 @@ namespace Library {
 			this.Data = da;
 			OpenMsgBoxes.Add( this );
 
-			if( MBFontFamilly != null ) FontFamily = MBFontFamilly;
+			if( MBFontFamily != null ) FontFamily = MBFontFamily;
 			FontWeight = MBFontWeight;
 
 			// The constructor adds the box to OpenMsgBoxes and this handler removes it, so the list
@@ -423,12 +423,12 @@ namespace Library {
 			MsgD.MaxWidth = wiMax;
 
 			// メッセージの横の長さ、高さ。
-			if( Data.SViwerWi > 0 ) {
-				SViewer.Width = Data.SViwerWi;
+			if( Data.SViewerWi > 0 ) {
+				SViewer.Width = Data.SViewerWi;
 				SViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
 			}
-			if( Data.SViwerHe > 0 ) {
-				SViewer.Height = Data.SViwerHe;
+			if( Data.SViewerHe > 0 ) {
+				SViewer.Height = Data.SViewerHe;
 				SViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
 			}
 
