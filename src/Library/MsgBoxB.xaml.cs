@@ -192,8 +192,7 @@ namespace Library {
 				exStyle |= WS_EX_CONTEXTHELP;
 				NativeMethods.SetWindowLongPtr( hwnd, NativeConstants.GWL_EXSTYLE, exStyle );
 
-				PresentationSource source = System.Windows.PresentationSource.FromVisual( this );
-				( ( HwndSource )source ).AddHook( WndHook );
+				( ( HwndSource )System.Windows.PresentationSource.FromVisual( this ) ).AddHook( WndHook );
 			}
 		}
 		private IntPtr WndHook( IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled ) {
@@ -345,13 +344,10 @@ namespace Library {
 			if( Data.MsgD == null ) MsgD.Visibility = Visibility.Collapsed;
 
 			TbMsg.Text = Data.TBox;
-			if( Data.TBox == null ) TbMsg.Visibility = Visibility.Collapsed;
 
 			// Null TBox hides the input box; an empty string still shows it, which is why
 			// InputText turns null into "".
-			bool f = Data.TBox != null;
-			TbMsg.Visibility = f ? Visibility.Visible : Visibility.Collapsed;
-			if( f ) TbMsg.Text = Data.TBox;
+			TbMsg.Visibility = Data.TBox != null ? Visibility.Visible : Visibility.Collapsed;
 
 			// ボタン。
 			switch( Data.Btns ) {
