@@ -57,7 +57,6 @@ namespace Library
                 bool interval = value > TimeSpan.Zero;
                 if (About == null) return;
                 tmUpdate!.Stop();
-                if (About == null) return;
                 if (About.IsVisible && interval)
                 {
                     tmUpdate.Interval = value;
@@ -88,7 +87,7 @@ namespace Library
 
 		private static Nullable<bool> UpdateButton_ = null;
 		/// <summary>
-		/// Abou が表示されていれば更新ボタンの表示・非表示が切り替わる。
+		/// About が表示されていれば更新ボタンの表示・非表示が切り替わる。
 		/// null なら Interval &lt;= TimeSpan.Zero。
 		/// </summary>
 		internal static Nullable<bool> UpdateButton {
@@ -347,7 +346,7 @@ namespace Library
 		{
 			if (About == null) {
 				if (partFixed == null) MakeFixed(null, null, null);
-				MsgBoxB.MBData mb = new() {
+				MBData = new() {
 						Owner = owner,
 						Title = "このアプリについて",
 						Msg = partFixed, MsgB = "",
@@ -357,7 +356,6 @@ namespace Library
 						OnNew = OnNewAbout, OnBtClick = OnButtonClick,
 						Show = false, WiMax = 450
 				};
-				MBData = mb;
 				if (HelpButton && OnHelp != null) MBData.OnHelp = OnHelp;
 				MsgBoxB.MBox(MBData);	// OnNew で About が設定される
 				btUpdate = About!.BtA;
@@ -423,7 +421,7 @@ namespace Library
 		{
 			if (busy) return;
 			busy = true;
-			bool onLess = CCpuTime.On && CCpuTime.ShowExceptOverHead;
+			bool countOverHead = CCpuTime.On && CCpuTime.ShowExceptOverHead;
 			if (thisProcess == null) {
 				thisProcess = Process.GetCurrentProcess();
 				thisProcessRelease = true;
@@ -432,7 +430,7 @@ namespace Library
 			CCpuTime.CpuTime = thisProcess.TotalProcessorTime;
 			CCpuTime.UserTime = thisProcess.UserProcessorTime;
 			UpdateValueBody();
-			if (onLess) CCpuTime.OverHeadProc();
+			if (countOverHead) CCpuTime.OverHeadProc();
 			busy = false;
 		}
 
@@ -808,8 +806,7 @@ namespace Library
 					tCpuExcOh.IsChecked = CCpuTime.ShowExceptOverHead;
 					tCpuShowOh.IsChecked = CCpuTime.NumShowOverHeads > 0;
 				}
-				bool dp = Interval_ > TimeSpan.Zero;
-				tPeriodic.IsChecked = dp;
+				tPeriodic.IsChecked = Interval_ > TimeSpan.Zero;
 			};
 		}
 
