@@ -466,10 +466,9 @@ namespace Library {
 						Top = -30000;
 
 						this.Loaded += ( s, e ) => {
-							PointToScreen( Mouse.GetPosition( this ) );
 							if( !NativeMethods.GetCursorPos( out NativeMethods.POINT pt ) ) throw new Exception( "Prepare(): GetCursorPos()\r\n" + Util.sWin32Error() );
 							// The window is placed from GetCursorPos, turned from screen pixels
-							// into WPF units; the PointToScreen result above is not used.
+							// into WPF units.
 							Point pos3 = PresentationSource.FromVisual( this ).CompositionTarget.TransformFromDevice.Transform( new Point( pt.X, pt.Y ) );
 
 							// カーソルの位置を基準にメッセージボックスの位置を決める。
