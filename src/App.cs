@@ -62,26 +62,26 @@ namespace WinImage
                     // スタックトレースが非常に冗長になる場合があるため、ダイアログに表示する行数を制限する
 
                     // 10行に制限
-                    int ia = 0;
-                    // After this loop, ia points just past the tenth newline. If the trace has
-                    // fewer than ten newlines, ia is reset to 0, which means no cut. For example,
+                    int cut = 0;
+                    // After this loop, cut points just past the tenth newline. If the trace has
+                    // fewer than ten newlines, cut is reset to 0, which means no cut. For example,
                     // a 25-line trace keeps its first 10 lines plus "...".
                     for (int i1 = 0; i1 < 10; i1++)  // 今回行数
                     {
-                        int io = st.IndexOf("\n", ia);
-                        if (io == -1)    // 見つからない
+                        int nl = st.IndexOf("\n", cut);
+                        if (nl == -1)    // 見つからない
                         {
-                            ia = 0;
+                            cut = 0;
                             break;
                         }
-                        ia = io + 1;
+                        cut = nl + 1;
                     }
 
-                    // ia equals st.Length when the tenth newline is the last character, so nothing
+                    // cut equals st.Length when the tenth newline is the last character, so nothing
                     // would be cut.
-                    if (ia != 0 && ia != st.Length)   // 行数に制限が掛かった
+                    if (cut != 0 && cut != st.Length)   // 行数に制限が掛かった
                     {
-                        st = st.Substring(0, ia) + "...";
+                        st = st.Substring(0, cut) + "...";
                     }
                 }
 
