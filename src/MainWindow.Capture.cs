@@ -99,7 +99,7 @@ namespace WinImage
 			// 敷く背景の大きさを決める
 
 			//影をつける時の影・パネルの大きさ
-			bool shadow = plate && (int)ShadowTrim != 0 && TopLevel;
+			bool shadow = plate && ShadowTrim != EShadowTrim.None && TopLevel;
 			NativeMethods.RECT shadowMax = plate? (shadow? ShadowMax : Shadow): RcZero;
 
 			//元になる矩形
@@ -297,7 +297,7 @@ namespace WinImage
 			// first so they do not appear in the image; they are shown again right after the
 			// capture.
 			if(TgtDesktop && !tScreen
-				&& (capture == 0 || capture == ECapture.CopyFromScreen))
+				&& (capture == ECapture.Indirect || capture == ECapture.CopyFromScreen))
 			{
 				//出力範囲にスクリーン外がある時は最初にすべて隠して見栄えよくする
 				//自ウインドウも隠しておかないといけない
@@ -310,7 +310,7 @@ namespace WinImage
 			Bitmap tSrc = GetWindowBitmapBody(hWnd,capture,ref rcBmp,out error);
 
 			if(TgtDesktop && !tScreen
-				&& (capture == 0 || capture == ECapture.CopyFromScreen))
+				&& (capture == ECapture.Indirect || capture == ECapture.CopyFromScreen))
 				HideAll(false,true,true);	//窓
 			if(error != null) { if(tPrintedBack) BackPlate.Hide(); return null; }
 
@@ -773,15 +773,15 @@ namespace WinImage
 					int tID = TimerActiveCount *200;//0.2 秒ごと
 					//残り時間は 1 秒おきに表示する
 					if(tID % 1000 == 0)
-						WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,cdDragMin-tID/1000.0),false,false);
+						WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,30-tID/1000.0),false,false);
 				};
 			}
 			TimerActive.Stop();
-			TimerActiveTimeout = DateTime.Now.AddSeconds(cdDragMin);
+			TimerActiveTimeout = DateTime.Now.AddSeconds(30);
 			TimerActiveCount = 0;
 			MyHandle = new WindowInteropHelper(this).Handle;
 			TimerActive.Start();
-			WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,cdDragMin),false,false);
+			WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,30),false,false);
 		}
 
 		private void CancelTimerActive()

@@ -197,7 +197,7 @@ namespace WinImage
                     if (PickMeasure == 0) return;
                     PickMeasurePreviewKeyDown(sender, e);
                 }
-                else { DownKey = key; DownKeyD = DateTime.Now.AddSeconds(3); return; }
+                else { DownKey = key; DownKeyD = DateTime.Now.AddSeconds(cdDownKey); return; }
                 e.Handled = true;
                 return;
             }

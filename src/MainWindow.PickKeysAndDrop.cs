@@ -358,7 +358,7 @@ namespace WinImage
 				// does nothing.
 				default:
 					DownKey = key;
-					DownKeyD = DateTime.Now.AddSeconds( 3 );
+					DownKeyD = DateTime.Now.AddSeconds( cdDownKey );
 					return;
 			}
 			e.Handled = true;
@@ -414,7 +414,7 @@ namespace WinImage
 					{
 						// Bits 0x0C000000 are masked off so that only the display kind is compared
 						// with Position.
-						string what = ( (Stgs.ColorMoni.Value & (EColorV)~0x0C000000 ) == EColorV.Position ) ? "位置" : "色値";
+						string what = ( (Stgs.ColorMoni.Value & ~EColorV.HeaderMask ) == EColorV.Position ) ? "位置" : "色値";
 						status = $"{what}" + ( multiLine ? null : $" {txt} " ) + "をコピーしました。";
 						mainWin.WriteStatus( status, error, true );
 					}

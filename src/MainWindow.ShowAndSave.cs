@@ -224,7 +224,7 @@ namespace WinImage
 			if (bmp != BmpLast) bmp.Dispose(); // 不要になった
 
 			OnPropertyChanged(nameof(ReadyWinImg));
-			if (StgsSave.Name != EFileName.Empty && StgsSave.Name != 0) SetBtSaveTip();
+			if (StgsSave.Name != EFileName.Empty && StgsSave.Name != EFileName.None) SetBtSaveTip();
 
 			// DPI 考慮値算出
 			if (Stgs.ShowDpiScaled && DpiScaling)
@@ -662,8 +662,8 @@ namespace WinImage
 		// ヘルプ
 		private void MenuHelpClick(object s, RoutedEventArgs e)
 		{
-			int fp = s == MenuHelpSave ? ciHistMax : s == MenuHelpRepeat ? 2 : s == MenuHelpPip ? 17 : 0;
-			ShowHelp((EHelp)fp, s == MenuHelpSave || s == MenuHelpRepeat || s == MenuHelpPip ||
+			EHelp fp = s == MenuHelpSave ? EHelp.SaveFile : s == MenuHelpRepeat ? EHelp.Main1 : s == MenuHelpPip ? EHelp.Pip : EHelp.None;
+			ShowHelp(fp, s == MenuHelpSave || s == MenuHelpRepeat || s == MenuHelpPip ||
 				Keyboard.Modifiers == ModifierKeys.Shift);
 		}
 
