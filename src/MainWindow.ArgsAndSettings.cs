@@ -60,9 +60,9 @@ namespace WinImage {
 			}
 
 			if (String.Compare(arg, "-sf", true) == 0) {
-				String argb = arg;
+				String option = arg;
 				void ErrInfo(String err) {
-					String s = "起動時の引数 " + argb + " の指定が不正です。\r\n" + err;
+					String s = "起動時の引数 " + option + " の指定が不正です。\r\n" + err;
 					MsgBoxB.MBox(s, CMy.Name, MsgBoxB.MBBtns.OK, MsgBoxB.MBImage.Error);
 				}
 				// The value after -sf must be 1 to 10 characters with no invalid file-name
@@ -426,8 +426,8 @@ namespace WinImage {
 
 			if (First) {
 				if (Stgs.History != null) History.AddRange(Stgs.History);
-				CColorDict[] nts = { Stgs.ColorDictA, Stgs.ColorDictB, Stgs.ColorDictC };
-				foreach (CColorDict cd in nts) {
+				CColorDict[] dicts = { Stgs.ColorDictA, Stgs.ColorDictB, Stgs.ColorDictC };
+				foreach (CColorDict cd in dicts) {
 					// Rebuilds the back-reference from each color to its dictionary.
 					if (cd.Data != null) foreach (CColor c in cd.Data) c.Dict = cd;
 				}

@@ -39,10 +39,10 @@ namespace WinImage
             {
                 // A non-zero LsWinHandle means the list holds the children of that window, not
                 // top-level windows.
-                bool isChile = LsWinHandle != IntPtr.Zero;
+                bool isChild = LsWinHandle != IntPtr.Zero;
                 // Items stay open on click only in child lists, and only when enumKeep is set, so
                 // several children can be opened in turn. The "・" mark shows this.
-                bool keep = enumKeep && isChile;
+                bool keep = enumKeep && isChild;
                 MenuEnumTop.ToolTip = MenuEnumChild.ToolTip = null;
 
                 for (int i = 0; i < LsWin.Count; i++)
@@ -50,7 +50,7 @@ namespace WinImage
                     CWin win = LsWin[i];
                     ref NativeMethods.RECT rect = ref win.Rect;
                     if (!EnumHidden && !win.Visible) continue; // EnumHidden.Visible
-                    if (!isChile && !EnumNoTitle && win.Text == null) continue; // win.Text
+                    if (!isChild && !EnumNoTitle && win.Text == null) continue; // win.Text
                     // Zero width or height is skipped unless EnumSize0 is set.
                     if (!EnumSize0 && (rect.Width == 0 || rect.Height == 0)) continue; // rect
                     if (!EnumError && win.Error != null) continue; // win.Error
@@ -103,7 +103,7 @@ namespace WinImage
                 UpdateEnumMenuHeader();
                 // The "no title" filter applies only to top-level lists, because titleless
                 // children are never filtered out.
-                MenuEnumNoTitle.IsEnabled = !isChile;
+                MenuEnumNoTitle.IsEnabled = !isChild;
 
                 for (int i = MenuEnumWinIndex + MenuEnumCount; i < MenuEnum.Items.Count; i++)
                     ((MenuItem)MenuEnum.Items[i]).Visibility = Visibility.Collapsed;
@@ -520,10 +520,10 @@ namespace WinImage
             IntPtr hPcDirect = PcDirect != null ? PickColorDirect.WinIntopHelper.Handle : IntPtr.Zero;
             IntPtr win = IntPtr.Zero;
 
-            NativeMethods.EnumWindows(EW, 0);
+            NativeMethods.EnumWindows(EnumProc, 0);
             return win;
 
-            bool EW(IntPtr hWnd, int lParam)
+            bool EnumProc(IntPtr hWnd, int lParam)
             {
                 //--------------- ピック直接 除外
                 if (hWnd == hPcDirect) return true;

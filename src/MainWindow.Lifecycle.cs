@@ -132,15 +132,15 @@ namespace WinImage
 
         public string MenuRgbHeader {
             get {
-                var mono = ColorMoniValue();
-                var mono_rgb = mono & EColorV.RgbMask;
+                var moni = ColorMoniValue();
+                var moniRgb = moni & EColorV.RgbMask;
                 string mh;
-                switch (mono_rgb) {
+                switch (moniRgb) {
                     case 0: mh = "RGB"; break;
                     case EColorV.RgbHex: mh = "RGB 16 進"; break;
                     case EColorV.Rgb255: mh = "RGB 0-255"; break;
                     case EColorV.RgbDec: mh = "RGB 0-" + (Stgs.Range1 ? "1" : "100"); break;
-                    default: mh = "RGB " + ColorValueStr(mono_rgb); break;
+                    default: mh = "RGB " + ColorValueStr(moniRgb); break;
                 }
                 return mh + " (_G)";
             }
@@ -655,12 +655,12 @@ namespace WinImage
                         SetPickMeasure(this, EPickMeasure.Color | EPickMeasure.ShowMove | EPickMeasure.Direct);
                         break;
                     default:
-                        var Bodyless = true;
+                        var succeeded = true;
                         ShError = CArg.ShowError; GetWinImageAndShowBody(out err);
-                        // The assignment also records success. Bodyless stays true only when
+                        // The assignment also records success. succeeded stays true only when
                         // capture, and any save that follows, produced no error, and it sets the
                         // process exit code to 0 or 1.
-                        if (Bodyless = err == null) {
+                        if (succeeded = err == null) {
                             switch (CArg.Cmd) {
                                 // For other commands the window stays open and the method returns.
                                 // The finally block still runs.
@@ -674,14 +674,14 @@ namespace WinImage
                                         GetSavePath(out xpath);
                                     }
                                     this.SaveImage(encode, xpath, out err, out var fn);
-                                    if (Bodyless = err == null) break;
+                                    if (succeeded = err == null) break;
                                     ShowError("保存に失敗しました。\r\n\r\n" + err, fn);
                                     break;
                             }
                         } else
                             ShowError(err, "MainWinLoaded() GetWinImageAndShowBody()");
                         Close();
-                        Environment.ExitCode = Bodyless ? 0 : 1;
+                        Environment.ExitCode = succeeded ? 0 : 1;
                         break;
                 }
             } finally {

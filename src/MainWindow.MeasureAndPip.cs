@@ -183,13 +183,13 @@ namespace WinImage {
       // By default the new segment starts at the previous end point, so consecutive clicks chain
       // into a path.
       int ix1 = Stgs.MeasLastX2, iy1 = Stgs.MeasLastY2;
-      bool bSt = false, bIntegSt = false, bIntegEd = false, bTrace = false;
+      bool bSt = false, bIntegSt = false, bTraceSt = false, bTrace = false;
       if(log) {
         var mod = Keyboard.Modifiers;
         bSt = mod.HasFlag(ModifierKeys.Shift);        // 起点をセットする。
         bIntegSt = mod.HasFlag(ModifierKeys.Control); // 積算を開始/中断する。
         if(!bSt && !bIntegSt) {
-          bIntegEd = !MeasTrace && mod.HasFlag(ModifierKeys.Alt);   // 積算トレースを開始
+          bTraceSt = !MeasTrace && mod.HasFlag(ModifierKeys.Alt);   // 積算トレースを開始
           bTrace = MeasTrace;
         }
       }
@@ -197,7 +197,7 @@ namespace WinImage {
       // makes plain mouse moves extend the traced length.
       bool bT = MeasTrace && !bTrace;
       // コールドスタートで、マウスが動いていないのに移動が発生すると、動いていないと扱うことに注意。しかし悪影響なし。
-      bool bIntegadd = !bSt && !bTrace && (log && Stgs.MeasInteg || bT) && !(Stgs.MeasInteg && bIntegEd);
+      bool bIntegadd = !bSt && !bTrace && (log && Stgs.MeasInteg || bT) && !(Stgs.MeasInteg && bTraceSt);
       // この下で新規の起点（始点）を原点として採用するのか記録しておく。その処理に使われる前の起点。
       if(bIntegadd) {
         // Pixel and user sums are kept separately. The user sum applies each axis coefficient
@@ -238,26 +238,26 @@ namespace WinImage {
         }
       }
       // 積算と積算トレースの直線作成・点追加
-      if(!bTrace && !bSt && ((Stgs.MeasInteg && log || bT) || bIntegSt || bIntegEd)) {          // 積算開始・終了も、引くことに伴い、直線の要る条件に変える。
+      if(!bTrace && !bSt && ((Stgs.MeasInteg && log || bT) || bIntegSt || bTraceSt)) {          // 積算開始・終了も、引くことに伴い、直線の要る条件に変える。
         // A new polyline starts on Ctrl, or when Alt starts a trace. Otherwise the point extends
         // the current line.
-        if(bIntegSt || (!MeasTrace && bIntegEd)) NewIntegLine();
+        if(bIntegSt || (!MeasTrace && bTraceSt)) NewIntegLine();
         AddPolylinePoint(new Point() { X = x2, Y = y2 });
       }
       // トポメッセージと（ファイル単位操作・可視画像座標のメッセージ表示処理で使う）タブ区結合用の数値群を作る
       string tipMsg = null;
       List<string> lsMsg = null;
       if(Stgs.MeasMoni.Value != EMeasure.None) {
-        lsMsg = MeasureString(Stgs.MeasMoni.Value, x2, y2, ix1, iy1, log, bSt, bIntegSt, bIntegEd, bTrace, ", ");
+        lsMsg = MeasureString(Stgs.MeasMoni.Value, x2, y2, ix1, iy1, log, bSt, bIntegSt, bTraceSt, bTrace, ", ");
         tipMsg = string.Join("\r\n", lsMsg);
       }
       if(sender == PcDirect) PcDirect.PixelPickShowMove(x2, y2, tipMsg);
       else PixelPickShowMove(e, tipMsg);
       // ステータスバーと起点設定
-      if(log || Stgs.MeasShowCurrent || bSt || bIntegSt || bIntegEd || bTrace) {
+      if(log || Stgs.MeasShowCurrent || bSt || bIntegSt || bTraceSt || bTrace) {
         // The status text is rebuilt when the status flags differ from the monitor flags, or when
         // no monitor text was built.
-        if(Stgs.Measure != Stgs.MeasMoni.Value || lsMsg == null) lsMsg = MeasureString(Stgs.Measure, x2, y2, ix1, iy1, log, bSt, bIntegSt, bIntegEd, bTrace, ", ");
+        if(Stgs.Measure != Stgs.MeasMoni.Value || lsMsg == null) lsMsg = MeasureString(Stgs.Measure, x2, y2, ix1, iy1, log, bSt, bIntegSt, bTraceSt, bTrace, ", ");
         if(bSt) {                          // 起点設定（状態反転型）の設定
           // Setting an origin suspends integration and tracing, so the origin click is not added
           // to the sum.
@@ -274,9 +274,9 @@ namespace WinImage {
         }
       }
       // 積算・積算トレースの中断設定状態反転処理
-      if(bIntegSt || bIntegEd || bTrace) {
+      if(bIntegSt || bTraceSt || bTrace) {
         if(Stgs.MeasOrigin) ClearMeasOrg();
-        if(bIntegEd) MeasTrace = true;
+        if(bTraceSt) MeasTrace = true;
         if(bTrace) MeasTrace = false;
         // Integration stays on while a trace is active, and it is switched on by Ctrl.
         Stgs.MeasInteg = bIntegSt || MeasTrace;
@@ -284,7 +284,7 @@ namespace WinImage {
           mw.OnPropertyChanged("MenuMeasurePause"); mw.OnPropertyChanged("MenuMeasureResume"); mw.OnPropertyChanged("MenuIntegResumeEnable");
         }
       }
-      if(Stgs.MeasInteg || bSt || bIntegSt || bIntegEd) OnPropertyChanged("BtMeasureTip");
+      if(Stgs.MeasInteg || bSt || bIntegSt || bTraceSt) OnPropertyChanged("BtMeasureTip");
       // １回操作で終了
       if(!Stgs.MeasContinue && Stgs.MeasCount == 2 && !Stgs.MeasInteg && !Stgs.MeasOrigin) SetPickMeasureOff();
     }
@@ -510,7 +510,7 @@ namespace WinImage {
             if(!File.Exists(path)) {
               // The image file is written only once. An existing file for the same item is kept as
               // is.
-              SaveImage((BitmapSource)pip.Img.Source, EEncode.png, path, out err, out string path0);   // エンコードは png
+              SaveImage((BitmapSource)pip.Img.Source, EEncode.png, path, out err, out _);   // エンコードは png
               if(err != null) MBox(err, MBImage.Error);
             }
           }

@@ -748,7 +748,7 @@ namespace WinImage
                 });
                 // If hex colour display was toggled inside the dialog (a trailing ':'), the dialog
                 // is opened again so the text and message show colours in the new format.
-                var okCancel = Stgs.ColorInputHex;
+                var hexBefore = Stgs.ColorInputHex;
                 MBox(
                     new MBData
                     {
@@ -759,7 +759,7 @@ namespace WinImage
                         OnBtClick = mbDlg,
                     }
                 );
-                if (Stgs.ColorInputHex != okCancel)
+                if (Stgs.ColorInputHex != hexBefore)
                     MenuInputClick(sender, e);
             }
         }
@@ -1074,13 +1074,13 @@ namespace WinImage
             // 以前の MainWindow に PickMeasure 時の表示を残させないこととした方が分かりやすい.
             if (prevMwPm != null && LsMain.Exists(mw => mw == prevMwPm))
             {
-                var CStatuss = prevMwPm.LsStatus;
+                var statuses = prevMwPm.LsStatus;
                 var prevText = prevMwPm.TblkStatus.Text;
                 // The status is rolled back only if it still shows the last pick or measure
                 // result; the last logged status is used unless it is the current error text.
                 if (prevText == prevMwPm.PickColorResultNotLog || prevText == prevMwPm.MeasLastNotLog)
                 {
-                    var back = CStatuss.Count == 0 ? null : CStatuss[CStatuss.Count - 1].Status;
+                    var back = statuses.Count == 0 ? null : statuses[statuses.Count - 1].Status;
                     prevMwPm.SetTblkStatusText(back == prevMwPm.TblkError.Text ? null : back);
                 }
             }
