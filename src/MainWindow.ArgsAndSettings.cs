@@ -82,7 +82,7 @@ namespace WinImage {
 					return false;
 				}
 				// Only the first letter is upper-cased, so "abc" becomes "Abc".
-				CArg.StgsFileNameApp = arg.ToString().Substring(0, 1).ToUpper() + arg.Substring(1);
+				CArg.StgsFileNameApp = arg.Substring(0, 1).ToUpper() + arg.Substring(1);
 				// Leaves ArgIndex on the argument after the name, which is where the command check
 				// and ReadArg() look next.
 				NextArg(true);

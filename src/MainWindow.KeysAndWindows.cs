@@ -117,13 +117,11 @@ namespace WinImage
             // The header text is built only while the header item is visible.
             if (MenuEnumHeader.Visibility != Visibility.Visible) return;
 
-            string header =
+            MenuEnumHeader.Header =
                 (LsWinHandle != IntPtr.Zero ?
                     $"0x{LsWinHandle.ToInt64():X} 子ウインドウ" : "トップレベル") +
 
                 $"  全 {LsWin.Count} 中 {MenuEnumCount}、{Util.Ago(LsWinDate)}（{LsWinDate:MM/dd HH:mm}）";
-
-            MenuEnumHeader.Header = header;
         }
 
         void ShowImage(object obj, bool newMain)

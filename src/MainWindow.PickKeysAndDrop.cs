@@ -749,7 +749,7 @@ namespace WinImage
 					if ( moniWin != MoniInfo && Math.Abs( moniWin.DpiScale - MoniInfo.DpiScale ) > 0.02 )
 					{
 						string msg = "ディスプレイの DPI スケールが異なるディスプレイに移動しました。\nウインドウ位置やサイズが正しくないなど機能に制限が生じるため再起動します。";
-						if ( Library.MsgBoxB.MBox( (Window)this, msg, Library.MsgBoxB.MBBtns.OKCancel ) != MsgBoxB.MBResult.OK )
+						if ( Library.MsgBoxB.MBox( this, msg, Library.MsgBoxB.MBBtns.OKCancel ) != MsgBoxB.MBResult.OK )
 							return;
 						Restart( out string err );
 					}

@@ -52,8 +52,7 @@ namespace WinImage
 					tbStatus.Visibility = Visibility.Visible;
 				}
 
-				bool error = status.Error;
-				tbStatus.Foreground = error ? TblkError.Foreground : SystemColors.GrayTextBrush;
+				tbStatus.Foreground = status.Error ? TblkError.Foreground : SystemColors.GrayTextBrush;
 				tbStatus.Text = StatusText(status, StatusDateFormat(status.Date, dtNow));
 			}
 		}
@@ -475,7 +474,6 @@ namespace WinImage
 		/// <summary>保存先の指定を得る</summary>
 		internal void GetSavePath(out string path, out string dir, out string namb)
 		{
-			EEncode encode = (EEncode)CmEncode.SelectedIndex;
 			CStgsSave stgsSave = StgsSave;
 			// A null Dir or NameBase falls back to the default; an empty string is used as it
 			// stands.

@@ -161,7 +161,6 @@ namespace WinImage
                         ;
                     break;
                 case EInput.BgFgImg:
-                    Library.Util.PerceivedBrightness(Stgs.Background);
                     text = BgFgImg(Stgs.Background, Stgs.Foreground, Stgs.ImageBack);
                     msg = "表示の色を入力します。" + "\r\n\r\n"
                         + $"入力書式は「背景の色」"

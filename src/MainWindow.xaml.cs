@@ -672,8 +672,7 @@ public partial class MainWindow {
         // Stacking can conflict with activating the target, so the user is asked whether to turn
         // activation off. The question is asked only after the window has loaded.
         if( ActivateS && IsLoaded ) {
-          var mnText = MenuActivateS;
-          var msg = "「" + SplitMenuText( mnText, out _ ) + "」を解除しますか？" +
+          var msg = "「" + SplitMenuText( MenuActivateS, out _ ) + "」を解除しますか？" +
             "\r\n\r\n通常、オーナー関係がない場合はアクティブにすると重なりが変わります。";
 
           // The question is shown 100 ms later on the UI thread, so the menu or checkbox click has
