@@ -770,10 +770,10 @@ namespace WinImage
 
 					// The remaining time is shown only when the elapsed milliseconds are a whole
 					// number of seconds, which is every fifth tick.
-					int tID = TimerActiveCount *200;//0.2 秒ごと
+					int tElapsed = TimerActiveCount *200;//0.2 秒ごと
 					//残り時間は 1 秒おきに表示する
-					if(tID % 1000 == 0)
-						WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,30-tID/1000.0),false,false);
+					if(tElapsed % 1000 == 0)
+						WriteStatus(string.Format("{0} {1:0} 秒",csTimerActive,30-tElapsed/1000.0),false,false);
 				};
 			}
 			TimerActive.Stop();

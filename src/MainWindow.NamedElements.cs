@@ -287,7 +287,7 @@ public partial class MainWindow
         CcStatus.MouseDown += CcStatusMouseDown;
         CcStatus.MouseMove += CcStatusMouseMove;
         CcStatus.MouseUp += CcStatusMouseUp;
-        CcStatus.MouseDoubleClick += TblkStatusDdlClick;
+        CcStatus.MouseDoubleClick += CcStatusDoubleClick;
         SpStatus = Named<StackPanel>("SpStatus");
         SpStatus.ToolTipOpening += SpStatusTtToolTipOpening;
         SpStatusTt = Named<StackPanel>("SpStatusTt");

@@ -249,7 +249,7 @@ namespace WinImage
 		{
 			ClearStatus( false );
 		}
-		void TblkStatusDdlClick( object sender, MouseButtonEventArgs e )
+		void CcStatusDoubleClick( object sender, MouseButtonEventArgs e )
 		{
 			ClearStatus( false );
 		}
