@@ -663,8 +663,8 @@ namespace WinImage {
 			// front.
 			Boolean active = ActivateS_ && TgtHWnd != Util.HDesktop.hWnd && NativeMethods.GetForegroundWindow() != TgtHWnd;
 			if (active) {
-				IntPtr hWndAnc = NativeMethods.GetAncestor(TgtHWnd, 2);    // GA_ROOTOWNER
-				// Only a root-owner window is brought to the front.
+				IntPtr hWndAnc = NativeMethods.GetAncestor(TgtHWnd, NativeMethods.GA.ROOT);
+				// Only a top-level window is brought to the front.
 				if (hWndAnc == TgtHWnd) {
 					Util.ForegroundWin(TgtHWnd, out String err);           // TBar で警告音がすることがある.
 					if (err != null) WriteStatus((CMy.DevEnv ? "Util.ForegroundWin(): " : null) + err + " " + Util.sWin32Error(), true, true);

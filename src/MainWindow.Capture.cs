@@ -900,9 +900,8 @@ namespace WinImage
 			if(tMi == null) return;
 			object tTg = tMi.Tag;
 			if(!(tTg is EShadowTrim)) return;
-			EShadowTrim tNew = (EShadowTrim)tTg;
 
-			ShadowTrim = tNew;
+			ShadowTrim = (EShadowTrim)tTg;
 
 			SetMenuShadowTrim();
 

@@ -74,7 +74,7 @@ namespace WinImage
                             }
                         }
                         else
-                            _.CanClose = CanClose((Action)(() =>
+                            _.CanClose = CanClose(() =>
                             {
                                 IsDigitRectOrS(def, out RECT rectDef);
                                 if (_.Tag is true)
@@ -85,7 +85,7 @@ namespace WinImage
                                 {
                                     ShadowMax = rectDef;
                                 }
-                            }));
+                            });
                     }),
                     Tag = isCurrent,
                 }
@@ -667,7 +667,7 @@ namespace WinImage
                         }
                     }
                     else
-                        mb.CanClose = CanClose((Action)(() =>
+                        mb.CanClose = CanClose(() =>
                         {
                             // A blank entry with OK resets the setting to its default through
                             // SetInput(inp, def), then the switch refreshes the screens that
@@ -739,7 +739,7 @@ namespace WinImage
                                     GetImageArea.This?.SetMenuAnim(true);
                                     break;
                             }
-                        }));
+                        });
                     // Changing the grid column count, whether by OK or reset, changes the window's
                     // minimum size.
                     if (inp == EInput.GridCols && mb.Click == 1 && mb.Close)
