@@ -594,7 +594,7 @@ namespace WinImage {
 				SetRtWinImgAngle(0);
 				StgsRot.Scale360 = false;
 				StgsRot.EBg = ERotBg.Transparent;
-				StgsRot.BgRgb = 0xFFFFFF;
+				StgsRot.BgRgb = CStgsRotate.BgRgbDef;
 				Rot?.LoadStgs();
 			}
 			if (rst2.HasFlag(EResetImage.Stretch) && StretchIndex != 0) StretchIndex = 0;

@@ -167,7 +167,7 @@ namespace WinImage
                         + $"または「背景の色、前景の色」"
                         + $"または「背景の色、前景の色、画像背景の色」です。\r\n"
                         + $"色は{ColorDsc()}\r\n"
-                        + $"空白にすると既定値「{BgFgImg(16514043, 0, 15790320)}」に戻します。"
+                        + $"空白にすると既定値「{BgFgImg(CStgs.ciBackDef, CStgs.ciForeDef, CStgs.ciImgBgDef)}」に戻します。"
                         ;
                     break;
                 case EInput.ShadowTrimStep:
@@ -287,7 +287,7 @@ namespace WinImage
                     break;
                 case EInput.RepeatMax:
                     val = Stgs.RepeatMax;
-                    def = 100;
+                    def = CStgs.RepeatMaxDef;
                     min = 1; max = 10000;
                     text = $"{Stgs.RepeatMax}";
                     msg = "反復数の最大を入力します。" + "\r\n\r\n"
@@ -298,7 +298,7 @@ namespace WinImage
                     break;
                 case EInput.RepeatFree:
                     val = Stgs.RepeatFree;
-                    def = 1024;
+                    def = CStgs.RepeatFreeDef;
                     min = 0; max = 1024 * 1024;
                     msg = @"取得画像記録用ドライブの空き容量の最小［MB］を入力します。" + "\r\n\r\n"
                         + @"空き容量が入力より少ない場合は反復を中止します。"
