@@ -297,7 +297,7 @@ namespace WinImage {
 				if (!ReadStgs) {
 					Stgs = new CStgs() { ColorMoni = new CColorMoni(), MeasMoni = new CMeasMoni() };
 					if (OsVerGe11)
-						Stgs.ShadowMax = new NativeMethods.RECT() { Left = 80, Right = 80, Top = 80, Bottom = 80 };
+						Stgs.ShadowMax = new NativeMethods.RECT() { Left = CStgs.ShadowMaxDef11, Right = CStgs.ShadowMaxDef11, Top = CStgs.ShadowMaxDef11, Bottom = CStgs.ShadowMaxDef11 };
 				}
 
 				ref Boolean[] bAll = ref Stgs.Conts;
@@ -582,7 +582,7 @@ namespace WinImage {
 				StgsMag.ModePixel = false;
 				StgsMag.XyIndex = 0;
 				StgsMag.KeepRatio = false;
-				StgsMag.ScaleIndex = 2;       // SetMagValue(double) で XyIndex を 0 に戻すが.
+				StgsMag.ScaleIndex = CStgsMagnify.ScaleIndexDef;       // SetMagValue(double) で XyIndex を 0 に戻すが.
 				SetMagValue(1);               // 必ず pp.Xy... が発生するように 0 以外をセット。
 				StgsMag.FitPrev = Double.NaN; // 1 (Up2) にならない時は、0(1/2,Down3) をセット。
 				if (Mag != null) {

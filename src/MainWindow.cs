@@ -35,7 +35,7 @@ namespace WinImage
             string s = ShadowText(isCurrent ? Shadow : ShadowMax);
             // The default for the maximum shadow is 80 pixels when OsVerGe11 is set and 0
             // otherwise; the current shadow always defaults to 0.
-            string def = $"{(OsVerGe11 && !isCurrent ? 80 : 0)}";
+            string def = $"{(OsVerGe11 && !isCurrent ? CStgs.ShadowMaxDef11 : CStgs.ShadowDef)}";
             string msg = "影の幅（余白を除去"
                          + (isCurrent ? "しない時" : "する時の最大")
                          + "）を画素数で入力します。"
@@ -172,7 +172,7 @@ namespace WinImage
                     break;
                 case EInput.ShadowTrimStep:
                     val = ShadowTrimStep;
-                    def = 1;
+                    def = CStgs.ShadowTrimStepDef;
                     msg = $"影の余白を除去する場合の、"
                         + $"余白判定間隔（画素数）を入力します。\r\n\r\n"
                         + string.Format("空白にすると既定値 {0} 画素に戻します。", def);

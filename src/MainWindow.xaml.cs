@@ -790,7 +790,7 @@ public partial class MainWindow {
         strTip += ShadowTrim == EShadowTrim.Common ? " 共通" : " 個別";
         // A step of 1 is the default and is left out, for example "間隔 3" appears only for a step
         // of 3.
-        if( shadowTrimStep != 1 ) strTip += $" 間隔 {shadowTrimStep}";
+        if( shadowTrimStep != CStgs.ShadowTrimStepDef ) strTip += $" 間隔 {shadowTrimStep}";
         if( shadowTrimToIn ) strTip += " 内へ";
       }
 
