@@ -192,7 +192,7 @@ namespace WinImage
                 // can repeat, and only while a pick/measure mode is on.
                 if (key.In(Key.Back, Key.Left, Key.Right, Key.Up, Key.Down, Key.B))
                 {
-                    if (PickMeasure == 0) return;
+                    if (PickMeasure == EPickMeasure.Off) return;
                     PickMeasurePreviewKeyDown(sender, e);
                 }
                 else { DownKey = key; DownKeyD = DateTime.Now.AddSeconds(cdDownKey); return; }
@@ -216,7 +216,7 @@ namespace WinImage
             // seconds of it. A key pressed in another window and released here is ignored.
             if (DownKey != key || now > DownKeyD) return;
 
-            if (Stgs.PickMeasure != 0)
+            if (Stgs.PickMeasure != EPickMeasure.Off)
             {
                 PickMeasurePreviewKeyProc(false, sender, e);
                 if (e.Handled) return;
@@ -327,7 +327,7 @@ namespace WinImage
                     // capture is switched off.
                     if (BackPlate != null) BackPlate.Cancel = true; // 切替時キャンセル
 
-                    if (Stgs.PickMeasure != 0)
+                    if (Stgs.PickMeasure != EPickMeasure.Off)
                         SetPickMeasureOff(); // これで終わる
                     break;
 

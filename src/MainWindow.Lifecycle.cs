@@ -136,7 +136,7 @@ namespace WinImage
                 var moniRgb = moni & EColorV.RgbMask;
                 string mh;
                 switch (moniRgb) {
-                    case 0: mh = "RGB"; break;
+                    case EColorV.None: mh = "RGB"; break;
                     case EColorV.RgbHex: mh = "RGB 16 進"; break;
                     case EColorV.Rgb255: mh = "RGB 0-255"; break;
                     case EColorV.RgbDec: mh = "RGB 0-" + (Stgs.Range1 ? "1" : "100"); break;
@@ -591,7 +591,7 @@ namespace WinImage
                         // While settings are restored, MeasContinue is forced on and
                         // MeasResetStart_ off, so that a resumed measurement is not reset. Both,
                         // along with ShowColorListPick, are put back right after.
-                        if (Stgs.ResumeStart && pm != 0) {
+                        if (Stgs.ResumeStart && pm != EPickMeasure.Off) {
                             var sCLPick = Stgs.ShowColorListPick;
                             if (sCLPick && !First && pm.HasFlag(EPickMeasure.Color))
                                 if (ColorList == null || !ColorList.IsVisible)

@@ -981,7 +981,7 @@ namespace WinImage
                     if (Stgs.ColorName != EColorName.None)
                     {
                         UpdateLsColorDictIf();
-                        string m = Stgs.ColorDict == 0
+                        string m = Stgs.ColorDict == EColorDict.None
                                    ? "色辞書の選択がありません。"
                                    : LsColorDict == null || LsColorDict.Count == 0
                                      ? "色辞書に色項目がありません。"

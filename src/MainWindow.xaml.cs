@@ -359,7 +359,7 @@ public partial class MainWindow {
       OnPropertyChangedAllMw();
       // When no monitor item is left on, all measurement monitors are hidden, because there is
       // nothing to show.
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
@@ -369,7 +369,7 @@ public partial class MainWindow {
       ref var eMeas = ref Stgs.MeasMoni.Value;
       eMeas = value ? eMeas |  EMeasure.Distance : eMeas ^  EMeasure.Distance;
       OnPropertyChangedAllMw();
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
@@ -379,7 +379,7 @@ public partial class MainWindow {
       ref var eMeas = ref Stgs.MeasMoni.Value;
       eMeas = value ? eMeas |  EMeasure.Delta : eMeas ^  EMeasure.Delta;
       OnPropertyChangedAllMw();
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
@@ -389,7 +389,7 @@ public partial class MainWindow {
       ref var eMeas = ref Stgs.MeasMoni.Value;
       eMeas = value ? eMeas |  EMeasure.UnitCoef : eMeas ^  EMeasure.UnitCoef;
       OnPropertyChangedAllMw();
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
@@ -399,7 +399,7 @@ public partial class MainWindow {
       ref var eMeas = ref Stgs.MeasMoni.Value;
       eMeas = value ? eMeas |  EMeasure.Pixel : eMeas ^  EMeasure.Pixel;
       OnPropertyChangedAllMw();
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
@@ -409,7 +409,7 @@ public partial class MainWindow {
       ref var eMeas = ref Stgs.MeasMoni.Value;
       eMeas = value ? eMeas |  EMeasure.IntegInfo : eMeas ^  EMeasure.IntegInfo;
       OnPropertyChangedAllMw();
-      if( eMeas == 0 ) HideMoniAll();
+      if( eMeas == EMeasure.None ) HideMoniAll();
     }
   }
 
