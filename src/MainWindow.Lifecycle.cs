@@ -668,14 +668,14 @@ namespace WinImage
                                 case ECmd.Show: WindowState = WindowState.Normal; return;
                                 case ECmd.Copy: if (!CopyImage()) ShowError("画像コピーに失敗しました。", null); break;
                                 case ECmd.Save:
-                                    var encode = CArg.Encode; var xpath = CArg.SavePath; // argument
-                                    if (string.IsNullOrEmpty(xpath)) { // store and folder
+                                    var encode = CArg.Encode; var savePath = CArg.SavePath; // argument
+                                    if (string.IsNullOrEmpty(savePath)) { // store and folder
                                         encode = Stgs.StgsSave.Encode;
-                                        GetSavePath(out xpath);
+                                        GetSavePath(out savePath);
                                     }
-                                    this.SaveImage(encode, xpath, out err, out var fn);
+                                    this.SaveImage(encode, savePath, out err, out var devInfo);
                                     if (succeeded = err == null) break;
-                                    ShowError("保存に失敗しました。\r\n\r\n" + err, fn);
+                                    ShowError("保存に失敗しました。\r\n\r\n" + err, devInfo);
                                     break;
                             }
                         } else

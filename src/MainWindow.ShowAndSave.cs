@@ -660,8 +660,8 @@ namespace WinImage
 		// ヘルプ
 		private void MenuHelpClick(object s, RoutedEventArgs e)
 		{
-			EHelp fp = s == MenuHelpSave ? EHelp.SaveFile : s == MenuHelpRepeat ? EHelp.Main1 : s == MenuHelpPip ? EHelp.Pip : EHelp.None;
-			ShowHelp(fp, s == MenuHelpSave || s == MenuHelpRepeat || s == MenuHelpPip ||
+			EHelp help = s == MenuHelpSave ? EHelp.SaveFile : s == MenuHelpRepeat ? EHelp.Main1 : s == MenuHelpPip ? EHelp.Pip : EHelp.None;
+			ShowHelp(help, s == MenuHelpSave || s == MenuHelpRepeat || s == MenuHelpPip ||
 				Keyboard.Modifiers == ModifierKeys.Shift);
 		}
 

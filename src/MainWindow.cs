@@ -918,7 +918,7 @@ namespace WinImage
             if (MainWinPm == null)
                 MainWinPm = MainWin0;  // 保存値が null になっていたら再度 MainWindow を指定
             var mpOld = PickMeasure;
-            var dtP = mpOld.HasFlag(EPickMeasure.Direct);
+            var wasDirect = mpOld.HasFlag(EPickMeasure.Direct);
             var pmMeasure = pm.HasFlag(EPickMeasure.Measure);
             // Measuring implies colour picking, so the cursor, direct panel and delayed cursor
             // update below also run when only Measure is requested.
@@ -1018,7 +1018,7 @@ namespace WinImage
                             mw.WriteStatus(text, true, true);
                     }
                 }
-                else if (dtP)
+                else if (wasDirect)
                 {
                     PcDirect.Hide(false);
                 }
@@ -1045,7 +1045,7 @@ namespace WinImage
                     return;
                 }
                 MeasTrace = false;
-                if (dtP)
+                if (wasDirect)
                 {
                     PcDirect.Hide(false);
                 }
