@@ -934,7 +934,7 @@ namespace WinImage
         private bool QrBarDecodeBusy;
         private bool QrBarLocVis;
         private static Brush QrBarLocBr;
-        private static Brush QrBarLocTblk;
+        private static Brush QrBarLocTextBr;
 
         #endregion // 二次元コードを読む
 

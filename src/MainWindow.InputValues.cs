@@ -543,7 +543,7 @@ namespace WinImage {
 			LsSet(mw => mw.SetQrBarLocControl(null));
 		}
 		// 位置表示を既定値に
-		private void SetQrBarLine() {
+		private void SetQrBarLocDef() {
 			StgsQrBar.LocColor = ciMeasLineColorDefault;
 			StgsQrBar.LocWidth = 5d;
 			StgsQrBar.Loc = CQrBar.ELoc.Normal;
@@ -569,7 +569,7 @@ namespace WinImage {
 			StgsQrBar.TrimOpacity = op;
 			SetQrBarTrim(true);
 		}
-		private void SetQrBarMarginTrimDef() {
+		private void SetQrBarTrimColorDef() {
 			StgsQrBar.TrimRgb = 0x00FFFF;
 			StgsQrBar.TrimOpacity = 0.6;
 			SetQrBarTrim(true);

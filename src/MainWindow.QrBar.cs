@@ -444,7 +444,7 @@ namespace WinImage
           {
             Text = $"（{index + 1}）",
             Background = polyg.Stroke,
-            Foreground = QrBarLocTblk,
+            Foreground = QrBarLocTextBr,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left,               
             VerticalAlignment = VerticalAlignment.Top
           };  // 生成場所に座標置き場
@@ -572,28 +572,28 @@ namespace WinImage
           rtmin_i = i;
           rtmin_d = d;
         }
-        // dx still holds maxx - pt.X here, so lbmin measures distance to (maxx, maxy). After dx is
-        // reset below, rbmin measures distance to (minx, maxy). Together the four entries go
+        // dx still holds maxx - pt.X here, so rbmin measures distance to (maxx, maxy). After dx is
+        // reset below, lbmin measures distance to (minx, maxy). Together the four entries go
         // around the box in the order top-left, top-right, bottom-right, bottom-left.
         dy = maxy - pt.Y;
-        d = dx * dx + dy * dy;
-        if(d < lbmin_d)
-        {
-          lbmin_i = i;
-          lbmin_d = d;
-        }
-        dx = minx - pt.X;
         d = dx * dx + dy * dy;
         if(d < rbmin_d)
         {
           rbmin_i = i;
           rbmin_d = d;
         }
+        dx = minx - pt.X;
+        d = dx * dx + dy * dy;
+        if(d < lbmin_d)
+        {
+          lbmin_i = i;
+          lbmin_d = d;
+        }
       }
       rc[0] = pts[ltmin_i];
       rc[1] = pts[rtmin_i];
-      rc[2] = pts[lbmin_i];
-      rc[3] = pts[rbmin_i];
+      rc[2] = pts[rbmin_i];
+      rc[3] = pts[lbmin_i];
       return rc;
     }
     private void HideQrBarLoc(bool closeMbox)
@@ -623,7 +623,7 @@ namespace WinImage
       // The alpha byte is forced to 0xff, so the stored colour always draws fully opaque. Label
       // text is white on a dark marker colour and black on a light one.
       QrBarLocBr = new System.Windows.Media.SolidColorBrush(FromArgb(StgsQrBar.LocColor | unchecked((int)0xff000000)));
-      QrBarLocTblk = new System.Windows.Media.SolidColorBrush(FromArgb(
+      QrBarLocTextBr = new System.Windows.Media.SolidColorBrush(FromArgb(
         (PerceivedBrightness(StgsQrBar.LocColor) < cdBright ? 0xffffff : 0) | unchecked((int)0xff000000)
         ));
       foreach(CQrBarLoc onLoc in LsQrBarLoc)
@@ -633,7 +633,7 @@ namespace WinImage
         if(onLoc.Tblk != null)
         {
           onLoc.Tblk.Background = QrBarLocBr;
-          onLoc.Tblk.Foreground = QrBarLocTblk;
+          onLoc.Tblk.Foreground = QrBarLocTextBr;
         }
       }
     }
@@ -679,7 +679,7 @@ namespace WinImage
     {
       TblkError.Visibility = Visibility.Hidden;
       HideQrBarLoc(true);
-      var imgsrc = (BitmapSource)(object)WinImg.Source;
+      var imgsrc = (BitmapSource)WinImg.Source;
       var wbmp = ApplyPadding(imgsrc, StgsQrBar.MarginRgb, left, top, right, bottom);
       WinImg.Source = wbmp;
       // When the image has a screen position, the origin moves up and left by the added margin so

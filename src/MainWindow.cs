@@ -683,10 +683,10 @@ namespace WinImage
                                     MeasIntegLO.SetLineDef();
                                     break;
                                 case EInput.QrBarLoc:
-                                    SetQrBarLine();
+                                    SetQrBarLocDef();
                                     break;
                                 case EInput.QrBartTrimS:
-                                    SetQrBarMarginTrimDef();
+                                    SetQrBarTrimColorDef();
                                     break;
                                 case EInput.BgFgImg:
                                     Stgs.Background = CStgs.ciBackDef; Stgs.Foreground = CStgs.ciForeDef; Stgs.ImageBack = CStgs.ciImgBgDef;
