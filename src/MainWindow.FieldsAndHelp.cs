@@ -789,7 +789,7 @@ namespace WinImage
         internal static EColorV ArgCmdPickColorVal;
 
         private static readonly (string, string)[] MoniItems = new (string, string)[11];
-        private static bool PickMesureInitial;
+        private static bool PickMeasureInitial;
         private string PickColorLast;
         internal int PickColorLastArgb;
         private string PickColorResult;

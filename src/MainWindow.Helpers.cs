@@ -64,13 +64,13 @@ namespace WinImage {
 				return -1;
 			}
 
-			internal string Status(bool p1) {
+			internal string Status(bool plusOne) {
 				string sm = null;
 				if (MainWin.RepeatEmpty) {
 					sm = "(同一 " + Same + ")";
 				}
-				// p1 adds one to the count, e.g. Count 4 with p1 true shows "5/RepeatMax".
-				return (Count + (p1 ? 1 : 0)) + sm + "/" + Stgs.RepeatMax + "、" + ((ComboBoxItem)MainWin.CmRepeat.Items[MainWin.RepeatIndexSave]).Content;
+				// plusOne adds one to the count, e.g. Count 4 with plusOne true shows "5/RepeatMax".
+				return (Count + (plusOne ? 1 : 0)) + sm + "/" + Stgs.RepeatMax + "、" + ((ComboBoxItem)MainWin.CmRepeat.Items[MainWin.RepeatIndexSave]).Content;
 			}
 
 			// 最大数、空き容量の設定の変更: 表示を更新し、反復中に条件を満たさなくなれば中止する

@@ -77,7 +77,7 @@ namespace WinImage
         };
 
         /// <summary>値が不正なので閉じない。</summary>
-        private static bool CanCloseNAL(CInputClick ic)
+        private static bool CanCloseInvalid(CInputClick ic)
         {
             MsgBoxB.MBox(ic.Mb, "値が正しくありません。");
             return false;

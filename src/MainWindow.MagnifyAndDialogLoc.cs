@@ -213,11 +213,11 @@ namespace WinImage
 			if ((ii == 2 && val == 1d) || (ii == 1 && (val == 0.1d || val == 1d))
 				|| (ii == 0 && val == 0.1d)) return false;
 
-			int ioo = ii;
+			int iOld = ii;
 			ii = val > 1d ? 2 : val > 0.1d ? 1 : 0;
-			if (ii != ioo && Mag != null)
+			if (ii != iOld && Mag != null)
 				Mag.CmbScale.SelectedIndex = ii;
-			return ii != ioo;
+			return ii != iOld;
 		}
 
 		///<summary>ベース画像更新</summary>
@@ -762,14 +762,14 @@ namespace WinImage
 		{
 			// When the state is mixed, all are shown and the mix is saved. When all are shown, all
 			// are hidden. When all are hidden, the saved mix is restored.
-			bool leasOne = false, leasNot = false;
+			bool anyShown = false, anyHidden = false;
 			foreach (bool b in Conts) {
-				if (b) leasOne = true; else leasNot = true;
-				if (leasOne & leasNot) break;
+				if (b) anyShown = true; else anyHidden = true;
+				if (anyShown & anyHidden) break;
 			}
-			if (leasOne & leasNot) {
+			if (anyShown & anyHidden) {
 				for (int ii = 0; ii < Conts.Length; ii++) { ContsNotAll[ii] = Conts[ii]; Conts[ii] = true; }
-			} else if (leasOne) {
+			} else if (anyShown) {
 				for (int ii = 0; ii < Conts.Length; ii++) { Conts[ii] = false; }
 			} else {
 				for (int ii = 0; ii < Conts.Length; ii++) { Conts[ii] = ContsNotAll[ii]; }
@@ -796,10 +796,10 @@ namespace WinImage
 			TgtProcName = from.TgtProcName;
 			TgtProcId = from.TgtProcId;
 			TgtInfo = from.TgtInfo;
-			string? NoSuch = default;
-			if (!from.First) NoSuch = $"{CMy.Name}{from.Number} より";
+			string? fromText = default;
+			if (!from.First) fromText = $"{CMy.Name}{from.Number} より";
 			DateTime now = DateTime.Now;
-			string st = $"{NoSuch}画像引き継ぎ {StatusDateText(now, TgtDate)} {RectBmpText()}";
+			string st = $"{fromText}画像引き継ぎ {StatusDateText(now, TgtDate)} {RectBmpText()}";
 			WriteStatus(now, st, false, true);
 		}
 

@@ -536,8 +536,8 @@ namespace WinImage {
 			path = System.IO.Path.Combine(path, $"{DateTime.Now:yyMMdd-HHmmss}");
 			string drv = System.IO.Path.GetPathRoot(path);
 			Repeat.DriveName = drv;
-			if (! Repeat.RepeatSpace(out long area)) { 
-                string ss = $"{area / 1048576.0 / 1024:0.###} GB";
+			if (! Repeat.RepeatSpace(out long free)) { 
+                string ss = $"{free / 1048576.0 / 1024:0.###} GB";
 				CancelRepeat($"画像ファイル記録スペース不充分（空き {ss}）反復不可。");
 				MBox($"画像ファイル記録スペース {ss} は充分ではありません。\r\n反復できません。");
 				return false;
@@ -568,8 +568,8 @@ namespace WinImage {
         }
 
         private bool DoRepeat() {
-            if (!Repeat.RepeatSpace(out long area)) {
-                CancelRepeat($"反復中止。画像ファイル記録スペース不充分(空き {BytesStr(area, "G3")}) " + Repeat.Status(false));
+            if (!Repeat.RepeatSpace(out long free)) {
+                CancelRepeat($"反復中止。画像ファイル記録スペース不充分(空き {BytesStr(free, "G3")}) " + Repeat.Status(false));
                 return false;
             }
 			// The desktop handle is fetched again on each tick.

@@ -59,7 +59,7 @@ namespace WinImage
                         if (_.Click == 1 && !string.IsNullOrWhiteSpace(_.TBox))
                         {
                             if (!IsDigitRectOrS(_.TBox, out RECT rect))
-                                _.CanClose = CanCloseNAL;
+                                _.CanClose = CanCloseInvalid;
                             else
                             {
                                 _.CanClose = CanCloseX(() =>
@@ -450,7 +450,7 @@ namespace WinImage
                             case EInput.RepeatMax:
                             case EInput.RepeatFree:
                                 if (!IsDigitS(mb.TBox, out uint u))
-                                    mb.CanClose = CanCloseNAL;
+                                    mb.CanClose = CanCloseInvalid;
                                 else
                                     mb.CanClose = CanCloseX(() =>
                                     {
@@ -477,7 +477,7 @@ namespace WinImage
                                 break;
                             case EInput.Padding:
                                 if (!IsDigitRectOrS(mb.TBox, out RECT margin))
-                                    mb.CanClose = CanCloseNAL;
+                                    mb.CanClose = CanCloseInvalid;
                                 else
                                     mb.CanClose = CanCloseX(() =>
                                     {
@@ -487,7 +487,7 @@ namespace WinImage
                                 break;
                             case EInput.BackPanelDelay:
                                 if (!IsDigitZ(mb.TBox, out double a, DigitAll))
-                                    mb.CanClose = CanCloseNAL;
+                                    mb.CanClose = CanCloseInvalid;
                                 else
                                     mb.CanClose = CanCloseX(() =>
                                     {
@@ -910,7 +910,7 @@ namespace WinImage
             // A repeat of the current mode within 0.3 seconds of the last change is ignored, so a
             // double trigger (for example a click plus a key) does not toggle the mode twice; the
             // first call after start-up always passes.
-            if (pm == PickMeasure && !PickMesureInitial && DateTime.Now < SetPickMeasureLast + TimeSpan.FromSeconds(0.3))
+            if (pm == PickMeasure && !PickMeasureInitial && DateTime.Now < SetPickMeasureLast + TimeSpan.FromSeconds(0.3))
                 return;
             MainWindow prevMwPm = MainWinPm;
             if (pm != EPickMeasure.Off && mainWin != null)
@@ -940,7 +940,7 @@ namespace WinImage
             // The timestamp and initial flag are set before the mode changes so the 0.3-second
             // guard above measures from this call.
             SetPickMeasureLast = DateTime.Now;
-            PickMesureInitial = false;
+            PickMeasureInitial = false;
             // Everything after this line reads the new mode through PickMeasure, while mpOld keeps
             // the previous one.
             PickMeasure = pm;  // ここで pm をセット
