@@ -165,7 +165,6 @@ public partial class MainWindow
         var moniPc = Stgs!.ColorMoni;
         var moniMs = Stgs.MeasMoni;
         CMoni moni = pc ? moniPc : moniMs;
-        double width = 0;
 
         //
         // 外観、位置
@@ -221,7 +220,6 @@ public partial class MainWindow
                         || valid(FGet(a, 4)) == CCommand.EValid.Invalid))
                     goto ErrX;
 
-                var wi = moni.Width;
                 if (!pc) {
                     var pf = FGet(a, 0); var wistr = FGet(a, 1);
                     moni.Front = pf == "F";
@@ -246,7 +244,6 @@ public partial class MainWindow
                 if (R(FGet(a, pc ? 2 : 3)) is double s2) moni.Distance = s2;
                 if (R(FGet(a, pc ? 3 : 4)) is double s3) moni.Border = s3;
                 if (R(FGet(a, pc ? 4 : 5)) is double s4) moni.Radius = s4;
-                width = wi;
                 mb.MessageBoxResult = MsgBoxB.MBResult.OK; mb.Close();
 
                 // Exits without closing, which keeps the dialog open so the user can

@@ -678,13 +678,12 @@ namespace WinImage {
         internal double WheelMulti() {
             var mkey = Keyboard.Modifiers;
             var ew = StgsRot.Wheel;
-            var multi = (ew == EWheel.Medium ? 1.0
+            return (ew == EWheel.Medium ? 1.0
                        : ew == EWheel.High ? 5.0
                        : 0.1)
                   * MultiKeyModifiers(mkey)
                   / 120
                   * (StgsRot.WheelPolar ? 1 : -1);
-            return multi;
         }
 
         internal static double MultiKeyModifiers(ModifierKeys mod) {

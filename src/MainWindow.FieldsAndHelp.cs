@@ -283,8 +283,7 @@ namespace WinImage
 
         private void GetImgArea(Rect? rc, bool newMw, bool hide)
         {
-            double MyPow2(double v) => DpiScl(v);
-            int ToI(double v) => (int)Math.Round(MyPow2(v));
+            int ToI(double v) => (int)Math.Round(DpiScl(v));
 
             // Any running timer is stopped before a new area is chosen, so an earlier delayed or
             // repeating capture cannot fire while the area changes.

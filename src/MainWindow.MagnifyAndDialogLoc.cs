@@ -359,7 +359,6 @@ namespace WinImage
 		internal void SetMagExtend()
 		{
 			bool b = StgsMag.Extend;
-			MenuMagModePixel.Visibility = b ? Visibility.Visible : Visibility.Collapsed;
 			if (!b) {
 				StgsMag.ModePixel = false;
 				MenuMagModePixel.IsChecked = false;

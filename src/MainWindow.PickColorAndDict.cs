@@ -95,7 +95,6 @@ namespace WinImage {
 		}
 
 		string StatusPickColor(bool direct, out string rgb, out string prfRgb) {
-			rgb = prfRgb = null;
 			string Vc(byte i) {
 				if (Stgs.Range1) {
 					return string.Format("{0:0.###}", i / 255.0);
@@ -210,7 +209,7 @@ namespace WinImage {
 		}
 		private static bool PixelPickDirect(MouseEventArgs e, out int x, out int y) {
 			// ピクセル抽出 カーソル位置の画素
-			Point p = e.GetPosition((IInputElement)PcDirect);
+			Point p = e.GetPosition(PcDirect);
 			x = (int)Math.Round(DpiScl(p.X));
 			y = (int)Math.Round(DpiScl(p.Y));
 			PixelX = Stgs.ShowDpiScaled ? p.X : x;
@@ -283,9 +282,6 @@ namespace WinImage {
 			// Out-of-range positions must be rejected before CopyPixels, which would throw for a
 			// rectangle outside the bitmap.
 			if (x < 0 || x >= nW || y < 0 || y >= nH) {
-				return false;
-			}
-			if (x < 0 || x >= wBmp || y < 0 || y >= hBmp) {
 				return false;
 			}
 			try {

@@ -428,8 +428,6 @@ namespace WinImage {
 			// Without a message, the overlay stays visible and None is returned; the caller hides
 			// it after its own dialog.
 			if (msg != null) {
-				int x = rc.X, y = rc.Y;
-				LeftTopRightBottomStr(x, y, w - rc.Width - x, h - rc.Height - y);
 				ret = MBox(new MBData {
 					Owner = this,
 					Msg = msg,
