@@ -171,7 +171,7 @@ namespace WinImage {
 				name = (string)mb.Data.Tag;
 			}
 			else {
-				name = Util.LimitWidth(text, ciWinOffset, "");
+				name = Util.LimitWidth(text, 20, "");
 				if (name != text) {
 					MsgBoxB.MBox(mb, "長過ぎます。半角 20 文字相当（全角は半角の 2 文字分）以下とします。");
 					return;

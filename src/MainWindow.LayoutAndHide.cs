@@ -802,7 +802,7 @@ namespace WinImage
             StgsBinary = !on;
             StgsPrev = on;
             WithShadow = true;
-            int sh = on ? 0 : ciMoveCtrl;
+            int sh = on ? 0 : 30;
             Shadow.Left = sh;
             Shadow.Top = sh;
             Shadow.Right = sh;

@@ -656,7 +656,7 @@ namespace WinImage
       (allMw ? new Action<string>(OnPropertyChangedAllMw) : OnPropertyChanged).Invoke(nameof(BrMargin));
     }
     /// <summary>
-    /// Control gives 100 pixels, no modifier gives 10, and Shift gives ciMoveCtrl. Any other
+    /// Control gives 100 pixels, no modifier gives 10, and Shift gives 30. Any other
     /// combination writes an error to the status bar and returns 0, which still goes through the
     /// margin steps with nothing added.
     /// </summary>
@@ -667,7 +667,7 @@ namespace WinImage
       {
         case ModifierKeys.Control: m = 100; break;
         case ModifierKeys.None: m = 10; break;
-        case ModifierKeys.Shift: m = ciMoveCtrl; break;
+        case ModifierKeys.Shift: m = 30; break;
         default:
           WriteStatus($"マージン量指定の修飾キーが未定義です。修飾キー：{mod}", true, true);
           m = 0;
