@@ -619,8 +619,8 @@ public partial class MainWindow
             // the list appears first; its shortcut key comes from that slot index.
             var j = cnt - 1 - i;
             var hist = lsh[i];
-            var tb = Library.Util.sSck(j, true);
-            var s = string.Format("{0} (_{1})", ColorHistStr(hist, chn), tb);
+            var key = Library.Util.sSck(j, true);
+            var s = string.Format("{0} (_{1})", ColorHistStr(hist, chn), key);
             var icon = new TextBlock { Text = hist.Keep ? "✓" : null, Foreground = PerceivedBrightness(hist.Argb) > cdBright ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White,
                 Background = new System.Windows.Media.SolidColorBrush(Library.Util.FromArgb(hist.Argb)),
                 Height = 16, Width = 22.62, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, -7, 0) };

@@ -159,14 +159,14 @@ namespace WinImage
 
         #endregion // 性能測定用
 
-        #region    // WritStatus 関係
+        #region    // WriteStatus 関係
 
         private bool[] Conts;
         private bool[] ContsNotAll;
         private readonly UIElement[] Uies;
         private readonly UIElement[] UiesExpand;
 
-        #endregion // WritStatus 関係
+        #endregion // WriteStatus 関係
 
         #region    // PickColor, PickMeasure
 

@@ -412,38 +412,38 @@ namespace WinImage {
 		public void Execute(object parameter) {
 
 			ModifierKeys mk = Keyboard.Modifiers;
-			string csDd = (string)parameter;
+			string dictParam = (string)parameter;
 			// The first character selects dictionary A, B or C; any other character falls through
 			// to C.
-			char cA = csDd[0];
+			char cA = dictParam[0];
 			CColorDict ccd = UserDict(cA);
-			EColorDict ecdd = cA == 'A' ? EColorDict.UserA : cA == 'B' ? EColorDict.UserB : EColorDict.UserC;
+			EColorDict dictFlag = cA == 'A' ? EColorDict.UserA : cA == 'B' ? EColorDict.UserB : EColorDict.UserC;
 
 			bool bReset = (mk == (ModifierKeys.Shift | ModifierKeys.Control));
 			bool bReenter = (!bReset && mk == (ModifierKeys.Shift));
 			// bOn only applies with no modifier, an empty dictionary and its flag already set; the
 			// toggle below then turns it off until data is loaded and UserDictFile re-enables it.
-			bool bOn = !bReset && !bReenter && (ccd.Data == null || ccd.Data.Length == 0) && Stgs.ColorDict.HasFlag(ecdd);
+			bool bOn = !bReset && !bReenter && (ccd.Data == null || ccd.Data.Length == 0) && Stgs.ColorDict.HasFlag(dictFlag);
 			bool bOnOff = mk == ModifierKeys.Control;
 			if (!bReset && !bReenter && !bOn && !bOnOff) {
 				return;
 			}
 			// The flag is toggled for every accepted action, including reset and re-entry, not
 			// just Control on/off.
-			Stgs.ColorDict ^= ecdd;
+			Stgs.ColorDict ^= dictFlag;
 			string prop = cA == 'A' ? "ColorDictUserA" : cA == 'B' ? "ColorDictUserB" : "ColorDictUserC";
 			OnPropertyChanged(prop);
 
 			string sUD = "「" + UserDictName(cA) + "」";
 			// A parameter longer than one character means the command came from the colour list,
 			// which owns the dialog; otherwise the visible picker or this window does.
-			Window _w = csDd.Length != 1 ? ColorList : (CArg.Cmd == ECmd.PickColor || (PickMeasure != EPickMeasure.Off && Stgs.PickHide)) ? PcDirect : (Window)this;
+			Window owner = dictParam.Length != 1 ? ColorList : (CArg.Cmd == ECmd.PickColor || (PickMeasure != EPickMeasure.Off && Stgs.PickHide)) ? PcDirect : (Window)this;
 			string msg;
 			string defName = "指定色 " + cA;
 			if (bReset) {
 				msg = "任意に登録できる色辞書 " + cA + sUD + "をリセットします。\r\n" +
 					"色項目をすべて削除し、辞書名を既定値「" + defName + "」に戻します。";
-				if (MsgBoxB.MBox(_w, msg, MsgBoxB.MBBtns.OKCancel) != MsgBoxB.MBResult.OK) {
+				if (MsgBoxB.MBox(owner, msg, MsgBoxB.MBBtns.OKCancel) != MsgBoxB.MBResult.OK) {
 					return;
 				}
 				ccd.Data = null;
@@ -458,7 +458,7 @@ namespace WinImage {
 				msg = sUD + "の名前を設定します。\r\n\r\n" +
 					"半角 20 文字相当（全角は半角の 2 文字分）以下とします。\r\n\r\n" +
 					"空白にすると既定値（" + defName + "）に戻します。";
-				MBData mbdn = new MBData() { Owner = _w, Msg = msg, Btns = MBBtns.OKCancel, MsgImg = MBImage.None,
+				MBData mbdn = new MBData() { Owner = owner, Msg = msg, Btns = MBBtns.OKCancel, MsgImg = MBImage.None,
 					TBox = UserDictName(cA), OnBtClick = OnBtClickDictName, Tag = defName
 				};
 				if (MBox(mbdn) != MBResult.OK) {
@@ -486,7 +486,7 @@ namespace WinImage {
 				"\r\n" +
 				"（参考 B）色を一色ずつ登録/変更する別の方法もあります。";
 			{
-			MBData mbd = new MBData() { Owner = _w, Msg = msg, MsgImg = MBImage.None, TBox = "",
+			MBData mbd = new MBData() { Owner = owner, Msg = msg, MsgImg = MBImage.None, TBox = "",
 					Btns = MBBtns.Custom, BtnsS = new string[] { "ファイル (_F)", "読み込み (_R)", "キャンセル (_C)" },
 					ResS = new MBResult[] { MBResult.Yes, MBResult.OK, MBResult.Cancel },
 					OnBtClick = OnBtClickDictFile, Tag = cA

@@ -5,7 +5,7 @@ using System.Linq;
 using System.IO;
 using System.Windows; // System.Windows.Window
 using System.Windows.Input; // ApplicationCommands
-using System.Windows.Controls.Primitives; // ToggeleButton
+using System.Windows.Controls.Primitives; // ToggleButton
 using System.Windows.Forms; // Screen
 using WinForms = System.Windows.Forms;
 using System.Windows.Media.Imaging; // BitmapSource
