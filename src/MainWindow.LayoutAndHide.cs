@@ -241,8 +241,7 @@ namespace WinImage
                     ClearStatus(false);
                     break;
                 default:
-                    string text = "［リセット］で修飾キー（" + m.ToString().Replace(", ", " | ") + "）が不正です。";
-                    WriteStatus(text, true, false);
+                    WriteStatus("［リセット］で修飾キー（" + m.ToString().Replace(", ", " | ") + "）が不正です。", true, false);
                     break;
             }
         }
@@ -457,8 +456,7 @@ namespace WinImage
         /// <summary>ドットの表示モードを設定する。</summary>
         internal static void SetScalingMode(DependencyObject obj, bool pix)
         {
-            BitmapScalingMode m = pix ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality;
-            RenderOptions.SetBitmapScalingMode(obj, m);
+            RenderOptions.SetBitmapScalingMode(obj, pix ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality);
         }
 
         /// <summary>データをDragDrop.DoDrag()で、指定したオブジェクトからドラッグする。</summary>

@@ -154,8 +154,7 @@ namespace WinImage
 		internal bool MagnifyWheel(MouseWheelEventArgs e)
 		{
 			if (StgsRot.Wheel == EWheel.None) return false;
-			double delta = e.Delta * WheelMulti();
-			return MagIncDec(delta);
+			return MagIncDec(e.Delta * WheelMulti());
 		}
 
 		///<summary>拡大更新</summary>

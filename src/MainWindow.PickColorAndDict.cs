@@ -185,7 +185,6 @@ namespace WinImage {
 
 			const double nmax = double.MaxValue;
 			double delta = nmax, deltaTest;
-			int alpha = pix & unchecked((int)0xff000000);
 			// The RGB/ColorMine object is only built when the delta mode is not one of the plain
 			// RGB modes; ColorDelta receives null in those modes.
 			ColorMine.ColorSpaces.Rgb cRgb = (Stgs.Delta != EDelta.RgbN && Stgs.Delta != EDelta.RgbR) ?
@@ -370,7 +369,6 @@ namespace WinImage {
 			EnumWindow(false, ref ls);
 			int nLs = ls.Count;
 			List<CWin> ret = new List<CWin>();
-			int sizeOfRECT = Marshal.SizeOf<NativeMethods.RECT>();
 			for (int i = 0; i < nLs; i++) {
 				CWin cw = ls[i];
 				// A negative Order ends the scan, so entries after it are never examined.
@@ -381,7 +379,7 @@ namespace WinImage {
 					continue;
 				}
 				// A DWM failure returns the windows gathered so far together with the error text.
-				int ret0 = NativeMethods.DwmGetWindowAttribute(cw.hWnd, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out cw.Rect, sizeOfRECT);
+				int ret0 = NativeMethods.DwmGetWindowAttribute(cw.hWnd, NativeMethods.DWMWA.EXTENDED_FRAME_BOUNDS, out cw.Rect, SzRECT);
 				if (ret0 != 0) {
 					error = "DwmGetWindowAttribute(EXTENDED_FRAME_BOUNDS): " + Util.sWin32Error(ret0);
 					return ret;

@@ -183,8 +183,7 @@ namespace WinImage
         Left = 0, Right = (int)wbmp.Width,
         Top = 0, Bottom = (int)wbmp.Height
       };
-      string state = $"QR/BAR 作成 {mw.StgsQrBar.EncFormat} {mw.RectBmpText()} {wbmpOrg.Format}";
-      mw.WriteStatus(state, false, true);
+      mw.WriteStatus($"QR/BAR 作成 {mw.StgsQrBar.EncFormat} {mw.RectBmpText()} {wbmpOrg.Format}", false, true);
       mw.TgtDate = DateTime.Now;
       mw.TgtHWnd = IntPtr.Zero;
       mw.TgtProcName = CMy.Name;
@@ -679,8 +678,7 @@ namespace WinImage
     {
       TblkError.Visibility = Visibility.Hidden;
       HideQrBarLoc(true);
-      var imgsrc = (BitmapSource)WinImg.Source;
-      var wbmp = ApplyPadding(imgsrc, StgsQrBar.MarginRgb, left, top, right, bottom);
+      var wbmp = ApplyPadding((BitmapSource)WinImg.Source, StgsQrBar.MarginRgb, left, top, right, bottom);
       WinImg.Source = wbmp;
       // When the image has a screen position, the origin moves up and left by the added margin so
       // the rectangle still lines up with the screen. Example: Left 200 with a left margin of 10

@@ -94,8 +94,7 @@ namespace WinImage {
 				return false;
 			}
 			TrimImg(rc);
-			string amount = LeftTopRightBottomStr(left, top, right, bottom) + " 画素分";
-			WriteStatus("自動トリミング " + amount + cs, false, true);
+			WriteStatus("自動トリミング " + LeftTopRightBottomStr(left, top, right, bottom) + " 画素分" + cs, false, true);
 			return true;
 		}
 
@@ -532,8 +531,7 @@ namespace WinImage {
 			// Each run gets its own folder named by start time to the second, so files from
 			// separate runs are not mixed.
 			path = System.IO.Path.Combine(path, $"{DateTime.Now:yyMMdd-HHmmss}");
-			string drv = System.IO.Path.GetPathRoot(path);
-			Repeat.DriveName = drv;
+			Repeat.DriveName = System.IO.Path.GetPathRoot(path);
 			if (! Repeat.RepeatSpace(out long free)) { 
                 string ss = $"{free / 1048576.0 / 1024:0.###} GB";
 				CancelRepeat($"画像ファイル記録スペース不充分（空き {ss}）反復不可。");
