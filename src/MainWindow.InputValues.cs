@@ -185,7 +185,7 @@ namespace WinImage {
 		}
 
 		// 任意に登録できる色辞書の有効/無効
-		private void UserDictFile(char id, bool on) {
+		private void EnableUserDict(char id, bool on) {
 			if (id == 'A') ColorDictUserA = on;
 			else if (id == 'B') ColorDictUserB = on;
 			else ColorDictUserC = on;

@@ -420,7 +420,7 @@ namespace WinImage {
 			bool bReset = (mk == (ModifierKeys.Shift | ModifierKeys.Control));
 			bool bReenter = (!bReset && mk == (ModifierKeys.Shift));
 			// bOn only applies with no modifier, an empty dictionary and its flag already set; the
-			// toggle below then turns it off until data is loaded and UserDictFile re-enables it.
+			// toggle below then turns it off until data is loaded and EnableUserDict re-enables it.
 			bool bOn = !bReset && !bReenter && (ccd.Data == null || ccd.Data.Length == 0) && Stgs.ColorDict.HasFlag(dictFlag);
 			bool bOnOff = mk == ModifierKeys.Control;
 			if (!bReset && !bReenter && !bOn && !bOnOff) {
@@ -446,7 +446,7 @@ namespace WinImage {
 				}
 				ccd.Data = null;
 				ccd.Name = defName;
-				UserDictFile(cA, false);
+				EnableUserDict(cA, false);
 				UpdateDictNameHeader(cA);
 				prop = cA == 'A' ? "TipUserDictA" : cA == 'B' ? "TipUserDictB" : "TipUserDictC";
 				OnPropertyChanged(prop);
@@ -493,7 +493,7 @@ namespace WinImage {
 			}
 			// Reached after the dialog closes; data is present only if OnBtClickDictFile loaded a file.
 			if (bOn && ccd.Data != null && ccd.Data.Length != 0) {
-				UserDictFile(cA, true);
+				EnableUserDict(cA, true);
 			}
 		}
 
