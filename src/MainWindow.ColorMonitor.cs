@@ -580,10 +580,10 @@ public partial class MainWindow
     internal static string ColorHistStr(CColorHist hist, bool chn)
     {
         string s = (!chn ? MakeColor.TextRgb(hist.Argb, EMakeColorRgb.Hex) : ColorName(Library.Util.FromArgb(hist.Argb), true)) ?? "";
-        var ak = hist.Kind;
-        if (ak == EMakeColor.Pick)
+        var kind = hist.Kind;
+        if (kind == EMakeColor.Pick)
             s += $"、{hist.X},{hist.Y}";
-        else s += "、" + (ak == EMakeColor.Munsell ? "マンセル" : $"{ak}");
+        else s += "、" + (kind == EMakeColor.Munsell ? "マンセル" : $"{kind}");
         var d = DateTime.Now; ref var dm = ref hist.Date;
         // A record from today shows only the time, one from earlier this year adds month and day,
         // and an older one shows the full date.

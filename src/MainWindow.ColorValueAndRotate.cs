@@ -435,10 +435,10 @@ namespace WinImage {
             var str = text;
 
             // 複数行の場合、最後を"\r\n"にしておかないと次回貼り付けた時に前の行にくっついてしまう
-            var ios = str.LastIndexOf('\n');
+            var lastNl = str.LastIndexOf('\n');
             // "\r\n" is appended only to multi-line text that does not already end in '\n'.
             // Single-line text is left as is.
-            if (ios >= 0 && ios != str.Length - 1) { str += "\r\n"; }
+            if (lastNl >= 0 && lastNl != str.Length - 1) { str += "\r\n"; }
 
             try {
                 Clipboard.SetText(str);

@@ -34,11 +34,11 @@ namespace WinImage {
 			PickColorLastArgb = Pixel;
 			PickColorResult = s;
 			Color c = Util.FromArgb(Pixel);
-			CopyColorMode a = new CopyColorMode { cpy = Stgs.PickColorCopy };
-			string copy = a.cpy switch {
+			CopyColorMode mode = new CopyColorMode { cpy = Stgs.PickColorCopy };
+			string copy = mode.cpy switch {
 				ECopyColor.Monitor => ColorMoniText(true),
 				ECopyColor.ColorHex => prfRgb,
-				ECopyColor.Color255 or ECopyColor.ColorDec => FormatColorValue(c.R, ref a) + ", " + FormatColorValue(c.G, ref a) + ", " + FormatColorValue(c.B, ref a),
+				ECopyColor.Color255 or ECopyColor.ColorDec => FormatColorValue(c.R, ref mode) + ", " + FormatColorValue(c.G, ref mode) + ", " + FormatColorValue(c.B, ref mode),
 				ECopyColor.Result => s,
 				_ => null
 			};

@@ -168,13 +168,13 @@ namespace WinImage
 			double mag = MagMagnify;
 			ref int ii = ref StgsMag.ScaleIndex;
 			bool mdPx = StgsMag.ModePixel;
-			bool mag1 = StgsMag.ValueScale && StgsMag.Extend;
+			bool valueScale = StgsMag.ValueScale && StgsMag.Extend;
 			double d;
 			if (mdPx && StgsMag.PixelStep) {
 				if (Mag != null) Mag.CmbScale.SelectedIndex = 2;
 				else StgsMag.ScaleIndex = 2;
 				mag = Math.Round(mag + (inc > 0d ? 1d : -1d));
-			} else if (mag1) {
+			} else if (valueScale) {
 				int ind = mag switch { >= 1d => 2, >= 0.1 => 1, _ => 0 };
 				double mg = ind switch { 2 => 10d, 1 => 100d, _ => 1000d };
 				mag += inc / mg;

@@ -483,11 +483,11 @@ namespace WinImage {
         private void TblkDelayMouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
 			// Clicking toggles between no delay and the last non-zero delay choice.
 			int ix = DelayIndex;
-			bool ss = ix != 0;
-            if (ss) {
+			bool delayed = ix != 0;
+            if (delayed) {
 				DelayIndexSave = ix;
             }
-            DelayIndex = ss ? 0 : DelayIndexSave;
+            DelayIndex = delayed ? 0 : DelayIndexSave;
         }
 
         //****** Repeat
