@@ -523,7 +523,7 @@ namespace WinImage
                     BtnsS = new string[] { isMain ? "起動時の引数 (_A)" : "キー操作 (_K)", "もっと詳細に (_D)", "閉じる (_C)" },
                     ResS = new MsgBoxB.MBResult[]
                         { MsgBoxB.MBResult.OK, MsgBoxB.MBResult.Yes, MsgBoxB.MBResult.No },
-                    OnBtClick = (mb, sndr, ea) => OnBtClick2(((CHelp)mb.Data.Tag).Page0, mb, sndr),
+                    OnBtClick = (mb, sndr, ea) => OnHelpBtClick(((CHelp)mb.Data.Tag).Page0, mb, sndr),
                     OnNew = OnNewMBox,
                     Tag = new CHelp {Help=eHelp, Page0=page0},
                     Modal = false,
@@ -539,7 +539,7 @@ namespace WinImage
                 var mb = mbData.MsgBoxB;
                 if (mb != null)
                 {
-                    OnBtClick2(page0, mb, null);
+                    OnHelpBtClick(page0, mb, null);
                     if (mb.IsVisible)
                     {
                         mb.Activate();
@@ -556,7 +556,7 @@ namespace WinImage
             // Button 0 switches between the startup-arguments page and the key-operations page and
             // relabels itself. Button 1 only opens the PDF. Button 2 closes. -1 means no button
             // was clicked.
-            void OnBtClick2(bool page0, MsgBoxB mb, object sndr)
+            void OnHelpBtClick(bool page0, MsgBoxB mb, object sndr)
             {
                 var index = sndr is Button { Tag: MsgBoxB.MBResult res } ? Array.IndexOf(mb.ResS, res) : -1;
                 if (index == -1)

@@ -251,7 +251,7 @@ namespace WinImage {
 			if (q.ShowLoc) for (int i = 0; i < len; i++) DrawQrBarLoc(i, bmp);
 
 			bool detail = q.Detail;
-			var ls1 = new List<string>();
+			var lsText = new List<string>();
 			var lsD = new List<string>();
 			var lsR = new List<string>();
 			for (int i = 0; i < len; i++) {
@@ -261,21 +261,21 @@ namespace WinImage {
 				// 改行以外の制御文字を含めばエスケープして表示
 				if (s.Replace("\r\n", "").Any(char.IsControl)) s = csQrBarEsc + Regex.Escape(s);
 				string no = len == 1 ? null : $"（{i + 1}）";
-				ls1.Add(no + s);
+				lsText.Add(no + s);
 				string meta = r.ResultMetadata == null ? null : string.Concat(r.ResultMetadata
 					.Where(m => m.Key != ResultMetadataType.ORIENTATION && m.Key != ResultMetadataType.BYTE_SEGMENTS)
 					.Select(m => $"、{m.Key} {m.Value}"));
 				lsD.Add(no + $"{r.BarcodeFormat}、向き {qr.Orientation}" + meta + "\r\n" + s);
 				if (r.RawBytes != null && r.RawBytes.Length != 0) lsR.Add(no + BitConverter.ToString(r.RawBytes).Replace("-", " "));
 			}
-			string result1 = string.Join("\r\n", ls1);
+			string resultText = string.Join("\r\n", lsText);
 			string resultD = string.Join("\r\n\r\n", lsD);
 			string raw = lsR.Count == 0 ? null : "\r\n\r\n生データ\r\n" + string.Join("\r\n", lsR);
-			string res1 = QrBarResults[0].Result.Text;
+			string firstText = QrBarResults[0].Result.Text;
 			WriteStatus($"QR/BAR 読み取り {len} 件", false, true);
 
 			MsgBoxB.MBox(new MsgBoxB.MBData {
-				Owner = this, Msg = detail ? resultD : result1, MsgImg = MsgBoxB.MBImage.None, Modal = false,
+				Owner = this, Msg = detail ? resultD : resultText, MsgImg = MsgBoxB.MBImage.None, Modal = false,
 				Title = $"QR/BAR 読み取り {len} 件",
 				Btns = MsgBoxB.MBBtns.Custom,
 				BtnsS = len == 1 ? new[] { "コピー (_C)", "開く/実行 (_O)", "閉じる (_X)" } : new[] { "コピー (_C)", "閉じる (_X)" },
@@ -303,10 +303,10 @@ namespace WinImage {
 						switch (mb.MessageBoxResult) {
 							case MsgBoxB.MBResult.OK:
 								bool cD = detail && m.HasFlag(ModifierKeys.Shift), cR = raw != null && m.HasFlag(ModifierKeys.Control);
-								ClipboardSetText((cD ? resultD : result1) + (cR ? raw : null), "コピー失敗。", this, false);
+								ClipboardSetText((cD ? resultD : resultText) + (cR ? raw : null), "コピー失敗。", this, false);
 								break;
 							case MsgBoxB.MBResult.Yes:
-								ExecuteCmd(res1, out Exception ex);
+								ExecuteCmd(firstText, out Exception ex);
 								if (ex != null) WriteStatus("実行/開く失敗。" + ex.Message, true, true);
 								break;
 							case MsgBoxB.MBResult.Cancel:
