@@ -672,8 +672,7 @@ namespace WinImage {
 				(bOpacity ? null : "\n\n不透明度の指定が 1 つもなかったので全て最大にしました。");
 			MBox(win, msg);
 
-			string propDd = cA == 'A' ? "TipUserDictA" : cA == 'B' ? "TipUserDictB" : "TipUserDictC";
-			OnPropertyChanged(propDd);
+			OnPropertyChanged(cA == 'A' ? "TipUserDictA" : cA == 'B' ? "TipUserDictB" : "TipUserDictC");
 
 		}
 		#endregion
