@@ -244,7 +244,7 @@ namespace WinImage
                     val = Stgs.MakeColor.ShowAdjustMax;
                     def = 10;
                     min = 1;
-                    max = ciWinOffset;
+                    max = 20;
                     msg = $"色調整の最大数を入力します。\r\n"
 
                         + $"\r\n（注意）設定後再起動します。"
