@@ -1091,7 +1091,7 @@ namespace WinImage
           {
             // The dialog is first placed off screen so it is not seen before it is moved to the
             // saved location after rendering.
-            mb.Top = 20000; // とりあえず画面外
+            mb.Top = MainWindow.cdOutScreen; // とりあえず画面外
             mb.ContentRendered += (s1, e1) =>
               MainWindow.SetDialogLoc( mb, mb.Data.Owner, ClStgs.DialogLoc);
             mb.Closing += ( s1, e1) =>

@@ -81,7 +81,7 @@ namespace WinImage
 
 			// Keep the window far off screen until WinLoaded moves it, so it never flashes at its
 			// default spot.
-			Top	= 20000;	// 時折 ContentRendered で Top の修正前に表示されるので避けて置く
+			Top	= cdOutScreen;	// 時折 ContentRendered で Top の修正前に表示されるので避けて置く
 		}
 		private void WinLoaded(object sender, RoutedEventArgs e) => SetDialogLoc(this, MainWin, StgsSave.Bounds.Location);
 
@@ -484,7 +484,7 @@ namespace WinImage
 										+ "空白にすると参考用の「y年M月d日(ddd曜)H時m分s秒」に戻します。";
 						if (MBox(new MBData { Owner = this, Msg = msg, TBox = StgsSave.DateCustom ?? "", Btns = MBBtns.OKCancel, MsgImg = MBImage.None,
 							Pos = (MBDlg)(mb => {
-								mb.Top	= 20000;
+								mb.Top	= cdOutScreen;
 								mb.ContentRendered += (s1, e1) => SetDialogLoc(mb, MainWin, StgsSave.LocDateFmt);
 								mb.Closing += (s1, e1) => {
 									var	pt	= new Point(mb.Left, mb.Top);
