@@ -356,12 +356,8 @@ namespace WinImage {
 				} else {
 					Close();
 				}} break;
-			case Key.D: return;
-			case Key.E: return;
-			case Key.H: return;
 			default: return;
 			}
-			e.Handled = true;
 		}
 
 		internal void SetBdrBgBinding() {
