@@ -418,7 +418,7 @@ namespace WinImage {
 			if (!AllSdt(mod, out bool all, out bool sdt)) return false;
 			DateTime dt = Data.Date;
 
-			bool apm(WinTest wt) {//apply to
+			bool FixedWithoutColor(WinTest wt) {
 				CTestData data = wt.Data;
 				// Matches only fixed-colour windows, within the same Date under Ctrl, whose
 				// palette slot currently has no colour (Make == None). Unfixing those would leave
@@ -444,10 +444,10 @@ namespace WinImage {
 				return true;
 			}
 			if (all || sdt) {
-				List<WinTest> apmWts = LsWinTest.FindAll(apm);
+				List<WinTest> fixedWithoutColor = LsWinTest.FindAll(FixedWithoutColor);
 				bool setNone = false;
-				if (apmWts.Count > 0) {
-					string msg = $"色固定を解除する試し表示の内、色が設定されていない色場所のものが {apmWts.Count} " +
+				if (fixedWithoutColor.Count > 0) {
+					string msg = $"色固定を解除する試し表示の内、色が設定されていない色場所のものが {fixedWithoutColor.Count} " +
 						 "あります。\nこれらの色固定設定は解除しないで継続しますか？" +
 						"\n［はい］色が設定されている場所の試し表示だけ解除する" +
 						"\n［いいえ］全て解除する（注意）試し表示は透明になる" +
@@ -462,14 +462,14 @@ namespace WinImage {
 				}
 				foreach (WinTest win in LsWinTest) {
 					if (!sdt || win.Data.Date == dt) {
-						if (setNone || !apm(win)) {
+						if (setNone || !FixedWithoutColor(win)) {
 							win.SetFixColor(false);
 						}
 					}
 				}
 				return true;
 			}
-			if (apm(this)) {
+			if (FixedWithoutColor(this)) {
 				string msg = $"色表示場所 {MadePosText(Data.PaletteIndex, Data.MadeIndex)}" +
 					" は現在色が設定されていません。色の固定を解除すると試し表示は色を設定するまで透明になります。継続しますか？";
 				if (MsgBoxB.MBox(this, msg, MsgBoxB.MBBtns.OKCancel, MsgBoxB.MBDBtn.Bt2) != MsgBoxB.MBResult.OK) return true;
