@@ -390,7 +390,7 @@ namespace WinImage
       var lab = xyz.To< Lab>();
       double xx = xyz.X, yy = xyz.Y, zz = xyz.Z;
       var (ll, la, lb) = (lab.L, lab.A, lab.B);
-      var munH = MainWindow.Stgs.MunsellEnabled ? rgb.To< Munsell>() : null;
+      var munsell = MainWindow.Stgs.MunsellEnabled ? rgb.To< Munsell>() : null;
       var bright = PerceivedBrightness( co);
       bool range1 = MainWindow.Stgs.Range1;
       // With Range1, hue is scaled to 0..1 and XYZ/Lab are divided by 100. Otherwise the 0..1
@@ -451,10 +451,10 @@ namespace WinImage
         LL = new CCellFloat( fmtXyz){ V=ll},
         La = new CCellFloat( fmtXyz){ V=la},
         Lb = new CCellFloat( fmtXyz){ V=lb},
-        Munsell = munH != null ? munH.ToString() : null,
-        MH = munH != null ? new CCellMunH( munH.H) : null,
-        MV = munH != null ? new CCellFloat( "0.#"){ V=munH.V} : null,
-        MC = munH != null ? new CCellFloat( "0.#"){ V=munH.C < 0 ? 0 : munH.C} : null,
+        Munsell = munsell != null ? munsell.ToString() : null,
+        MH = munsell != null ? new CCellMunH( munsell.H) : null,
+        MV = munsell != null ? new CCellFloat( "0.#"){ V=munsell.V} : null,
+        MC = munsell != null ? new CCellFloat( "0.#"){ V=munsell.C < 0 ? 0 : munsell.C} : null,
         Dict = id == 0 ? null : id.ToString(),
         PBright = new CCellFloat( fmt){ V=bright},
         Diff = new CCellFloat( "0.0"){ V=double.NaN},
@@ -926,11 +926,11 @@ namespace WinImage
       foreach( var item in LVItems)
       {
         var col = item.Color;
-        var mh = MainWin.MunsellEnabled ? new Rgb { R=col.R, G=col.G, B=col.B }.To< Munsell>() : null;
-        item.Munsell = mh != null ? mh.ToString() : null;
-        item.MH = mh != null ? new CCellMunH( mh.H) : null;
-        item.MV = mh != null ? new CCellFloat( "0.#"){ V=mh.V} : null;
-        item.MC = mh != null ? new CCellFloat( "0.#"){ V=mh.C < 0 ? 0 : mh.C} : null;
+        var munsell = MainWin.MunsellEnabled ? new Rgb { R=col.R, G=col.G, B=col.B }.To< Munsell>() : null;
+        item.Munsell = munsell != null ? munsell.ToString() : null;
+        item.MH = munsell != null ? new CCellMunH( munsell.H) : null;
+        item.MV = munsell != null ? new CCellFloat( "0.#"){ V=munsell.V} : null;
+        item.MC = munsell != null ? new CCellFloat( "0.#"){ V=munsell.C < 0 ? 0 : munsell.C} : null;
       }
       CollectionViewSource.GetDefaultView( LVItems).Refresh();
     }
