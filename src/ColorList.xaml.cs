@@ -470,25 +470,25 @@ namespace WinImage
       if( mainWin != null)
         MainWin = mainWin;
       // During a mouse drag, the update is delayed until the button is released. Only the latest
-      // (pix, name) in Timer.Tag is applied, to the MainWin of the latest call.
+      // (pix, name) in tmSetTopItem.Tag is applied, to the MainWin of the latest call.
       if( delayMouse) // マウスドラッグ中だったらすぐまたドラッグになる
       {
-        if( Timer == null)
+        if( tmSetTopItem == null)
         {
-          Timer = new DispatcherTimer();
-          Timer.Interval = TimeSpan.FromMilliseconds( 50);
-          Timer.Tick += ( s, e) =>
+          tmSetTopItem = new DispatcherTimer();
+          tmSetTopItem.Interval = TimeSpan.FromMilliseconds( 50);
+          tmSetTopItem.Tick += ( s, e) =>
           {
             if( Mouse.LeftButton.HasFlag( MouseButtonState.Pressed))
               return;
-            Timer.Stop();
-            (int pix1, string name1) = ((int, string)) Timer.Tag;
+            tmSetTopItem.Stop();
+            (int pix1, string name1) = ((int, string)) tmSetTopItem.Tag;
             SetTopItem( null, pix1, name1, false); // 次の ＠ へ
           };
         }
-        Timer.Stop();
-        Timer.Tag = (pix, name);
-        Timer.Start();
+        tmSetTopItem.Stop();
+        tmSetTopItem.Tag = (pix, name);
+        tmSetTopItem.Start();
         return;
       }
       ClStgs.LastArgb = pix;
@@ -527,7 +527,7 @@ namespace WinImage
       else
         SetSort( ClStgs.SortKey, ClStgs.Assend);
     }
-    private DispatcherTimer Timer;
+    private DispatcherTimer tmSetTopItem;
 
     private static void ScrollToEnd( Control lv, bool? left, bool? top)
     {
