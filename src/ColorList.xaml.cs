@@ -769,7 +769,7 @@ namespace WinImage
         if( space && nCols != 0)
         {
           int[] wd = new int[ nRows];
-          int hHead = nCols - 1;
+          int lastCol = nCols - 1;
           // For space-aligned output, each column is padded to its widest cell using display width
           // from StringWidth. The header's first cell is centred. RGB, name and info columns are
           // padded on the right; the rest are padded on the left.
@@ -778,7 +778,7 @@ namespace WinImage
             int wdMax = 0;
             for( int x=0; x < nRows; ++x)
               wdMax = Math.Max( wdMax, wd[ x] = StringWidth.Count( values[ x][ y]));
-            if( y != hHead || withHead)
+            if( y != lastCol || withHead)
             {
               for( int x=0; x < nRows; ++x)
               {
@@ -787,7 +787,7 @@ namespace WinImage
                 if( x == 0 && withHead)
                 {
                   int spH = sp.Length / 2;
-                  if( y == hHead)
+                  if( y == lastCol)
                     v = sp.Substring( 0, spH) + v;
                   else
                     v = sp.Substring( 0, spH) + v + sp.Substring( spH);
@@ -940,8 +940,8 @@ namespace WinImage
       var onBtClk = new MBDlgOnBtClick( ( mb, sndr, ea) =>
       {
         var item = (CLVItem) mb.Data.Tag;
-        var btOK = sndr as Button;
-        if( btOK == null || ! (btOK.Tag is MBResult bt))
+        var btn = sndr as Button;
+        if( btn == null || ! (btn.Tag is MBResult bt))
           return;
         if( bt != MBResult.OK)
         {
@@ -1061,7 +1061,7 @@ namespace WinImage
         mb.Close();
       });
       int cntSel = 0;
-      int cntSelM1 = 0;
+      int cntAsked = 0;
       var sel = LVColor.SelectedItems;
       foreach( CLVItem it in sel)
       {
@@ -1085,7 +1085,7 @@ namespace WinImage
           Btns = MBBtns.Custom, ResS = new[]{ MBResult.OK, MBResult.Cancel},
           MsgImg = MBImage.None,
           BtnsS = new[]{ "はい (_Y)",
-            (++cntSelM1 == sel.Count ? null : "以降") + "キャンセル (_C)"},
+            (++cntAsked == sel.Count ? null : "以降") + "キャンセル (_C)"},
           Tag = it,
           Pos = (MBDlg) (mb =>
           {
