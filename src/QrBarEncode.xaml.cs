@@ -227,8 +227,7 @@ private void BtOkClick(object? sender, RoutedEventArgs? e) {
 		}
 
 	if(exc != null) {
-		string? excMsg = null, msg = null;
-		excMsg = exc.Message;
+		string? excMsg = exc.Message, msg = null;
 		if(excMsg != null) msg = excMsg.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
 		this.SetTblkStatus(msg);
 		string mbmsg = $"{fmt} を作成できません。設定の修正が必要です。";

@@ -177,8 +177,7 @@ private void CmbRadiusSelectionChanged(object sender, SelectionChangedEventArgs 
 	int ind = this.StgsCrnr.ScaleIndex;
 	this.RadPer = ind == RadiusCorner.Rads.Length ? false : ind == RadiusCorner.Rads.Length + 1 ? true : null;
 	this.SetScale();
-	bool? rper2 = this.RadPer;
-	if(rper2 != rper1) this.SetRadValue(!this.RadPer.HasValue ? rad : this.RadiusPer(rad), EUpdate.All);
+	if(this.RadPer != rper1) this.SetRadValue(!this.RadPer.HasValue ? rad : this.RadiusPer(rad), EUpdate.All);
 	this.ExtendView = this.StgsCrnr.ExtendView;
 	this.SetTblkRadiusPerTip();
 	}
