@@ -344,7 +344,7 @@ namespace WinImage
     {
       var dict = LVItemsColorDict;
       var text = "色辞書選択なし";
-      if( dict != 0)
+      if( dict != EColorDict.None)
       {
         var dicts = new List< string>();
         if( dict.HasFlag( EColorDict.UserA))
@@ -1373,7 +1373,7 @@ namespace WinImage
       public CCellMunH( MunsellHue hue) => MunH = hue;
       public override string ToString()
         => MunH == null ? "-"
-        : MunH.Base == 0 ? "N" // HV/C
+        : MunH.Base == MunsellHueBase.N ? "N" // HV/C
         : $"{MunH.Number:0.#}{MunH.Base}";
     }
     #endregion 色差

@@ -247,11 +247,11 @@ namespace WinImage
 		private void RbNameChecked(object sender, RoutedEventArgs e)
 		{
 			if (IgnoreEvent) return;
-			// When sender matches no button, Name is set to 0.
+			// When sender matches no button, Name is set to None.
 			StgsSave.Name	= sender == RbNameFixed ? EFileName.Fixed :
 							  sender == RbNameProc  ? EFileName.ProcName :
 							  sender == RbNameHWnd  ? EFileName.HWnd :
-							  sender == RbNameNone  ? EFileName.Empty : 0;	// RbProc が入れ替わっても大丈夫にしておく
+							  sender == RbNameNone  ? EFileName.Empty : EFileName.None;	// RbProc が入れ替わっても大丈夫にしておく
 			MainWin.GetSavePath(out _, out _, out string nmb);
 			TbName.Text			= nmb;
 			// Switching the automatic naming choice also replaces the stored name base.
