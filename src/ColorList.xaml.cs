@@ -982,8 +982,7 @@ namespace WinImage
           }
           msg = "「" + UserDictName( idDict) + "」から"
           + "「" + item.Rgb + " " + item.Name + "」を削除します。";
-          var bt2 = MBox( mb, msg, MBBtns.OKCancel);
-          if( bt2 != MBResult.OK)
+          if( MBox( mb, msg, MBBtns.OKCancel) != MBResult.OK)
           {
             mb.MessageBoxResult = MBResult.No;
             mb.Close();
@@ -1036,8 +1035,7 @@ namespace WinImage
             if( dup > ciShowMax)
               lsDup.Add( csMore + string.Format( " {0} 件", dup - ciShowMax));
             msg = string.Format( "{0} 件の重複があります。登録しますか。\n{1}", dup, string.Join( "\n", lsDup));
-            var bt2 = MBox( mb.Data.Owner, msg, MBBtns.YesNo);
-            if( bt2 != MBResult.Yes)
+            if( MBox( mb.Data.Owner, msg, MBBtns.YesNo) != MBResult.Yes)
             {
               mb.MessageBoxResult = MBResult.No;
               mb.Close();

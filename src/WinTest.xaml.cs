@@ -677,8 +677,7 @@ namespace WinImage {
 					if (!(sdt && win.Data.Date != Data.Date)) {
 						string? t = GetRgbHex(win);
 						if (t == null) t = "色未設定";
-						string u = WinTest.MadePosText(win, true);
-						ls.Add(t + " " + u);
+						ls.Add(t + " " + WinTest.MadePosText(win, true));
 					}
 				}
 				// Each line is the hex code, or "色未設定", followed by the window title, ending with
@@ -695,8 +694,7 @@ namespace WinImage {
 		}
 
 		void MenuSelectClick(object sender, RoutedEventArgs e) {
-			ESelectMade esm = (ESelectMade)((MenuItem)sender).Tag;
-			Stgs.Select = esm;
+			Stgs.Select = (ESelectMade)((MenuItem)sender).Tag;
 			SetMenuSelect();
 			SelectIf();
 		}
